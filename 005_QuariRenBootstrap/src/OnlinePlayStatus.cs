@@ -1,0 +1,13 @@
+namespace QuariRen.Bootstrap
+{
+    public enum OnlinePlayStatus
+    {
+        Idle,
+        Connecting,
+        Recovering,
+        Playing,
+        Ended,
+        Failed,
+        Closed
+    }
+}
