@@ -43,7 +43,7 @@ namespace QuariRen.Definitions
             EntityValidationHelper.ValidateId(nameof(id), id);
             EntityValidationHelper.ValidateDisplayName(nameof(displayName), displayName);
             // Hp must be strictly positive, while cost and buildTime may be zero.
-            EntityValidationHelper.ValidateDouble(nameof(hp), hp, 0.0, 1e9, positiveRequired: true);
+            EntityValidationHelper.ValidateDouble(nameof(hp), hp, 0.0, 1e9, exclusiveMin: true);
             EntityValidationHelper.ValidateDouble(nameof(cost), cost, 0.0, 1e9);
             EntityValidationHelper.ValidateDouble(nameof(buildTime), buildTime, 0.0, 1e9);
             // Footprint sides must be whole cells from 1 to 4096 inclusive.

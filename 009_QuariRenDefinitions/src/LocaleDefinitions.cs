@@ -20,16 +20,16 @@ namespace QuariRen.Definitions
         /// run in textual order, so moving these below would store nulls in both collections.
         /// </summary>
         private static readonly LocaleDefinition EnInstance = new LocaleDefinition(
-            culture: "en",
-            liveRevision: 3L,
-            previousRevision: 2L,
-            hashes: LocaleLiteralTables.EnSourceHashes,
+            id: "en",
+            contentRevision: 3L,
+            previousContentRevision: 2L,
+            sourceHashes: LocaleLiteralTables.EnSourceHashes,
             strings: LocaleLiteralTables.EnStrings);
         private static readonly LocaleDefinition RoInstance = new LocaleDefinition(
-            culture: "ro",
-            liveRevision: 3L,
-            previousRevision: 2L,
-            hashes: LocaleLiteralTables.RoSourceHashes,
+            id: "ro",
+            contentRevision: 3L,
+            previousContentRevision: 2L,
+            sourceHashes: LocaleLiteralTables.RoSourceHashes,
             strings: LocaleLiteralTables.RoStrings);
 
         private static readonly ReadOnlyDictionary<string, LocaleDefinition> RegistryInstance =
