@@ -23,7 +23,7 @@ public static class AimVolumeConfig { public const double AimAssistDegrees=1.5,A
   if(def!=null&&def.Category==UnitCategory.Vehicle){ double bias=ScaleBias(def);radius=Math.Max(MinRadius,fp*VehicleRadiusPerFootprint*bias);baseY=position.Y;topY=position.Y+Math.Max(1.2,Math.Min(6,fp*0.45*bias));return;}
   // Snipe-armed infantry always get a height of 1; other infantry use footprint*1.1 clamped to
   // 1.6..5.
-  bool snap=def!=null&&def.WeaponType==WeaponType.Snipe;radius=Math.Max(MinRadius,fp*InfantryRadiusPerFootprint);baseY=position.Y;topY=position.Y+(snap?1:Math.Max(1.6,Math.Min(5,fp*1.1)));
+  bool snap=def!=null&&def.WeaponType==WeaponType.Sniper;radius=Math.Max(MinRadius,fp*InfantryRadiusPerFootprint);baseY=position.Y;topY=position.Y+(snap?1:Math.Max(1.6,Math.Min(5,fp*1.1)));
  }
  /// <summary>
  /// The box covers 90% of the footprint on each axis. Its height is 0.45 of the shorter side

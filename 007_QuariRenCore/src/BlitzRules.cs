@@ -176,7 +176,7 @@ namespace QuariRen.Core
 
             var deadline = authority.State.Deadline;
             if (!deadline.HasValue) return false;
-            if (authority.State.Phase == MatchPhase.NotStarted) return false;
+            if (authority.State.Phase == MatchPhase.Lobby) return false;
 
             bool phaseEnded = authority.State.Phase == MatchPhase.Ended;
             double deadlineValue = deadline.Value;

@@ -283,7 +283,7 @@ namespace QuariRen.Core
             if (kill != null)
             {
                 // Iterates a snapshot so KillUnit can remove entities without disturbing the loop.
-                EntityState[] snapshot = authority.State.SnapshotEntities();
+                var snapshot = authority.State.SnapshotEntities();
                 foreach (EntityState e in snapshot)
                 {
                     if (e.Key.Kind != EntityKind.Unit || e.HitPoints <= 0

@@ -264,7 +264,7 @@ namespace QuariRen.Core
             {
                 return false;
             }
-            if (!authority.State.TryGetPlayer(owner, out RosterEntry entry) || entry.Namespace != RosterNamespace.Gameplay)
+            if (!authority.State.TryGetPlayer(owner, out RosterEntry entry) || entry.Namespace != ActorNamespace.Human)
             {
                 return false;
             }
@@ -390,7 +390,7 @@ namespace QuariRen.Core
             }
 
             BuildingDefinition def = FactionCatalog.Building(FactionCatalog.FactionOf(authority.State, execution.Actor.Owner), payload.Definition);
-            ExecutePlacementTransaction(execution.Actor.Owner, def, payload.GridX, payload.GridZ, isStartingPlacement: false, plans);
+            ExecutePlacementTransaction(execution.Actor.Owner, def, payload.GridX, payload.GridZ, isStarting: false, plans);
         }
 
         /// <summary>
@@ -454,7 +454,7 @@ namespace QuariRen.Core
             {
                 return false;
             }
-            if (authority.State.Phase != MatchPhase.Setup && authority.State.Phase != MatchPhase.Running)
+            if (authority.State.Phase != MatchPhase.Lobby && authority.State.Phase != MatchPhase.Running)
             {
                 return false;
             }
@@ -481,7 +481,7 @@ namespace QuariRen.Core
                 return false;
             }
 
-            key = ExecutePlacementTransaction(owner, def, gridX, gridZ, isStartingPlacement: true, plans);
+            key = ExecutePlacementTransaction(owner, def, gridX, gridZ, isStarting: true, plans);
             return key.IsValid;
         }
 

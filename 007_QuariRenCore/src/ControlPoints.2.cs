@@ -495,7 +495,7 @@ namespace QuariRen.Core
                         {
                             int team; UnitDefinition def;
                             if (!Counts(e, out team, out def) || team != p.OwnerTeam ||
-                                def.Category != UnitCategory.Ground || e.HitPoints >= e.MaxHitPoints ||
+                                def.Category != UnitCategory.Infantry || e.HitPoints >= e.MaxHitPoints ||
                                 Flat2(e.Position, p.Center) > Radius) continue;
                             // Heals 6 hit points per second, capped at maximum; only successful
                             // updates count toward HealingApplied.
@@ -635,7 +635,7 @@ namespace QuariRen.Core
                 foreach (CrateSnapshot crate in crates) if (crate.Position.Equals(position)) { overlaps = true; break; }
                 if (overlaps) continue;
                 crates.Add(new CrateSnapshot(stamp, nextId++,
-                    random.Inclusive(1, 2) == 1 ? CrateKind.Money : CrateKind.Repair, position));
+                    random.Inclusive(1, 2) == 1 ? CrateKind.Credits : CrateKind.Repair, position));
                 return;
             }
         }
@@ -664,7 +664,7 @@ namespace QuariRen.Core
                     if (!authority.State.TryGetPlayer(live.Owner, out player) || !player.Participating) continue;
                     double dx = live.Position.X - crate.Position.X, dz = live.Position.Z - crate.Position.Z;
                     if (dx * dx + dz * dz > CratePickupRadiusWorld * CratePickupRadiusWorld) continue;
-                    if (crate.Kind == CrateKind.Money) economy.AddCredits(live.Owner, CrateMoney);
+                    if (crate.Kind == CrateKind.Credits) economy.AddCredits(live.Owner, CrateMoney);
                     else
                     {
                         // A repair crate fully heals the picking unit and restores 25% of maximum

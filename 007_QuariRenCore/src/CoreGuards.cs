@@ -79,7 +79,7 @@ public readonly struct EntityKey(string matchUid, EntityKind kind, long id) : IE
       /// Relies on Actor and Shot being the first and last EntityKind values; adding a kind outside
       /// that range makes its keys invalid.
       /// </summary>
-      public bool IsValid => CoreLimits.MatchUid(MatchUid) && Kind >= EntityKind.Actor && Kind <= EntityKind.Shot &&
+      public bool IsValid => CoreLimits.MatchUid(MatchUid) && Kind >= EntityKind.Unit && Kind <= EntityKind.Resource &&
                              CoreLimits.PositiveId(Id);
       public bool Equals(EntityKey other) => MatchUid == other.MatchUid && Kind == other.Kind && Id == other.Id;
       public override bool Equals(object obj) => obj is EntityKey value && Equals(value);

@@ -119,7 +119,7 @@ namespace QuariRen.Core
                 if (ch.Count > 0) Run(SimulationJob.SuperweaponStatus, ch.StepSeconds);
                 var r = replication.Advance(dt);
                 if (r.Count > 0) Run(SimulationJob.Replication, r.StepSeconds);
-                return new FrameResult(frameClockFailure ? FrameStatus.ClockFailure : FrameStatus.Completed, failed, callbacks);
+                return new FrameResult(frameClockFailure ? FrameStatus.ClockFailure : FrameStatus.Advanced, failed, callbacks);
 
                 void Run(SimulationJob job, double step, bool requireRunning = false)
                 {

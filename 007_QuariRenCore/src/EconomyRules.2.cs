@@ -269,7 +269,7 @@ namespace QuariRen.Core
                 return false;
 
             if (!_authority.State.TryGetPlayer(owner, out RosterEntry entry) ||
-                entry.Namespace != ActorNamespace.Player)
+                entry.Namespace != ActorNamespace.Human)
                 return false;
 
             return entry.Participating;

@@ -386,16 +386,16 @@ namespace QuariRen.Core
             bool? def = d.IsDefense;
             double? defRange = d.DefenseRange.HasValue ? R(d.DefenseRange.Value * t.DefenseRange) : (double?)null;
             double? defDmg = d.DefenseDamage.HasValue ? R(d.DefenseDamage.Value * t.DefenseDamage) : (double?)null;
-            double defRate = d.DefenseRate;
+            double? defRate = d.DefenseRate;
             WeaponType? defWeapon = d.DefenseWeapon;
-            bool defAir = d.DefenseCanHitAir;
-            bool defTargets = d.DefenseTargetsOnlyAir;
-            bool mine = d.IsMine;
-            double mineDmg = d.MineDamage;
-            double mineRadius = d.MineRadius;
-            bool repairs = d.RepairsUnits;
-            double income = d.NeutralIncome;
-            double bonus = d.CaptureBonus;
+            bool? defAir = d.DefenseCanHitAir;
+            bool? defTargets = d.DefenseTargetsOnlyAir;
+            bool? mine = d.IsMine;
+            double? mineDmg = d.MineDamage;
+            double? mineRadius = d.MineRadius;
+            bool? repairs = d.RepairsUnits;
+            double? income = d.NeutralIncome;
+            double? bonus = d.CaptureBonus;
             return new BuildingDefinition(
                 id, name, hp, cost, build, fx, fz, power, consume, powerSource, armor, produce,
                 storage, spawns, def, defRange, defDmg, defRate, defWeapon, defAir, defTargets,

@@ -314,7 +314,7 @@ namespace QuariRen.Core
             if (entity.Key.Kind != EntityKind.Unit
                 || !QuariRen.Definitions.UnitDefinitions.TryGet(entity.DefinitionId, out def)
                 || !def.IsHarvester
-                || def.Ability == null || def.Ability.Name != QuariRen.Definitions.UnitAbilityKind.Turbo
+                || def.Ability == null || def.Ability.Name != QuariRen.Definitions.UnitAbilityKind.TurboEscape
                 || !(authority.State.TryGetPlayer(entity.Owner, out var turboPlayer) && turboPlayer.Participating))
             {
                 return false;

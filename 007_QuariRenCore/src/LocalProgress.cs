@@ -114,7 +114,7 @@ namespace QuariRen.Core
             xp = 0L;
             if (!IsValid(record) || result == null || !ValidMatchKey(result.MatchKey) || result.UtcDay < 0 || result.UtcDay > MaxInteger || double.IsNaN(result.ElapsedSeconds) || double.IsInfinity(result.ElapsedSeconds) || result.ElapsedSeconds < 0 || !Enum.IsDefined(typeof(LocalAwardOutcome), result.Outcome))
                 return LocalAwardStatus.Invalid;
-            if (result.Kind != MatchKind.Ai && result.Kind != MatchKind.Blitz) return LocalAwardStatus.Ineligible;
+            if (result.Kind != MatchKind.Normal && result.Kind != MatchKind.Blitz) return LocalAwardStatus.Ineligible;
             bool resign = result.Outcome == LocalAwardOutcome.Forfeit;
             // A forfeit needs 120 seconds of play and any other outcome needs 60, and the player
             // must have acted. This stops instant quits from farming XP.

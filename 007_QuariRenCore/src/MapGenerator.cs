@@ -49,14 +49,14 @@ public static class MapGenerator
             mapWidth, mapHeight, gridSize, c1x, c1z, c2x, c2z, xLow, xHigh, zLow, zHigh);
 
         // Every archetype in the guaranteed order is tried first, followed by zero to two random
-        // extra clusters drawn from MesaPair through WreckageRow.
+        // extra clusters drawn from AbandonedFob through AirfieldRadar.
         var landmarks = new List<LandmarkArchetype>(MapFeatureLayout.GuaranteedOrder);
         int extraClusters = stream.Inclusive(0, 2);
         for (int i = 0; i < extraClusters; i++)
         {
             landmarks.Add((LandmarkArchetype)stream.Inclusive(
-                (int)LandmarkArchetype.MesaPair,
-                (int)LandmarkArchetype.WreckageRow));
+                (int)LandmarkArchetype.AbandonedFob,
+                (int)LandmarkArchetype.AirfieldRadar));
         }
 
         int landmarkCount = 0;

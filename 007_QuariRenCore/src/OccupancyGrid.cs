@@ -341,7 +341,7 @@ public sealed class OccupancyGrid
         // double. Once it reaches that value, commits and reservations fail.
         if (!vehicleBlocksDirty ||
             !IsValid ||
-            Revision >= CoreLimits.MaximumSafeIntegerLong)
+            Revision >= CoreLimits.MaxExactInteger)
         {
             return false;
         }
@@ -365,7 +365,7 @@ public sealed class OccupancyGrid
         // partial footprint.
         if (!IsValid || !stamp.Equals(Stamp) || !CoreLimits.PositiveId(occupantId)) return false;
         if (widthCells <= 0 || heightCells <= 0 || minCellX < 0 || minCellZ < 0) return false;
-        if (Revision >= CoreLimits.MaximumSafeIntegerLong) return false;
+        if (Revision >= CoreLimits.MaxExactInteger) return false;
         int gridWidth = Blueprint.GridWidth;
         int gridHeight = Blueprint.GridHeight;
         // The size is compared to the room left instead of adding it to the minimum, which avoids
@@ -408,7 +408,7 @@ public sealed class OccupancyGrid
     {
         if (!IsValid || !stamp.Equals(Stamp) || !CoreLimits.PositiveId(occupantId)) return false;
         if (widthCells <= 0 || heightCells <= 0 || minCellX < 0 || minCellZ < 0) return false;
-        if (Revision >= CoreLimits.MaximumSafeIntegerLong) return false;
+        if (Revision >= CoreLimits.MaxExactInteger) return false;
         int gridWidth = Blueprint.GridWidth;
         int gridHeight = Blueprint.GridHeight;
         if (widthCells > gridWidth - minCellX || heightCells > gridHeight - minCellZ)
@@ -604,7 +604,7 @@ public sealed class OccupancyGrid
         if (IsValid)
         {
             IsValid = false;
-            if (Revision < CoreLimits.MaximumSafeIntegerLong) Revision++;
+            if (Revision < CoreLimits.MaxExactInteger) Revision++;
         }
     }
 }

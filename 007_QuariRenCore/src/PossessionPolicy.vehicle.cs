@@ -41,7 +41,7 @@ public static class PossessionVehicleConfig
     {
         // Bomber is decided by weapon type rather than id, so an unguided helicopter counts both
         // as a bomber and as a helicopter.
-        return IsAir(def) && def!.WeaponType == WeaponType.Unguided;
+        return IsAir(def) && def!.WeaponType == WeaponType.Bomb;
     }
 
     public static bool HasFighterRangeBonus(UnitDefinition? def)
@@ -101,7 +101,7 @@ public static class PossessionVehicleConfig
             "HeavyTank" or "Decoy" => 50.0,
             "Artillery" => MaxBallisticElevation,
             "MCV" => 35.0,
-            _ => def?.ArmorType == ArmorType.Heavy ? DefaultHeavyTurnRate : DefaultLightTurnRate,
+            _ => def?.ArmorType == ArmorType.HeavyVehicle ? DefaultHeavyTurnRate : DefaultLightTurnRate,
         };
     }
 
@@ -112,7 +112,7 @@ public static class PossessionVehicleConfig
         {
             "MediumTank" or "HeavyTank" or "Artillery" or "AntiAir" or "Decoy" => true,
             "Humvee" or "APC" => false,
-            _ => def.WeaponType is WeaponType.AntiTank or WeaponType.AntiAir
+            _ => def.WeaponType is WeaponType.Cannon or WeaponType.AARockets
         };
     }
 
@@ -132,7 +132,7 @@ public static class PossessionVehicleConfig
     {
         if (IsAir(def)) { min = -75.0; max = 30.0; return; }
         if (IsBallistic(def)) { min = 0; max = MaxBallisticElevation; return; }
-        if (def?.WeaponType == WeaponType.AntiAir) { min = -5.0; max = 70.0; return; }
+        if (def?.WeaponType == WeaponType.AARockets) { min = -5.0; max = 70.0; return; }
         min = -8.0; max = 20.0;
     }
 

@@ -787,7 +787,7 @@ namespace QuariRen.Core
             }
             else if (uDef != null)
             {
-                if (uDef.ArmorType == ArmorType.Medium || uDef.ArmorType == ArmorType.Heavy || uDef.IsHarvester)
+                if (uDef.ArmorType == ArmorType.LightVehicle || uDef.ArmorType == ArmorType.HeavyVehicle || uDef.IsHarvester)
                     unitRadius = 7.0;
             }
 
@@ -918,7 +918,7 @@ namespace QuariRen.Core
             }
             else if (rallyUDef != null)
             {
-                if (rallyUDef.ArmorType == ArmorType.Medium || rallyUDef.ArmorType == ArmorType.Heavy || rallyUDef.IsHarvester)
+                if (rallyUDef.ArmorType == ArmorType.LightVehicle || rallyUDef.ArmorType == ArmorType.HeavyVehicle || rallyUDef.IsHarvester)
                     unitRadius = 8.0;
             }
 

@@ -117,7 +117,7 @@ namespace QuariRen.Core
             // The owner must be an admitted, participating Human seat. The team copied from this
             // roster entry determines which fog reveal gets toggled.
             if (!authority.State.TryGetPlayer(humanOwner, out roster)
-                || roster.Namespace != MatchNamespace.Human
+                || roster.Namespace != ActorNamespace.Human
                 || !roster.Participating)
             {
                 throw new ArgumentException("humanOwner must be an admitted participating Human roster member.", "humanOwner");
@@ -292,7 +292,7 @@ namespace QuariRen.Core
             {
                 return false;
             }
-            if (actor.Owner != humanOwner || actor.Namespace != MatchNamespace.Human)
+            if (actor.Owner != humanOwner || actor.Namespace != ActorNamespace.Human)
             {
                 return false;
             }
@@ -500,7 +500,7 @@ namespace QuariRen.Core
             for (int i = 0; i < roster.Count; i++)
             {
                 RosterEntry member = roster[i];
-                if (member == null || !member.Participating || member.Namespace != MatchNamespace.Human)
+                if (member == null || !member.Participating || member.Namespace != ActorNamespace.Human)
                 {
                     continue;
                 }

@@ -60,16 +60,16 @@ public static class OnlineRewardRules
             !Enum.IsDefined(typeof(OnlineRewardMode), mode) ||
             !Enum.IsDefined(typeof(OnlineRewardOutcome), outcome) ||
             !CoreLimits.Finite(elapsedSeconds) || elapsedSeconds < 0d ||
-            acceptedActions < 0 || acceptedActions > CoreLimits.MaximumSafeIntegerLong ||
-            utcDay < 0 || utcDay > CoreLimits.MaximumSafeIntegerLong ||
-            previousAiDay < 0 || previousAiDay > CoreLimits.MaximumSafeIntegerLong ||
+            acceptedActions < 0 || acceptedActions > CoreLimits.MaxExactInteger ||
+            utcDay < 0 || utcDay > CoreLimits.MaxExactInteger ||
+            previousAiDay < 0 || previousAiDay > CoreLimits.MaxExactInteger ||
             aiDailyCount < 0 || aiDailyCount > AiDailyLimit)
         {
             return new OnlineRewardDecision(OnlineRewardReason.Invalid);
         }
-        if (!authoritativeOnline || kind != MatchKind.Skirmish)
+        if (!authoritativeOnline || kind != MatchKind.Normal)
             return new OnlineRewardDecision(OnlineRewardReason.OfflineOrUnsupportedMode);
-        if (mode == OnlineRewardMode.PvpCasual && !pvpEnabled)
+        if (mode == OnlineRewardMode.Pvp && !pvpEnabled)
             return new OnlineRewardDecision(OnlineRewardReason.PvpDisabled);
         if (acceptedActions == 0)
             return new OnlineRewardDecision(OnlineRewardReason.NoAction);
@@ -111,7 +111,7 @@ public static class OnlineRewardRules
     public static int LevelForXp(long totalXp)
     {
         // Out-of-range totals map to level 1 instead of throwing.
-        if (totalXp < 0 || totalXp > CoreLimits.MaximumSafeIntegerLong) return 1;
+        if (totalXp < 0 || totalXp > CoreLimits.MaxExactInteger) return 1;
         int lo = 1;
         int hi = MaxLevel;
         while (lo < hi)

@@ -435,7 +435,7 @@ namespace QuariRen.Core
                     if (target.Owner != healer.Owner || target.HitPoints >= target.MaxHitPoints) continue;
 
                     if (!QuariRen.Definitions.UnitDefinitions.TryGet(target.DefinitionId, out var targetDef)) continue;
-                    if (targetDef.Category != QuariRen.Definitions.UnitCategory.Ground) continue;
+                    if (targetDef.Category != QuariRen.Definitions.UnitCategory.Infantry) continue;
                     if (targetDef.IsAir.GetValueOrDefault()) continue;
                     if (Distance(healer.Position, target.Position) > healRadius) continue;
 
@@ -464,7 +464,7 @@ namespace QuariRen.Core
                             {
                                 if (QuariRen.Definitions.UnitDefinitions.TryGet(prefTarget.DefinitionId, out var prefTargetDef))
                                 {
-                                    if (prefTargetDef.Category == QuariRen.Definitions.UnitCategory.Ground && !prefTargetDef.IsAir.GetValueOrDefault())
+                                    if (prefTargetDef.Category == QuariRen.Definitions.UnitCategory.Infantry && !prefTargetDef.IsAir.GetValueOrDefault())
                                     {
                                         if (Distance(healer.Position, prefTarget.Position) <= healRadius)
                                         {

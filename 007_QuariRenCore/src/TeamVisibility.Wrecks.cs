@@ -642,7 +642,7 @@ public sealed class WreckRules
         if (wrecks.Count == 0 || attacker == null || victim == null || !V8Config.IsCoverWeapon(weapon)) { return 1.0; }
         if (victim.Key.Kind != EntityKind.Unit
             || !QuariRen.Definitions.UnitDefinitions.TryGet(victim.DefinitionId, out QuariRen.Definitions.UnitDefinition? vt)
-            || vt.ArmorType != QuariRen.Definitions.ArmorType.Normal || vt.IsAir == true) { return 1.0; }
+            || vt.ArmorType != QuariRen.Definitions.ArmorType.Infantry || vt.IsAir == true) { return 1.0; }
         double dx = attacker.Position.X - victim.Position.X;
         double dz = attacker.Position.Z - victim.Position.Z;
         double shot = Math.Sqrt(dx * dx + dz * dz);

@@ -76,9 +76,9 @@ namespace QuariRen.Core
 
         public static bool CanReverse(UnitDefinition def)
         {
-            // Only ground vehicles of category Unit can reverse; a null definition or a missing
+            // Only ground vehicles of category Vehicle can reverse; a null definition or a missing
             // IsAir with an air category still follows the same rule.
-            return def != null && def.Category == UnitCategory.Unit &&
+            return def != null && def.Category == UnitCategory.Vehicle &&
                    !(def.IsAir ?? false);
         }
 
@@ -118,7 +118,7 @@ namespace QuariRen.Core
 
         public static bool LeavesWreck(UnitDefinition def)
         {
-            return def != null && def.Category == UnitCategory.Unit && !(def.IsAir ?? false);
+            return def != null && def.Category == UnitCategory.Vehicle && !(def.IsAir ?? false);
         }
 
         private static readonly HashSet<LandmarkRole> GarrisonRoles = new HashSet<LandmarkRole>

@@ -119,7 +119,7 @@ namespace QuariRen.Core
         /// A default struct has SizeX 0, and the constructor requires SizeX &gt; 0, so this is
         /// false only for unconstructed values.
         /// </summary>
-        public bool IsInitialized => Kind >= ObstacleKind.StaticRock && Kind <= ObstacleKind.Hazard && SizeX > 0.0;
+        public bool IsInitialized => Kind >= ObstacleKind.Rock && Kind <= ObstacleKind.Custom && SizeX > 0.0;
 
         public ObstacleGeometry(
             ObstacleKind kind,
@@ -133,7 +133,7 @@ namespace QuariRen.Core
             bool blocksNavigation = true)
         {
             // Validate kind before any other access or side effect
-            if (kind < ObstacleKind.StaticRock || kind > ObstacleKind.Hazard)
+            if (kind < ObstacleKind.Rock || kind > ObstacleKind.Custom)
                 throw new ArgumentException("Invalid obstacle kind.", nameof(kind));
 
             // Validate name using centralized bounded string policy (128-char cap, allow empty, no control characters or unpaired surrogates)
