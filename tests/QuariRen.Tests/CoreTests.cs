@@ -1,0 +1,112 @@
+using System;
+using System.Text;
+using QuariRen.Core;
+using Xunit;
+
+namespace QuariRen.Tests
+{
+    public class LocalProgressTests
+    {
+        static LocalMatchResult Result(MatchKind kind, LocalAwardOutcome outcome, string key = "local:m1", double seconds = 90.0, bool ended = true) =>
+            new LocalMatchResult(key, kind, "hard", outcome, ended, true, seconds, 20000L);
+
+        [Fact]
+        public void MatchResultGivesTheXpItsRulesState()
+        {
+            LocalProgressRecord record = LocalProgress.NewRecord();
+            Assert.Equal(LocalAwardStatus.Awarded, LocalProgress.TryApplyMatchResult(record, Result(MatchKind.Normal, LocalAwardOutcome.Win), out var won, out long xp));
+            Assert.Equal(LocalProgress.WinXp * 3, xp);
+            Assert.Equal(120L, won.TotalXp);
+            Assert.Equal(2, won.Level);
+            Assert.Equal(1L, won.Ai.Wins);
+            Assert.Equal(record.Revision + 1, won.Revision);
+
+            Assert.Equal(LocalAwardStatus.Duplicate, LocalProgress.TryApplyMatchResult(won, Result(MatchKind.Normal, LocalAwardOutcome.Win), out _, out _));
+            Assert.Equal(LocalAwardStatus.Ineligible, LocalProgress.TryApplyMatchResult(record, Result(MatchKind.Training, LocalAwardOutcome.Win), out _, out _));
+            Assert.Equal(LocalAwardStatus.Ineligible, LocalProgress.TryApplyMatchResult(record, Result(MatchKind.Blitz, LocalAwardOutcome.Win, seconds: 30.0), out _, out _));
+            Assert.Equal(LocalAwardStatus.Unfinished, LocalProgress.TryApplyMatchResult(record, Result(MatchKind.Blitz, LocalAwardOutcome.Loss, ended: false), out _, out _));
+            Assert.Equal(LocalAwardStatus.Awarded, LocalProgress.TryApplyMatchResult(record, Result(MatchKind.Blitz, LocalAwardOutcome.Forfeit, seconds: 130.0, ended: false), out var forfeited, out long forfeitXp));
+            Assert.Equal(LocalProgress.ForfeitXp * 3, forfeitXp);
+            Assert.Equal(1L, forfeited.Ai.Losses);
+        }
+
+        [Fact]
+        public void RecordSurvivesSerializeThenParse()
+        {
+            LocalProgress.TryApplyMatchResult(LocalProgress.NewRecord(), Result(MatchKind.Normal, LocalAwardOutcome.Draw), out var record, out _);
+            Assert.True(LocalProgress.TryWithSettings(record, new LocalSettings("ro", 500, 250, 1000, 0, 750), out record));
+            Assert.True(LocalProgress.TryMarkTrainingCompleted(record, out record));
+
+            LocalLoadResult loaded = LocalProgress.Parse(LocalProgress.Serialize(record));
+
+            Assert.Equal(LocalLoadStatus.Loaded, loaded.Status);
+            Assert.Equal(LocalProgress.Serialize(record), LocalProgress.Serialize(loaded.Record));
+            Assert.Equal("ro", loaded.Record.Settings.Locale);
+            Assert.Equal(250, loaded.Record.Settings.MusicVolume);
+            Assert.True(loaded.Record.TrainingCompleted);
+            Assert.Equal(1L, loaded.Record.RecentAwards["local:m1"]);
+        }
+
+        [Fact]
+        public void DamagedOrOversizedFileIsRefused()
+        {
+            byte[] good = LocalProgress.Serialize(LocalProgress.NewRecord());
+            byte[] cut = new byte[good.Length - 5];
+            Array.Copy(good, cut, cut.Length);
+            Assert.Equal(LocalLoadStatus.Corrupt, LocalProgress.Parse(cut).Status);
+            Assert.Null(LocalProgress.Parse(cut).Record);
+
+            string text = Encoding.UTF8.GetString(good).Replace("\"trust\":\"local-untrusted\"", "\"trust\":\"server\"");
+            Assert.Equal(LocalLoadStatus.Corrupt, LocalProgress.Parse(Encoding.UTF8.GetBytes(text)).Status);
+            Assert.Equal(LocalLoadStatus.Incompatible, LocalProgress.Parse(Encoding.UTF8.GetBytes("{\"schemaVersion\":2}")).Status);
+
+            byte[] huge = new byte[LocalProgress.MaxBytes + 1];
+            Assert.Equal(LocalLoadStatus.Incompatible, LocalProgress.Parse(huge).Status);
+        }
+    }
+
+    public class ImpactClockTests
+    {
+        sealed class Clock : IMonotonicClock { public double NowSeconds { get; set; } }
+
+        [Fact]
+        public void ImpactLandsAtItsDeadlineNotBefore()
+        {
+            var clock = new Clock { NowSeconds = 1.0 };
+            var authority = new MatchAuthority(clock, new[] { new RosterEntry(1, 1, ActorNamespace.Human) }, MatchKind.Normal, "3", "1.1.0");
+            Assert.True(authority.Start());
+            var impacts = new ImpactClock(authority);
+            int landed = 0;
+
+            Assert.True(impacts.TrySchedule(authority.State.Stamp, 2.5, () => landed++, out ImpactTicket ticket));
+            Assert.Equal(2.5, ticket.Deadline);
+            Assert.False(impacts.TrySchedule(authority.State.Stamp, 0.5, () => landed++, out _));
+
+            clock.NowSeconds = 2.4;
+            Assert.Equal(0, impacts.Drain(64));
+            Assert.Equal(0, landed);
+            clock.NowSeconds = 2.5;
+            Assert.Equal(1, impacts.Drain(64));
+            Assert.Equal(1, landed);
+            Assert.Equal(0, impacts.Pending);
+        }
+
+        [Fact]
+        public void ImpactOfAnEndedOrRestartedMatchNeverLands()
+        {
+            var clock = new Clock { NowSeconds = 1.0 };
+            var authority = new MatchAuthority(clock, new[] { new RosterEntry(1, 1, ActorNamespace.Human) }, MatchKind.Normal, "3", "1.1.0");
+            authority.Start();
+            var impacts = new ImpactClock(authority);
+            int landed = 0;
+            Assert.True(impacts.TrySchedule(authority.State.Stamp, 2.0, () => landed++, out _));
+            authority.ResetViewEpoch();
+            clock.NowSeconds = 3.0;
+            Assert.Equal(1, impacts.Drain(64));
+            Assert.Equal(0, landed);
+
+            authority.End();
+            Assert.False(impacts.TrySchedule(authority.State.Stamp, 4.0, () => landed++, out _));
+        }
+    }
+}
