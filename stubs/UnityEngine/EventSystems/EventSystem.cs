@@ -1,0 +1,57 @@
+// Part of the plain Unity engine stand-in (stubs/UnityEngine), written from the game's calls: the UI
+// event system. No layout is computed, so a UI raycast finds nothing and the pointer is never over
+// the UI; the Player clicks uGUI buttons through their onClick.
+using System.Collections.Generic;
+
+namespace UnityEngine.EventSystems
+{
+    public abstract class UIBehaviour : MonoBehaviour
+    {
+        protected virtual void OnEnable() { }
+        protected virtual void OnDisable() { }
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+        private static readonly List<EventSystem> systems = new List<EventSystem>();
+
+        /// <summary>The first enabled event system.</summary>
+        public static EventSystem current
+        {
+            get => systems.Count > 0 ? systems[0] : null;
+            set { systems.Remove(value); systems.Insert(0, value); }
+        }
+
+        public GameObject currentSelectedGameObject { get; private set; }
+
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
+        {
+            raycastResults.Clear();
+        }
+
+        protected override void OnEnable() => systems.Add(this);
+        protected override void OnDisable() => systems.Remove(this);
+    }
+
+    public abstract class AbstractEventData { }
+
+    public class BaseEventData : AbstractEventData
+    {
+        public BaseEventData(EventSystem eventSystem) { }
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+
+        public Vector2 position { get; set; }
+    }
+
+    public struct RaycastResult { }
+
+    public abstract class BaseInputModule : UIBehaviour { }
+
+    public class StandaloneInputModule : BaseInputModule { }
+}
