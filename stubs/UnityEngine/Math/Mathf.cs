@@ -36,6 +36,7 @@ namespace UnityEngine
 
         /// <summary>Rounds half to even, as Unity does.</summary>
         public static int RoundToInt(float f) => (int)Math.Round(f);
+        public static float Round(float f) => (float)Math.Round(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 

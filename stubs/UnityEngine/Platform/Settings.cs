@@ -105,7 +105,7 @@ namespace UnityEngine
         }
 
         /// <summary>For the stand-in's operations: marks the operation done and calls the handlers.</summary>
-        internal void Complete()
+        internal void MarkDone()
         {
             if (isDone) return;
             isDone = true;
