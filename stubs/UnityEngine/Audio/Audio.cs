@@ -1,0 +1,53 @@
+// Part of the plain Unity stand-in, written from the game's calls: no sound is heard. Clips are blank,
+// an audio source holds its settings and plays from Play until Stop when it has a clip.
+using UnityEngine.Audio;
+
+namespace UnityEngine
+{
+    public enum AudioType { MPEG = 13 }
+    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+    public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
+
+    public sealed class AudioClip : Object
+    {
+        public AudioDataLoadState loadState { get; internal set; }
+    }
+
+    public sealed class AudioListener : Behaviour { }
+
+    public sealed class AudioSource : Behaviour
+    {
+        private bool _playing;
+
+        public AudioClip clip { get; set; }
+        public AudioMixerGroup outputAudioMixerGroup { get; set; }
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public int priority { get; set; } = 128;
+        public float spatialBlend { get; set; }
+        public float dopplerLevel { get; set; } = 1f;
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public AudioRolloffMode rolloffMode { get; set; }
+
+        public bool isPlaying => _playing;
+
+        public void Play() => _playing = clip != null;
+        public void Stop() => _playing = false;
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) { }
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public sealed class AudioMixerGroup : Object { }
+
+    public sealed class AudioMixer : Object
+    {
+        // No mixer asset exists, so no parameter is exposed.
+        public bool SetFloat(string name, float value) => false;
+    }
+}

@@ -1,0 +1,73 @@
+// Part of the plain Unity stand-in, written from the game's calls: rendering settings and volumes
+// hold their values; nothing is rendered.
+using System.Collections.Generic;
+using UnityEngine.Rendering.Universal;
+
+namespace UnityEngine.Rendering
+{
+    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum RenderQueue { Geometry = 2000, AlphaTest = 2450, Transparent = 3000 }
+    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+
+    // There is no graphics device: the engine's value for a run without one.
+    public enum GraphicsDeviceType { Null = 4 }
+
+    public class RenderPipelineAsset : ScriptableObject { }
+
+    public static class GraphicsSettings
+    {
+        // The game renders through the Universal pipeline; its asset holds the pipeline's defaults.
+        public static RenderPipelineAsset currentRenderPipeline { get; } = ScriptableObject.CreateInstance<UniversalRenderPipelineAsset>();
+    }
+
+    public class VolumeParameter<T>
+    {
+        public T value;
+        public bool overrideState;
+
+        public VolumeParameter(T value) { this.value = value; }
+
+        public void Override(T x) { overrideState = true; value = x; }
+    }
+
+    public class FloatParameter : VolumeParameter<float>
+    {
+        public FloatParameter(float value) : base(value) { }
+    }
+
+    public sealed class MinFloatParameter : FloatParameter
+    {
+        public MinFloatParameter(float value) : base(value) { }
+    }
+
+    public sealed class ClampedFloatParameter : FloatParameter
+    {
+        public ClampedFloatParameter(float value) : base(value) { }
+    }
+
+    public class VolumeComponent : ScriptableObject { }
+
+    public sealed class VolumeProfile : ScriptableObject
+    {
+        private readonly List<VolumeComponent> components = new List<VolumeComponent>();
+
+        public T Add<T>(bool overrides = false) where T : VolumeComponent
+        {
+            var component = CreateInstance<T>();
+            components.Add(component);
+            return component;
+        }
+    }
+
+    public sealed class Volume : MonoBehaviour
+    {
+        public bool isGlobal { get; set; } = true;
+        public float priority { get; set; }
+        public VolumeProfile sharedProfile { get; set; }
+    }
+}
