@@ -94,7 +94,7 @@ namespace UnityEngine.InputSystem
 
     public class Mouse : Pointer
     {
-        public static new Mouse current { get; private set; }
+        public static Mouse current { get; private set; }
         internal override void MakeCurrent() => current = this;
         internal override void ClearCurrent() { if (current == this) current = null; }
 
@@ -112,7 +112,7 @@ namespace UnityEngine.InputSystem
             for (int i = 0; i < touchArray.Length; i++) touchArray[i] = new TouchControl();
         }
 
-        public static new Touchscreen current { get; private set; }
+        public static Touchscreen current { get; private set; }
         internal override void MakeCurrent() => current = this;
         internal override void ClearCurrent() { if (current == this) current = null; }
 

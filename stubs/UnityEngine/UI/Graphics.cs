@@ -4,9 +4,9 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum HorizontalWrapMode { Wrap, Overflow }
-    public enum VerticalWrapMode { Truncate, Overflow }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
+    public enum HorizontalWrapMode { Wrap = 0 }
+    public enum VerticalWrapMode { Truncate = 0 }
 
     public sealed class Canvas : Behaviour
     {
@@ -54,7 +54,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize = 0 }
 
         public ScaleMode uiScaleMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
@@ -82,8 +82,8 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Corner { UpperLeft = 0 }
+        public enum Constraint { FixedColumnCount = 1 }
 
         public Corner startCorner { get; set; }
         public Constraint constraint { get; set; }
@@ -107,13 +107,13 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Clamped = 2 }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public MovementType movementType { get; set; }
         public bool inertia { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
     }
