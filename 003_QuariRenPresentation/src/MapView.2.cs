@@ -360,7 +360,7 @@ namespace QuariRen.Presentation
             // Ground relief sinks 0.15 units so its base edge does not float above the terrain.
             float surface = origin.y + (ground ? -0.15f : 0f);
             holder.transform.position += new Vector3(origin.x + (float)obs.CenterX - mb.center.x, surface - mb.min.y, origin.z + (float)obs.CenterZ - mb.center.z);
-            if (obs.Kind == ObstacleKind.Cover) PaintRockFoot((float)obs.CenterX, (float)obs.CenterZ, (float)obs.SizeX, (float)obs.SizeZ);
+            if (obs.Kind == ObstacleKind.Rock) PaintRockFoot((float)obs.CenterX, (float)obs.CenterZ, (float)obs.SizeX, (float)obs.SizeZ);
             if (!ground) _lastFeatureHolder = holder;
 
             mb = RockBounds.GetCombinedRendererBounds(model);

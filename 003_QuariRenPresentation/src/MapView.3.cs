@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using QuariRen.BuildingAssets;
+using QuariRen.Presentation.Assets;
 using QuariRen.Core;
 using QuariRen.Definitions;
 using UnityEngine;

@@ -1,5 +1,5 @@
 using System;
-using QuariRen.BuildingAssets;
+using QuariRen.Presentation.Assets;
 using QuariRen.Core;
 using UnityEngine;
 using UnityEngine.Rendering;

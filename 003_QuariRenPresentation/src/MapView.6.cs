@@ -345,10 +345,10 @@ namespace QuariRen.Presentation
             new();
 
         private readonly System.Collections.Generic.List<(
-            int,
-            Renderer,
-            Transform,
-            float
+            int team,
+            Renderer banner,
+            Transform pivot,
+            float phase
         )> _flags = new();
 
         /// <summary>Team of the current flag tint (int.MinValue = never

@@ -1,8 +1,7 @@
 using System;
 using UnityEngine;
-using QuariRen.BuildingAssets;
+using QuariRen.Presentation.Assets;
 using QuariRen.Definitions;
-using QuariRen.VehicleAssets;
 
 namespace QuariRen.Presentation
 {

@@ -4,7 +4,7 @@ using UnityEngine.InputSystem;
 using QuariRen.Core;
 using QuariRen.Definitions;
 using QuariRen.Input;
-using QuariRen.VehicleAssets;
+using QuariRen.Presentation.Assets;
 
 namespace QuariRen.Presentation
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
-using QuariRen.BuildingAssets;
+using QuariRen.Presentation.Assets;
 
 namespace QuariRen.Presentation
 {

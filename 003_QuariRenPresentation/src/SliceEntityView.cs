@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using QuariRen.Core;
 using QuariRen.Input;
-using QuariRen.Presentation.Fx;
 using UnityEngine;
 using UnityEngine.Rendering;
 using HazardConfig = QuariRen.Core.HazardConfig;
