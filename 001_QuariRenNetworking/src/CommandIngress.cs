@@ -115,18 +115,18 @@ namespace QuariRen.Networking {
     /// </summary>
     private static int Shape(CommandKind kind) {
       switch (kind) {
-        case CommandKind.Stop: case CommandKind.Hold: case CommandKind.ClearQueue: return 1;
-        case CommandKind.Move: case CommandKind.AttackMove: case CommandKind.Rally: case CommandKind.Scatter: case CommandKind.Patrol: case CommandKind.Gather: return 2;
-        case CommandKind.Attack: case CommandKind.Repair: return 3;
-        case CommandKind.Stance: return 4;
-        case CommandKind.Ability: return 5;
-        case CommandKind.AirSnapAttack: case CommandKind.TransportEngage: case CommandKind.TransportLoad: return 6;
-        case CommandKind.SuperweaponLaunch: return 7;
-        case CommandKind.StructureProduction: return 8;
+        case CommandKind.Stop: case CommandKind.Scatter: case CommandKind.ExitStructure: return 1;
+        case CommandKind.Move: case CommandKind.AttackMove: case CommandKind.QueueMove: case CommandKind.ReverseMove: case CommandKind.EnterStructure: case CommandKind.AttackStructure: return 2;
+        case CommandKind.AttackTarget: case CommandKind.LoadTransport: return 3;
+        case CommandKind.SetStance: return 4;
+        case CommandKind.UseUnitAbility: return 5;
+        case CommandKind.UnloadTransport: case CommandKind.SellBuilding: case CommandKind.RepairBuilding: return 6;
+        case CommandKind.SetRallyPoint: return 7;
+        case CommandKind.ProduceUnit: return 8;
         case CommandKind.CancelProduction: return 9;
-        case CommandKind.BuildingPlacement: return 10;
-        case CommandKind.IonStrike: case CommandKind.NukeStrike: return 11;
-        case CommandKind.SnapshotRequest: return 12;
+        case CommandKind.PlaceBuilding: return 10;
+        case CommandKind.IonStrike: case CommandKind.Airdrop: return 11;
+        case CommandKind.RequestFullSnapshot: return 12;
         default: return 0;
       }
     }
@@ -144,17 +144,17 @@ namespace QuariRen.Networking {
       foreach (long id in p.Selection) if (!CoreLimits.PositiveId(id)) return false;
       if (shape == 2 || shape == 7 || shape == 11) { if (!p.Position.IsFinite) return false; }
       if (shape == 3 || shape >= 6 && shape <= 9) {
-        // A target must belong to the same match and can never be a player.
-        if (!p.Target.IsValid || p.Target.MatchUid != request.MatchUid || p.Target.Kind == EntityKind.Player) return false;
-        // Shapes 7 to 9 and the transport kinds need a unit target; repair and air snap attack
-        // need a structure.
-        if ((shape >= 7 || request.Kind == CommandKind.TransportEngage || request.Kind == CommandKind.TransportLoad) && p.Target.Kind != EntityKind.Unit) return false;
-        if ((request.Kind == CommandKind.Repair || request.Kind == CommandKind.AirSnapAttack) && p.Target.Kind != EntityKind.Structure) return false;
+        // A target must belong to the same match and can never be a resource.
+        if (!p.Target.IsValid || p.Target.MatchUid != request.MatchUid || p.Target.Kind == EntityKind.Resource) return false;
+        // Shapes 7 to 9, sell and repair need a building target; loading and unloading need a
+        // unit.
+        if ((shape >= 7 || request.Kind == CommandKind.SellBuilding || request.Kind == CommandKind.RepairBuilding) && p.Target.Kind != EntityKind.Building) return false;
+        if ((request.Kind == CommandKind.LoadTransport || request.Kind == CommandKind.UnloadTransport) && p.Target.Kind != EntityKind.Unit) return false;
       }
       if (shape == 4 && ((int)p.Stance < 0 || (int)p.Stance > 2)) return false;
       if (shape == 5 && p.Ability != null && p.Ability != "" && p.Ability != "Sprint" && p.Ability != "TurboEscape" && p.Ability != "SupplyDeploy" && p.Ability != "LoadDecoy" && !V8Config.IsTacticalAbility(p.Ability)) return false;
       if (request.Kind == CommandKind.IonStrike && p.Ability != null && p.Ability != "ion" && p.Ability != "nuke") return false;
-      if (request.Kind == CommandKind.NukeStrike && p.Ability != null) return false;
+      if (request.Kind == CommandKind.Airdrop && p.Ability != null) return false;
       if (shape == 8 || shape == 10) { if (!CoreLimits.DefinitionId(p.Definition)) return false; }
       // Queue indices are 1-based, from 1 to 64.
       if (shape == 9 && ((p.Definition != null && !CoreLimits.DefinitionId(p.Definition)) || (p.QueueIndex.HasValue && (p.QueueIndex.Value < 1 || p.QueueIndex.Value > 64)))) return false;

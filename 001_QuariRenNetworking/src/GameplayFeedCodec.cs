@@ -87,7 +87,7 @@ public static class GameplayFeedCodec {
  /// Only these two command kinds are valid ability kinds in the feed. Any other defined CommandKind
  /// is rejected.
  /// </summary>
- static QuariRen.Core.CommandKind AbilityKind(BoundedJson.Value value){var kind=EnumValue<QuariRen.Core.CommandKind>(value);if(kind!=QuariRen.Core.CommandKind.AntiStructureStorm&&kind!=QuariRen.Core.CommandKind.TacticalDischarge)throw new System.FormatException();return kind;}
+ static QuariRen.Core.CommandKind AbilityKind(BoundedJson.Value value){var kind=EnumValue<QuariRen.Core.CommandKind>(value);if(kind!=QuariRen.Core.CommandKind.IonStrike&&kind!=QuariRen.Core.CommandKind.Airdrop)throw new System.FormatException();return kind;}
  /// <summary>
  /// Accepts only keys of entities in view.Entities whose Owner is the applying player, so one
  /// player's private lists cannot name another player's units.

@@ -257,7 +257,7 @@ namespace QuariRen.Networking {
             Faction faction = default;
             foreach (var s in d.At("roster").Array(64)) {
                 s.ClosedOptional(OptionalFaction, "owner", "team", "role", "name");
-                if (s.Has("faction") && !FactionIds.TryParse(s.At("faction").Text(16), ref faction)){ throw new FormatException(); }
+                if (s.Has("faction") && !FactionIds.TryParse(s.At("faction").Text(16), out faction)){ throw new FormatException(); }
                 // Other players' owner ids may be negative. Only zero and duplicates are rejected.
                 long o = s.At("owner").Integer(-9007199254740991L, 9007199254740991L);
                 if (o == 0 || !owners.Add(o)){ throw new FormatException(); }

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using QuariRen.Core;
+using QuariRen.Definitions;
 
 namespace QuariRen.Networking {
     /// <summary>
@@ -78,7 +79,7 @@ namespace QuariRen.Networking {
         }
 
         public Task<bool> SetReadyAsync(bool ready, CancellationToken cancel = default) {
-            return SetReadyAsync(ready, Faction.ToBeSet, cancel);
+            return SetReadyAsync(ready, default(Faction), cancel);
         }
 
         public Task<bool> SetReadyAsync(bool ready, Faction faction, CancellationToken cancel = default) {
@@ -236,10 +237,10 @@ namespace QuariRen.Networking {
                     }
                     Apply(operation, response.Json, before, owner, identity, expectedMode);
                     error = PartyError.None;
-                    // The state follows from the result. A descriptor means Running, a room
-                    // without one means Lobby, and no room means Ready.
-                    state = room?.Descriptor != null ? PartyState.Running :
-                            room != null ? PartyState.Lobby : PartyState.Ready;
+                    // The state follows from the result. A descriptor means Launched, a room
+                    // without one means InRoom, and no room means Idle.
+                    state = room?.Descriptor != null ? PartyState.Launched :
+                            room != null ? PartyState.InRoom : PartyState.Idle;
                     return true;
                 }
             } catch (OperationCanceledException) {
@@ -347,7 +348,7 @@ namespace QuariRen.Networking {
                 ownOwner = authenticated ? owner : 0;
                 ++operationGeneration; cancellation = active; room = null; invite = null;
                 ticket?.Dispose(); ticket = null; error = PartyError.None;
-                state = authenticated ? PartyState.Ready : PartyState.SignedOut;
+                state = authenticated ? PartyState.Idle : PartyState.SignedOut;
                 nextRefresh = 0d;
             }
             Signal(cancellation);
@@ -381,7 +382,7 @@ namespace QuariRen.Networking {
         private static PartyRoom ReadRoom(BoundedJson.Value value, long owner) {
             value.Closed("roomId", "mode", "hostOwner", "phase", "players", "descriptor");
             string roomId = value.At("roomId").Text(32), mode = value.At("mode").Text(4), phase = value.At("phase").Text(16);
-            long host = value.At("hostOwner").Integer(1, CoreLimits.MaxSafeInteger);
+            long host = value.At("hostOwner").Integer(1, CoreLimits.MaxExactInteger);
             if (!Hex(roomId, 32) || (mode != "pvp" && mode != "coop") ||
                 (phase != "lobby" && phase != "running" && phase != "ended")) throw new FormatException();
             var players = new List<PartyPlayer>(); var owners = new HashSet<long>();
@@ -389,7 +390,7 @@ namespace QuariRen.Networking {
             foreach (BoundedJson.Value entry in value.At("players").Array(4)) {
                 entry.ClosedOptional(OptionalFaction, "owner", "name", "ready");
                 if (entry.Has("faction")) factions = true;
-                long playerOwner = entry.At("owner").Integer(1, CoreLimits.MaxSafeInteger);
+                long playerOwner = entry.At("owner").Integer(1, CoreLimits.MaxExactInteger);
                 string name = entry.At("name").Text(24);
                 if (!owners.Add(playerOwner) || !Username(name)) throw new FormatException();
                 if (playerOwner == owner) ++own;
@@ -406,7 +407,7 @@ namespace QuariRen.Networking {
         }
 
         private static Faction ReadFaction(BoundedJson.Value value) {
-            if (!value.Has("faction")) return Faction.ToBeSet;
+            if (!value.Has("faction")) return default;
             Faction faction;
             if (!FactionIds.TryParse(value.At("faction").Text(16), out faction))
                 throw new FormatException();
@@ -427,37 +428,37 @@ namespace QuariRen.Networking {
             string content = value.At("contentIdentity").Text(128), rules = value.At("rulesVersion").Text(128);
             BoundedJson.Value stamp = value.At("stamp"); stamp.Closed("matchUid", "epoch", "generation");
             MatchStamp identity;
-            if (!MatchStamp.TryCreate(stamp.At("matchUid").Text(32), stamp.At("epoch").Integer(1, CoreLimits.MaxSafeInteger),
-                                      stamp.At("generation").Integer(1, CoreLimits.MaxSafeInteger), out identity) ||
+            if (!MatchStamp.TryCreate(stamp.At("matchUid").Text(32), stamp.At("epoch").Integer(1, CoreLimits.MaxExactInteger),
+                                      stamp.At("generation").Integer(1, CoreLimits.MaxExactInteger), out identity) ||
                 !Hex(processId, 32) || !Hex(blueprint, 64) || mode != expectedMode || (mode != "pvp" && mode != "coop") ||
-                biome != "temperate" || content != BlueprintCatalog.ContentIdentity.ToString(CultureInfo.InvariantCulture) || rules != CoreVersion.Value || rules != CoreVersion.Value)
+                biome != "temperate" || content != BiomeDefinitions.ContentRevision.ToString(CultureInfo.InvariantCulture) || rules != BiomeDefinitions.RulesVersion || rules != BiomeDefinitions.RulesVersion)
                 throw new FormatException();
-            value.At("applicationProtocol").Integer(CoreVersion.ApplicationProtocol, CoreVersion.ApplicationProtocol);
-            value.At("commandFramingVersion").Integer(CoreVersion.CommandFraming, CoreVersion.CommandFraming);
-            value.At("snapshotFramingVersion").Integer(CoreVersion.SnapshotFraming, CoreVersion.SnapshotFraming);
+            value.At("applicationProtocol").Integer(1, 1);
+            value.At("commandFramingVersion").Integer(CommandIngress.FramingVersion, CommandIngress.FramingVersion);
+            value.At("snapshotFramingVersion").Integer(TransportProbe.ProtocolVersion, TransportProbe.ProtocolVersion);
             // The deadline is accepted only when it equals PilotDeadlineSeconds.
             double deadline = value.At("deadlineSeconds").Number(PilotDeadlineSeconds, PilotDeadlineSeconds);
             var roster = new List<PartyRosterSlot>(); var owners = new HashSet<long>();
             int index = 0, selfCount = 0, aiCount = 0;
             foreach (BoundedJson.Value entry in value.At("roster").Array(5)) {
                 entry.ClosedOptional(OptionalFaction, "owner", "team", "role", "name");
-                long slotOwner = entry.At("owner").Integer(-CoreLimits.MaxSafeInteger, CoreLimits.MaxSafeInteger);
-                int team = (int)entry.At("team").Integer(CoreLimits.TeamA, CoreLimits.TeamB);
+                long slotOwner = entry.At("owner").Integer(-CoreLimits.MaxExactInteger, CoreLimits.MaxExactInteger);
+                int team = (int)entry.At("team").Integer(1, 2);
                 string role = entry.At("role").Text(8);
                 string name = entry.At("name").Text(24);
                 if (!owners.Add(slotOwner)) throw new FormatException();
-                if (role == StructuredPlayerRoles.Human) {
+                if (role == "human") {
                     // Human slots must list the room's players in the same order. In pvp, teams
                     // alternate by position: index 0 is team 1, index 1 is team 2, index 2 is team
-                    // 1. In coop, all humans are on TeamA.
+                    // 1. In coop, all humans are on team 1.
                     if (index >= players.Count || slotOwner != players[index].Owner ||
                         name != players[index].Name || slotOwner <= 0 ||
-                        team != (mode == "coop" ? CoreLimits.TeamA : (index % 2) + 1)) throw new FormatException();
+                        team != (mode == "coop" ? 1 : (index % 2) + 1)) throw new FormatException();
                     ++index;
                     if (slotOwner == owner) ++selfCount;
-                } else if (role == StructuredPlayerRoles.Ai) {
-                    // Coop has exactly one AI slot, owned by -1 and on TeamB. Pvp has none.
-                    if (mode != "coop" || slotOwner != -1 || team != CoreLimits.TeamB ||
+                } else if (role == "ai") {
+                    // Coop has exactly one AI slot, owned by -1 and on team 2. Pvp has none.
+                    if (mode != "coop" || slotOwner != -1 || team != 2 ||
                         name != "Computer" || aiCount++ != 0) throw new FormatException();
                 } else throw new FormatException();
                 roster.Add(new PartyRosterSlot(slotOwner, team, role, name, ReadFaction(entry)));

@@ -212,7 +212,7 @@ namespace QuariRen.Networking
         /// once. Overflow takes priority over every other status. Ended is reported only while a
         /// matched private update is held.
         /// </summary>
-        public SnapshotChannelReadout ReadLatest(){var status=ended&&matchedPrivate!=null?SnapshotChannelStatus.Ended:InputReady?SnapshotChannelStatus.Ready:receiver==null?SnapshotChannelStatus.Connecting:published==null?SnapshotChannelStatus.AwaitingFirstSnapshot:SnapshotChannelStatus.DegradedAwaitingFull;var ret=published==null?null:WithEvents(published,pendingCombat,pendingAbilities);pendingCombat.Clear();pendingAbilities.Clear();return new SnapshotChannelReadout(DeliveryOverflow?SnapshotChannelStatus.Failed:status,DeliveryOverflow?SnapshotChannelError.CapacityExceeded:SnapshotChannelError.None,Binding,ret,bootstrap,matchedPrivate,InputReady,deliveryId,privateEventsFresh);}
+        public SnapshotChannelReadout ReadLatest(){var status=ended&&matchedPrivate!=null?SnapshotChannelStatus.Ended:InputReady?SnapshotChannelStatus.Ready:receiver==null?SnapshotChannelStatus.Connecting:published==null?SnapshotChannelStatus.AwaitingSnapshot:SnapshotChannelStatus.Recovering;var ret=published==null?null:WithEvents(published,pendingCombat,pendingAbilities);pendingCombat.Clear();pendingAbilities.Clear();return new SnapshotChannelReadout(DeliveryOverflow?SnapshotChannelStatus.Failed:status,DeliveryOverflow?SnapshotChannelError.DeliveryOverflow:SnapshotChannelError.None,Binding,ret,bootstrap,matchedPrivate,InputReady,deliveryId,privateEventsFresh);}
         /// <summary>
         /// This resets everything, including the overflow latch and time ordering. The expected
         /// match metadata set in the constructor is kept.

@@ -351,8 +351,8 @@ namespace QuariRen.Networking
                 if (e.Key.MatchUid != binding.Stamp.MatchUid) return false;
                 if (e.Kind != e.Key.Kind) return false;
                 if (!CoreLimits.PositiveId(e.Key.Id)) return false;
-                // This relies on Unit and Plot being the lowest and highest entity kinds.
-                if (e.Kind < EntityKind.Unit || e.Kind > EntityKind.Plot || e.Kind != e.Key.Kind) return false;
+                // This relies on Unit and Resource being the lowest and highest entity kinds.
+                if (e.Kind < EntityKind.Unit || e.Kind > EntityKind.Resource || e.Kind != e.Key.Kind) return false;
                 // Owner may be negative but must stay within ±(2^53-1).
                 if (e.Owner < -9007199254740991L || e.Owner > 9007199254740991L) return false;
                 if (e.Team < 0 || e.Team > 64) return false;

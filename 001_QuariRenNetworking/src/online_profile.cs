@@ -34,7 +34,7 @@ public sealed class OnlineProfileCoordinator:IDisposable {
    // the profile it came with, matching what ReadProfile enforces.
    if((award.Status=="saved"||award.Status=="duplicate")&&award.Xp>0&&award.Revision>0&&award.Revision<=profile.Revision)
     return new OnlineMatchProgress(OnlineMatchProgressStatus.Saved,award.Xp,award.Revision);
-   return new OnlineMatchProgress(award.Status=="ineligible"?OnlineMatchProgressStatus.Ineligible:award.Status=="unavailable"?OnlineMatchProgressStatus.Unavailable:OnlineMatchProgressStatus.Pending);
+   return new OnlineMatchProgress(award.Status=="ineligible"?OnlineMatchProgressStatus.Ineligible:award.Status=="unavailable"?OnlineMatchProgressStatus.Unavailable:OnlineMatchProgressStatus.Waiting);
   }
  }
  /// <summary>
@@ -47,7 +47,7 @@ public sealed class OnlineProfileCoordinator:IDisposable {
  /// owner or sign-in drops cached data, bumps the operation counter so in-flight results are
  /// discarded, and cancels the active request.
  /// </summary>
- private void SynchronizeIdentity(){lock(gate)if(disposed)return;long generation=http.Generation;long own=http.OwnOwner;bool signed=http.IsAuthenticated&&CoreLimits.PositiveId(own);CancellationTokenSource old=null;lock(gate){if(disposed)return;if(generation!=identityGeneration||own!=owner||signed!=authenticated){identityGeneration=generation;owner=signed?own:0;authenticated=signed;operation++;old=active;profile=null;leaderboard=null;error=signed?OnlineProfileError.None:OnlineProfileError.SignInRequired;state=signed?OnlineProfileState.None:OnlineProfileState.SignedOut;}}Signal(old);}
+ private void SynchronizeIdentity(){lock(gate)if(disposed)return;long generation=http.Generation;long own=http.OwnOwner;bool signed=http.IsAuthenticated&&CoreLimits.PositiveId(own);CancellationTokenSource old=null;lock(gate){if(disposed)return;if(generation!=identityGeneration||own!=owner||signed!=authenticated){identityGeneration=generation;owner=signed?own:0;authenticated=signed;operation++;old=active;profile=null;leaderboard=null;error=signed?OnlineProfileError.None:OnlineProfileError.SignInRequired;state=signed?OnlineProfileState.Idle:OnlineProfileState.SignedOut;}}Signal(old);}
  /// <summary>
  /// The source may already be disposed by the finishing request, so that exception is ignored.
  /// </summary>

@@ -1,8 +1,8 @@
 using System; using System.Collections.Generic; using System.Collections.ObjectModel; using QuariRen.Core;
 namespace QuariRen.Networking {
 public sealed class MatchHttpResponse{public int StatusCode{get;}public string Json{get;}public MatchHttpFailure Failure{get;}public MatchHttpResponse(int statusCode,string json,MatchHttpFailure failure){StatusCode=statusCode;Json=json;Failure=failure;}}
-public sealed class PartyPlayer{public long Owner{get;}public string Name{get;}public bool Ready{get;}public Faction Faction{get;}internal PartyPlayer(long owner,string name,bool ready,Faction faction=Faction.None){Owner=owner;Name=name;Ready=ready;Faction=faction;}}
-public sealed class PartyRosterSlot{public long Owner{get;}public int Team{get;}public string Role{get;}public string Name{get;}public Faction Faction{get;}internal PartyRosterSlot(long owner,int team,string role,string name,Faction faction=Faction.None){Owner=owner;Team=team;Role=role;Name=name;Faction=faction;}}
+public sealed class PartyPlayer{public long Owner{get;}public string Name{get;}public bool Ready{get;}public Faction Faction{get;}internal PartyPlayer(long owner,string name,bool ready,Faction faction=default){Owner=owner;Name=name;Ready=ready;Faction=faction;}}
+public sealed class PartyRosterSlot{public long Owner{get;}public int Team{get;}public string Role{get;}public string Name{get;}public Faction Faction{get;}internal PartyRosterSlot(long owner,int team,string role,string name,Faction faction=default){Owner=owner;Team=team;Role=role;Name=name;Faction=faction;}}
 public sealed class PartyMatchDescriptor {
  public string ProcessId{get;} public MatchStamp Stamp{get;} public string Mode{get;} public string Biome{get;} public string ContentIdentity{get;} public string RulesVersion{get;} public string BlueprintHash{get;}
  public int ApplicationProtocol=>1;public int CommandFramingVersion=>1;public int SnapshotFramingVersion=>1;public double DeadlineSeconds{get;} public ReadOnlyCollection<PartyRosterSlot> Roster{get;}
