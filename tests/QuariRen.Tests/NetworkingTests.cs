@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using QuariRen.Core;
+using QuariRen.Networking;
+using Xunit;
+
+namespace QuariRen.Tests
+{
+    public class NetworkingTests
+    {
+        sealed class Clock : IMonotonicClock { public double NowSeconds => 0; }
+        sealed class Policy : ICommandPolicy
+        {
+            public bool HasDefinition(EntityKind kind, string definitionId) => true;
+            public bool IsTargetVisible(ActorContext actor, EntityState target) => true;
+        }
+        sealed class Recorder : ICommandHandler
+        {
+            public readonly List<CommandRequest> Committed = new List<CommandRequest>();
+            public SafeRefusal Validate(CommandExecution execution) => SafeRefusal.None;
+            public void Commit(CommandExecution execution) => Committed.Add(execution.Request);
+        }
+
+        static MatchAuthority Match(Clock clock)
+        {
+            var authority = new MatchAuthority(clock, new[] { new RosterEntry(1, 1, ActorNamespace.Human), new RosterEntry(2, 2, ActorNamespace.Human) },
+                MatchKind.Normal, "3", "1.1.0");
+            Assert.True(authority.Start());
+            return authority;
+        }
+
+        // The server half of the text frame: what a match server does with a command message.
+        static CommandRequest ServerDecode(byte[] text)
+        {
+            using JsonDocument json = JsonDocument.Parse(text);
+            Assert.Equal("command", json.RootElement.GetProperty("type").GetString());
+            return CommandIngress.TryDecode(Convert.FromBase64String(json.RootElement.GetProperty("frame").GetString()), out var request) ? request : null;
+        }
+
+        [Fact]
+        public void CommandTheClientEncodesIsAdmittedWithTheSameMeaning()
+        {
+            var clock = new Clock();
+            MatchAuthority authority = Match(clock);
+            ActorContext actor = authority.IssueActor(1, ActorNamespace.Human);
+            Assert.True(authority.TryAddEntity(EntityKind.Unit, "Rifleman", 1, new WorldPosition(10, 0, 10), 100, 100, 0, out EntityKey unit));
+            Assert.True(authority.TryAddEntity(EntityKind.Unit, "Apc", 1, new WorldPosition(12, 0, 10), 100, 100, 0, out EntityKey apc));
+            Assert.True(authority.TryAddEntity(EntityKind.Building, "Barracks", 1, new WorldPosition(40, 0, 40), 500, 500, 0, out EntityKey barracks));
+            var router = new CommandRouter(authority, new Policy());
+            var recorder = new Recorder();
+            foreach (CommandKind kind in new[] { CommandKind.Scatter, CommandKind.LoadTransport, CommandKind.SellBuilding, CommandKind.SetRallyPoint, CommandKind.Airdrop, CommandKind.RequestFullSnapshot })
+                router.RegisterHandler(kind, recorder);
+            var binding = new RecipientBinding(authority.State.Stamp, "3", "1.1.0", 1, actor.SessionId, 1);
+            var session = new SessionCommandIngress(actor, router, binding);
+            string uid = authority.State.MatchUid;
+
+            var sent = new[] {
+                new CommandRequest(uid, 1, 1, CommandKind.Scatter, CommandPayload.Units(new[] { unit.Id })),
+                new CommandRequest(uid, 1, 2, CommandKind.LoadTransport, CommandPayload.UnitsTarget(new[] { unit.Id }, apc)),
+                new CommandRequest(uid, 1, 3, CommandKind.SellBuilding, CommandPayload.Entity(barracks)),
+                new CommandRequest(uid, 1, 4, CommandKind.SetRallyPoint, CommandPayload.BuildingAt(barracks, new WorldPosition(60, 0, 64))),
+                new CommandRequest(uid, 1, 5, CommandKind.Airdrop, CommandPayload.At(new WorldPosition(100, 0, 120))),
+                new CommandRequest(uid, 1, 6, CommandKind.RequestFullSnapshot, CommandPayload.Snapshot(4)) };
+            foreach (CommandRequest request in sent)
+            {
+                CommandRequest received = ServerDecode(TransportEnvelope.EncodeCommand(request));
+                Assert.True(session.TrySubmit(actor.SessionId, 1, received, out CommandResult result));
+                Assert.Equal(CommandStatus.Queued, result.Status);
+            }
+            Assert.All(router.Drain(), r => Assert.Equal(CommandStatus.Accepted, r.Status));
+            Assert.Equal(sent.Length, recorder.Committed.Count);
+            for (int i = 0; i < sent.Length; i++)
+            {
+                CommandRequest a = sent[i], b = recorder.Committed[i];
+                Assert.Equal((a.Kind, a.Sequence, a.Payload.ShapeDiscriminator, a.Payload.Target, a.Payload.Position, a.Payload.KnownRevision),
+                             (b.Kind, b.Sequence, b.Payload.ShapeDiscriminator, b.Payload.Target, b.Payload.Position, b.Payload.KnownRevision));
+                Assert.Equal(a.Payload.Selection, b.Payload.Selection);
+            }
+
+            // What Core's router refuses, the client does not put on the wire: a sale needs a
+            // building, loading needs a unit.
+            Assert.Null(TransportEnvelope.EncodeCommand(new CommandRequest(uid, 1, 7, CommandKind.SellBuilding, CommandPayload.Entity(apc))));
+            Assert.Null(TransportEnvelope.EncodeCommand(new CommandRequest(uid, 1, 7, CommandKind.LoadTransport, CommandPayload.UnitsTarget(new[] { unit.Id }, barracks))));
+            Assert.Equal(CommandStatus.Malformed, router.Submit(actor, new CommandRequest(uid, 1, 7, CommandKind.SellBuilding, CommandPayload.Entity(apc))).Status);
+            // A frame presented under another session generation never reaches the router.
+            Assert.False(session.TrySubmit(actor.SessionId, 2, sent[0], out _));
+        }
+
+        static ViewProjection View(MatchAuthority authority, TeamVisibility fog, double time)
+        {
+            fog.Update(authority.State);
+            Assert.True(ViewProjection.TryCreate(authority.State, fog, 1, time, out ViewProjection view));
+            return view;
+        }
+
+        static TransportFrameResult Deliver(TransportReceiver receiver, IEnumerable<byte[]> frames, double now)
+        {
+            TransportFrameResult last = null;
+            foreach (byte[] frame in frames) last = receiver.ReceiveFrame(frame, now);
+            return last;
+        }
+
+        static void AssertSameEntities(ViewProjection sent, ViewProjection rebuilt)
+        {
+            Assert.Equal(sent.Entities.OrderBy(e => e.Key.Id).Select(e => (e.Key, e.Owner, e.Position, e.HealthFraction)),
+                         rebuilt.Entities.OrderBy(e => e.Key.Id).Select(e => (e.Key, e.Owner, e.Position, e.HealthFraction)));
+        }
+
+        [Fact]
+        public void ViewTheSenderSendsIsRebuiltByTheReceiver()
+        {
+            var clock = new Clock();
+            MatchAuthority authority = Match(clock);
+            var units = new List<EntityKey>();
+            for (int i = 0; i < 300; i++)
+            {
+                Assert.True(authority.TryAddEntity(EntityKind.Unit, "Rifleman", 1, new WorldPosition(20 + i % 20 * 4, 0, 20 + i / 20 * 4), 100, 100, 0, out EntityKey key));
+                units.Add(key);
+            }
+            var fog = new TeamVisibility(768, 768, 8);
+            var binding = new RecipientBinding(authority.State.Stamp, "3", "1.1.0", 1, "session-one", 1);
+            var sender = new TransportSender(binding);
+            var receiver = new TransportReceiver(binding);
+
+            // A full snapshot of 300 units takes two chunks.
+            ViewProjection full = View(authority, fog, 1);
+            Assert.True(sender.TrySend(full, 1, out List<byte[]> frames));
+            Assert.Equal(2, frames.Count);
+            TransportFrameResult committed = Deliver(receiver, frames, 1);
+            Assert.Equal(TransportFrameResult.ResultStatus.SnapshotCommitted, committed.Status);
+            AssertSameEntities(full, receiver.CommittedProjection);
+            Assert.True(sender.ReceiveAck(committed.AckFrame, 1, out bool accepted) && accepted);
+
+            // A delta: one unit moved and hurt, one removed.
+            Assert.True(authority.TryUpdateEntity(units[0], 1, new WorldPosition(200, 0, 210), 0, 40, 0));
+            Assert.True(authority.RemoveEntity(units[1]));
+            ViewProjection moved = View(authority, fog, 2);
+            Assert.True(sender.TrySend(moved, 2, out frames));
+            Assert.Single(frames);
+            committed = Deliver(receiver, frames, 2);
+            Assert.Equal(2L, committed.Revision);
+            AssertSameEntities(moved, receiver.CommittedProjection);
+            Assert.True(sender.ReceiveAck(committed.AckFrame, 2, out accepted) && accepted);
+
+            // Every unit moves, the second chunk is lost: the receiver gives up on the assembly,
+            // asks for a full snapshot, and the sender's next one repairs the view.
+            foreach (EntityKey key in units.Skip(2)) Assert.True(authority.TryUpdateEntity(key, 1, new WorldPosition(300 + key.Id % 20 * 4, 0, 300 + key.Id / 20 * 4), 0, 100, 0));
+            ViewProjection lost = View(authority, fog, 3);
+            Assert.True(sender.TrySend(lost, 3, out frames));
+            Assert.Equal(2, frames.Count);
+            Assert.Equal(TransportFrameResult.ResultStatus.ChunkAccepted, receiver.ReceiveFrame(frames[0], 3).Status);
+            Assert.False(receiver.TryCreateRecoveryRequest(4, out _));
+            Assert.True(receiver.TryCreateRecoveryRequest(14, out byte[] recovery));
+            Assert.True(receiver.NeedsFull);
+            Assert.True(sender.ReceiveRecoveryRequest(recovery, 14, out accepted) && accepted);
+            Assert.True(sender.TrySend(lost, 14, out frames));
+            committed = Deliver(receiver, frames, 14);
+            Assert.Equal(TransportFrameResult.ResultStatus.SnapshotCommitted, committed.Status);
+            Assert.False(receiver.NeedsFull);
+            AssertSameEntities(lost, receiver.CommittedProjection);
+        }
+
+        // Answers as the party service does (shared/notes/online.md §3), one room for every client.
+        sealed class PartyServer
+        {
+            const string RoomId = "0123456789abcdef0123456789abcdef";
+            public const string Invite = "invite_code_0123456789_abcdefghijklmnopqrst";
+            public const string Ticket = "ticket_0123456789_abcdefghijklmnopqrstuvwxy";
+            public readonly DateTimeOffset Now = new DateTimeOffset(2026, 12, 13, 12, 0, 0, TimeSpan.Zero);
+            readonly List<(long Owner, string Name, bool Ready)> players = new List<(long, string, bool)>();
+            bool running;
+
+            string Room(long host) => "{\"roomId\":\"" + RoomId + "\",\"mode\":\"pvp\",\"hostOwner\":" + host + ",\"phase\":\"" + (running ? "running" : "lobby") + "\",\"players\":["
+                + string.Join(",", players.Select(p => "{\"owner\":" + p.Owner + ",\"name\":\"" + p.Name + "\",\"ready\":" + (p.Ready ? "true" : "false") + "}"))
+                + "],\"descriptor\":" + (running ? Descriptor() : "null") + "}";
+            string Descriptor() => "{\"processId\":\"fedcba9876543210fedcba9876543210\",\"stamp\":{\"matchUid\":\"00112233445566778899aabbccddeeff\",\"epoch\":1,\"generation\":1},"
+                + "\"mode\":\"pvp\",\"biome\":\"temperate\",\"contentIdentity\":\"3\",\"rulesVersion\":\"1.1.0\",\"blueprintHash\":\"" + new string('a', 64) + "\","
+                + "\"applicationProtocol\":1,\"commandFramingVersion\":1,\"snapshotFramingVersion\":1,\"deadlineSeconds\":1800,\"roster\":["
+                + string.Join(",", players.Select((p, i) => "{\"owner\":" + p.Owner + ",\"team\":" + (i % 2 + 1) + ",\"role\":\"human\",\"name\":\"" + p.Name + "\"}")) + "]}";
+
+            public MatchHttpResponse Answer(long owner, string name, string path, string body)
+            {
+                switch (path)
+                {
+                    case "/v1/matches/rooms": players.Add((owner, name, false)); return new MatchHttpResponse(201, "{\"room\":" + Room(owner) + ",\"inviteCode\":\"" + Invite + "\"}", MatchHttpFailure.None);
+                    case "/v1/matches/rooms/join":
+                        if (!body.Contains(Invite)) return new MatchHttpResponse(404, "", MatchHttpFailure.None);
+                        players.Add((owner, name, false)); break;
+                    case "/v1/matches/room/ready": int i = players.FindIndex(p => p.Owner == owner); players[i] = (owner, name, body.Contains("true")); break;
+                    case "/v1/matches/room/start": running = true; return new MatchHttpResponse(200, Descriptor(), MatchHttpFailure.None);
+                    case "/v1/matches/room/ticket":
+                        return new MatchHttpResponse(200, "{\"ticket\":\"" + Ticket + "\",\"expiresAt\":\"" + Now.AddSeconds(30).ToString("O") + "\",\"descriptor\":" + Descriptor() + "}", MatchHttpFailure.None);
+                }
+                return new MatchHttpResponse(200, Room(players[0].Owner), MatchHttpFailure.None);
+            }
+        }
+
+        sealed class PartyClient : IMatchHttpClient
+        {
+            readonly PartyServer server; readonly string name;
+            public PartyClient(PartyServer server, long owner, string name) { this.server = server; OwnOwner = owner; this.name = name; }
+            public long Generation => 1;
+            public bool IsAuthenticated => true;
+            public long OwnOwner { get; }
+            public Task<MatchHttpResponse> SendAsync(string relativePath, string method, string json, CancellationToken cancellation) =>
+                Task.FromResult(server.Answer(OwnOwner, name, relativePath, json));
+        }
+
+        [Fact]
+        public async Task PartyRoomGoesFromCreateToTicket()
+        {
+            var server = new PartyServer();
+            var host = new PartyCoordinator(new PartyClient(server, 7, "host_one"), () => server.Now);
+            var guest = new PartyCoordinator(new PartyClient(server, 8, "guest_two"), () => server.Now);
+
+            Assert.True(await host.CreateAsync("pvp"));
+            Assert.Equal(PartyState.InRoom, host.State);
+            Assert.Equal(PartyServer.Invite, host.InviteCode);
+
+            // A refused answer: the service knows no room under this code.
+            Assert.False(await guest.JoinAsync(PartyServer.Invite.Replace('i', 'x')));
+            Assert.Equal(PartyError.RoomUnavailable, guest.Error);
+            Assert.Null(guest.Room);
+
+            Assert.True(await guest.JoinAsync(PartyServer.Invite));
+            Assert.Equal(2, guest.Room.Players.Count);
+            Assert.True(await guest.SetReadyAsync(true));
+            Assert.False(await host.StartAsync());
+            Assert.Equal(PartyError.NotReady, host.Error);
+            Assert.True(await host.SetReadyAsync(true));
+            Assert.True(host.Room.AllReady);
+
+            Assert.True(await host.StartAsync());
+            Assert.Equal(PartyState.Launched, host.State);
+            Assert.Equal(2, host.Room.Descriptor.TeamFor(8));
+            Assert.True(await guest.RefreshAsync());
+            Assert.Equal(PartyState.Launched, guest.State);
+
+            Assert.True(await guest.RequestTicketAsync());
+            PartyMatchTicket ticket = guest.TakeTicket();
+            Assert.True(ticket.TryTake(out string secret));
+            Assert.Equal(PartyServer.Ticket, secret);
+            Assert.False(ticket.TryTake(out _));
+        }
+    }
+}
