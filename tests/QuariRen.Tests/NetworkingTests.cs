@@ -165,6 +165,65 @@ namespace QuariRen.Tests
             AssertSameEntities(lost, receiver.CommittedProjection);
         }
 
+        const string Process = "fedcba9876543210fedcba9876543210";
+        static string DescriptorJson(string matchUid, string blueprintHash, IEnumerable<(long Owner, string Name)> humans) =>
+            "{\"processId\":\"" + Process + "\",\"stamp\":{\"matchUid\":\"" + matchUid + "\",\"epoch\":1,\"generation\":1},"
+            + "\"mode\":\"pvp\",\"biome\":\"temperate\",\"contentIdentity\":\"3\",\"rulesVersion\":\"1.1.0\",\"blueprintHash\":\"" + blueprintHash + "\","
+            + "\"applicationProtocol\":1,\"commandFramingVersion\":1,\"snapshotFramingVersion\":1,\"deadlineSeconds\":1800,\"roster\":["
+            + string.Join(",", humans.Select((p, i) => "{\"owner\":" + p.Owner + ",\"team\":" + (i % 2 + 1) + ",\"role\":\"human\",\"name\":\"" + p.Name + "\"}")) + "]}";
+
+        [Fact]
+        public void ClientFollowsTheMatchFeedAndOpensInput()
+        {
+            var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+            MapBlueprint map = MapGenerator.Generate("temperate", 7u);
+            var authority = new MatchAuthority(new Clock(), new[] { new RosterEntry(1, 1, ActorNamespace.Human), new RosterEntry(2, 2, ActorNamespace.Human) },
+                MatchKind.Normal, "3", "1.1.0", map.MapWidth, map.MapHeight, map.GridSize);
+            Assert.True(authority.Start());
+            MatchStamp stamp = authority.State.Stamp;
+            Assert.True(authority.TryAddEntity(EntityKind.Unit, "Rifleman", 1, new WorldPosition(40, 0, 40), 100, 100, 0, out _));
+            var barracks = new EntityKey(stamp.MatchUid, EntityKind.Building, 1);
+            string binding = "{\"stamp\":" + JsonSerializer.Serialize(stamp, web) + ",\"contentIdentity\":\"3\",\"rulesVersion\":\"1.1.0\",\"viewerTeam\":1,\"sessionId\":\"s1\",\"sessionGeneration\":1}";
+            string bootstrap = "{\"type\":\"bootstrap\",\"protocolVersion\":1,\"matchReady\":true,\"channels\":[\"recipient-snapshot\",\"recipient-private\"],\"limitations\":[],"
+                + "\"privateApplyPolicy\":\"stage-until-matching-snapshot-commit\",\"inputPolicy\":\"frozen-until-authoritative-snapshot-ack\",\"payload\":{\"descriptor\":"
+                + DescriptorJson(stamp.MatchUid, map.BlueprintHash, new[] { (1L, "one"), (2L, "two") }) + ",\"binding\":" + binding + ",\"ownOwner\":1,\"blueprint\":" + JsonSerializer.Serialize(map, web) + "}}";
+            string Private(EntityKey building) => "{\"type\":\"private\",\"wireRevision\":1,\"deliveryId\":1,\"binding\":" + binding
+                + ",\"economy\":" + JsonSerializer.Serialize(new PlayerEconomySnapshot(1, 1, 2500, 5000, 10, 5, stamp), web)
+                + ",\"buildings\":[" + JsonSerializer.Serialize(new BuildingSnapshot(building, "Barracks", 1, 1, 5, 5, 2, 2, true, 1, stamp), web)
+                + "],\"queues\":[],\"harvesters\":[" + JsonSerializer.Serialize(new HarvesterSnapshot(new EntityKey(stamp.MatchUid, EntityKind.Unit, 1), 1, (HarvesterState)1, 50, 100,
+                    new CellCoordinate(3, 4), building, true), web)
+                + "],\"resources\":[],\"resourcePolicy\":\"visible-only-absence-is-unknown\",\"results\":[],\"accepted\":[],\"winnerTeam\":0,"
+                + "\"resultReason\":null,\"phase\":\"running\",\"matchReady\":true,\"gameplay\":{\"readouts\":[],\"abilityReadouts\":[],\"crates\":[],\"ownSupport\":[],"
+                + "\"ownCaptures\":[],\"ownTransports\":[],\"ownUnitAbilities\":[],\"ownAbilities\":[]}}";
+
+            var channel = new RecoveryChannel(stamp, Process, map.BlueprintHash, "3", "1.1.0", 1, 1);
+            Assert.True(channel.AcceptBootstrap(Encoding.UTF8.GetBytes(bootstrap)));
+            // A private naming a building of another match is refused.
+            Assert.False(channel.ReceiveText(Encoding.UTF8.GetBytes(Private(new EntityKey(Process, EntityKind.Building, barracks.Id)))));
+            Assert.True(channel.ReceiveText(Encoding.UTF8.GetBytes(Private(barracks))));
+            var fog = new TeamVisibility(map.MapWidth, map.MapHeight, map.GridSize);
+            Assert.True(new TransportSender(channel.Binding).TrySend(View(authority, fog, 1), 1, out List<byte[]> frames));
+            TransportFrameResult committed = null;
+            foreach (byte[] frame in frames) committed = channel.ReceiveSnapshot(frame, 1);
+            var request = new CommandRequest(stamp.MatchUid, 1, 1, CommandKind.Stop, CommandPayload.Units(new[] { 1L }));
+            Assert.False(channel.CanSubmit(request));
+            Assert.True(channel.ConfirmAcknowledgement(committed.Revision));
+
+            // Input opens once the snapshot and its private are committed and acknowledged.
+            SnapshotChannelReadout readout = channel.ReadLatest();
+            Assert.Equal(SnapshotChannelStatus.Ready, readout.Status);
+            var state = new OnlineGameState(1, stamp, map.BlueprintHash, Process);
+            Assert.True(state.TryApply(readout));
+            Assert.True(state.InputReady);
+            Assert.Equal(barracks, state.Current.Buildings.Single().Key);
+            Assert.Equal(2500, state.Current.Economy.Credits);
+            Assert.Equal(barracks, state.Current.Harvesters.Single().RefineryKey);
+            Assert.NotNull(channel.RecordSubmitted(request));
+            Assert.False(channel.CanSubmit(request));
+            Assert.False(channel.CanSubmit(new CommandRequest(stamp.MatchUid, 2, 2, CommandKind.Stop, CommandPayload.Units(new[] { 1L }))));
+            Assert.True(channel.CanSubmit(new CommandRequest(stamp.MatchUid, 1, 2, CommandKind.Stop, CommandPayload.Units(new[] { 1L }))));
+        }
+
         // Answers as the party service does (shared/notes/online.md §3), one room for every client.
         sealed class PartyServer
         {
@@ -178,10 +237,7 @@ namespace QuariRen.Tests
             string Room(long host) => "{\"roomId\":\"" + RoomId + "\",\"mode\":\"pvp\",\"hostOwner\":" + host + ",\"phase\":\"" + (running ? "running" : "lobby") + "\",\"players\":["
                 + string.Join(",", players.Select(p => "{\"owner\":" + p.Owner + ",\"name\":\"" + p.Name + "\",\"ready\":" + (p.Ready ? "true" : "false") + "}"))
                 + "],\"descriptor\":" + (running ? Descriptor() : "null") + "}";
-            string Descriptor() => "{\"processId\":\"fedcba9876543210fedcba9876543210\",\"stamp\":{\"matchUid\":\"00112233445566778899aabbccddeeff\",\"epoch\":1,\"generation\":1},"
-                + "\"mode\":\"pvp\",\"biome\":\"temperate\",\"contentIdentity\":\"3\",\"rulesVersion\":\"1.1.0\",\"blueprintHash\":\"" + new string('a', 64) + "\","
-                + "\"applicationProtocol\":1,\"commandFramingVersion\":1,\"snapshotFramingVersion\":1,\"deadlineSeconds\":1800,\"roster\":["
-                + string.Join(",", players.Select((p, i) => "{\"owner\":" + p.Owner + ",\"team\":" + (i % 2 + 1) + ",\"role\":\"human\",\"name\":\"" + p.Name + "\"}")) + "]}";
+            string Descriptor() => DescriptorJson("00112233445566778899aabbccddeeff", new string('a', 64), players.Select(p => (p.Owner, p.Name)));
 
             public MatchHttpResponse Answer(long owner, string name, string path, string body)
             {
