@@ -119,7 +119,7 @@ public sealed class SnapshotChannel : IAsyncDisposable
             // at most MaxInflightCommands may be outstanding.
             bytes = TransportEnvelope.EncodeCommand(request); var encoded = connection.Recovery.RecordSubmitted(request); if (encoded == null) return false; connection.Inflight.Add(request.Sequence);
         }
-        var r = await Send(connection, bytes, WebSocketMessageType.Text, cancellationToken).ConfigureAwait(CaptureContext);
+        var r = await Send(connection, bytes, WebSocketMessageType.Text, cancellationToken, command: true).ConfigureAwait(CaptureContext);
         if (r == SendOutcome.Failed) Fail(connection, SnapshotChannelError.SendFailed);
         return r == SendOutcome.Sent && IsCurrent(connection);
     }
