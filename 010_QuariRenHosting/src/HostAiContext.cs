@@ -16,9 +16,9 @@ namespace QuariRen.Hosting
         public AiPersonality Personality { get; }
 
         /// <summary>
-        /// Internal so only the host builds contexts; personality defaults to Normal.
+        /// Internal so only the host builds contexts; personality defaults to Balanced.
         /// </summary>
-        internal HostAiContext(ActorContext actor, ICommandIngress commands, IAiWorldView world, MapBlueprint blueprint, string difficulty, AiPersonality personality = AiPersonality.Normal)
+        internal HostAiContext(ActorContext actor, ICommandIngress commands, IAiWorldView world, MapBlueprint blueprint, string difficulty, AiPersonality personality = AiPersonality.Balanced)
         {
             Actor = actor;
             Commands = commands;

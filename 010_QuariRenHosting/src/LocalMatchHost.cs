@@ -86,7 +86,7 @@ namespace QuariRen.Hosting
         public LocalMatchOutcome Outcome => session.OutcomeFor(humanTeam);
         public int WinnerTeam => session.WinnerTeam;
         public string ResultReason => session.ResultReason;
-        public bool CanRestart => Phase == MatchPhase.Finished;
+        public bool CanRestart => Phase == MatchPhase.Ended;
         public LocalCommandIngress Ingress => session.Ingress;
 
         /// <summary>
@@ -184,7 +184,7 @@ namespace QuariRen.Hosting
         {
             // Reentry from inside a frame reports Reentrant and simulates nothing.
             if (advancing) return new AdvanceReport(FrameStatus.Reentrant, dt, 0d, 0, 0);
-            if (!CoreLimits.Finite(dt) || dt < 0d) return new AdvanceReport(FrameStatus.Refused, dt, 0d, 0, 0);
+            if (!CoreLimits.Finite(dt) || dt < 0d) return new AdvanceReport(FrameStatus.InvalidElapsedTime, dt, 0d, 0, 0);
             // Cap the frame at MaxFrameSeconds, e.g. dt 0.5 with the default cap runs 0.2; the
             // uncapped dt is still passed for reporting.
             double request = Math.Min(dt, options.MaxFrameSeconds);
@@ -252,7 +252,7 @@ namespace QuariRen.Hosting
         }
 
         /// <summary>Requests a fresh match once the current one is finished. Rejected while not terminal.</summary>
-        public bool RequestRestart() => Phase == MatchPhase.Finished && Restart(autoStart: true);
+        public bool RequestRestart() => Phase == MatchPhase.Ended && Restart(autoStart: true);
 
         public ViewProjection CreateView(bool includeCombatReadouts = true) => session.CreateView(humanTeam, includeCombatReadouts);
         public PlayerEconomySnapshot GetEconomy() => session.Economy.GetSnapshot(humanOwner);
@@ -276,10 +276,10 @@ namespace QuariRen.Hosting
 
         public bool CanPlaceBuilding(string buildingType, int gridX, int gridZ, out SafeRefusal refusal)
         {
-            refusal = SafeRefusal.NotFound;
-            // Outside Playing, with a null type, or with an unknown type the answer is NotFound
+            refusal = SafeRefusal.InvalidPlacement;
+            // Outside Running, with a null type, or with an unknown type the answer is InvalidPlacement
             // without asking the building layer.
-            if (Phase != MatchPhase.Playing || buildingType == null || !BuildingDefinitions.TryGet(buildingType, out _)) return false;
+            if (Phase != MatchPhase.Running || buildingType == null || !BuildingDefinitions.TryGet(buildingType, out _)) return false;
             return session.Buildings.CanPlaceAt(humanOwner, buildingType, gridX, gridZ, out refusal);
         }
 
@@ -326,7 +326,7 @@ namespace QuariRen.Hosting
                 state.Owner != humanOwner || state.HitPoints <= 0.0)
                 return false;
             if (!UnitDefinitions.TryGet(state.DefinitionId, out var def) || def.Ability == null) return false;
-            var result = session.Ingress.Submit(CommandKind.UnitsAbility,
+            var result = session.Ingress.Submit(CommandKind.UseUnitAbility,
                 CommandPayload.UnitsAbility(new[] { commander.Id }, def.Ability.Name.ToString()));
             // Queued counts as success alongside Accepted.
             return result.Status == CommandStatus.Accepted || result.Status == CommandStatus.Queued;
@@ -334,7 +334,7 @@ namespace QuariRen.Hosting
 
         public bool TryGetPossessedAbility(out UnitAbilityKind kind, out double activeSeconds, out double cooldownSeconds)
         {
-            kind = UnitAbilityKind.None;
+            kind = default;
             activeSeconds = 0.0;
             cooldownSeconds = 0.0;
             if (session == null || session.Retired) return false;
@@ -455,21 +455,21 @@ namespace QuariRen.Hosting
         public bool TryCreateAwardResult(long utcDay, out LocalMatchResult result)
         {
             result = null;
-            // Only Standard and CommandersCross matches can earn awards.
-            if (kind != MatchKind.Standard && kind != MatchKind.CommandersCross) return false;
+            // Only Normal and Blitz matches can earn awards.
+            if (kind != MatchKind.Normal && kind != MatchKind.Blitz) return false;
             if (string.Equals(ResultReason, "integrity", StringComparison.Ordinal)) return false;
             LocalAwardOutcome outcome;
             // Resignation takes precedence over whatever outcome the session reports.
-            if (session.Forfeited) outcome = LocalAwardOutcome.Resigned;
+            if (session.Forfeited) outcome = LocalAwardOutcome.Forfeit;
             else switch (Outcome)
             {
-                case LocalMatchOutcome.Victory: outcome = LocalAwardOutcome.Victory; break;
-                case LocalMatchOutcome.Defeat: outcome = LocalAwardOutcome.Defeat; break;
+                case LocalMatchOutcome.Victory: outcome = LocalAwardOutcome.Win; break;
+                case LocalMatchOutcome.Defeat: outcome = LocalAwardOutcome.Loss; break;
                 case LocalMatchOutcome.Draw: outcome = LocalAwardOutcome.Draw; break;
                 default: return false;
             }
             result = new LocalMatchResult(MatchKey, kind, options.AiDifficulty, outcome,
-                Phase == MatchPhase.Finished, session.HumanActed, session.ElapsedSeconds, utcDay);
+                Phase == MatchPhase.Ended, session.HumanActed, session.ElapsedSeconds, utcDay);
             return true;
         }
     }

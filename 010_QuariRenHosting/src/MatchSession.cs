@@ -130,7 +130,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
         Buildings = new BuildingRules(Authority, Grid, budgetBridge, budgets, IsLiveResourceCell);
         Economy = new EconomyRules(Authority, Grid, Buildings, EconomyRulesOptions.FromMode(kind, options.AiDifficulty, options.Seed, playerOwner));
         budgetBridge.Target = Economy;
-        Visibility = new TeamVisibility(Authority);
+        Visibility = new TeamVisibility(blueprint.MapWidth, blueprint.MapHeight, blueprint.GridSize);
         Navigation = new Navigation(Grid);
         Orders = new UnitOrderSystem(Authority, Grid, Navigation, () => Clock.NowSeconds);
         var ordersForMcv = Orders;
@@ -219,23 +219,23 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
         Orders.BindM3(Neutral, Transport, key => abilities.GetSpeedMultiplier(stampAtCreate, key, clock.NowSeconds));
         Router = new CommandRouter(Authority, this);
         Router.RegisterHandler(CommandKind.PlaceBuilding, new PlacementHandler(Buildings, Economy));
-        Router.RegisterHandler(CommandKind.QueueProduction, Production); Router.RegisterHandler(CommandKind.CancelProduction, Production); Router.RegisterHandler(CommandKind.SetRallyPoint, Production);
-        foreach (var orderKind in new[] { CommandKind.Select, CommandKind.Move, CommandKind.Attack, CommandKind.CancelOrders, CommandKind.AttackMove, CommandKind.SetStance,
-            CommandKind.Scatter, CommandKind.GuardArea, CommandKind.GuardUnit, CommandKind.Sabotage, CommandKind.Patrol })
+        Router.RegisterHandler(CommandKind.ProduceUnit, Production); Router.RegisterHandler(CommandKind.CancelProduction, Production); Router.RegisterHandler(CommandKind.SetRallyPoint, Production);
+        foreach (var orderKind in new[] { CommandKind.Move, CommandKind.AttackMove, CommandKind.AttackTarget, CommandKind.Stop, CommandKind.Scatter, CommandKind.QueueMove,
+            CommandKind.SetStance, CommandKind.ReverseMove, CommandKind.EnterStructure, CommandKind.ExitStructure, CommandKind.AttackStructure })
             Router.RegisterHandler(orderKind, Orders);
         var transportHandler = new TransportHandler(this);
-        Router.RegisterHandler(CommandKind.TransportLoad, transportHandler); Router.RegisterHandler(CommandKind.TransportUnload, transportHandler);
-        Router.RegisterHandler(CommandKind.SupportPower, Support);
-        Router.RegisterHandler(CommandKind.SuperweaponLaunch, Superweapons);
+        Router.RegisterHandler(CommandKind.LoadTransport, transportHandler); Router.RegisterHandler(CommandKind.UnloadTransport, transportHandler);
+        Router.RegisterHandler(CommandKind.RepairBuilding, Support);
+        Router.RegisterHandler(CommandKind.IonStrike, Superweapons);
         Router.RegisterHandler(CommandKind.Airdrop, Airdrops);
         var abilityHandler = new AbilityHandler(this);
-        Router.RegisterHandler(CommandKind.UnitAbility, abilityHandler);
+        Router.RegisterHandler(CommandKind.UseUnitAbility, abilityHandler);
         Sell = new SellRules(Authority, Buildings, Economy, Production);
-        Router.RegisterHandler(CommandKind.SellEntity, new SellHandler(this));
+        Router.RegisterHandler(CommandKind.SellBuilding, new SellHandler(this));
         Scheduler = new CoreSimulationScheduler(Authority, Router, this, 0.1, 0.5, 0.5, 1, 1, 0.1);
         if (kind == MatchKind.Sandbox && QuariRen.Definitions.ModeDefinitions.Sandbox.Options.RevealFog && Authority.State.TryGetPlayer(humanOwner, out var human))
             Visibility.SetSandboxReveal(human.Team, true);
-        deadlineSeconds = kind == MatchKind.Skirmish ? options.DeadlineSeconds : null;
+        deadlineSeconds = kind == MatchKind.Normal ? options.DeadlineSeconds : null;
         switch (kind)
         {
             case MatchKind.Training: Training = new TrainingRules(Authority, humanOwner); Harvesters.DepositHook = (owner, amount) => OnTrainingDeposit(owner, amount); break;
@@ -383,7 +383,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
                 if (dx * dx + dz * dz < 120.0 * 120.0) return false;
             }
             foreach (var obstacle in blueprint.Obstacles)
-                if (obstacle.Kind == ObstacleKind.Lake && Math.Abs(px - obstacle.CenterX) <= obstacle.SizeX * .5 + 16 &&
+                if (obstacle.Kind == ObstacleKind.River && Math.Abs(px - obstacle.CenterX) <= obstacle.SizeX * .5 + 16 &&
                     Math.Abs(pz - obstacle.CenterZ) <= obstacle.SizeZ * .5 + 16) return false;
             return true;
         }
@@ -477,12 +477,12 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
     {
         if (!Authority.State.TryGetEntity(unitKey, out var unit))
         {
-            refusal = PossessionRefusal.UnknownUnit;
+            refusal = PossessionRefusal.InvalidEntity;
             return false;
         }
         bool garrisoned = Garrison is not null && Garrison.IsGarrisoned(unitKey);
         // A garrisoned unit is flagged so that possession rules can treat it differently.
-        var accepted = Possession.TryBeginPossession(owner, unitKey, unit, Clock.NowSeconds, out refusal, garrisonedSafe: garrisoned);
+        var accepted = Possession.TryBeginPossession(owner, unitKey, unit, Clock.NowSeconds, out refusal, isGarrisoned: garrisoned);
         if (accepted)
         {
             if (FactionCatalog.TryUnitFor(Authority.State, unit.Owner, unit.DefinitionId, out var unitDefinition)
@@ -576,11 +576,11 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
             if (!CoreLimits.Finite(requested) || requested < 0 || !CoreLimits.Finite(dt) || dt < 0 || dt > requested ||
                 !CoreLimits.Finite(Clock.NowSeconds) || Clock.NowSeconds < 0 || !CoreLimits.Finite(candidate) ||
                 candidate < Clock.NowSeconds || (requested > 0 && candidate <= Clock.NowSeconds))
-                return new AdvanceReport(FrameStatus.Retired, requested, 0, 0, 0);
+                return new AdvanceReport(FrameStatus.InvalidElapsedTime, requested, 0, 0, 0);
             Clock.NowSeconds = candidate;
             // Ending at or after the deadline happens before commands drain, so no command runs
             // past the deadline.
-            if (Authority.State.Phase == MatchPhase.Active && Authority.State.Deadline is { } deadline && candidate >= deadline)
+            if (Authority.State.Phase == MatchPhase.Running && Authority.State.Deadline is { } deadline && candidate >= deadline)
                 Authority.End();
         }
         else Clock.NowSeconds += dt;
@@ -712,7 +712,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
                     }
                     // Only internal refusals with a reason are reported, and the queue keeps the
                     // newest 32.
-                    if (result.Status == CommandStatus.RefusedInternal && result.Reason != SafeRefusal.None)
+                    if (result.Status == CommandStatus.Refused && result.Reason != SafeRefusal.None)
                     {
                         if (refusals.Count >= MaxRefusals) refusals.Dequeue();
                         refusals.Enqueue(new(result.Reason, kind));
@@ -735,8 +735,8 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
     public bool TryPollRefusal(out SafeRefusal refusal, out CommandKind commandKind)
     {
         refusal = SafeRefusal.None;
-        // Select is a placeholder value; callers should read it only when the method returns true.
-        commandKind = CommandKind.Select;
+        // Move is a placeholder value; callers should read it only when the method returns true.
+        commandKind = CommandKind.Move;
         if (refusals.Count == 0) return false;
         var value = refusals.Dequeue(); refusal = value.Reason; commandKind = value.Kind;
         return true;
@@ -888,9 +888,9 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
     {
         // The highest unit id before the commit marks where new units begin; any larger id
         // afterwards is a passenger unloaded by this command.
-        var kind = execution.Request.Kind; long newestBefore = kind == CommandKind.TransportUnload ? MaxUnitId(Authority.State) : 0;
+        var kind = execution.Request.Kind; long newestBefore = kind == CommandKind.UnloadTransport ? MaxUnitId(Authority.State) : 0;
         Transport.Commit(execution);
-        if (kind == CommandKind.TransportLoad)
+        if (kind == CommandKind.LoadTransport)
         {
             // Cargo that still exists is sent towards its transport.
             bool destroyed = false;
@@ -1003,15 +1003,15 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
     {
         switch (job)
         {
-            case SimulationJob.CommandExecution: Navigation.ProcessWork(options.NavigationWorkPerFrame); break;
+            case SimulationJob.Navigation: Navigation.ProcessWork(options.NavigationWorkPerFrame); break;
             // Removals are reconciled after movement and hazards, before air, so air does not see
             // units that are gone.
-            case SimulationJob.BulkMovement: Orders.MovementTick(elapsedSeconds); Transport.Tick(elapsedSeconds, Clock.NowSeconds); try { Hazards.CrushTick(); Hazards.BlastTick(Clock.NowSeconds); } catch { HostFaults++; } ReconcileRemovals();
+            case SimulationJob.Movement: Orders.MovementTick(elapsedSeconds); Transport.Tick(elapsedSeconds, Clock.NowSeconds); try { Hazards.CrushTick(); Hazards.BlastTick(Clock.NowSeconds); } catch { HostFaults++; } ReconcileRemovals();
                 Air.Tick(elapsedSeconds, Clock.NowSeconds); break;
-            case SimulationJob.Building: Buildings.ConstructionTick(elapsedSeconds); break;
+            case SimulationJob.Construction: Buildings.ConstructionTick(elapsedSeconds); break;
             // Reconciling and syncing captures before the combat tick keeps combat from targeting
             // removed units or engineers that stopped capturing.
-            case SimulationJob.Damage: Neutral.Tick(elapsedSeconds, Clock.NowSeconds); ReconcileRemovals(); SyncCaptures(); Orders.CombatTick(Buildings.SnapshotBuildings());
+            case SimulationJob.Combat: Neutral.Tick(elapsedSeconds, Clock.NowSeconds); ReconcileRemovals(); SyncCaptures(); Orders.CombatTick(Buildings.SnapshotBuildings());
                 SupplyTick(elapsedSeconds);
                 // A storm edge from StormTick reapplies its vision and air effects in the same
                 // tick.
@@ -1036,7 +1036,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
                         {
                             if (refusals.Count >= MaxRefusals) refusals.Dequeue();
                             // Presentation attributes every autonomous per-wreck refusal to its ability lane.
-                            refusals.Enqueue(new(reclaim.Reason, CommandKind.UnitAbility));
+                            refusals.Enqueue(new(reclaim.Reason, CommandKind.UseUnitAbility));
                         }
                     }
                 }
@@ -1049,20 +1049,20 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
             case SimulationJob.Training: TrainingTick(elapsedSeconds); break;
             case SimulationJob.Sandbox: SandboxTick(elapsedSeconds); break;
             case SimulationJob.Crates: Crates.Tick(elapsedSeconds, Clock.NowSeconds); break;
-            case SimulationJob.SuperweaponsAndAbilities: Superweapons.Tick(elapsedSeconds, Clock.NowSeconds); Airdrops.Tick(elapsedSeconds, Clock.NowSeconds); UnitAbilities.Tick(elapsedSeconds, Clock.NowSeconds); break;
-            case SimulationJob.RenderVisibility: ApplyNightVision(); Visibility.Update(Authority.State); break;
-            case SimulationJob.Harvesting: Harvesters.Tick(elapsedSeconds); break;
-            case SimulationJob.EconomyAndProduction: Economy.EconomyTick(elapsedSeconds); Production.Tick(elapsedSeconds); break;
+            case SimulationJob.SuperweaponStatus: Superweapons.Tick(elapsedSeconds, Clock.NowSeconds); Airdrops.Tick(elapsedSeconds, Clock.NowSeconds); UnitAbilities.Tick(elapsedSeconds, Clock.NowSeconds); break;
+            case SimulationJob.Fog: ApplyNightVision(); Visibility.Update(Authority.State); break;
+            case SimulationJob.Harvester: Harvesters.Tick(elapsedSeconds); break;
+            case SimulationJob.EconomyIncludingProduction: Economy.EconomyTick(elapsedSeconds); Production.Tick(elapsedSeconds); break;
             case SimulationJob.Ai:
                 foreach (var driver in aiDrivers)
                 {
                     // Remaining AI drivers are skipped once the match leaves the Active phase.
-                    if (Authority.State.Phase != MatchPhase.Active) break;
+                    if (Authority.State.Phase != MatchPhase.Running) break;
                     try { driver.Tick(elapsedSeconds, Clock.NowSeconds); AiTicks++; }
                     catch { HostFaults++; }
                 }
                 break;
-            case SimulationJob.DeadlineAndVictory: GameFlowTick(); break;
+            case SimulationJob.GameFlow: GameFlowTick(); break;
         }
     }
 
@@ -1106,7 +1106,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
         {
             // A failed reconcile ends an active match as a draw with the reason "integrity".
             HostFaults++; lastHostFaults = HostFaults;
-            if (Authority.State.Phase == MatchPhase.Active) { Authority.End(); DecideByHost(0, "integrity"); }
+            if (Authority.State.Phase == MatchPhase.Running) { Authority.End(); DecideByHost(0, "integrity"); }
         }
     }
 
@@ -1131,8 +1131,8 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
     private void GameFlowTick()
     {
         if (decided) return;
-        if (Authority.State.Phase == MatchPhase.Completed) { DecideIfEnded(); return; }
-        if (Authority.State.Phase != MatchPhase.Active || kind == MatchKind.Training || kind == MatchKind.Sandbox) return;
+        if (Authority.State.Phase == MatchPhase.Ended) { DecideIfEnded(); return; }
+        if (Authority.State.Phase != MatchPhase.Running || kind == MatchKind.Training || kind == MatchKind.Sandbox) return;
         var alive = AliveTeams();
         // A match needs at least two starting teams before elimination can end it; no survivors
         // give a draw.
@@ -1144,7 +1144,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
 
     private void DecideIfEnded()
     {
-        if (decided || Retired || Authority.State.Phase != MatchPhase.Completed) return;
+        if (decided || Retired || Authority.State.Phase != MatchPhase.Ended) return;
         // Blitz's own deadline verdict takes precedence over the host's reading of the bases.
         if (Blitz is not null && TryDecideBlitzDeadline()) return;
         // With exactly one live team it wins by bases; any other count is a draw by timeout.
@@ -1285,29 +1285,30 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
     {
         switch (commandKind)
         {
-            case CommandKind.Select:
             case CommandKind.Move:
-            case CommandKind.Attack:
-            case CommandKind.CancelOrders:
+            case CommandKind.AttackTarget:
+            case CommandKind.Stop:
             case CommandKind.SetStance:
             case CommandKind.AttackMove:
             case CommandKind.PlaceBuilding:
-            case CommandKind.QueueProduction:
-            case CommandKind.GuardArea:
-            case CommandKind.GuardUnit:
-            case CommandKind.Sabotage:
-            case CommandKind.Patrol:
+            case CommandKind.ProduceUnit:
+            case CommandKind.Scatter:
+            case CommandKind.QueueMove:
+            case CommandKind.ReverseMove:
+            case CommandKind.EnterStructure:
+            case CommandKind.ExitStructure:
+            case CommandKind.AttackStructure:
                 HumanActed = true;
                 break;
         }
-        if (Training is not null && (commandKind == CommandKind.Attack || commandKind == CommandKind.Move))
+        if (Training is not null && (commandKind == CommandKind.AttackTarget || commandKind == CommandKind.Move))
         {
             try
             {
                 var snapshot = Training.Snapshot();
                 // Step 2 of the tutorial is satisfied by any accepted Move or Attack.
                 if (snapshot.HasScenario && snapshot.CurrentStep == 2)
-                    Training.Observe(InitialStamp, snapshot.RunId, snapshot.Attempt, TrainingProof.OrderIssued, snapshot.Target);
+                    Training.Observe(InitialStamp, snapshot.RunId, snapshot.Attempt, TrainingProof.Attack, snapshot.Target);
             }
             catch { HostFaults++; }
         }
@@ -1328,7 +1329,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
     // Forfeit hands the win to the lowest-numbered opposing team.
     public bool Forfeit(int humanTeam)
     {
-        if (Retired || decided || (kind != MatchKind.Skirmish && kind != MatchKind.Blitz) || Authority.State.Phase != MatchPhase.Active) return false;
+        if (Retired || decided || (kind != MatchKind.Normal && kind != MatchKind.Blitz) || Authority.State.Phase != MatchPhase.Running) return false;
         int winner = 0;
         // A human on an unknown or missing team gives a draw when no other team started.
         foreach (int team in startedTeams)
@@ -1459,7 +1460,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
     private bool SpawnTrainingTarget(WorldPosition position, out EntityKey key)
     {
         if (!SpawnUnitAt(trainingAiOwner, "Minigunner", position, out key)) return false;
-        Orders.SetHostStance(key, UnitStance.HoldFire);
+        Orders.SetHostStance(key, UnitStance.Hold);
         return true;
     }
 
@@ -1582,7 +1583,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
         if (Training is null || Retired) return false;
         if (!Authority.State.TryGetEntity(unit, out var entity) || entity.Key.Kind != EntityKind.Unit || entity.Owner != humanOwner || entity.HitPoints <= 0) return false;
         if (!Authority.State.TryGetPlayer(humanOwner, out var human) || !Visibility.IsVisible(human.Team, entity)) return false;
-        try { return Training.Observe(InitialStamp, runId, attempt, TrainingProof.Selected, unit); }
+        try { return Training.Observe(InitialStamp, runId, attempt, TrainingProof.Selection, unit); }
         catch { HostFaults++; return false; }
     }
 
@@ -1627,7 +1628,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
             if (!Buildings.TryGetBuildingSnapshot(producer, out var building) || building.DefinitionId != "Barracks" || building.Owner != humanOwner) return;
             var snapshot = Training!.Snapshot();
             if (snapshot.HasScenario && snapshot.CurrentStep == 5)
-                Training.Observe(InitialStamp, snapshot.RunId, snapshot.Attempt, TrainingProof.InfantryProduced, unit);
+                Training.Observe(InitialStamp, snapshot.RunId, snapshot.Attempt, TrainingProof.UnitProduced, unit);
         }
         catch { HostFaults++; }
     }
@@ -1642,7 +1643,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
                 foreach (var building in Buildings.SnapshotBuildings())
                     if (building.Owner == humanOwner && building.DefinitionId == "Barracks" && building.IsBuilt)
                     {
-                        Training.Observe(InitialStamp, snapshot.RunId, snapshot.Attempt, TrainingProof.BarracksBuilt, building.Key);
+                        Training.Observe(InitialStamp, snapshot.RunId, snapshot.Attempt, TrainingProof.BuildingCompleted, building.Key);
                         return;
                     }
                 break;
@@ -1651,14 +1652,14 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
                 foreach (var building in Buildings.SnapshotBuildings())
                     if (building.Owner == humanOwner && building.DefinitionId == "Refinery")
                     {
-                        Training.Observe(InitialStamp, snapshot.RunId, snapshot.Attempt, TrainingProof.Harvested, building.Key);
+                        Training.Observe(InitialStamp, snapshot.RunId, snapshot.Attempt, TrainingProof.Economy, building.Key);
                         return;
                     }
                 break;
             case 6:
                 // An outpost that is missing, dead or recaptured counts as destroyed.
                 if (!Authority.State.TryGetEntity(snapshot.Outpost, out var outpost) || outpost.HitPoints <= 0 || outpost.Owner != trainingAiOwner)
-                    Training.Observe(InitialStamp, snapshot.RunId, snapshot.Attempt, TrainingProof.OutpostDestroyed, snapshot.Outpost);
+                    Training.Observe(InitialStamp, snapshot.RunId, snapshot.Attempt, TrainingProof.OutpostResolved, snapshot.Outpost);
                 break;
         }
     }
@@ -1820,14 +1821,14 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
         try
         {
             if (!SandboxMode.TryMarkPassive(InitialStamp, unit)) return false;
-            Orders.SetHostStance(unit, UnitStance.HoldFire);
+            Orders.SetHostStance(unit, UnitStance.Hold);
             return true;
         }
         catch { HostFaults++; return false; }
     }
 
     private static double HullRadius(UnitDefinition def) =>
-        def.IsAir == true ? 5 : def.ArmorType == ArmorType.Heavy || def.ArmorType == ArmorType.Light || def.IsHarvester ? 4 : 2;
+        def.IsAir == true ? 5 : def.ArmorType == ArmorType.HeavyVehicle || def.ArmorType == ArmorType.LightVehicle || def.IsHarvester ? 4 : 2;
 
     private bool SandboxFree(WorldPosition pos, UnitDefinition def)
     {
@@ -1875,10 +1876,10 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
             return new SandboxSpawnResult(0, "unavailable");
         // Only counts of 1 or 5 are accepted.
         if (unitType is null || !UnitDefinitions.TryGet(unitType, out var definition) || (count != 1 && count != 5) ||
-            (side != SandboxSpawnSide.Player && side != SandboxSpawnSide.Target) ||
+            (side != SandboxSpawnSide.Own && side != SandboxSpawnSide.Target) ||
             !position.IsFinite || position.X < 0 || position.X > blueprint.MapWidth || position.Z < 0 || position.Z > blueprint.MapHeight)
             return new SandboxSpawnResult(0, "unavailable");
-        long owner = side == SandboxSpawnSide.Player ? humanOwner : FirstOpponentAi();
+        long owner = side == SandboxSpawnSide.Own ? humanOwner : FirstOpponentAi();
         if (owner == 0) return new SandboxSpawnResult(0, "unavailable");
         int spawned = 0;
         string? reason = null;
@@ -1894,7 +1895,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
                 if (side == SandboxSpawnSide.Target)
                 {
                     SandboxMode.TryMarkPassive(InitialStamp, key);
-                    Orders.SetHostStance(key, UnitStance.HoldFire);
+                    Orders.SetHostStance(key, UnitStance.Hold);
                 }
                 spawned++;
             }
@@ -1957,13 +1958,13 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
         {
             // Supply unloads go to the supply rules; every other transport command goes to the
             // transport rules.
-            if (execution.Request.Kind != CommandKind.TransportUnload || !session.Supply.HandlesUnload(execution))
+            if (execution.Request.Kind != CommandKind.UnloadTransport || !session.Supply.HandlesUnload(execution))
                 return session.Transport.Validate(execution);
             return session.Supply.ValidateUnload(execution, session.DecoySpawnLegal);
         }
         public void Commit(CommandExecution execution)
         {
-            if (execution.Request.Kind == CommandKind.TransportUnload && session.Supply.HandlesUnload(execution))
+            if (execution.Request.Kind == CommandKind.UnloadTransport && session.Supply.HandlesUnload(execution))
             {
                 session.CommitSupplyUnload(execution);
                 return;
@@ -1988,7 +1989,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
             var supplyRefusal = session.Supply.ValidateAbility(execution);
             // A supply refusal wins only when the ability rules called the ability unsupported;
             // otherwise the ability refusal is reported.
-            if (supplyRefusal != SafeRefusal.None && abilityRefusal != SafeRefusal.UnsupportedAbility) return abilityRefusal;
+            if (supplyRefusal != SafeRefusal.None && abilityRefusal != SafeRefusal.MissingPrerequisites) return abilityRefusal;
             return supplyRefusal;
         }
         public void Commit(CommandExecution execution)

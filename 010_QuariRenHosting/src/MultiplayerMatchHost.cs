@@ -51,7 +51,7 @@ namespace QuariRen.Hosting
           // The first human owner in roster order is passed to the session; it stays 0 only if no
           // human is present, which Create never allows.
           foreach (RosterEntry entry in entries) if (entry.Namespace == ActorNamespace.Human) { humans.Add(entry.Owner, entry); generations.Add(entry.Owner, 0); if (first == 0) first = entry.Owner; }
-          session = new MatchSession(blueprint, entries, MatchKind.Multiplayer, options, first); session.CommandDrained = ObserveDrained; }
+          session = new MatchSession(blueprint, entries, MatchKind.Normal, options, first); session.CommandDrained = ObserveDrained; }
         public static MultiplayerMatchHost Create(MapBlueprint blueprint, IEnumerable<RosterEntry> admittedRoster, LocalMatchOptions options = null)
         { if (blueprint == null || admittedRoster == null) throw new ArgumentNullException();
           // Grid area is checked in long so width times height cannot overflow int; for example
@@ -78,7 +78,7 @@ namespace QuariRen.Hosting
         public long FailedJobs { get { return session.FailedJobs; } }
         public int PendingCommands { get { return session.Router.PendingCount; } }
         public MultiplayerRecipient ConnectHuman(long authenticatedOwner)
-        { if(Retired || Phase==MatchPhase.Completed || !humans.ContainsKey(authenticatedOwner) || forfeited.Contains(authenticatedOwner)) return null;
+        { if(Retired || Phase==MatchPhase.Ended || !humans.ContainsKey(authenticatedOwner) || forfeited.Contains(authenticatedOwner)) return null;
           // Refuses once the generation reaches 2^53 - 1, the largest integer a double holds
           // exactly, so the next generation stays exact for clients that read it as a double.
           long generation=generations[authenticatedOwner]; if(generation>=9007199254740991L) return null;
@@ -94,13 +94,13 @@ namespace QuariRen.Hosting
         private bool Current(MultiplayerRecipient recipient)
         { MultiplayerRecipient current; return recipient!=null && !Retired && recipient.Stamp.Equals(Stamp) && !forfeited.Contains(recipient.Owner) && recipients.TryGetValue(recipient.Owner,out current) && ReferenceEquals(current,recipient); }
         public bool SetReady(MultiplayerRecipient recipient,bool ready)
-        { if(!Current(recipient) || Phase!=MatchPhase.Pregame || advancing) return false; recipient.Ready=ready; return true; }
+        { if(!Current(recipient) || Phase!=MatchPhase.Lobby || advancing) return false; recipient.Ready=ready; return true; }
         /// <summary>
         /// Every admitted human must be connected with a current recipient and marked ready; any
         /// one missing blocks the start.
         /// </summary>
         public bool Start()
-        { if(Retired || advancing || Phase!=MatchPhase.Pregame) return false; foreach(long owner in humans.Keys){ MultiplayerRecipient recipient; if(!recipients.TryGetValue(owner,out recipient) || !Current(recipient) || !recipient.Ready) return false; } return session.Start(); }
+        { if(Retired || advancing || Phase!=MatchPhase.Lobby) return false; foreach(long owner in humans.Keys){ MultiplayerRecipient recipient; if(!recipients.TryGetValue(owner,out recipient) || !Current(recipient) || !recipient.Ready) return false; } return session.Start(); }
         /// <summary>
         /// A stale or null recipient is still passed to the router with no actor, so the caller
         /// gets the router's own refusal result rather than a host-made one.
@@ -113,13 +113,13 @@ namespace QuariRen.Hosting
         /// refusals are queued only when they carry a reason.
         /// </summary>
         private void ObserveDrained(CommandResult result)
-        { PendingHumanCommand pendingCommand; if(result.ReceiveOrdinal==0 || !pending.TryGetValue(result.ReceiveOrdinal,out pendingCommand)) return; pending.Remove(result.ReceiveOrdinal); MultiplayerRecipient recipient=pendingCommand.Recipient; if(!Current(recipient)) return; if(recipient.Results.Count>=64) recipient.Results.Dequeue(); recipient.Results.Enqueue(result); if(result.Status==CommandStatus.Accepted){ if(recipient.Accepted.Count>=64) recipient.Accepted.Dequeue(); recipient.Accepted.Enqueue(new HostAcceptedCommand(Stamp,pendingCommand.Request,result.ReceiveOrdinal)); } else if(result.Status==CommandStatus.Rejected && result.Reason!=SafeRefusal.None){ if(recipient.Refusals.Count>=MaxRefusalsPerRecipient) recipient.Refusals.Dequeue(); recipient.Refusals.Enqueue(new HostRefusal(result.Reason,pendingCommand.Request.Kind)); } }
+        { PendingHumanCommand pendingCommand; if(result.ReceiveOrdinal==0 || !pending.TryGetValue(result.ReceiveOrdinal,out pendingCommand)) return; pending.Remove(result.ReceiveOrdinal); MultiplayerRecipient recipient=pendingCommand.Recipient; if(!Current(recipient)) return; if(recipient.Results.Count>=64) recipient.Results.Dequeue(); recipient.Results.Enqueue(result); if(result.Status==CommandStatus.Accepted){ if(recipient.Accepted.Count>=64) recipient.Accepted.Dequeue(); recipient.Accepted.Enqueue(new HostAcceptedCommand(Stamp,pendingCommand.Request,result.ReceiveOrdinal)); } else if(result.Status==CommandStatus.Refused && result.Reason!=SafeRefusal.None){ if(recipient.Refusals.Count>=MaxRefusalsPerRecipient) recipient.Refusals.Dequeue(); recipient.Refusals.Enqueue(new HostRefusal(result.Reason,pendingCommand.Request.Kind)); } }
         public bool TryPollCommandResult(MultiplayerRecipient recipient,out CommandResult result)
         { result=new CommandResult(); if(!Current(recipient) || recipient.Results.Count==0) return false; result=recipient.Results.Dequeue(); return true; }
         public bool TryPollAcceptedCommand(MultiplayerRecipient recipient,out HostAcceptedCommand command)
         { command=new HostAcceptedCommand(); if(!Current(recipient) || recipient.Accepted.Count==0) return false; command=recipient.Accepted.Dequeue(); return true; }
         public bool TryPollRefusal(MultiplayerRecipient recipient,out SafeRefusal refusal,out CommandKind kind)
-        { refusal=SafeRefusal.None; kind=CommandKind.Invalid; if(!Current(recipient) || recipient.Refusals.Count==0) return false; HostRefusal value=recipient.Refusals.Dequeue(); refusal=value.Reason; kind=value.Kind; return true; }
+        { refusal=SafeRefusal.None; kind=CommandKind.Move; if(!Current(recipient) || recipient.Refusals.Count==0) return false; HostRefusal value=recipient.Refusals.Dequeue(); refusal=value.Reason; kind=value.Kind; return true; }
         /// <summary>
         /// Order matters: the actor is revoked and the recipient removed before the possession end,
         /// so a failure ending possession cannot leave the recipient current; exceptions from that
@@ -140,14 +140,14 @@ namespace QuariRen.Hosting
         /// the session throws.
         /// </summary>
         public AdvanceReport Advance(double elapsed)
-        { if(advancing) return new AdvanceReport(FrameStatus.Reentrant,elapsed,0,0,0); if(!CoreLimits.Finite(elapsed) || elapsed<0) return new AdvanceReport(FrameStatus.Invalid,elapsed,0,0,0); advancing=true; ReleaseStalePossessionInput(); try{ return session.Advance(elapsed,Math.Min(elapsed,options.MaxFrameSeconds),true); }finally{ advancing=false; } }
+        { if(advancing) return new AdvanceReport(FrameStatus.Reentrant,elapsed,0,0,0); if(!CoreLimits.Finite(elapsed) || elapsed<0) return new AdvanceReport(FrameStatus.InvalidElapsedTime,elapsed,0,0,0); advancing=true; ReleaseStalePossessionInput(); try{ return session.Advance(elapsed,Math.Min(elapsed,options.MaxFrameSeconds),true); }finally{ advancing=false; } }
         public bool HasTransientReadouts { get { return session.HasTransientReadouts; } }
         /// <summary>
         /// Every failure, including a stale recipient or bad unit id, records a refusal and bumps
         /// the serial so a client can tell a repeated refusal from an old one.
         /// </summary>
         public bool TryBeginPossession(MultiplayerRecipient recipient, long unitId, out PossessionRefusal refusal)
-        { refusal=PossessionRefusal.Failed; if(!Current(recipient) || advancing || Phase!=MatchPhase.Running || !CoreLimits.PositiveId(unitId)) { NoteRefusal(recipient,refusal); return false; } EntityKey key=new EntityKey(Stamp.MatchUid,EntityKind.Unit,unitId); bool began=session.BeginPossession(recipient.Owner,key,out refusal); if(began) lastPossessionInput[recipient.Owner]=ServerTime; else NoteRefusal(recipient,refusal); return began; }
+        { refusal=PossessionRefusal.InactiveMatch; if(!Current(recipient) || advancing || Phase!=MatchPhase.Running || !CoreLimits.PositiveId(unitId)) { NoteRefusal(recipient,refusal); return false; } EntityKey key=new EntityKey(Stamp.MatchUid,EntityKind.Unit,unitId); bool began=session.BeginPossession(recipient.Owner,key,out refusal); if(began) lastPossessionInput[recipient.Owner]=ServerTime; else NoteRefusal(recipient,refusal); return began; }
         public bool TryEndPossession(MultiplayerRecipient recipient)
         { if(!Current(recipient) || advancing) return false; lastPossessionInput.Remove(recipient.Owner); EntityKey key; return session.EndPossession(recipient.Owner,out key); }
         public bool SubmitPossessionInput(MultiplayerRecipient recipient,long seq,double moveX,double moveZ,double yawRadians,double pitchRadians,bool fire,bool semiAuto)
@@ -179,11 +179,11 @@ namespace QuariRen.Hosting
         public bool TryGetOwnHarvester(MultiplayerRecipient recipient,EntityKey key,out HarvesterSnapshot snapshot)
         { snapshot=null; HarvesterSnapshot h; if(!Current(recipient) || !session.Harvesters.TryGetSnapshot(key,out h) || h.Owner!=recipient.Owner) return false; snapshot=h; return true; }
         /// <summary>
-        /// The refusal starts as UnknownDefinition so a stale recipient, wrong phase or unknown
+        /// The refusal starts as InvalidPlacement so a stale recipient, wrong phase or unknown
         /// name all report that; only the placement check overwrites it.
         /// </summary>
         public bool CanPlaceBuilding(MultiplayerRecipient recipient,string definition,int x,int z,out SafeRefusal refusal)
-        { refusal=SafeRefusal.UnknownDefinition; BuildingDefinition d; return Current(recipient) && Phase==MatchPhase.Running && definition!=null && BuildingDefinitions.TryGet(definition,out d) && session.Buildings.CanPlaceAt(recipient.Owner,definition,x,z,out refusal); }
+        { refusal=SafeRefusal.InvalidPlacement; BuildingDefinition d; return Current(recipient) && Phase==MatchPhase.Running && definition!=null && BuildingDefinitions.TryGet(definition,out d) && session.Buildings.CanPlaceAt(recipient.Owner,definition,x,z,out refusal); }
         public ReadOnlyCollection<ResourceCellSnapshot> GetResourceCells(MultiplayerRecipient recipient)
         { return Current(recipient)? session.Economy.SnapshotResources() : new List<ResourceCellSnapshot>().AsReadOnly(); }
         public LocalMatchOutcome OutcomeFor(long admittedOwner) { RosterEntry entry; return humans.TryGetValue(admittedOwner,out entry)? session.OutcomeFor(entry.Team) : LocalMatchOutcome.None; }

@@ -1,5 +1,7 @@
 namespace QuariRen.Hosting;
 
+using System;
+using System.Collections.Generic;
 using QuariRen.Core;
 using QuariRen.Definitions;
 
@@ -39,13 +41,6 @@ internal sealed class PossessionCollision
 
         foreach (var o in grid.Blueprint.Obstacles)
         {
-            if (o.Kind is ObstacleKind.Building or ObstacleKind.ResourceNode)
-            {
-                // Buildings and resource nodes are found through grid occupants instead, so they
-                // stay current as they change.
-                continue; // dynamic — query live
-            }
-
             if (!o.BlocksNavigation)
             {
                 continue;

@@ -19,7 +19,7 @@ namespace QuariRen.Hosting
             {
                 return DogEyeHeight;
             }
-            return def.Category == UnitCategory.Military
+            return def.Category == UnitCategory.Vehicle
                 ? VehicleEyeHeight : InfantryEyeHeight;
         }
 
@@ -776,7 +776,7 @@ namespace QuariRen.Hosting
             // Advances the possessed unit by dt: move, then fire or act.
             EntityKey key; UnitDefinition def;
             if (!CoreLimits.Finite(dt) || dt <= 0.0) return;
-            if (authority.State.Phase != MatchPhase.InProgress) return;
+            if (authority.State.Phase != MatchPhase.Running) return;
             // Losing possession wipes all state, including the sequence floor and turret.
             if (!possession.TryGetPossessed(owner, out key)) { Clear(); return; }
             // No input for the possessed unit yet: stop firing.
@@ -826,10 +826,10 @@ namespace QuariRen.Hosting
             if (!authority.State.TryGetEntity(key, out entity)) return;
 
             // 2. Healers and engineers act instead of firing.
-            if (def.WeaponType == WeaponType.Repair || def.Heals == true || def.Repairs == true)
+            if (def.WeaponType == WeaponType.None || def.Heals == true || def.Repairs == true)
                 SupportAction(key, entity, def);
             // Dog: lunge and bite.
-            else if (def.WeaponType == WeaponType.Attack) DogAttack(key, entity, def);
+            else if (def.WeaponType == WeaponType.Claws) DogAttack(key, entity, def);
             else
             {
                 // 3. Fire along the aim ray.

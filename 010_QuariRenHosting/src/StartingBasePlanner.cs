@@ -107,7 +107,7 @@ namespace QuariRen.Hosting
                 {
                     if (!Clear(x, z, grid, reserved, resources, width)) continue;
                     WorldPosition exit = default;
-                    if (!grid.CellToWorld(x, z, ref exit)) continue;
+                    if (!grid.CellToWorld(x, z, out exit)) continue;
                     plan.Exit = exit;
                     found = true;
                 }

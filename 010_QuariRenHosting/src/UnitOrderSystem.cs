@@ -180,7 +180,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
         foreach (EntityKey key in selection)
         {
             if (State.TryGetEntity(key, out EntityState? candidate) &&
-                garrison.CanUse(candidate, structure) == GarrisonResult.Repairable)
+                garrison.CanUse(candidate, structure) == GarrisonResult.Repaired)
             {
                 wantsRepair = true;
                 break;
@@ -197,9 +197,9 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
 
             GarrisonResult decision = garrison.CanUse(entity, structure);
             UnitOrderKind? order =
-                decision == GarrisonResult.Repairable ? UnitOrderKind.RepairStructure :
-                decision == GarrisonResult.AlreadyPresent ||
-                (decision == GarrisonResult.Damaged && !wantsRepair) ? UnitOrderKind.Garrison : null;
+                decision == GarrisonResult.Repaired ? UnitOrderKind.RepairStructure :
+                decision == GarrisonResult.Entered ||
+                (decision == GarrisonResult.Ruined && !wantsRepair) ? UnitOrderKind.Garrison : null;
             if (order is null)
             {
                 others.Add(key);
@@ -253,7 +253,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
             order.Kind == UnitOrderKind.RepairStructure
                 ? garrison.TryRepair(rec.Key, order.Structure)
                 : garrison.TryEnter(rec.Key, order.Structure);
-        if (order.Kind == UnitOrderKind.Garrison && decision == GarrisonResult.Damaged)
+        if (order.Kind == UnitOrderKind.Garrison && decision == GarrisonResult.Ruined)
         {
             // Wait a bounded time at the door before giving up the garrison order.
             double now = this.now();
@@ -302,7 +302,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
 
             // Units that cannot repair, or that have no anchor to walk to, get a plain move to the
             // point.
-            if (bridges.CanRepair(entity, bridge) != BridgeResult.Success ||
+            if (bridges.CanRepair(entity, bridge) != BridgeResult.Repaired ||
                 !bridges.TryGetNearestAnchor(bridge, entity.Position, out WorldPosition anchor))
             {
                 others.Add(key);
@@ -687,7 +687,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
                     target = order.Target;
                     break;
                 case UnitOrderKind.Garrison:
-                    kind = OrderMarkerKind.Garrison;
+                    kind = OrderMarkerKind.Structure;
                     if (garrison is not null && garrison.TryGetCenter(order.Structure, out WorldPosition garrisonAim))
                     {
                         resolvedAim = garrisonAim;
@@ -830,7 +830,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
     {
         if (execution is null || execution.Request is null || execution.Actor is null)
         {
-            return SafeRefusal.EngineFailure;
+            return SafeRefusal.MissingPrerequisites;
         }
 
         // The execution must carry this system's live state object, and the match must be running
@@ -839,23 +839,23 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
             State.Phase != MatchPhase.Running ||
             combat is null)
         {
-            return SafeRefusal.EngineFailure;
+            return SafeRefusal.MissingPrerequisites;
         }
 
         return execution.Request.Kind switch
         {
             CommandKind.Move
                 or CommandKind.AttackMove
-                or CommandKind.Attack
+                or CommandKind.AttackTarget
                 or CommandKind.Stop
                 or CommandKind.Scatter
                 or CommandKind.QueueMove
                 or CommandKind.SetStance => SafeRefusal.None,
-            CommandKind.MoveTransport
-                or CommandKind.RepairBridge
-                or CommandKind.Detach
+            CommandKind.ReverseMove
+                or CommandKind.EnterStructure
+                or CommandKind.ExitStructure
                 or CommandKind.AttackStructure => SafeRefusal.None,
-            _ => SafeRefusal.EngineFailure
+            _ => SafeRefusal.MissingPrerequisites
         };
     }
 
@@ -864,10 +864,10 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
         CommandRequest request = execution.Request;
         CommandPayload payload = request.Payload;
 
-        // Detach is handled before passive and garrisoned units are filtered out, because
+        // ExitStructure is handled before passive and garrisoned units are filtered out, because
         // garrisoned units are exactly the ones that exit. A passive unit anywhere in the
         // selection blocks the whole exit.
-        if (request.Kind == CommandKind.Detach)
+        if (request.Kind == CommandKind.ExitStructure)
         {
             if (garrison is not null && !IsPassiveSelection(execution.OwnedSelection))
             {
@@ -880,10 +880,10 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
         IReadOnlyList<EntityKey> selection = ActiveSelection(execution.OwnedSelection);
         switch (request.Kind)
         {
-            case CommandKind.MoveTransport:
+            case CommandKind.ReverseMove:
                 IssueFormation(selection, payload.Position, attackMove: false, forceReverse: true);
                 break;
-            case CommandKind.RepairBridge:
+            case CommandKind.EnterStructure:
                 if (!IssueBridgeRepair(selection, payload.Position))
                 {
                     IssueStructureOrders(execution.Actor, selection, payload.Position);
@@ -982,7 +982,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
                 }
 
                 break;
-            case CommandKind.Attack:
+            case CommandKind.AttackTarget:
                 foreach (EntityKey key in selection)
                 {
                     // Engineers capture neutral buildings instead of attacking them.
@@ -1625,8 +1625,8 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
             if (rec.Order is null)
             {
                 // An idle record with the default stance carries nothing. Combat treats a missing
-                // record as Defensive, so dropping it changes no behaviour.
-                if (rec.Stance == UnitStance.Defensive)
+                // record as Aggressive, so dropping it changes no behaviour.
+                if (rec.Stance == UnitStance.Aggressive)
                 {
                     Drop(rec);
                 }
@@ -1732,7 +1732,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
                 // separation never moves a unit into a wall.
                 if (Navigation.CanTraverse(grid, Stamp, unit.Position, offsetGoal,
                         offsetAir ? 0.0 : GroundHullRadius, offsetAir, out _,
-                        surfaceTransport: IsGroundVehicle(unitDefinition)))
+                        isVehicle: IsGroundVehicle(unitDefinition)))
                 {
                     if (authority.TryUpdateEntity(
                             unit.Key,
@@ -2060,7 +2060,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
         double radius = air ? 0.0 : GroundHullRadius;
         if (Navigation.TryAdvance(
                 grid, stamp, pos, new WorldPosition(steer.X, pos.Y, steer.Z), step, radius, air, out WorldPosition advanced,
-                surfaceTransport: surfaceTransport))
+                isVehicle: surfaceTransport))
         {
             return advanced;
         }
@@ -2079,12 +2079,12 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
             second = alongX;
         }
 
-        if (Navigation.CanTraverse(grid, stamp, pos, first, radius, air, out _, surfaceTransport: surfaceTransport))
+        if (Navigation.CanTraverse(grid, stamp, pos, first, radius, air, out _, isVehicle: surfaceTransport))
         {
             return first;
         }
 
-        if (Navigation.CanTraverse(grid, stamp, pos, second, radius, air, out _, surfaceTransport: surfaceTransport))
+        if (Navigation.CanTraverse(grid, stamp, pos, second, radius, air, out _, isVehicle: surfaceTransport))
         {
             return second;
         }
@@ -2432,7 +2432,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
         // If the straight segment is clear for the hull, a single-waypoint path is used and no
         // navigator request is spent.
         if (Navigation.CanTraverse(grid, Stamp, current, target, GroundHullRadius, false, out _,
-                surfaceTransport: surfaceTransport))
+                isVehicle: surfaceTransport))
         {
             rec.Path = new[] { target };
             rec.PathIndex = 0;
@@ -2490,7 +2490,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
             return;
         }
 
-        if (result.Status == NavigationStatus.Found)
+        if (result.Status == NavigationStatus.Complete)
         {
             // A found path is dropped if the match or the occupancy grid changed while it was
             // being computed. The request is then retried on the next tick.
@@ -2512,7 +2512,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
             rec.PathRevision = result.OccupancyRevision;
             rec.NoPathCount = 0;
         }
-        else if (result.Status == NavigationStatus.NotFound || result.Status == NavigationStatus.InvalidRequest)
+        else if (result.Status == NavigationStatus.NoPath || result.Status == NavigationStatus.PathLimit)
         {
             // Not-found and invalid answers back off for 1 s. The fourth consecutive failure
             // (count above MaxNoPath = 3) gives up the order's destination.
@@ -2538,7 +2538,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
         if (!pos.Equals(target))
         {
             if (Navigation.CanTraverse(grid, Stamp, pos, new WorldPosition(target.X, pos.Y, target.Z),
-                    air ? 0.0 : GroundHullRadius, air, out _, surfaceTransport: !air && IsGroundVehicle(entity)))
+                    air ? 0.0 : GroundHullRadius, air, out _, isVehicle: !air && IsGroundVehicle(entity)))
             {
                 authority.TryUpdateEntity(
                     entity.Key,
@@ -2629,7 +2629,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
         spatial.Clear();
         foreach (EntityState entity in State.SnapshotEntities())
         {
-            if (entity.Key.Kind == EntityKind.Player || entity.HitPoints <= 0)
+            if (entity.Key.Kind == EntityKind.Resource || entity.HitPoints <= 0)
             {
                 continue;
             }
@@ -2849,8 +2849,8 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
         }
 
         UnitOrder? order = rec?.Order;
-        // A unit without a record fights with the Defensive stance.
-        UnitStance stance = rec?.Stance ?? UnitStance.Defensive;
+        // A unit without a record fights with the Aggressive stance.
+        UnitStance stance = rec?.Stance ?? UnitStance.Aggressive;
 
         // Firing at a structure targets the deck aim point. Damage is forwarded to the bridge
         // rules.
@@ -2927,7 +2927,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
 
             // A unit on hold never chases. An automatic attack from an attack-move resumes it, and
             // anything else is cleared.
-            if (stance == UnitStance.HoldPosition)
+            if (stance == UnitStance.Hold)
             {
                 if (order.ResumePos.HasValue)
                 {
@@ -2967,11 +2967,11 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
             return false;
         }
 
-        if (order is null && stance != UnitStance.HoldPosition)
+        if (order is null && stance != UnitStance.Hold)
         {
-            // Idle units scan their weapon range when Neutral and 1.5 × range otherwise. Distance
+            // Idle units scan their weapon range when Standground and 1.5 × range otherwise. Distance
             // is measured to the target's edge, so buildings are judged by their footprint.
-            double scan = stance == UnitStance.Neutral ? def.Range : def.Range * 1.5;
+            double scan = stance == UnitStance.Standground ? def.Range : def.Range * 1.5;
             List<EntityKey> candidates = Candidates(self, scan + MaxBuildingReach + 1.0);
             EntityKey? best = null;
             double bestDistance = double.MaxValue;
@@ -3150,14 +3150,14 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
             return false;
         }
 
-        UnitStance stance = rec?.Stance ?? UnitStance.Defensive;
-        if (stance == UnitStance.HoldPosition)
+        UnitStance stance = rec?.Stance ?? UnitStance.Aggressive;
+        if (stance == UnitStance.Hold)
         {
             return false;
         }
 
-        // Neutral units answer only attackers already within weapon range.
-        if (stance == UnitStance.Neutral && Flat(victim.Position, attacker.Position) > def.Range)
+        // Standground units answer only attackers already within weapon range.
+        if (stance == UnitStance.Standground && Flat(victim.Position, attacker.Position) > def.Range)
         {
             return false;
         }

@@ -3,12 +3,6 @@ using QuariRen.Core;
 
 namespace QuariRen.Hosting
 {
-    internal enum UnitOrderKind
-    {
-        None, Move, Attack, Harvest, Dock, MovingAttack,
-        Reverse, BuildApproach, RepairApproach, Deploy, Sabotage, WaitHold, Leave,
-    }
-
     /// <summary>A unit's current order.</summary>
     internal sealed class UnitOrder
     {
