@@ -1,0 +1,66 @@
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace QuariRen.UI
+{
+    /// <summary>
+    /// The blitz timer with its final-minute warning; once the match has a result code
+    /// ("victory:timeout"...) it shows the result with Play again and Return to lobby.
+    /// </summary>
+    public sealed class BlitzPanel : MonoBehaviour
+    {
+        private Func<double> remaining;
+        private Func<string> resultCode;
+        private Action replay, leave;
+        private MenuWindow window;
+        private Text timer, result;
+        private Button[] buttons;
+
+        private void Awake()
+        {
+            window = new MenuWindow(gameObject, 15, new Vector2(0.5f, 1f), 460f);
+            window.Window.anchoredPosition = new Vector2(0f, -56f);
+            timer = window.Line(22f, 15);
+            result = window.Line(40f, 15);
+            buttons = window.Buttons((LocaleAdapter.Get("blitz_replay"), () => replay?.Invoke()),
+                (LocaleAdapter.Get("blitz_lobby"), () => leave?.Invoke()));
+            window.Show(false);
+        }
+
+        private void Update()
+        {
+            window.Tick();
+            if (!window.Visible) return;
+            double seconds = Math.Max(0d, remaining != null ? remaining() : 0d);
+            string clock = ((int)seconds / 60) + ":" + ((int)seconds % 60).ToString("00");
+            MenuKit.SetText(timer, seconds <= 60d ? LocaleAdapter.Format("blitz_warning", clock) : LocaleAdapter.Format("blitz_timer", clock));
+            string code = resultCode?.Invoke();
+            string text = string.Empty;
+            if (code != null)
+            {
+                int colon = code.IndexOf(':');
+                text = colon < 0 ? LocaleAdapter.Get(code)
+                    : LocaleAdapter.Get(code.Substring(0, colon)) + "\n" + LocaleAdapter.Get("blitz_reason_" + code.Substring(colon + 1));
+            }
+            MenuKit.SetText(result, text);
+            foreach (Button b in buttons) MenuKit.SetActive(b, code != null);
+        }
+
+        public void Bind(Func<double> remainingSeconds, Func<string> resultCode, Action replay, Action leave)
+        {
+            remaining = remainingSeconds;
+            this.resultCode = resultCode;
+            this.replay = replay;
+            this.leave = leave;
+        }
+
+        public void SetVisible(bool visible) { window.Show(visible); }
+
+        public void ResetMatchLifecycle() { MenuKit.SetText(result, string.Empty); }
+
+        public void SetFonts(Font label, Font body) { window.SetFonts(label, body); }
+
+        public void SetTouchLayout(bool touch) { window.SetTouchLayout(touch); }
+    }
+}
