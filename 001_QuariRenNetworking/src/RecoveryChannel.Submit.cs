@@ -1,4 +1,3 @@
-using System;
 using Crystal = QuariRen.Core;
 
 namespace QuariRen.Networking
