@@ -9,4 +9,5 @@ public enum FrameStatus
     InvalidElapsedTime = 1,
     ClockFailure = 2,
     Reentrant = 3,
+    Disposed = 4,
 }

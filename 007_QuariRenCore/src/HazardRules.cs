@@ -367,24 +367,31 @@ namespace QuariRen.Core
         }
 
         // An idle AI ground unit under the storm is sent just past its edge, straight away from
-        // the centre.
+        // the centre, or towards the middle of the map where that way runs off the map.
         private void Evacuate()
         {
             Func<long, bool> isAi = IsAiOwner; Func<EntityKey, bool> isIdle = IsIdle;
             Action<EntityKey, WorldPosition> move = RequestMove;
             if (isAi == null || isIdle == null || move == null) return;
+            double width = authority.State.MapWidth, height = authority.State.MapHeight;
+            double reach = HazardConfig.StormRadius + 16.0;
             foreach (var unit in Units())
             {
                 EntityState entity = unit.Key;
                 double distance = Flat(entity.Position, StormCenter);
                 if (unit.Value.IsAir == true || distance > HazardConfig.StormRadius || !isAi(entity.Owner)
                     || !isIdle(entity.Key)) continue;
-                double dx = distance > 1e-6 ? (entity.Position.X - StormCenter.X) / distance : -headingX;
-                double dz = distance > 1e-6 ? (entity.Position.Z - StormCenter.Z) / distance : -headingZ;
-                double reach = HazardConfig.StormRadius + 16.0;
-                move(entity.Key, new WorldPosition(
-                    Math.Max(0.0, Math.Min(authority.State.MapWidth, StormCenter.X + dx * reach)), entity.Position.Y,
-                    Math.Max(0.0, Math.Min(authority.State.MapHeight, StormCenter.Z + dz * reach))));
+                double x = StormCenter.X + (distance > 1e-6 ? (entity.Position.X - StormCenter.X) / distance : -headingX) * reach;
+                double z = StormCenter.Z + (distance > 1e-6 ? (entity.Position.Z - StormCenter.Z) / distance : -headingZ) * reach;
+                if (x < 0 || z < 0 || x > width || z > height)
+                {
+                    var middle = new WorldPosition(width / 2, 0.0, height / 2);
+                    double toMiddle = Math.Max(1e-6, Flat(middle, StormCenter));
+                    x = StormCenter.X + (middle.X - StormCenter.X) / toMiddle * reach;
+                    z = StormCenter.Z + (middle.Z - StormCenter.Z) / toMiddle * reach;
+                }
+                move(entity.Key, new WorldPosition(Math.Max(0.0, Math.Min(width, x)), entity.Position.Y,
+                    Math.Max(0.0, Math.Min(height, z))));
             }
         }
 

@@ -64,9 +64,9 @@ namespace QuariRen.Definitions
             EntityValidationHelper.ValidateDoubleOpt(nameof(defenseRange), defenseRange, 0.0, 1e9);
             EntityValidationHelper.ValidateDoubleOpt(nameof(defenseDamage), defenseDamage, 0.0, 1e9);
             EntityValidationHelper.ValidateDoubleOpt(nameof(defenseRate), defenseRate, 0.0, 1e9);
-            // A null weapon passes this check. Any weapon value other than None, Cannon or
+            // A null weapon passes this check. Any weapon value other than Bullets, Cannon or
             // AARockets is rejected.
-            if (defenseWeapon.HasValue && defenseWeapon.Value != WeaponType.None
+            if (defenseWeapon.HasValue && defenseWeapon.Value != WeaponType.Bullets
                 && defenseWeapon.Value != WeaponType.Cannon
                 && defenseWeapon.Value != WeaponType.AARockets)
                 throw new ArgumentException(

@@ -130,7 +130,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
         Buildings = new BuildingRules(Authority, Grid, budgetBridge, budgets, IsLiveResourceCell);
         Economy = new EconomyRules(Authority, Grid, Buildings, EconomyRulesOptions.FromMode(kind, options.AiDifficulty, options.Seed, playerOwner));
         budgetBridge.Target = Economy;
-        Visibility = new TeamVisibility(blueprint.MapWidth, blueprint.MapHeight, blueprint.GridSize);
+        Visibility = new TeamVisibility(blueprint.MapWidth, blueprint.MapHeight, blueprint.GridSize); Visibility.Reset(Authority.State.Stamp);
         Navigation = new Navigation(Grid);
         Orders = new UnitOrderSystem(Authority, Grid, Navigation, () => Clock.NowSeconds);
         var ordersForMcv = Orders;
