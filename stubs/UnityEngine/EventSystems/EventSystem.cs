@@ -16,11 +16,7 @@ namespace UnityEngine.EventSystems
         private static readonly List<EventSystem> systems = new List<EventSystem>();
 
         /// <summary>The first enabled event system.</summary>
-        public static EventSystem current
-        {
-            get => systems.Count > 0 ? systems[0] : null;
-            set { systems.Remove(value); systems.Insert(0, value); }
-        }
+        public static EventSystem current => systems.Count > 0 ? systems[0] : null;
 
         public GameObject currentSelectedGameObject { get; private set; }
 

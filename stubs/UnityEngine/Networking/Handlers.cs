@@ -34,7 +34,7 @@ namespace UnityEngine.Networking
         internal bool Receive(byte[] data, int dataLength) => ReceiveData(data, dataLength);
         internal void Complete() => CompleteContent();
 
-        public virtual void Dispose() { }
+        public void Dispose() { }
     }
 
     public class DownloadHandlerScript : DownloadHandler

@@ -25,6 +25,8 @@ namespace UnityEngine.Networking
         private UnityWebRequestAsyncOperation operation;
         private SynchronizationContext frameContext;
 
+        private readonly string url, method;
+
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
 
         public UnityWebRequest(Uri uri, string method) : this(uri.AbsoluteUri, method) { }
@@ -36,8 +38,6 @@ namespace UnityEngine.Networking
             this.uploadHandler = uploadHandler;
         }
 
-        public string url { get; set; }
-        public string method { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public int redirectLimit { get; set; } = 32;
@@ -55,7 +55,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (operation != null) throw new InvalidOperationException("The request has already been sent.");
-            operation = new UnityWebRequestAsyncOperation(this);
+            operation = new UnityWebRequestAsyncOperation();
             frameContext = SynchronizationContext.Current;
             // The body is copied now, as Unity copies it into native memory, so the caller may clear its array.
             byte[] body = uploadHandler?.data?.ToArray();
@@ -122,7 +122,9 @@ namespace UnityEngine.Networking
                         .ToDictionary(h => h.Key, h => string.Join(", ", h.Value), StringComparer.OrdinalIgnoreCase);
                     long code = (long)response.StatusCode;
                     Post(() => { responseCode = code; responseHeaders = headers; });
-                    if (code >= 400) { outcome = Result.ProtocolError; failure = "HTTP/1.1 " + code + " " + response.ReasonPhrase; }
+                    // A redirect left over once redirectLimit is used up is refused, not followed.
+                    if (code >= 300 && code < 400 && response.Headers.Location != null) { outcome = Result.ConnectionError; failure = "Redirect limit exceeded"; }
+                    else if (code >= 400) { outcome = Result.ProtocolError; failure = "HTTP/1.1 " + code + " " + response.ReasonPhrase; }
                     stream = await response.Content.ReadAsStreamAsync(cancel.Token);
                 }
                 using (stream)
@@ -175,17 +177,13 @@ namespace UnityEngine.Networking
             result = outcome;
             error = failure;
             isDone = true;
-            operation.Complete();
+            operation.MarkDone();
         }
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        internal UnityWebRequestAsyncOperation(UnityWebRequest request) { webRequest = request; }
-
-        public UnityWebRequest webRequest { get; }
-
-        internal void Complete() => MarkDone();
+        internal UnityWebRequestAsyncOperation() { }
     }
 
     public static class UnityWebRequestMultimedia
