@@ -11,7 +11,11 @@ namespace UnityEngine
 
     public sealed class AudioClip : Object
     {
-        public AudioDataLoadState loadState { get; internal set; }
+        public AudioDataLoadState loadState { get; private set; }
+
+        // A blank clip of that name, as the web request's audio download handler makes one.
+        public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
+            => new AudioClip { name = name, loadState = AudioDataLoadState.Loaded };
     }
 
     public sealed class AudioListener : Behaviour { }
