@@ -74,7 +74,7 @@ namespace UnityEngine.Networking
         public static AudioClip GetContent(UnityWebRequest www)
         {
             var handler = (DownloadHandlerAudioClip)www.downloadHandler;
-            return handler.clip ??= new AudioClip();
+            return handler.clip ??= AudioClip.Create("", 1, 1, 44100, false);
         }
     }
 }
