@@ -41,6 +41,7 @@ namespace UnityEngine
             s_click = null;
             return true;
         }
+        public static void DrawTexture(Rect position, Texture image) { }
         public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("box", content?.text, position);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("label", content?.text, position);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", text, position);
@@ -78,6 +79,7 @@ namespace UnityEngine
     public sealed class GUIStyleState
     {
         public Color textColor { get; set; } = Color.white;
+        public Texture2D background { get; set; }
     }
 
     public sealed class GUIStyle
@@ -85,15 +87,19 @@ namespace UnityEngine
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
         public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
         public bool wordWrap { get; set; }
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
-            normal = new GUIStyleState { textColor = other.normal.textColor };
-            hover = new GUIStyleState { textColor = other.hover.textColor };
+            normal = new GUIStyleState { textColor = other.normal.textColor, background = other.normal.background };
+            hover = new GUIStyleState { textColor = other.hover.textColor, background = other.hover.background };
             fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            alignment = other.alignment;
             wordWrap = other.wordWrap;
         }
     }

@@ -24,6 +24,7 @@ namespace UnityEngine
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         public static string graphicsDeviceName => "Null Device";
         public static int graphicsMemorySize => 0;
+        public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType => UnityEngine.Rendering.GraphicsDeviceType.Null;
     }
 
     /// <summary>The six levels of a new project's quality list.</summary>
