@@ -10,7 +10,7 @@ namespace UnityEngine
         private static double s_time, s_unscaledTime;
 
         public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        private const float maximumDeltaTime = 1f / 3f;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float time => (float)s_time;
