@@ -34,7 +34,7 @@ namespace UnityEngine.Networking
         internal bool Receive(byte[] data, int dataLength) => ReceiveData(data, dataLength);
         internal void Complete() => CompleteContent();
 
-        public virtual void Dispose() { }
+        public void Dispose() { }
     }
 
     public class DownloadHandlerScript : DownloadHandler
@@ -74,7 +74,7 @@ namespace UnityEngine.Networking
         public static AudioClip GetContent(UnityWebRequest www)
         {
             var handler = (DownloadHandlerAudioClip)www.downloadHandler;
-            return handler.clip ??= new AudioClip();
+            return handler.clip ??= AudioClip.Create("", 1, 1, 44100, false);
         }
     }
 }
