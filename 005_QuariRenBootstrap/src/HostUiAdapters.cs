@@ -333,7 +333,7 @@ namespace QuariRen.Bootstrap
                     case LocalMatchOutcome.Victory: return MatchOutcome.Victory;
                     case LocalMatchOutcome.Defeat: return MatchOutcome.Defeat;
                     case LocalMatchOutcome.Draw: return MatchOutcome.Draw;
-                    default: return MatchOutcome.Pending;
+                    default: return MatchOutcome.None;
                 }
             }
         }

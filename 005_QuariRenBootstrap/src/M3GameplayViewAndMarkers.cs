@@ -133,8 +133,8 @@ namespace QuariRen.Bootstrap
             if (host == null) return rows;
             long? credits = null;
             try { PlayerEconomySnapshot economy = host.GetEconomy(); if (economy != null && CoreLimits.Finite(economy.Credits)) credits = (long)Math.Floor(economy.Credits); } catch { }
-            bool spanish = LocaleAdapter.CurrentLocale == UiLocale.Spanish;
-            rows.Add(new HudScoreRow(spanish ? "Comandant (tu)" : "Commander (you)", host.HumanTeam, null, null, credits, HudScoreRelation.FriendlyCurrentTeam));
+            bool spanish = LocaleAdapter.CurrentLocale == UiLocale.Ro;
+            rows.Add(new HudScoreRow(spanish ? "Comandant (tu)" : "Commander (you)", host.HumanTeam, null, null, credits, HudScoreRelation.Local));
             if (host.Kind != MatchKind.Online)
             {
                 string level = string.IsNullOrEmpty(difficulty) ? "normal" : difficulty;

@@ -32,8 +32,8 @@ namespace QuariRen.Bootstrap
             {
                 return null;
             }
-            // If the tab callback is missing or throws, the Base tab is used.
-            HudSidebarTab activeTab; try { activeTab = tab == null ? HudSidebarTab.Base : tab(); } catch { activeTab = HudSidebarTab.Base; }
+            // If the tab callback is missing or throws, the Construction tab is used.
+            HudSidebarTab activeTab; try { activeTab = tab == null ? HudSidebarTab.Construction : tab(); } catch { activeTab = HudSidebarTab.Construction; }
             string wanted = HudProductionTabs.ProducerFor(activeTab);
             // If the selection callback is missing or throws, there is no selection and the
             // lowest-id rule applies.

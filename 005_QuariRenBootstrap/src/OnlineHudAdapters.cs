@@ -154,7 +154,7 @@ namespace QuariRen.Bootstrap
                 if (HostBuildMenuView.IsPlayerPlaceable(definition))
                     buildPool.Add(new HudBuildEntry(
                         definition.Id, definition.DisplayName, definition.Cost,
-                        BuildAvailabilityState.Locked, 0d, 0d));
+                        BuildAvailabilityState.Unavailable, 0d, 0d));
         }
         /// <summary>
         /// Orders are dropped by SubmitCurrent, and placement is not armed, until this has been
@@ -287,7 +287,7 @@ namespace QuariRen.Bootstrap
         /// </summary>
         private EntityKey? ResolveProducerCurrent()
         {
-            string filter = HudProductionTabs.ProducerFor(tab == null ? HudSidebarTab.Build : tab());
+            string filter = HudProductionTabs.ProducerFor(tab == null ? HudSidebarTab.Construction : tab());
             EntityKey? preferred = selected == null ? null : selected();
             BuildingSnapshot fallback = null;
             foreach (BuildingSnapshot candidate in snapshot.Buildings)
@@ -302,11 +302,11 @@ namespace QuariRen.Bootstrap
         private bool HasAll(IReadOnlyList<string> prerequisites)
         { if (prerequisites == null) return true; foreach (string item in prerequisites) if (!completed.Contains(item)) return false; return true; }
         /// <summary>
-        /// Written as !(credits &gt;= cost) so that NaN credits count as CannotAfford, not
+        /// Written as !(credits &gt;= cost) so that NaN credits count as InsufficientFunds, not
         /// Available.
         /// </summary>
         private BuildAvailabilityState Availability(bool tech, double cost)
-        { if (!tech) return BuildAvailabilityState.Locked; return !(snapshot.Economy.Credits >= cost) ? BuildAvailabilityState.CannotAfford : BuildAvailabilityState.Available; }
+        { if (!tech) return BuildAvailabilityState.Unavailable; return !(snapshot.Economy.Credits >= cost) ? BuildAvailabilityState.InsufficientFunds : BuildAvailabilityState.Available; }
         /// <summary>
         /// A building counts as own only if owner, team, kind, match id and stamp all agree with
         /// the current binding.

@@ -45,9 +45,9 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             Alerts = new M3AlertMonitor(host.HumanOwner),
         };
         // The producer resolver reads the production panel's active tab lazily on each resolve,
-        // falling back to Structures while the panel is absent, so the tab chosen later still
+        // falling back to Construction while the panel is absent, so the tab chosen later still
         // steers which building produces.
-        context.Producer = new M3ProducerResolver(host, SelectedOwnBuilding, () => productionPanel != null ? productionPanel.ActiveTab : HudSidebarTab.Structures);
+        context.Producer = new M3ProducerResolver(host, SelectedOwnBuilding, () => productionPanel != null ? productionPanel.ActiveTab : HudSidebarTab.Construction);
         context.Economy = new HostEconomyView(host);
         context.BuildMenu = new HostBuildMenuView(host);
         context.Production = new HostProductionView(host, context.Producer.Resolve);
@@ -91,8 +91,8 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             unit => context.Actions.RequestProduceUnit(context.Train.ActiveBuildingId, unit),
             (idx, unit) => context.Actions.RequestCancelProduction(context.Production.ActiveBuildingId, idx, unit));
         productionPanel.BindBuildingActions(context.SelectedBuilding.Get,
-            key => context.Actions.Submit(CommandKind.Repair, CommandPayload.Entity(key)),
-            key => context.Actions.Submit(CommandKind.Sell, CommandPayload.Entity(key)));
+            key => context.Actions.Submit(CommandKind.Sell, CommandPayload.Entity(key)),
+            key => context.Actions.Submit(CommandKind.Repair, CommandPayload.Entity(key)));
         productionPanel.SetEconomyView(context.Economy);
         productionPanel.SetIconResolver(ResolveIcon);
         settingsPanel.SetLeaveAction(LeaveMatch);

@@ -32,6 +32,7 @@ namespace QuariRen.UI
             ["act_stance"] = new[] { "STANCE", "POZIȚIE" },
             ["act_home"] = new[] { "HOME", "BAZĂ" },
             ["act_alert"] = new[] { "ALERT", "ALERTĂ" },
+            ["act_possess"] = new[] { "POSSESS", "PREIA" },
         };
 
         public static UiLocale CurrentLocale { get; set; } = UiLocale.En;
