@@ -240,8 +240,8 @@ namespace QuariRen.UI
                     WorldPosition ground;
                     if (!cameraView.TryScreenToGround(corner, out ground) || !ground.IsFinite) continue;
                     Vector2 p = WorldToMinimap(ground.X, ground.Z, Size, mapWidth, mapHeight);
-                    min = any ? Vector2.Min(min, p) : p;
-                    max = any ? Vector2.Max(max, p) : p;
+                    min = any ? new Vector2(Mathf.Min(min.x, p.x), Mathf.Min(min.y, p.y)) : p;
+                    max = any ? new Vector2(Mathf.Max(max.x, p.x), Mathf.Max(max.y, p.y)) : p;
                     any = true;
                 }
             }
