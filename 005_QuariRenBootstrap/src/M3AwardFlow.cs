@@ -33,8 +33,8 @@ namespace QuariRen.Bootstrap
         {
             switch (outcome)
             {
-                case LocalMatchOutcome.First: return MatchOutcome.First;
-                case LocalMatchOutcome.Second: return MatchOutcome.Second;
+                case LocalMatchOutcome.Victory: return MatchOutcome.Victory;
+                case LocalMatchOutcome.Defeat: return MatchOutcome.Defeat;
                 case LocalMatchOutcome.Draw: return MatchOutcome.Draw;
                 default: return MatchOutcome.None;
             }
@@ -54,7 +54,7 @@ namespace QuariRen.Bootstrap
             }
             // "bases" has a reason text only when the first side won. Any other combination shows
             // an empty reason.
-            if (string.Equals(reason, "bases", StringComparison.Ordinal) && host.Outcome == LocalMatchOutcome.First)
+            if (string.Equals(reason, "bases", StringComparison.Ordinal) && host.Outcome == LocalMatchOutcome.Victory)
             {
                 return "blitz_reason_bases";
             }
@@ -131,7 +131,7 @@ namespace QuariRen.Bootstrap
             // A forfeited match is shown as the second side's result.
             if (host.Forfeited)
             {
-                outcome = MatchOutcome.Second;
+                outcome = MatchOutcome.Defeat;
             }
 
             // With no store, after equals before, so the screen shows no level change.
@@ -164,7 +164,7 @@ namespace QuariRen.Bootstrap
             return new HudLobbyResult(
                 host != null ? host.MatchKey : string.Empty,
                 MatchKind.Training,
-                MatchOutcome.First,
+                MatchOutcome.Victory,
                 string.Empty,
                 LocalAwardStatus.TrainingCompleted,
                 0L,

@@ -509,10 +509,10 @@ namespace QuariRen.Bootstrap
             // WinnerTeam 0 means a draw. Any other winner is a win only when it is the viewer's
             // team.
             MatchOutcome outcome = snapshot.WinnerTeam == 0 ? MatchOutcome.Draw
-                : snapshot.WinnerTeam == snapshot.Binding.ViewerTeam ? MatchOutcome.Win : MatchOutcome.Loss;
+                : snapshot.WinnerTeam == snapshot.Binding.ViewerTeam ? MatchOutcome.Victory : MatchOutcome.Defeat;
             var result = new HudLobbyResult(snapshot.Binding.Stamp.MatchUid, MatchKind.QuickPlay, outcome, "online",
                 null, 0L, 0, 0, false, true);
-            onlineEndResult = outcome == MatchOutcome.Win ? "win" : outcome == MatchOutcome.Loss ? "loss" : "draw";
+            onlineEndResult = outcome == MatchOutcome.Victory ? "win" : outcome == MatchOutcome.Defeat ? "loss" : "draw";
             onlineResultShown = true;
             // The stamp is kept so the progress panel can attribute post-match data to this match
             // after the context is gone.
