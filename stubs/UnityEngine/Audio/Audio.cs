@@ -5,9 +5,9 @@ using UnityEngine.Audio;
 namespace UnityEngine
 {
     public enum AudioType { MPEG = 13 }
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
-    public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
+    public enum AudioDataLoadState { Loaded = 2, Failed = 3 }
+    public enum AudioRolloffMode { Custom = 2 }
+    public enum AudioSourceCurveType { CustomRolloff = 0 }
 
     public sealed class AudioClip : Object
     {

@@ -5,14 +5,14 @@ using UnityEngine.Rendering.Universal;
 
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum AmbientMode { Trilight = 1 }
     public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
-    public enum RenderQueue { Geometry = 2000, AlphaTest = 2450, Transparent = 3000 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum CullMode { Off = 0, Back = 2 }
+    public enum IndexFormat { UInt32 = 1 }
+    public enum LightProbeUsage { Off = 0 }
+    public enum ReflectionProbeUsage { Off = 0 }
+    public enum RenderQueue { AlphaTest = 2450, Transparent = 3000 }
+    public enum ShadowCastingMode { Off = 0, On = 1, ShadowsOnly = 3 }
 
     // There is no graphics device: the engine's value for a run without one.
     public enum GraphicsDeviceType { Null = 4 }

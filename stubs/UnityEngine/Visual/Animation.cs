@@ -47,7 +47,7 @@ namespace UnityEngine
 
     public class RuntimeAnimatorController : Object { }
 
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
+    public enum AnimatorControllerParameterType { Float = 1, Trigger = 9 }
 
     public sealed class AnimatorControllerParameter
     {

@@ -5,9 +5,9 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum LightShadows { None = 0, Soft = 2 }
+    public enum LightRenderMode { ForcePixel = 1 }
+    public enum FogMode { Linear = 1 }
 
     public sealed class Light : Behaviour
     {
@@ -31,7 +31,7 @@ namespace UnityEngine
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
         public static bool fog { get; set; }
-        public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
+        public static FogMode fogMode { get; set; }
         public static Color fogColor { get; set; }
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300f;

@@ -4,7 +4,7 @@
 namespace UnityEngine
 {
     public enum ParticleSystemRenderMode { Billboard = 0 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
+    public enum ParticleSystemScalingMode { Hierarchy = 0 }
     public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Circle = 10 }
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
@@ -20,7 +20,7 @@ namespace UnityEngine
         private MinMaxCurve _startLifetime = 5f, _startSpeed = 5f, _startSize = 1f, _startRotation, _gravityModifier;
         private MinMaxGradient _startColor = Color.white;
         private ParticleSystemSimulationSpace _simulationSpace;
-        private ParticleSystemScalingMode _scalingMode = ParticleSystemScalingMode.Local;
+        private ParticleSystemScalingMode _scalingMode;
 
         private MinMaxCurve _rateOverTime = 10f;
 

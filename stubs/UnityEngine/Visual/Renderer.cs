@@ -12,8 +12,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
+        public LightProbeUsage lightProbeUsage { get; set; }
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; }
 
         public Material sharedMaterial
         {

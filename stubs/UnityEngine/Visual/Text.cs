@@ -3,8 +3,9 @@
 namespace UnityEngine
 {
     public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum TextAlignment { Left = 0, Center = 1, Right = 2 }
+    public enum TextAlignment { Center = 1 }
 
+    // Whole, as the UI part's layouts anchor text every way.
     public enum TextAnchor
     {
         UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5,
