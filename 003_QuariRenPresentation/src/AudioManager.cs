@@ -1175,7 +1175,7 @@ public sealed class AudioManager : MonoBehaviour
             {
                 bool seen = false;
                 bool consistent = true;
-                Faction candidate = Faction.Gdi;
+                Faction candidate = Faction.Vanguard;
                 for (int f = 0; f < view.Entities.Count; f++)
                 {
                     ViewEntityDto entity = view.Entities[f];
@@ -1341,19 +1341,19 @@ public sealed class AudioManager : MonoBehaviour
 
             // A SupplyBlast damage readout with zero or negative damage plays an explosion now and
             // a grenade 0.25 s later, and it also starts combat music.
-            if (isSupplyBlast && r.Kind == CombatReadoutKind.Damage && r.Damage <= 0.0)
+            if (isSupplyBlast && r.Kind == CombatReadoutKind.Hit && r.Damage <= 0.0)
             {
                 TriggerCombatMusic();
                 Play3DInternal("Explosion", pos);
                 ScheduleImpact("Grenade", pos, serverNow + 0.25);
             }
-            else if (isDecoyPop && r.Kind == CombatReadoutKind.Assault)
+            else if (isDecoyPop && r.Kind == CombatReadoutKind.Destroyed)
             {
                 ScheduleImpact("Bullets", pos, serverNow);
             }
             // A SupplyBlast readout that is not Damage falls through to the shot path. DecoyPop is
             // always consumed here.
-            return !isSupplyBlast || r.Kind == CombatReadoutKind.Damage;
+            return !isSupplyBlast || r.Kind == CombatReadoutKind.Hit;
         }
         if (!isCrush && !isBlueBlast && !isLightning && !isToxin) return false;
 
@@ -1363,16 +1363,16 @@ public sealed class AudioManager : MonoBehaviour
         WorldPosition pos2 = r.Position.Value;
         Vector3 pos3 = new Vector3((float)pos2.X, (float)Math.Max(pos2.Y, 0.0) + 1.0f, (float)pos2.Z);
 
-        if (isCrush && r.Kind == CombatReadoutKind.Assault)
+        if (isCrush && r.Kind == CombatReadoutKind.Destroyed)
         {
             Play3DInternal("Grenade", pos3);
         }
-        else if (isBlueBlast && r.Kind == CombatReadoutKind.Damage && r.Damage <= 0.0)
+        else if (isBlueBlast && r.Kind == CombatReadoutKind.Hit && r.Damage <= 0.0)
         {
             TriggerCombatMusic();
             Play3DInternal("Explosion", pos3);
         }
-        else if (isLightning && r.Kind == CombatReadoutKind.Damage)
+        else if (isLightning && r.Kind == CombatReadoutKind.Hit)
         {
             Play3DInternal("Thunder", pos3);
             // A Lightning strike is followed by a scheduled "Bullets" cue 0.18 s later on the
@@ -2084,7 +2084,7 @@ public sealed class AudioManager : MonoBehaviour
         ambientDuckFactor = 1f;
         sfxDuckHoldUntil = 0f;
         sfxDuckFactor = 1f;
-        inferredOwnFaction = QuariRen.Core.Faction.Gdi;
+        inferredOwnFaction = QuariRen.Core.Faction.Vanguard;
         combatUntil = 0f;
 
         isBound = false;

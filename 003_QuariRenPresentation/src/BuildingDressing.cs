@@ -542,7 +542,7 @@ namespace QuariRen.Presentation
         {
             // Any faction other than Syndicate shares the Atlantic lamp material, giving at most
             // two head materials.
-            Faction key = faction == Faction.Syndicate ? Faction.Syndicate : Faction.Atlantic;
+            Faction key = faction == Faction.Syndicate ? Faction.Syndicate : Faction.Vanguard;
             // Recreates the material if the cached one has been destroyed.
             if (sharedLampHeadMats.TryGetValue(key, out Material mat) && mat != null)
             {

@@ -201,7 +201,7 @@ namespace QuariRen.Presentation
 
             fireCooldown = 0f;
             profile = FpsWeaponProfiles.For(currentDefinitionId, weaponType);
-            isDog = weaponType == WeaponType.AttackDog;
+            isDog = weaponType == WeaponType.Claws;
             isScopedView = false;
             if (targetCamera != null)
             {
@@ -881,14 +881,13 @@ namespace QuariRen.Presentation
 
             string cueId = weaponType switch
             {
-                WeaponType.WireframeCannon => "Cannon",
-                WeaponType.Rocket => "Rockets",
-                WeaponType.AARocket => "AARockets",
-                WeaponType.MachineGun => "Bullets",
-                WeaponType.Flamethrower => "Flame",
-                WeaponType.SatchelGrenade => "Grenade",
-                WeaponType.ShipCannon => "Cannon",
-                WeaponType.AttackDog => "AttackDog",
+                WeaponType.Cannon => "Cannon",
+                WeaponType.Rockets => "Rockets",
+                WeaponType.AARockets => "AARockets",
+                WeaponType.Bullets => "Bullets",
+                WeaponType.Flame => "Flame",
+                WeaponType.Grenade => "Grenade",
+                WeaponType.Claws => "AttackDog",
                 _ => "Bullets"
             };
 

@@ -65,7 +65,7 @@ namespace QuariRen.Presentation
                             summary.Hits++;
                         }
                         break;
-                    case CombatReadoutKind.Kill:
+                    case CombatReadoutKind.Destroyed:
                         summary.Kills++;
                         break;
                 }

@@ -84,27 +84,27 @@ namespace QuariRen.Presentation
 
             switch (weaponType)
             {
-                case WeaponType.MachineGun:
+                case WeaponType.Bullets:
                     // This uses the raw id, not the normalized one. IsVehicleCategory then looks
                     // up the prefixed id as it stands.
                     return FpsViewmodelFactory.IsVehicleCategory(definitionId) ? VehicleBullets() : Rifle();
                 case WeaponType.Cannon:
                     return Cannon();
-                case WeaponType.ArtilleryShell:
-                    // Artillery shells reuse the rocket profile: semi fire, 2.6 degrees of pitch,
-                    // a rocket visual.
+                case WeaponType.Rockets:
+                    // Rockets take the rocket profile: semi fire, 2.6 degrees of pitch, a rocket
+                    // visual.
                     return Rocket();
-                case WeaponType.AARocket:
+                case WeaponType.AARockets:
                     return AntiAirRockets();
                 case WeaponType.Claws:
                     return Claws();
-                case WeaponType.SniperRound:
+                case WeaponType.Sniper:
                     return Sniper();
-                case WeaponType.FlameBurst:
+                case WeaponType.Flame:
                     return Flamethrower();
-                case WeaponType.GrenadeLob:
+                case WeaponType.Grenade:
                     return Grenade();
-                case WeaponType.AirBomb:
+                case WeaponType.Bomb:
                     return Bomb();
                 // Any weapon type not listed gets the unarmed profile: no recoil, no tracer, no
                 // crosshair.

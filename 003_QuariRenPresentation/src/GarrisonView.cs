@@ -198,7 +198,7 @@ namespace QuariRen.Presentation
                     }
 
                     // --- damage effects (only standing structures below half health smoke) ---
-                    bool damaged = snap.State == StructureState.Standing && snap.HealthFraction < 0.5;
+                    bool damaged = snap.State == StructureState.Intact && snap.HealthFraction < 0.5;
                     // Damage effects are created lazily, the first time a structure is damaged,
                     // and kept afterwards. Passing 1 when not damaged keeps them ticking at full
                     // health instead of removing them.
@@ -258,7 +258,7 @@ namespace QuariRen.Presentation
             GameObject holder = rec.Holder;
             if (holder == null) return;
 
-            if (snapshot.State == StructureState.Cleared)
+            if (snapshot.State == StructureState.Ruin)
             {
                 float sink = RuinSinkDepth(snapshot.Height);
                 // The sink is measured from the stored original, so repeated calls do not stack.
@@ -289,7 +289,7 @@ namespace QuariRen.Presentation
         {
             int occupantCount = snapshot.Occupants != null ? snapshot.Occupants.Count : 0;
             // Ruins never show a flag, even if they still list occupants.
-            bool show = snapshot.State != StructureState.Cleared && occupantCount > 0;
+            bool show = snapshot.State != StructureState.Ruin && occupantCount > 0;
 
             if (!show)
             {

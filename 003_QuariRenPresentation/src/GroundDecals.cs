@@ -284,7 +284,7 @@ namespace QuariRen.Presentation
                 ProjectedReadoutDto r = view.Readouts[i];
                 if (r == null) continue;
 
-                if (r.Kind == CombatReadoutKind.Explosion)
+                if (r.Kind == CombatReadoutKind.Destroyed)
                 {
                     if (r.HasTarget && _entities.TryGetValue(r.Target.Value, out ViewEntityDto entity) && entity != null)
                     {
@@ -295,7 +295,7 @@ namespace QuariRen.Presentation
                         if (string.Equals(r.Weapon, cWeaponDecoyPop, StringComparison.Ordinal)) continue;
 
                         float radius;
-                        if (entity.Kind == EntityKind.Structure)
+                        if (entity.Kind == EntityKind.Building)
                         {
                             // For example a selection radius of 8 gives 8.8, and a radius of 2
                             // gives 2.2, which is clamped up to 5.
@@ -322,7 +322,7 @@ namespace QuariRen.Presentation
 
                 // The blue-blast check must run before the crater branch, because both match
                 // GroundFire with a position.
-                if (r.Kind == CombatReadoutKind.GroundFire && r.Damage <= 0.0 && r.HasPosition &&
+                if (r.Kind == CombatReadoutKind.Hit && r.Damage <= 0.0 && r.HasPosition &&
                     r.Position.Value.IsFinite && string.Equals(r.Weapon, cWeaponBlueBlast, StringComparison.Ordinal))
                 {
                     WorldPosition p = r.Position.Value;
@@ -330,7 +330,7 @@ namespace QuariRen.Presentation
                     continue;
                 }
 
-                if (r.Kind == CombatReadoutKind.GroundFire && r.HasPosition)
+                if (r.Kind == CombatReadoutKind.Hit && r.HasPosition)
                 {
                     if (!r.Position.Value.IsFinite) continue;
                     if (!IsCraterWeapon(r.Weapon)) continue;

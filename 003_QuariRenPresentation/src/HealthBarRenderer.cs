@@ -303,7 +303,7 @@ namespace QuariRen.Presentation
                 // World placement — the existing plinth anchor of the entity view.
                 float radius = (float)dto.SelectionRadius;
                 Vector3 anchor;
-                if (_entityView != null && _entityView.TryGetAnchor(dto.Key, renderable: false, out Vector3 plinthAnchor))
+                if (_entityView != null && _entityView.TryGetAnchor(dto.Key, muzzle: false, out Vector3 plinthAnchor))
                 {
                     // Plinth anchors sit lower than the logical core, so the pads here are smaller
                     // than in the fallback branch.

@@ -371,7 +371,7 @@ namespace QuariRen.Presentation
 
             // Readout kinds other than Attack and Destroyed (for example Damage) produce no
             // visuals unless a hazard claimed them above.
-            if (readout.Kind != CombatReadoutKind.Attack) return;
+            if (readout.Kind != CombatReadoutKind.Shot) return;
 
             // Attacker shot: reported for attacker-anchored Attack readouts.
             if (hasOrigin && readout.HasAttacker && readout.Attacker.HasValue && ShotObserver != null)
@@ -640,7 +640,7 @@ namespace QuariRen.Presentation
                     // the generic shot or destruction visuals.
                     return true; // crush readouts are always handled here
                 case "Toxin":
-                    if (readout.Kind == CombatReadoutKind.Damage && hasP2)
+                    if (readout.Kind == CombatReadoutKind.Hit && hasP2)
                     {
                         _pool.Spawn(EffectShape.Sphere, EffectPriority.Low, _serverNow, _serverNow + 0.5,
                             p2, p2 + new Vector3(0f, 1.2f, 0f), EffectMotion.Linear, 0f, Quaternion.identity,
@@ -649,11 +649,11 @@ namespace QuariRen.Presentation
                     }
                     // Toxin claims only Damage readouts. Its other kinds fall through to the
                     // normal path.
-                    return readout.Kind == CombatReadoutKind.Damage;
+                    return readout.Kind == CombatReadoutKind.Hit;
                 case "BlueBlast":
                     // Only zero-damage Damage readouts draw the blast, but every Damage readout is
                     // claimed, so damaging ones stay silent.
-                    if (readout.Kind == CombatReadoutKind.Damage && readout.Damage <= 0 && hasP2)
+                    if (readout.Kind == CombatReadoutKind.Hit && readout.Damage <= 0 && hasP2)
                     {
                         var c = new Vector3(p2.x, Mathf.Max(0f, p2.y - 1.6f) + 0.5f, p2.z);
                         SpawnExplosion(c, 16f, ColorBlueBlast, 0.55f, _serverNow);
@@ -663,11 +663,11 @@ namespace QuariRen.Presentation
                             ColorBlueBlast, new Color(ColorBlueBlast.r, ColorBlueBlast.g, ColorBlueBlast.b, 0f));
                         try { ShakeObserver?.Invoke(c, 0.3f); } catch { }
                     }
-                    return readout.Kind == CombatReadoutKind.Damage;
+                    return readout.Kind == CombatReadoutKind.Hit;
                 case "SupplyBlast":
                     // Unlike BlueBlast, a SupplyBlast that deals damage is not claimed and falls
                     // through to the normal Damage handling.
-                    if (readout.Kind == CombatReadoutKind.Damage && readout.Damage <= 0 && hasP2)
+                    if (readout.Kind == CombatReadoutKind.Hit && readout.Damage <= 0 && hasP2)
                     {
                         var c = new Vector3(p2.x, Mathf.Max(0f, p2.y - 1.6f) + 0.5f, p2.z);
                         if (!TryFx("explosion.large", c, Quaternion.identity, 1.6f))
@@ -704,13 +704,13 @@ namespace QuariRen.Presentation
                     }
                     return true;
                 case "Lightning":
-                    if (readout.Kind == CombatReadoutKind.Damage && hasP2)
+                    if (readout.Kind == CombatReadoutKind.Hit && hasP2)
                     {
                         SpawnJaggedBolt(p2);
                         SpawnExplosion(p2, 6f, ColorBolt, 0.25f, _serverNow);
                         try { ShakeObserver?.Invoke(p2, 0.2f); } catch { }
                     }
-                    return readout.Kind == CombatReadoutKind.Damage;
+                    return readout.Kind == CombatReadoutKind.Hit;
                 default:
                     return false;
             }

@@ -255,17 +255,17 @@ namespace QuariRen.Presentation
             // Any other kind gets an empty "Prop" anchor.
             switch (kind)
             {
-                case ControlPointKind.Artillery:   // radio tower
+                case ControlPointKind.RadioTower:   // radio tower
                     Place(props?.RadioTower, anchor.transform, Vector3.zero, 0f, 12f,
                         PrimitiveType.Cylinder, new Vector3(1.2f, 9f, 1.2f));
                     break;
-                case ControlPointKind.Fuel:        // fuel bladder + barrels
+                case ControlPointKind.FuelDepot:        // fuel bladder + barrels
                     Place(props?.FuelBladder, anchor.transform, new Vector3(-2.5f, 0f, 0f), 15f, 9f,
                         PrimitiveType.Cylinder, new Vector3(6f, 1.6f, 6f));
                     Place(props?.FuelBarrels, anchor.transform, new Vector3(4f, 0f, 1.5f), 0f, 4f,
                         PrimitiveType.Cylinder, new Vector3(1.4f, 1.8f, 1.4f));
                     break;
-                case ControlPointKind.Airfield:    // medical tent
+                case ControlPointKind.FieldHospital:    // medical tent
                     Place(props?.MedicalTent, anchor.transform, Vector3.zero, 0f, 13f,
                         PrimitiveType.Cube, new Vector3(10f, 4f, 7f));
                     break;

@@ -141,9 +141,9 @@ namespace QuariRen.Presentation
             kind.WorldPos.Add(new Vector3(w.m03, w.m13, w.m23));
             kind.IsSmall.Add(small);
             if (small) _hasSmallDecor = true;
-            // Off is not a usable minimum, so such instances are stored as Low, meaning visible at
+            // Auto is not a usable minimum, so such instances are stored as Low, meaning visible at
             // every real tier.
-            kind.MinTier.Add((byte)(minTier == GraphicsQuality.Off ? GraphicsQuality.Low : minTier));
+            kind.MinTier.Add((byte)(minTier == GraphicsQuality.Auto ? GraphicsQuality.Low : minTier));
             kind.Chunk.Add(chunk);
             // Horizontal radius from the larger XZ extent times scale; a 2 by 4 unit footprint at
             // scale 1.5 gives max(1, 2) × 1.5 = 3.
@@ -243,8 +243,8 @@ namespace QuariRen.Presentation
             LastDrawSubmissions = 0;
             if (!_sealed || cam == null) return;
             var tier = TierOverride ?? RenderQualityController.CurrentTier;
-            // Off is drawn as Medium here, while Add stores Off as Low.
-            if (tier == GraphicsQuality.Off) tier = GraphicsQuality.Medium;
+            // Auto is drawn as Medium here, while Add stores Auto as Low.
+            if (tier == GraphicsQuality.Auto) tier = GraphicsQuality.Medium;
             if (tier != _lastTier) { _lastTier = tier; _dirty = true; }
             GeometryUtility.CalculateFrustumPlanes(cam, _planes);
             Vector3 camPos = cam.transform.position;

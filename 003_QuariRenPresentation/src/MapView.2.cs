@@ -471,18 +471,18 @@ namespace QuariRen.Presentation
             {
                 // Military landmarks are ruined for seven variants in ten; for negative variants
                 // the remainder is negative, so they always take the ruined branch.
-                case LandmarkRole.Military: p = variant % 10 < 7 ? pal.GetRuinedMilitary(variant) : pal.GetIntactMilitary(variant); break;
+                case LandmarkRole.MilitaryBuilding: p = variant % 10 < 7 ? pal.GetRuinedMilitary(variant) : pal.GetIntactMilitary(variant); break;
                 // Civilian landmarks are intact for four variants in ten.
-                case LandmarkRole.Civilian: p = variant % 10 < 4 ? pal.GetIntactCivilian(variant) : pal.GetRuinedCivilian(variant); break;
-                case LandmarkRole.Barracks: p = PickFiltered(lm != null ? lm.intactMilitaryBuildings : null, new[]{"Barracks","Tent"}, null, variant) ?? pal.GetIntactMilitary(variant); break;
+                case LandmarkRole.CivilianBuilding: p = variant % 10 < 4 ? pal.GetIntactCivilian(variant) : pal.GetRuinedCivilian(variant); break;
+                case LandmarkRole.Shelter: p = PickFiltered(lm != null ? lm.intactMilitaryBuildings : null, new[]{"Barracks","Tent"}, null, variant) ?? pal.GetIntactMilitary(variant); break;
                 case LandmarkRole.Hangar: p = PickFiltered(lm != null ? lm.intactMilitaryBuildings : null, new[]{"Hangar"}, null, variant) ?? pal.GetIntactMilitary(variant); break;
-                case LandmarkRole.OpenHangar: p = PickFiltered(lm != null ? lm.ruinedMilitaryBuildings : null, new[]{"Hangar"}, null, variant) ?? pal.GetRuinedMilitary(variant); break;
+                case LandmarkRole.RuinedHangar: p = PickFiltered(lm != null ? lm.ruinedMilitaryBuildings : null, new[]{"Hangar"}, null, variant) ?? pal.GetRuinedMilitary(variant); break;
                 case LandmarkRole.Tower: p = PickFiltered(lm != null ? lm.ruinedMilitaryBuildings : null, new[]{"ControlTower"}, null, variant) ?? PickFiltered(lm != null ? lm.intactMilitaryBuildings : null, new[]{"Tower"}, null, variant); break;
-                case LandmarkRole.Camp: p = variant % 2 == 0 ? PickFiltered(lm != null ? lm.intactMilitaryBuildings : null, new[]{"Tent"}, null, variant) : PickFiltered(lm != null ? lm.ruinedMilitaryBuildings : null, new[]{"Tent"}, null, variant); break;
+                case LandmarkRole.Tent: p = variant % 2 == 0 ? PickFiltered(lm != null ? lm.intactMilitaryBuildings : null, new[]{"Tent"}, null, variant) : PickFiltered(lm != null ? lm.ruinedMilitaryBuildings : null, new[]{"Tent"}, null, variant); break;
                 case LandmarkRole.Trench: p = PickFiltered(lm != null ? lm.fortifications : null, new[]{"Trench_Straight"}, null, variant) ?? PickFiltered(lm != null ? lm.fortifications : null, new[]{"Trench"}, null, variant); break;
                 case LandmarkRole.Sandbag: p = PickFiltered(lm != null ? lm.fortifications : null, new[]{"Sandbag_Wall"}, null, variant) ?? PickFiltered(lm != null ? lm.fortifications : null, new[]{"Sandbag"}, null, variant); break;
                 case LandmarkRole.Wreck: p = PickFiltered(lm != null ? lm.destroyedVehicles : null, null, AircraftWreckMeshes, variant) ?? pal.GetDestroyedVehicle(variant); break;
-                case LandmarkRole.VehicleWreck: p = PickFiltered(lm != null ? lm.destroyedVehicles : null, AircraftWreckMeshes, null, variant) ?? pal.GetDestroyedVehicle(variant); break;
+                case LandmarkRole.AircraftWreck: p = PickFiltered(lm != null ? lm.destroyedVehicles : null, AircraftWreckMeshes, null, variant) ?? pal.GetDestroyedVehicle(variant); break;
                 case LandmarkRole.Radar: p = PickFiltered(lm != null ? lm.militaryInfrastructure : null, RadarMeshes, FlatInfrastructure, variant) ?? PickFiltered(lm != null ? lm.militaryInfrastructure : null, null, FlatInfrastructure, variant); break;
                 case LandmarkRole.Generator: p = PickFiltered(lm != null ? lm.militaryInfrastructure : null, GeneratorMeshes, FlatInfrastructure, variant) ?? PickFiltered(lm != null ? lm.militaryInfrastructure : null, null, FlatInfrastructure, variant); break;
                 default: p = pal.GetRuinedMilitary(variant); break;

@@ -119,7 +119,7 @@ namespace QuariRen.Presentation
                 }
                 var holder = new GameObject($"[Landmark_{seed}_{a.rest.kind}]");
                 holder.transform.SetParent(griffinHolder.transform, false);
-                    if (a.rest.kind == LandmarkArchetype.AirfieldComplex)
+                    if (a.rest.kind == LandmarkArchetype.AirfieldRadar)
                     {
                         var runway = TryPlaceRunway(
                             blueprint,
@@ -137,10 +137,10 @@ namespace QuariRen.Presentation
                     // neighbouring seeds get unrelated sequences. The sequence is deterministic
                     // for the same pieces.
                     var rng = new Random(unchecked((int)a.rest.mix ^ (seed * unchecked((int)0x9E3779B1))));
-                    // Forest glades get 12–15 props and every other archetype 5–7. The upper bound
+                    // Crash sites get 12–15 props and every other archetype 5–7. The upper bound
                     // of Next is exclusive.
                     var clutter =
-                        (a.rest.kind == LandmarkArchetype.ForestGlade)
+                        (a.rest.kind == LandmarkArchetype.CrashSite)
                             ? 12 + rng.Next(4)
                             : 5 + rng.Next(3);
                     // Calls to rng happen in a fixed order. Skipping a blocked spot consumes fewer

@@ -181,8 +181,8 @@ namespace QuariRen.Presentation
             {
                 case OrderMarkerKind.Move: return moveMat;
                 case OrderMarkerKind.Attack:
-                case OrderMarkerKind.Infiltrate:
-                case OrderMarkerKind.Demolish:
+                case OrderMarkerKind.Capture:
+                case OrderMarkerKind.AttackStructure:
                     return attackMat;
                 default: return structureMat;
             }
@@ -252,7 +252,7 @@ namespace QuariRen.Presentation
                     // An infiltration draws straight to the target entity instead of its goal.
                     // Without a known target position it falls through to the goal or structure
                     // point.
-                    if (orderSnapshot.Kind == OrderMarkerKind.Infiltrate && targetPos != null)
+                    if (orderSnapshot.Kind == OrderMarkerKind.Capture && targetPos != null)
                         scratch.Add(targetPos.Value); // the straight entry to the facility
                     else if (orderSnapshot.Goal is { } gl)
                         scratch.Add(Ground(gl));
@@ -280,7 +280,7 @@ namespace QuariRen.Presentation
                         {
                             // Index 1 is the infiltration target, which gets the reticle below
                             // instead of a ring.
-                            if (orderSnapshot.Kind == OrderMarkerKind.Infiltrate && i == 1) continue; // facility point is the reticle
+                            if (orderSnapshot.Kind == OrderMarkerKind.Capture && i == 1) continue; // facility point is the reticle
                             var ring = Get(rings, ringCount, "OrderRing", Lift, MaxRings);
                             // Running out of rings stops the rest of this route's rings, but later
                             // orders still try for lines.
@@ -296,10 +296,10 @@ namespace QuariRen.Presentation
                     var target3 = targetPos;
                     // Example: a demolition whose target entity is not visible still gets a
                     // crosshair at its structure point.
-                    if (target3 == null && orderSnapshot.Kind == OrderMarkerKind.Demolish && orderSnapshot.StructurePoint is { } sp2)
+                    if (target3 == null && orderSnapshot.Kind == OrderMarkerKind.AttackStructure && orderSnapshot.StructurePoint is { } sp2)
                         target3 = Ground(sp2);
                     // Heal orders never get the red reticle, even when they have a target.
-                    if (target3 != null && orderSnapshot.Kind != OrderMarkerKind.Heal)
+                    if (target3 != null && orderSnapshot.Kind != OrderMarkerKind.Repair)
                     {
                         // A pulsing red ring and a crosshair where the
                         // target is.

@@ -18,13 +18,13 @@ namespace QuariRen.Presentation
             // An unknown cue id gives no clip at all, with no generic fallback.
             if (!AudioCatalog.TryGet(cueId, out AudioCueDefinition definition))
                 return null;
-            // Music is streamed first. Only states other than Ready and Missing fall through to
+            // Music is streamed first. Only states other than Ready and Pending fall through to
             // recorded and generic clips.
             if (definition.Section == AudioCueSection.Music)
             {
                 var state = MusicStream.Get(cueId, out var streamed);
                 if (state == MusicStreamState.Ready) return streamed;
-                if (state == MusicStreamState.Missing) return null;
+                if (state == MusicStreamState.Pending) return null;
             }
             // Negative variants clamp to 0, so -3 looks up "Cue_0".
             string spoken = cueId + "_" + Math.Max(0, variant);

@@ -36,8 +36,8 @@ namespace QuariRen.Presentation
         private void Update()
         {
             GraphicsQuality tier = (MapDecorRenderer.TierOverride ?? RenderQualityController.CurrentTier);
-            // An unresolved tier (None) is treated as Medium, so clouds stay hidden.
-            if (tier == GraphicsQuality.None) tier = GraphicsQuality.Medium;
+            // An unresolved tier (Auto) is treated as Medium, so clouds stay hidden.
+            if (tier == GraphicsQuality.Auto) tier = GraphicsQuality.Medium;
             EnsureFor(tier);
             if (!Shown) return;
             float dt = Time.deltaTime;

@@ -622,7 +622,7 @@ namespace QuariRen.Presentation
                 }
                 else
                 {
-                    string wreckId = FactionFor(rec.Dto) == Core.Faction.Bots
+                    string wreckId = FactionFor(rec.Dto) == Core.Faction.Syndicate
                         && wreckPool.HasWreck(FactionPrefabPrefix + rec.DefinitionId)
                             ? FactionPrefabPrefix + rec.DefinitionId : rec.DefinitionId;
                     if (!wreckPool.HasWreck(wreckId)) continue; // no wreck art for this id
@@ -681,7 +681,7 @@ namespace QuariRen.Presentation
         {
             GameObject body = rec.Body != null ? rec.Body.gameObject : rec.Root;
             float groundY = transform.position.y;
-            string wreckId = FactionFor(rec.Dto) == Core.Faction.Bots
+            string wreckId = FactionFor(rec.Dto) == Core.Faction.Syndicate
                 && wreckPool.HasWreck(FactionPrefabPrefix + rec.DefinitionId)
                     ? FactionPrefabPrefix + rec.DefinitionId : rec.DefinitionId;
             bool hasWreck = wreckPool.HasWreck(wreckId);
@@ -958,7 +958,7 @@ namespace QuariRen.Presentation
             float aim;
             rec.Yaw = SliceMath.TryAimYawDegrees(dto.AimYaw, out aim) ? aim : 0f;
             GameObject prefab = null;
-            if (sizeId != null && FactionFor(dto) == Core.Faction.Bots)
+            if (sizeId != null && FactionFor(dto) == Core.Faction.Syndicate)
             {
                 prefabById.TryGetValue(FactionPrefabPrefix + sizeId, out prefab);
             }

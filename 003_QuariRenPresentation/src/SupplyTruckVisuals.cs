@@ -32,7 +32,7 @@ namespace QuariRen.Presentation
             state = next;
             EnsureProps();
             // Props are shown for any deploy state and hidden otherwise.
-            bool deploying = state != SupplyDeployState.None;
+            bool deploying = state != SupplyDeployState.Mobile;
             for (int i = 0; i < props.Count; i++)
             {
                 if (props[i] != null && props[i].activeSelf != deploying)
@@ -105,10 +105,10 @@ namespace QuariRen.Presentation
         void Update()
         {
             // The beacon only animates while it is visible.
-            if (beacon == null || state == SupplyDeployState.None) return;
+            if (beacon == null || state == SupplyDeployState.Mobile) return;
             float t = Time.time;
             float glow;
-            if (state == SupplyDeployState.Active)
+            if (state == SupplyDeployState.Deployed)
             {
                 // Pulses between 0.1 and 1.0 at 4 rad/s, a period of about 1.57 s.
                 glow = 0.55f + 0.45f * Mathf.Sin(t * 4f);

@@ -533,7 +533,7 @@ namespace QuariRen.Presentation
                 }
 
                 Vector3 anchor;
-                if (_entityView != null && _entityView.TryGetAnchor(dto.Key, useSelectionAnchor: false, out Vector3 worldAnchor))
+                if (_entityView != null && _entityView.TryGetAnchor(dto.Key, muzzle: false, out Vector3 worldAnchor))
                 {
                     // Lift above the dot's quad anchor by chevron height.
                     anchor = worldAnchor + Vector3.up * 0.55f;
@@ -588,7 +588,7 @@ namespace QuariRen.Presentation
         private void OnUnitRankUp(ViewEntityDto dto)
         {
             Vector3 position;
-            if (_entityView != null && _entityView.TryGetAnchor(dto.Key, useSelectionAnchor: false, out Vector3 worldAnchor))
+            if (_entityView != null && _entityView.TryGetAnchor(dto.Key, muzzle: false, out Vector3 worldAnchor))
             {
                 position = worldAnchor;
             }
