@@ -68,7 +68,7 @@ namespace QuariRen.Presentation
 
             // Fitted every frame so a zoom (field of view) or resize keeps the screen covered.
             float distance = boundCamera.nearClipPlane + 0.01f;
-            float height = 2f * distance * Mathf.Tan(boundCamera.fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float height = 2f * distance * (float)System.Math.Tan(boundCamera.fieldOfView * 0.5f * Mathf.Deg2Rad);
             float aspect = (float)Screen.width / Mathf.Max(1, Screen.height);
             overlay.transform.localPosition = new Vector3(0f, 0f, distance);
             overlay.transform.localRotation = Quaternion.identity;

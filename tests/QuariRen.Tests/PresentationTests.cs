@@ -64,7 +64,9 @@ namespace QuariRen.Tests
             var cells = map.ResourceFields.Take(3).Select(f => new ResourceCellSnapshot(f.CellX, f.CellZ, f.Amount, f.MaxAmount)).ToList();
 
             view.UpdateResources(Stamp(1), cells.AsReadOnly());
+            Frames(1);
             Assert.Equal(3, view.VisibleResourceCellCount);
+            Assert.NotNull(view.transform.Find("[MapView]/CrystalChunk_0"));
             view.UpdateResources(Stamp(2), cells.Take(1).ToList().AsReadOnly());
             Assert.Equal(3, view.VisibleResourceCellCount);
             view.UpdateResources(Stamp(1), cells.Take(1).ToList().AsReadOnly());
