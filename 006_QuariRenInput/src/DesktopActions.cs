@@ -546,7 +546,7 @@ namespace QuariRen.Input
                     // back to Hold. The index starts at -1, so the first press after a bind gives
                     // Hold. It advances even when the intent sink handles the order.
                     stanceIndex = (stanceIndex + 1) % 3;
-                    var stances = new[] { UnitStance.Hold, UnitStance.Guard, UnitStance.Return };
+                    var stances = new[] { UnitStance.Hold, UnitStance.Standground, UnitStance.Aggressive };
                     var stance = stances[stanceIndex];
                     var intent = new DesktopIntent(kind, stance: stance);
                     RaiseIntent(intent);
@@ -576,7 +576,7 @@ namespace QuariRen.Input
                         {
                             if (UnitTraits.IsTransport(view.DefinitionId) || SupplyConfig.IsTruck(view.DefinitionId) || SupplyConfig.IsDecoy(view.DefinitionId))
                             {
-                                anySent |= SubmitCommand(CommandKind.Unload, CommandPayload.Entity(key));
+                                anySent |= SubmitCommand(CommandKind.UnloadTransport, CommandPayload.Entity(key));
                             }
                         }
                     }
@@ -607,7 +607,7 @@ namespace QuariRen.Input
                     if (filteredIds.Count == 0) return false;
                     // Only selected units whose definition has an ability are sent; the ability
                     // argument is always null here.
-                    return SubmitCommand(CommandKind.Ability, CommandPayload.UnitsAbility(filteredIds.ToArray(), null));
+                    return SubmitCommand(CommandKind.UseUnitAbility, CommandPayload.UnitsAbility(filteredIds.ToArray(), null));
                 }
 
                 case DesktopIntentKind.FocusHome:
@@ -803,7 +803,7 @@ namespace QuariRen.Input
                 ids.Add(sel[i].Id);
             }
             if (ids.Count == 0) return false;
-            return SubmitCommand(CommandKind.MoveIntoTransport, CommandPayload.UnitsTarget(ids.ToArray(), transport));
+            return SubmitCommand(CommandKind.LoadTransport, CommandPayload.UnitsTarget(ids.ToArray(), transport));
         }
 
         private void ProcessLeftPointer(InputFrame frame, bool pointerOverUi, bool isBuildMode)
@@ -1065,7 +1065,7 @@ namespace QuariRen.Input
                     var bk = selection.SelectedBuilding.Value;
                     if (rtsCamera.TryScreenToGround(screenPos, out var rallyPos))
                     {
-                        SubmitCommand(CommandKind.SetProductionRally, CommandPayload.BuildingAt(bk, rallyPos));
+                        SubmitCommand(CommandKind.SetRallyPoint, CommandPayload.BuildingAt(bk, rallyPos));
                     }
                 }
                 return;
@@ -1130,7 +1130,7 @@ namespace QuariRen.Input
                     // into it.
                     if (allAreTransports && hasTransport)
                     {
-                        SubmitCommand(CommandKind.Unload, CommandPayload.Entity(best.Key));
+                        SubmitCommand(CommandKind.UnloadTransport, CommandPayload.Entity(best.Key));
                     }
                     else
                     {
@@ -1141,7 +1141,7 @@ namespace QuariRen.Input
                         }
                         if (ids.Count > 0)
                         {
-                            SubmitCommand(CommandKind.MoveIntoTransport, CommandPayload.UnitsTarget(ids.ToArray(), best.Key));
+                            SubmitCommand(CommandKind.LoadTransport, CommandPayload.UnitsTarget(ids.ToArray(), best.Key));
                         }
                     }
                     return;
@@ -1156,7 +1156,7 @@ namespace QuariRen.Input
                     }
                     else
                     {
-                        NotifyGroundOrder(SubmitCommand(CommandKind.Attack, CommandPayload.UnitsTarget(liveSelectedIds, best.Key)), best.Position, true);
+                        NotifyGroundOrder(SubmitCommand(CommandKind.AttackTarget, CommandPayload.UnitsTarget(liveSelectedIds, best.Key)), best.Position, true);
                     }
                     return;
                 }
@@ -1189,7 +1189,7 @@ namespace QuariRen.Input
             // click becomes a garrison order. Only the shown values 1 and 2 change the order.
             if (forceFire && bridgeHere == 1)
             {
-                NotifyGroundOrder(SubmitCommand(CommandKind.Bombard, CommandPayload.UnitsAt(liveSelectedIds, groundPos)), groundPos, true);
+                NotifyGroundOrder(SubmitCommand(CommandKind.AttackStructure, CommandPayload.UnitsAt(liveSelectedIds, groundPos)), groundPos, true);
             }
             else
             {
@@ -1203,7 +1203,7 @@ namespace QuariRen.Input
                 // for attack-move.
                 if (garrisonHere)
                 {
-                    accepted = SubmitCommand(CommandKind.Garrison, CommandPayload.UnitsAt(liveSelectedIds, groundPos));
+                    accepted = SubmitCommand(CommandKind.EnterStructure, CommandPayload.UnitsAt(liveSelectedIds, groundPos));
                 }
                 else if (reverse)
                 {

@@ -311,7 +311,7 @@ namespace QuariRen.Input
                         // panning.
                         try { ghostGrabbed = GhostGrab(c.Position); } catch { ghostGrabbed = false; }
                     }
-                    activeGesture = mode == TouchMode.Box ? TouchGesture.BoxPending : TouchGesture.Pan;
+                    activeGesture = mode == TouchMode.Box ? TouchGesture.Box : TouchGesture.Pan;
                     if (mode == TouchMode.Box) {
                         boxStartPosition = c.Position; isBoxDragging = false;
                         // Box mode sends a left press at once so the desktop box selection anchors

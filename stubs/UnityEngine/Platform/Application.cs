@@ -39,6 +39,7 @@ namespace UnityEngine
         public static int height { get; set; } = 720;
         /// <summary>0 means unknown, as on platforms that cannot tell.</summary>
         public static float dpi { get; set; }
+        public static bool fullScreen { get; set; }
         /// <summary>The whole screen unless the Player sets a smaller area.</summary>
         public static Rect safeArea { get => s_safeArea ?? new Rect(0f, 0f, width, height); set => s_safeArea = value; }
     }
