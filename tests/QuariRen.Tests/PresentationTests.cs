@@ -11,7 +11,6 @@ namespace QuariRen.Tests
     /// The map view and the entity view as the Bootstrap drives them, over Core's generated map
     /// and a real match state, in the Unity stand-in's scene (frames run by its EngineLoop).
     /// </summary>
-    [Collection("UnityEngine scene")]
     public class PresentationTests
     {
         const long Human = 1001, Enemy = 2001;
