@@ -710,7 +710,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
                         }
                         OnHumanCommandAccepted(kind);
                     }
-                    // Only internal refusals with a reason are reported, and the queue keeps the
+                    // Only handler refusals with a reason are reported, and the queue keeps the
                     // newest 32.
                     if (result.Status == CommandStatus.Refused && result.Reason != SafeRefusal.None)
                     {
@@ -1056,7 +1056,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
             case SimulationJob.Ai:
                 foreach (var driver in aiDrivers)
                 {
-                    // Remaining AI drivers are skipped once the match leaves the Active phase.
+                    // Remaining AI drivers are skipped once the match leaves the Running phase.
                     if (Authority.State.Phase != MatchPhase.Running) break;
                     try { driver.Tick(elapsedSeconds, Clock.NowSeconds); AiTicks++; }
                     catch { HostFaults++; }
