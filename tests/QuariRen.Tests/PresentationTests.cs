@@ -11,7 +11,6 @@ namespace QuariRen.Tests
     /// The map view and the entity view as the Bootstrap drives them, over Core's generated map
     /// and a real match state, in the Unity stand-in's scene (frames run by its EngineLoop).
     /// </summary>
-    [Collection("UnityEngine scene")]
     public class PresentationTests
     {
         const long Human = 1001, Enemy = 2001;
@@ -64,7 +63,9 @@ namespace QuariRen.Tests
             var cells = map.ResourceFields.Take(3).Select(f => new ResourceCellSnapshot(f.CellX, f.CellZ, f.Amount, f.MaxAmount)).ToList();
 
             view.UpdateResources(Stamp(1), cells.AsReadOnly());
+            Frames(1);
             Assert.Equal(3, view.VisibleResourceCellCount);
+            Assert.NotNull(view.transform.Find("[MapView]/CrystalChunk_0"));
             view.UpdateResources(Stamp(2), cells.Take(1).ToList().AsReadOnly());
             Assert.Equal(3, view.VisibleResourceCellCount);
             view.UpdateResources(Stamp(1), cells.Take(1).ToList().AsReadOnly());
