@@ -25,8 +25,10 @@ namespace QuariRen.UI
             window.Tick();
             if (!window.Visible) return;
             LocalStoreStatus s = status?.Invoke();
-            MenuKit.SetText(line, LocaleAdapter.Get(s == null || s.State == LocalStoreState.Restoring
-                ? "profileAvailability_loading" : "profileAvailability_unavailable"));
+            LocalStoreState state = s != null ? s.State : LocalStoreState.Restoring;
+            string reason = LocalPersistenceAdapter.ReasonKey(s);
+            MenuKit.SetText(line, LocaleAdapter.Get(state == LocalStoreState.SaveFailed ? LocalPersistenceAdapter.PersistenceKey(state)
+                : LocalPersistenceAdapter.AvailabilityKey(state)) + (reason.Length > 0 ? " · " + LocaleAdapter.Get(reason) : string.Empty));
         }
 
         public void Bind(Func<LocalStoreStatus> status) { this.status = status; }

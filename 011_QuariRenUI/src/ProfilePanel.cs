@@ -39,7 +39,7 @@ namespace QuariRen.UI
             MenuKit.SetText(xp, LocaleAdapter.Format("profileXp", s.TotalXp));
             MenuKit.SetText(stats, LocaleAdapter.Format("profileModeStats", LocaleAdapter.Get("profileMode_ai"), s.Wins, s.Losses, s.Matches));
             MenuKit.SetText(training, s.TrainingCompleted ? LocaleAdapter.Get("training_final_title") : LocaleAdapter.Get("training_lobbyHint"));
-            MenuKit.SetText(persistence, LocaleAdapter.Get(s.PersistenceKey));
+            MenuKit.SetText(persistence, LocaleAdapter.Get(s.PersistenceKey) + (s.ReasonKey.Length > 0 ? " · " + LocaleAdapter.Get(s.ReasonKey) : string.Empty));
         }
 
         public void Bind(Func<ProfileDisplaySnapshot> snapshot) { this.snapshot = snapshot; }
