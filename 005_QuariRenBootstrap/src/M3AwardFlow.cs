@@ -33,8 +33,8 @@ namespace QuariRen.Bootstrap
         {
             switch (outcome)
             {
-                case LocalMatchOutcome.First: return MatchOutcome.First;
-                case LocalMatchOutcome.Second: return MatchOutcome.Second;
+                case LocalMatchOutcome.Victory: return MatchOutcome.First;
+                case LocalMatchOutcome.Defeat: return MatchOutcome.Second;
                 case LocalMatchOutcome.Draw: return MatchOutcome.Draw;
                 default: return MatchOutcome.None;
             }
@@ -54,7 +54,7 @@ namespace QuariRen.Bootstrap
             }
             // "bases" has a reason text only when the first side won. Any other combination shows
             // an empty reason.
-            if (string.Equals(reason, "bases", StringComparison.Ordinal) && host.Outcome == LocalMatchOutcome.First)
+            if (string.Equals(reason, "bases", StringComparison.Ordinal) && host.Outcome == LocalMatchOutcome.Victory)
             {
                 return "blitz_reason_bases";
             }
@@ -79,8 +79,8 @@ namespace QuariRen.Bootstrap
             string key = host.MatchKey;
             MatchOutcome outcome = ToOutcome(host.Outcome);
 
-            // Training and skirmish never post local profile progression.
-            if (kind == MatchKind.Training || kind == MatchKind.Skirmish)
+            // Training and sandbox never post local profile progression.
+            if (kind == MatchKind.Training || kind == MatchKind.Sandbox)
             {
                 // Level before and after are both reported as 0 here, because these modes never
                 // post progression.

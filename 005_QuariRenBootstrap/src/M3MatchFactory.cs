@@ -75,10 +75,10 @@ namespace QuariRen.Bootstrap
         // The modes this factory creates locally.
         public static bool IsLocalMode(MatchKind kind)
         {
-            return kind == MatchKind.BlitzAi
+            return kind == MatchKind.Blitz
                 || kind == MatchKind.Training
-                || kind == MatchKind.Skirmish
-                || kind == MatchKind.SelfPlay;
+                || kind == MatchKind.Normal
+                || kind == MatchKind.Sandbox;
         }
 
         // Normalizes a request against accepted content before anything is generated.
@@ -133,8 +133,8 @@ namespace QuariRen.Bootstrap
         }
 
         public static RosterEntry[] Roster(
-            Faction human = Faction.GemCorporation,
-            Faction ai = Faction.GemCorporation)
+            Faction human = Faction.Vanguard,
+            Faction ai = Faction.Vanguard)
         {
             return new[]
             {

@@ -118,12 +118,12 @@ namespace QuariRen.Bootstrap
         private RecipientBinding refusalBinding;
         public Func<Faction> OwnFaction { get; set; }
         /// <summary>
-        /// Falls back to Ally if no faction source is set or the source throws.
+        /// Falls back to Vanguard if no faction source is set or the source throws.
         /// </summary>
         private Faction CurrentFaction()
         {
-            try { return OwnFaction == null ? Faction.Ally : OwnFaction(); }
-            catch { return Faction.Ally; }
+            try { return OwnFaction == null ? Faction.Vanguard : OwnFaction(); }
+            catch { return Faction.Vanguard; }
         }
 
         public IHudEconomyView Economy { get; }

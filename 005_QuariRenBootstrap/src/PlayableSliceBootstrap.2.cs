@@ -79,7 +79,7 @@ namespace QuariRen.Bootstrap
             // T35.110/T35.115: Faction accents for units/buildings (multiplayer: by owner).
             FactionView.Resolver = dto => entityView.FactionFor(dto);
             // The owner's faction comes from the online roster. Offline play, or an owner not in
-            // the roster, gets Lumen.
+            // the roster, gets Vanguard.
             entityView.FactionResolver = owner =>
             {
                 var descriptor = online?.Session?.Descriptor;
@@ -90,7 +90,7 @@ namespace QuariRen.Bootstrap
                         if (slot.Owner == owner) return slot.Faction;
                     }
                 }
-                return Faction.Lumen;
+                return Faction.Vanguard;
             };
 
             GameObject garrisonGo = new GameObject("[GarrisonView]");
@@ -317,7 +317,7 @@ namespace QuariRen.Bootstrap
 
         private Faction CurrentHumanFaction()
         {
-            // Any exception while reading session or host state falls back to Lumen, so icon
+            // Any exception while reading session or host state falls back to Vanguard, so icon
             // lookup never throws.
             try
             {
@@ -329,13 +329,13 @@ namespace QuariRen.Bootstrap
                         if (slot.Owner == online.Session.OwnOwner) return slot.Faction;
                     }
                     // In an online session with no roster slot for the local owner, the result is
-                    // Lumen and the offline host faction is not consulted.
-                    return Faction.Lumen;
+                    // Vanguard and the offline host faction is not consulted.
+                    return Faction.Vanguard;
                 }
                 if (ctx != null && ctx.Host != null) return ctx.Host.HumanFaction;
             }
             catch (Exception) { }
-            return Faction.Lumen;
+            return Faction.Vanguard;
         }
 
         private ViewProjection CurrentView()
@@ -412,12 +412,12 @@ namespace QuariRen.Bootstrap
             if (M3MatchFactory.TryNormalize(kind, biome, seed, difficulty, out var request))
             {
                 request.IonStorms = lobby.IonStormsEnabled;
-                // Campaign matches always pin both sides to Lumen and ignore the lobby's faction
+                // Training always pins both sides to Vanguard and ignore the lobby's faction
                 // choices.
-                request.HumanFaction = kind == MatchKind.Campaign ? Faction.Lumen : lobby.HumanFaction;
+                request.HumanFaction = kind == MatchKind.Training ? Faction.Vanguard : lobby.HumanFaction;
                 // The AI faction is resolved from the seed, so the same seed yields the same AI
                 // faction.
-                request.AiFaction = kind == MatchKind.Campaign ? Faction.Lumen : lobby.ResolveAiFaction(seed);
+                request.AiFaction = kind == MatchKind.Training ? Faction.Vanguard : lobby.ResolveAiFaction(seed);
             }
             var normalizedRequest = request;
             bool started = normalizedRequest != null && BeginMatch(normalizedRequest);

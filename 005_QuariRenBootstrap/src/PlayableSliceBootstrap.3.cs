@@ -391,7 +391,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             return;
         }
         var host = ctx.Host;
-        if (host.Kind == MatchKind.SinglePlayer || host.Kind == MatchKind.Skirmish)
+        if (host.Kind == MatchKind.Normal || host.Kind == MatchKind.Blitz)
         {
             // Forfeit may refuse; then the later branches decide the exit.
             if (host.Phase == MatchPhase.Running && host.Forfeit())
@@ -428,15 +428,15 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             return;
         }
         match.ResultGeneration = host.Generation;
-        if (host.Kind != MatchKind.SinglePlayer && host.Kind != MatchKind.Skirmish)
+        if (host.Kind != MatchKind.Normal && host.Kind != MatchKind.Blitz)
         {
-            // Only single-player and skirmish matches carry a persistent
+            // Only skirmish and blitz matches carry a persistent
             // result: no awards for the other kinds.
             return;
         }
         // Awards are written to persistence using the current UTC day as the day key.
         lastResult = M3AwardFlow.Apply(host, store, M3AwardFlow.UtcDay(DateTime.UtcNow), writePersistence: true);
-        bool won = host.Outcome == LocalMatchOutcome.HumanVictory;
+        bool won = host.Outcome == LocalMatchOutcome.Victory;
         audioManager.PlayCue(won ? "YouWin" : "GameOver");
         evaAnnouncer?.NotifyMatchOutcome(won);
         if (immediate)
@@ -447,7 +447,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
         {
             // A skirmish holds its final state open until an explicit
             // Leave; the other match kinds get a beat.
-            match.ResultShowAt = host.Kind == MatchKind.Skirmish
+            match.ResultShowAt = host.Kind == MatchKind.Normal
                 ? -1f : Time.unscaledTime + Mathf.Max(0f, resultDelaySeconds);
         }
     }
@@ -709,8 +709,8 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             bool ended = host.Phase == MatchPhase.Ended;
             // A host that has not ended is reported as quit with reason left.
             string result = !ended ? "quit"
-                : host.Outcome == LocalMatchOutcome.HumanVictory ? "win"
-                : host.Outcome == LocalMatchOutcome.HumanDefeat ? "loss"
+                : host.Outcome == LocalMatchOutcome.Victory ? "win"
+                : host.Outcome == LocalMatchOutcome.Defeat ? "loss"
                 : host.Outcome == LocalMatchOutcome.Draw ? "draw" : "none";
             telemetry.Track("match_end",
                 "mode", ModeName(host.Kind), "online", false, "result", result,

@@ -614,12 +614,12 @@ namespace QuariRen.Bootstrap
         private void SetHudVisible()
         {
             // Settings launcher and fog follow match presence alone, while the other HUD panels
-            // also need hudVisible. An online match falls back to MatchKind.Offline for the
+            // also need hudVisible. An online match falls back to MatchKind.Normal for the
             // mode-specific panels.
             bool inMatch = ctx != null || online != null;
             bool show = inMatch && hudVisible;
             settingsPanel.SetLauncherVisible(inMatch);
-            MatchKind kind = ctx != null ? ctx.Host.Kind : MatchKind.Offline;
+            MatchKind kind = ctx != null ? ctx.Host.Kind : MatchKind.Normal;
             economyHud.SetVisible(show);
             productionPanel.SetVisible(show);
             UpdateBuildPanelVisibility();
@@ -629,7 +629,7 @@ namespace QuariRen.Bootstrap
             actionBar.SetVisible(show);
             trainingPanel.SetVisible(show && kind == MatchKind.Training);
             sandboxPanel.SetVisible(show && kind == MatchKind.Sandbox);
-            blitzPanel.SetVisible(inMatch && kind == MatchKind.SkirmishBlitz);
+            blitzPanel.SetVisible(inMatch && kind == MatchKind.Blitz);
             // Hiding the HUD also closes the score panel so it does not stay open over a hidden
             // HUD.
             if (!show && scorePanel.IsOpen)

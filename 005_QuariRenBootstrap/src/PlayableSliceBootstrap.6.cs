@@ -155,7 +155,7 @@ namespace QuariRen.Bootstrap
                         if (descriptor.Roster[i].Owner == c.Session.OwnOwner) return descriptor.Roster[i].Faction;
                 // If the viewer is absent from the roster, or the descriptor has not arrived yet,
                 // the allied faction is used.
-                return Faction.NetworkAllied;
+                return Faction.Vanguard;
             };
             c.Alerts = new M3AlertMonitor(party.OwnOwner);
             c.Hud.BindActions((kind, payload) => c.Session.Submit(kind, payload), id =>
@@ -510,7 +510,7 @@ namespace QuariRen.Bootstrap
             // team.
             MatchOutcome outcome = snapshot.WinnerTeam == 0 ? MatchOutcome.Draw
                 : snapshot.WinnerTeam == snapshot.Binding.ViewerTeam ? MatchOutcome.Win : MatchOutcome.Loss;
-            var result = new HudLobbyResult(snapshot.Binding.Stamp.MatchUid, MatchKind.QuickPlay, outcome, "online",
+            var result = new HudLobbyResult(snapshot.Binding.Stamp.MatchUid, MatchKind.Normal, outcome, "online",
                 null, 0L, 0, 0, false, true);
             onlineEndResult = outcome == MatchOutcome.Win ? "win" : outcome == MatchOutcome.Loss ? "loss" : "draw";
             onlineResultShown = true;
