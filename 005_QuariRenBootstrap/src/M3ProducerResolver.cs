@@ -28,7 +28,7 @@ namespace QuariRen.Bootstrap
             try
             {
             // Only a live match resolves a producer.
-            if (host.Phase != MatchPhase.Active)
+            if (host.Phase != MatchPhase.Running)
             {
                 return null;
             }

@@ -143,8 +143,8 @@ namespace QuariRen.Bootstrap
    // gate adds nothing new. If the channel has already closed or ended, the last applied phase
    // decides Status instead of a failed apply.
    var priorSnapshot=state.Current;if(priorSnapshot!=null&&Readout.View!=null&&Readout.Binding!=null&&priorSnapshot.Revision==Readout.View.Revision&&priorSnapshot.Binding.Equals(Readout.Binding)&&Readout.View.Readouts.Count==0&&Readout.View.AbilityReadouts.Count==0&&state.InputReady==Readout.InputReady&&(Readout.Status==SnapshotChannelStatus.Closed||Readout.Status==SnapshotChannelStatus.Ended))
-   {Status=priorSnapshot.Phase==MatchPhase.Resolved?OnlinePlayStatus.Ended:OnlinePlayStatus.Playing;}
-   else if(state.TryApply(Readout)){PresentationChanged=true;Status=state.Current.Phase==MatchPhase.Resolved?OnlinePlayStatus.Ended:OnlinePlayStatus.Playing;}
+   {Status=priorSnapshot.Phase==MatchPhase.Ended?OnlinePlayStatus.Ended:OnlinePlayStatus.Playing;}
+   else if(state.TryApply(Readout)){PresentationChanged=true;Status=state.Current.Phase==MatchPhase.Ended?OnlinePlayStatus.Ended:OnlinePlayStatus.Playing;}
    else if(state.Error==OnlineGameStateError.WrongMatch||Readout.Status==SnapshotChannelStatus.Failed||Readout.Status==SnapshotChannelStatus.Interrupted||Readout.Status==SnapshotChannelStatus.DesyncRestartRequired){Status=OnlinePlayStatus.Failed;Diag("readout failed: channel="+Readout.Status+"/"+Readout.Error+" state="+state.Error+" view="+(Readout.View!=null)+" private="+(Readout.MatchedPrivateJson!=null));}
    else if(Status!=OnlinePlayStatus.Connecting)Status=OnlinePlayStatus.Recovering;
    // At most 1024 receipts are drained per tick. A "queued" receipt is not final, so its request

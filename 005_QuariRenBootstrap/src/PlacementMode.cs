@@ -21,7 +21,7 @@ namespace QuariRen.Bootstrap
         private readonly Func<string, int, int, bool> preview;
         private readonly Func<CommandKind, CommandPayload, bool> submit;
         private MapBlueprint Map => blueprint ?? host.Blueprint;
-        private bool Available => available != null ? available() : host.Phase == MatchPhase.Connected;
+        private bool Available => available != null ? available() : host.Phase == MatchPhase.Running;
         /// <summary>
         /// The host path reports a refusal reason, but only the yes/no answer is used here. The
         /// injected preview, when supplied, replaces the host check entirely.

@@ -830,7 +830,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             {
                 actionBar.ShowToast(text, 3f);
             }
-            if (refusal == SafeRefusal.InsufficientFunds)
+            if (refusal == SafeRefusal.InsufficientCredits)
             {
                 evaAnnouncer?.NotifyLowFundsRefusal();
             }

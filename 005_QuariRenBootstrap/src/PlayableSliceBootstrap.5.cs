@@ -322,7 +322,7 @@ namespace QuariRen.Bootstrap
             }
             // The local path refuses orders outside the InMatch phase and for non-finite targets,
             // so a NaN position never reaches the command pipeline.
-            if (c == null || currentView == null || !position.IsFinite || c.Host.Phase != MatchPhase.InMatch)
+            if (c == null || currentView == null || !position.IsFinite || c.Host.Phase != MatchPhase.Running)
             {
                 return false;
             }

@@ -154,7 +154,7 @@ namespace QuariRen.Bootstrap
                     for (int i = 0; i < descriptor.Roster.Count; i++)
                         if (descriptor.Roster[i].Owner == c.Session.OwnOwner) return descriptor.Roster[i].Faction;
                 // If the viewer is absent from the roster, or the descriptor has not arrived yet,
-                // the allied faction is used.
+                // Vanguard is used.
                 return Faction.Vanguard;
             };
             c.Alerts = new M3AlertMonitor(party.OwnOwner);
