@@ -96,17 +96,17 @@ namespace QuariRen.Bootstrap
             switch (kind)
             {
                 case CommandKind.PlaceBuilding: audio.PlayCue("UiPlace"); return;
-                case CommandKind.SellStructure: audio.PlayCue("StructureSold"); audio.PlayCue("CashRegister"); return;
-                case CommandKind.RepairStructure: audio.PlayCue("RepairBuilding"); return;
+                case CommandKind.SellBuilding: audio.PlayCue("StructureSold"); audio.PlayCue("CashRegister"); return;
+                case CommandKind.RepairBuilding: audio.PlayCue("RepairBuilding"); return;
                 // Confirmed queue admission only clicks; production/sandbox DTO completion owns the unit voice.
-                case CommandKind.ProduceUnit: case CommandKind.CancelProduction: case CommandKind.Surrender: audio.PlayCue("UiClick"); return;
+                case CommandKind.ProduceUnit: case CommandKind.CancelProduction: audio.PlayCue("UiClick"); return;
                 default: break;
             }
             string verb;
             switch (kind)
             {
-                case CommandKind.Attack: case CommandKind.AttackMove: verb = "Attack"; break;
-                case CommandKind.Move: case CommandKind.Guard: case CommandKind.Capture: case CommandKind.Engineer: case CommandKind.Repair: case CommandKind.SetRally: case CommandKind.Stop: case CommandKind.Patrol:
+                case CommandKind.AttackTarget: case CommandKind.AttackMove: verb = "Attack"; break;
+                case CommandKind.Move: case CommandKind.EnterStructure: case CommandKind.SetRallyPoint: case CommandKind.Stop:
                     verb = "Order"; break;
                 // Other command kinds have no voice line and stay silent.
                 default: return;
@@ -116,9 +116,7 @@ namespace QuariRen.Bootstrap
             for (int i = 0; i < view.Entities.Count; i++)
             {
                 ViewEntityDto e = view.Entities[i];
-                // A Repair order also voices the unit being repaired, matched by full key rather
-                // than by id in the selection.
-                if (!OwnVisible(e, view, humanOwner) || e.Kind != EntityKind.Unit || (!selectedIds.Contains(e.Key.Id) && !(kind == CommandKind.Repair && payload.Target.Equals(e.Key)))) continue;
+                if (!OwnVisible(e, view, humanOwner) || e.Kind != EntityKind.Unit || !selectedIds.Contains(e.Key.Id)) continue;
                 ownUnits.Add(e);
             }
             if (ownUnits.Count > 0) audio.PlayCue(UnitCue(ownUnits, verb));

@@ -166,7 +166,7 @@ namespace QuariRen.Bootstrap
                         // The readout's own position wins. The victim's position is used only when
                         // the readout carries none.
                         WorldPosition? where = readout.HasPosition ? readout.Position : victim.Position;
-                        if (readout.Kind == CombatReadoutKind.Damage)
+                        if (readout.Kind == CombatReadoutKind.Hit)
                         {
                             // Buildings are checked first, so a damaged building always raises
                             // BaseAttacked, never a unit cue.
@@ -183,7 +183,7 @@ namespace QuariRen.Bootstrap
                                 Add("UnitAttacked", where);
                             }
                         }
-                        else if (readout.Kind == CombatReadoutKind.Kill && victim.Kind == EntityKind.Unit)
+                        else if (readout.Kind == CombatReadoutKind.Destroyed && victim.Kind == EntityKind.Unit)
                         {
                             Add("UnitLost", where);
                         }
@@ -237,7 +237,7 @@ namespace QuariRen.Bootstrap
                     // A missing ability reads as previously unavailable. The prime check stops the
                     // first frame from announcing abilities that start available.
                     if (primed && ability.Available && !previous
-                        && ability.Kind == CommandKind.FireAbilityAt)
+                        && ability.Kind == CommandKind.IonStrike)
                     {
                         Add("OrbitalReady", null);
                     }

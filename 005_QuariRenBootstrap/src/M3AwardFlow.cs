@@ -110,13 +110,13 @@ namespace QuariRen.Bootstrap
             {
                 LocalMatchResult terminal;
                 // If the host issues no award coordinates, nothing is posted and the status is
-                // PostFailed. The store is left untouched.
+                // Ineligible. The store is left untouched.
                 if (host.TryCreateAwardResult(utcDay, out terminal))
                 {
                     status = store.TryApplyMatchResult(terminal, ref crystals);
-                    // Only a Posted award is flushed, so a rejected or duplicate result never
+                    // Only an Awarded result is flushed, so a rejected or duplicate result never
                     // writes to disk.
-                    if (status == LocalAwardStatus.Posted)
+                    if (status == LocalAwardStatus.Awarded)
                     {
                         // A valid award changed profile state: persist it.
                         store.Flush();
@@ -124,7 +124,7 @@ namespace QuariRen.Bootstrap
                 }
                 else
                 {
-                    status = LocalAwardStatus.PostFailed;
+                    status = LocalAwardStatus.Ineligible;
                 }
             }
 

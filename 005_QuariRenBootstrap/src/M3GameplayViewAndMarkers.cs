@@ -135,13 +135,10 @@ namespace QuariRen.Bootstrap
             try { PlayerEconomySnapshot economy = host.GetEconomy(); if (economy != null && CoreLimits.Finite(economy.Credits)) credits = (long)Math.Floor(economy.Credits); } catch { }
             bool spanish = LocaleAdapter.CurrentLocale == UiLocale.Ro;
             rows.Add(new HudScoreRow(spanish ? "Comandant (tu)" : "Commander (you)", host.HumanTeam, null, null, credits, HudScoreRelation.Local));
-            if (host.Kind != MatchKind.Online)
-            {
-                string level = string.IsNullOrEmpty(difficulty) ? "normal" : difficulty;
-                // The AI row takes whichever team the human is not on; any human team other than 1
-                // puts the AI on team 1.
-                rows.Add(new HudScoreRow((spanish ? "IA (" : "AI (") + level + ")", host.HumanTeam == 1 ? 2 : 1, null, null, null, HudScoreRelation.Enemy));
-            }
+            // A local host always has the AI side: the AI row takes whichever team the human is
+            // not on; any human team other than 1 puts the AI on team 1.
+            string level = string.IsNullOrEmpty(difficulty) ? "normal" : difficulty;
+            rows.Add(new HudScoreRow((spanish ? "IA (" : "AI (") + level + ")", host.HumanTeam == 1 ? 2 : 1, null, null, null, HudScoreRelation.Enemy));
             return rows; // enemy mastery is not exposed; unknown stays null/N/A.
         }
     }
@@ -169,15 +166,15 @@ namespace QuariRen.Bootstrap
             {
                 case DesktopIntentKind.Stop: accepted = Invoke(Stop); break;
                 case DesktopIntentKind.Scatter: accepted = Invoke(Scatter); break;
-                case DesktopIntentKind.Stance: accepted = Stance != null && Stance(intent.Stance); break;
+                case DesktopIntentKind.SetStance: accepted = Stance != null && Stance(intent.Stance); break;
                 case DesktopIntentKind.Unload: accepted = Invoke(Unload); break;
                 case DesktopIntentKind.Ability: accepted = Invoke(Ability); break;
                 // Scoreboard actions return nothing, so a present handler always counts as
                 // accepted.
-                case DesktopIntentKind.ScoreboardHold: if (Scoreboard == null) return false; Scoreboard(true); accepted = true; break;
-                case DesktopIntentKind.ScoreboardRelease: if (Scoreboard == null) return false; Scoreboard(false); accepted = true; break;
+                case DesktopIntentKind.ScoreboardShow: if (Scoreboard == null) return false; Scoreboard(true); accepted = true; break;
+                case DesktopIntentKind.ScoreboardHide: if (Scoreboard == null) return false; Scoreboard(false); accepted = true; break;
                 case DesktopIntentKind.Cancel: accepted = Invoke(Cancel); break;
-                case DesktopIntentKind.ToggleBuild: accepted = Invoke(ToggleBuild); break;
+                case DesktopIntentKind.ToggleBuildMode: accepted = Invoke(ToggleBuild); break;
                 case DesktopIntentKind.ToggleUi: accepted = Invoke(ToggleUi); break;
                 default: return false;
             }
@@ -223,7 +220,7 @@ namespace QuariRen.Bootstrap
         public bool Arm(string ability)
         {
             if (!Available) return false;
-            if (string.Equals(ability, "ion", StringComparison.Ordinal) || string.Equals(ability, "nuke", StringComparison.Ordinal)) Kind = CommandKind.Superweapon;
+            if (string.Equals(ability, "ion", StringComparison.Ordinal) || string.Equals(ability, "nuke", StringComparison.Ordinal)) Kind = CommandKind.IonStrike;
             else if (string.Equals(ability, "airdrop", StringComparison.Ordinal)) Kind = CommandKind.Airdrop;
             else return false;
             // The arming frame is recorded so the click that armed the mode cannot also fire it.
@@ -355,7 +352,7 @@ namespace QuariRen.Bootstrap
                     // reference.
                     if (!crates.TryGetValue(dto.Id, out go) || go == null)
                     {
-                        go = Create(dto.Kind == CrateKind.Emergency ? repairPrefab : creditsPrefab, "Crate_" + dto.Kind + "_" + dto.Id, dto.Kind == CrateKind.Emergency ? new Color(0.3f, 0.8f, 1f) : new Color(1f, 0.85f, 0.3f), new Vector3(3f, 3f, 3f));
+                        go = Create(dto.Kind == CrateKind.Repair ? repairPrefab : creditsPrefab, "Crate_" + dto.Kind + "_" + dto.Id, dto.Kind == CrateKind.Repair ? new Color(0.3f, 0.8f, 1f) : new Color(1f, 0.85f, 0.3f), new Vector3(3f, 3f, 3f));
                         crates[dto.Id] = go;
                     }
                     // Heights below zero are clamped to ground level.

@@ -77,14 +77,14 @@ namespace QuariRen.Bootstrap
             // the checks below.
             long started = Generation; // stale-generation guard: re-reads identity, invalidates on drift
             if (disposed || busy || !IsAuthenticated || identity.IsBusy)
-                return Failure(MatchHttpFailure.Transport);
+                return Failure(MatchHttpFailure.Unavailable);
             UnityWebRequest request = null;
             byte[] upload = null;
             busy = true;
             try
             {
                 if (cancellation.IsCancellationRequested)
-                    return Failure(MatchHttpFailure.Cancelled);
+                    return Failure(MatchHttpFailure.Canceled);
                 request = identity.CreateAuthorizedRequest(relativePath, method);
                 // Redirects are refused so the authorised request cannot follow to another host.
                 request.redirectLimit = 0;
@@ -98,12 +98,12 @@ namespace QuariRen.Bootstrap
                     // UTF-8 character is at least one byte, so the byte check after it is still
                     // needed.
                     if (json.Length > MaxUploadBytes)
-                        return Failure(MatchHttpFailure.Transport);
+                        return Failure(MatchHttpFailure.Unavailable);
                     // The throwing encoder rejects unpaired surrogates instead of sending
                     // replacement characters.
                     upload = new UTF8Encoding(false, true).GetBytes(json);
                     if (upload.Length > MaxUploadBytes)
-                        return Failure(MatchHttpFailure.Transport);
+                        return Failure(MatchHttpFailure.Unavailable);
                     request.uploadHandler = new UploadHandlerRaw(upload);
                     request.SetRequestHeader("Content-Type", "application/json");
                 }
@@ -116,31 +116,31 @@ namespace QuariRen.Bootstrap
                     if (cancellation.IsCancellationRequested || disposed || started != Generation)
                     {
                         request.Abort();
-                        return Failure(MatchHttpFailure.Cancelled);
+                        return Failure(MatchHttpFailure.Canceled);
                     }
                     await Task.Yield();
                 }
                 if (cancellation.IsCancellationRequested || disposed || started != Generation)
-                    return Failure(MatchHttpFailure.Cancelled);
+                    return Failure(MatchHttpFailure.Canceled);
                 // HTTP error statuses are returned to the caller with their code; only transport
                 // faults, overflow and impossible codes fail here.
                 if (download.Overflowed || request.result == UnityWebRequest.Result.ConnectionError ||
                     request.result == UnityWebRequest.Result.DataProcessingError ||
                     request.responseCode < 100L || request.responseCode > 599L)
-                    return Failure(MatchHttpFailure.Transport);
+                    return Failure(MatchHttpFailure.Unavailable);
                 string body = download.ReadText();
                 // An empty body is accepted with any content type; a non-empty one must be JSON.
                 if (body.Length > 0)
                 {
                     string contentType = request.GetResponseHeader("Content-Type");
                     if (contentType == null || !contentType.StartsWith("application/json", StringComparison.OrdinalIgnoreCase))
-                        return Failure(MatchHttpFailure.Transport);
+                        return Failure(MatchHttpFailure.Unavailable);
                 }
                 return new MatchHttpResponse((int)request.responseCode, body, MatchHttpFailure.None);
             }
             catch (Exception)
             {
-                return Failure(cancellation.IsCancellationRequested || disposed || started != Generation ? MatchHttpFailure.Cancelled : MatchHttpFailure.Transport);
+                return Failure(cancellation.IsCancellationRequested || disposed || started != Generation ? MatchHttpFailure.Canceled : MatchHttpFailure.Unavailable);
             }
             finally
             {

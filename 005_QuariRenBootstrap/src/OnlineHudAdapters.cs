@@ -233,7 +233,7 @@ namespace QuariRen.Bootstrap
                     // not resolve are skipped without using a slot.
                     if (count >= 256) break;
                     UnitDefinition unit = null;
-                    if (!FactionCatalog.TryUnit(faction, unitId, ref unit) || unit == null) continue;
+                    if (!FactionCatalog.TryUnit(faction, unitId, out unit) || unit == null) continue;
                     if (trainPool.Count <= count)
                         trainPool.Add(new HudBuildEntry("", "", 0d, BuildAvailabilityState.Available, 0d, 0d));
                     HudBuildEntry train = trainPool[count++];
@@ -243,7 +243,7 @@ namespace QuariRen.Bootstrap
                     UnitTechDefinition tech = null;
                     // A unit is unlocked only when its tech entry exists, its producing building
                     // type is completed, and all of its prerequisites are completed.
-                    bool techOk = TechDefinitions.TryGetUnit(unitId, ref tech) && tech != null &&
+                    bool techOk = TechDefinitions.TryGetUnit(unitId, out tech) && tech != null &&
                         completed.Contains(tech.ProducedAt) && HasAll(tech.Prerequisites);
                     train.State = Availability(techOk, unit.Cost);
                     trainEntries.Add(train);
@@ -340,11 +340,11 @@ namespace QuariRen.Bootstrap
         public void RequestPlaceBuilding(string definitionId)
         { Refresh(); if (!actionable || arm == null) return; foreach (IHudBuildEntry entry in buildEntries) if (entry.DefinitionId == definitionId && entry.State == BuildAvailabilityState.Available) { arm(definitionId); return; } }
         public void RequestProduceUnit(long buildingId, string unitId)
-        { Refresh(); if (!actionable || !producer.HasValue || producer.Value.Id != buildingId) return; foreach (IHudBuildEntry entry in trainEntries) if (entry.DefinitionId == unitId && entry.State == BuildAvailabilityState.Available) { SubmitCurrent(CommandKind.Produce, CommandPayload.Production(producer.Value, unitId)); return; } }
+        { Refresh(); if (!actionable || !producer.HasValue || producer.Value.Id != buildingId) return; foreach (IHudBuildEntry entry in trainEntries) if (entry.DefinitionId == unitId && entry.State == BuildAvailabilityState.Available) { SubmitCurrent(CommandKind.ProduceUnit, CommandPayload.Production(producer.Value, unitId)); return; } }
         public void RequestCancelProduction(long buildingId, int queueIndex, string unitId)
         { Refresh(); if (!actionable || !producer.HasValue || producer.Value.Id != buildingId || !HostActionIngress.IsValidCancel(buildingId, queueIndex, unitId)) return; foreach (IHudProductionItem item in queueItems) if (item.QueueIndex == queueIndex && item.UnitId == unitId) { SubmitCurrent(CommandKind.CancelProduction, CommandPayload.Cancellation(producer.Value, queueIndex, unitId)); return; } }
         public bool Sell(EntityKey key)
-        { HudSelectedBuildingView selectedView = SelectedBuilding.Get(); return selectedView != null && selectedView.Key.Equals(key) && selectedView.CanSell && SubmitCurrent(CommandKind.Sell, CommandPayload.Entity(key)); }
+        { HudSelectedBuildingView selectedView = SelectedBuilding.Get(); return selectedView != null && selectedView.Key.Equals(key) && selectedView.CanSell && SubmitCurrent(CommandKind.SellBuilding, CommandPayload.Entity(key)); }
         public bool Repair(EntityKey key)
         { HudSelectedBuildingView selectedView = SelectedBuilding.Get(); return selectedView != null && selectedView.Key.Equals(key) && selectedView.CanRepair && snapshot.Economy.Credits >= selectedView.RepairCost && SubmitCurrent(CommandKind.RepairBuilding, CommandPayload.Entity(key)); }
         public bool Submit(CommandKind kind, CommandPayload payload) { Refresh(); return SubmitCurrent(kind, payload); }

@@ -63,7 +63,7 @@ namespace QuariRen.Bootstrap
   var previous=channel;channel=null;if(previous!=null)await previous.DisposeAsync();
   try{
   if(await party.RequestTicketAsync(cancellation.Token)&&Valid(lease)){
-   using(var ticket=party.TakeTicket()){ string id=null; if(ticket!=null&&ticket.TryTake(ref id)&&Valid(lease)){
+   using(var ticket=party.TakeTicket()){ string id=null; if(ticket!=null&&ticket.TryTake(out id)&&Valid(lease)){
     // A team of 0 means this owner is not part of the match, so the connect gives up.
     Descriptor=ticket.Descriptor; OwnOwner=party.OwnOwner; int team=Descriptor.TeamFor(OwnOwner); if(team==0)return false;
     var replacement=new SnapshotChannel(origin,Descriptor.Stamp,Descriptor.ProcessId,Descriptor.BlueprintHash,Descriptor.ContentIdentity,Descriptor.RulesVersion,team,OwnOwner,development);
@@ -119,7 +119,7 @@ namespace QuariRen.Bootstrap
   if(!InputReady||request==null||Descriptor==null||request.MatchUid!=Descriptor.Stamp.MatchUid||request.Epoch!=Descriptor.Stamp.Epoch||sequence>=9007199254740991L)return false;
   var assigned=new CommandRequest(request.MatchUid,request.Epoch,++sequence,request.Kind,request.Payload,request.ProtocolVersion);
   // Canonical production admission, not a sender-side object copy.
-  if(!CommandIngress.TryEncode(assigned,out byte[]binary)||!CommandIngress.TryDecode(binary,ref assigned))return false;queued.Enqueue(assigned);pending.Add(assigned.Sequence,assigned);return true;
+  if(!CommandIngress.TryEncode(assigned,out byte[]binary)||!CommandIngress.TryDecode(binary,out assigned))return false;queued.Enqueue(assigned);pending.Add(assigned.Sequence,assigned);return true;
  }
 
  public void Tick(double monotonicNow)
@@ -142,14 +142,14 @@ namespace QuariRen.Bootstrap
    // A readout with the same revision and binding, no transient readouts and an unchanged input
    // gate adds nothing new. If the channel has already closed or ended, the last applied phase
    // decides Status instead of a failed apply.
-   var priorSnapshot=state.Current;if(priorSnapshot!=null&&Readout.View!=null&&Readout.Binding!=null&&priorSnapshot.Revision==Readout.View.Revision&&priorSnapshot.Binding.Equals(Readout.Binding)&&Readout.View.Readouts.Count==0&&Readout.View.AbilityReadouts.Count==0&&state.InputReady==Readout.InputReady&&(Readout.Status==SnapshotChannelStatus.Closed||Readout.Status==SnapshotChannelStatus.Ended))
+   var priorSnapshot=state.Current;if(priorSnapshot!=null&&Readout.View!=null&&Readout.Binding!=null&&priorSnapshot.Revision==Readout.View.Revision&&priorSnapshot.Binding.Equals(Readout.Binding)&&Readout.View.Readouts.Count==0&&Readout.View.AbilityReadouts.Count==0&&state.InputReady==Readout.InputReady&&(Readout.Status==SnapshotChannelStatus.Disposed||Readout.Status==SnapshotChannelStatus.Ended))
    {Status=priorSnapshot.Phase==MatchPhase.Ended?OnlinePlayStatus.Ended:OnlinePlayStatus.Playing;}
    else if(state.TryApply(Readout)){PresentationChanged=true;Status=state.Current.Phase==MatchPhase.Ended?OnlinePlayStatus.Ended:OnlinePlayStatus.Playing;}
-   else if(state.Error==OnlineGameStateError.WrongMatch||Readout.Status==SnapshotChannelStatus.Failed||Readout.Status==SnapshotChannelStatus.Interrupted||Readout.Status==SnapshotChannelStatus.DesyncRestartRequired){Status=OnlinePlayStatus.Failed;Diag("readout failed: channel="+Readout.Status+"/"+Readout.Error+" state="+state.Error+" view="+(Readout.View!=null)+" private="+(Readout.MatchedPrivateJson!=null));}
+   else if(state.Error==OnlineGameStateError.InvalidState||Readout.Status==SnapshotChannelStatus.Failed||Readout.Status==SnapshotChannelStatus.Disconnected||Readout.Status==SnapshotChannelStatus.Unsupported){Status=OnlinePlayStatus.Failed;Diag("readout failed: channel="+Readout.Status+"/"+Readout.Error+" state="+state.Error+" view="+(Readout.View!=null)+" private="+(Readout.MatchedPrivateJson!=null));}
    else if(Status!=OnlinePlayStatus.Connecting)Status=OnlinePlayStatus.Recovering;
    // At most 1024 receipts are drained per tick. A "queued" receipt is not final, so its request
    // stays pending until a later status arrives.
-   for(int i=0;i<1024&&channel.TryTakeReceipt(ref r);i++)
+   for(int i=0;i<1024&&channel.TryTakeReceipt(out r);i++)
    { if(pending.TryGetValue(r.Sequence,out var original)&&r.Status!="queued"){pending.Remove(r.Sequence);Receipt?.Invoke(r,original);} }
   }
   // A send that faulted, was cancelled or returned false forces a reconnect, because the server

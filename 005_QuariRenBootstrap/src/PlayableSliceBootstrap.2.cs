@@ -221,7 +221,7 @@ namespace QuariRen.Bootstrap
                 },
                 () => audioManager.NextTrack());
             if (renderQuality != null)
-                settingsPanel.SetGraphicsHandlers(() => renderQuality.Requested, q => renderQuality.SetTier(q, user: true));
+                settingsPanel.SetGraphicsHandlers(() => renderQuality.Requested, q => renderQuality.SetTier(q, persist: true));
             settingsPanel.SetFullscreenHandlers(
                 () => DesktopDisplay.Available || WebFullscreen.Available,
                 () => DesktopDisplay.Available ? DesktopDisplay.IsFullscreen : WebFullscreen.IsFullscreen,
@@ -267,8 +267,8 @@ namespace QuariRen.Bootstrap
                 () => sandboxUnitIndex++,
                 () => sandboxCount,
                 () => sandboxCount = sandboxCount == 1 ? 5 : 1,
-                () => SandboxSpawnSelected(SandboxSpawnSide.Human),
-                () => SandboxSpawnSelected(SandboxSpawnSide.Ai));
+                () => SandboxSpawnSelected(SandboxSpawnSide.Own),
+                () => SandboxSpawnSelected(SandboxSpawnSide.Target));
             // With no match context, Blitz time remaining reads as 0.
             blitzPanel.Bind(() => ctx != null ? ctx.Host.BlitzRemainingSeconds : 0d,
                 () => ctx?.Host.ResultCode,

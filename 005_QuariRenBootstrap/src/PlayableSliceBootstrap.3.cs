@@ -22,7 +22,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
     {
         // Online and local matches are mutually exclusive sessions on this
         // shell: leave any online session before a local match starts.
-        EndOnline(leaveServerMatch: true);
+        EndOnline(leaveRoom: true);
         onlineResultShown = false;
         onlineResultStamp = null;
         lobby.SetOnlineProfileContext(false);
@@ -91,8 +91,8 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             unit => context.Actions.RequestProduceUnit(context.Train.ActiveBuildingId, unit),
             (idx, unit) => context.Actions.RequestCancelProduction(context.Production.ActiveBuildingId, idx, unit));
         productionPanel.BindBuildingActions(context.SelectedBuilding.Get,
-            key => context.Actions.Submit(CommandKind.Sell, CommandPayload.Entity(key)),
-            key => context.Actions.Submit(CommandKind.Repair, CommandPayload.Entity(key)));
+            key => context.Actions.Submit(CommandKind.SellBuilding, CommandPayload.Entity(key)),
+            key => context.Actions.Submit(CommandKind.RepairBuilding, CommandPayload.Entity(key)));
         productionPanel.SetEconomyView(context.Economy);
         productionPanel.SetIconResolver(ResolveIcon);
         settingsPanel.SetLeaveAction(LeaveMatch);
@@ -324,9 +324,9 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             }
         }
         CenterCamera();
-        // The first view is taken with initial: false; lastFeed is set to the current sequence so
+        // The first view is taken with includeCombatReadouts: false; lastFeed is set to the current sequence so
         // PresentFeedFrame waits for the next feed change.
-        currentView = host.CreateView(initial: false);
+        currentView = host.CreateView(includeCombatReadouts: false);
         lastFeed = host.FeedSequence;
         if (currentView != null)
         {
@@ -381,7 +381,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             onlineResultStamp = online.Session.Descriptor?.Stamp ?? party.Room?.Descriptor?.Stamp;
             onlineResultShown = onlineResultStamp.HasValue;
             onlineProgress.SetMatchContext(onlineResultStamp);
-            EndOnline(leaveServerMatch: true);
+            EndOnline(leaveRoom: true);
             lobby.ShowOnlineLeft();
             return;
         }
@@ -435,7 +435,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             return;
         }
         // Awards are written to persistence using the current UTC day as the day key.
-        lastResult = M3AwardFlow.Apply(host, store, M3AwardFlow.UtcDay(DateTime.UtcNow), writePersistence: true);
+        lastResult = M3AwardFlow.Apply(host, store, M3AwardFlow.UtcDay(DateTime.UtcNow), canReplay: true);
         bool won = host.Outcome == LocalMatchOutcome.Victory;
         audioManager.PlayCue(won ? "YouWin" : "GameOver");
         evaAnnouncer?.NotifyMatchOutcome(won);
@@ -532,7 +532,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
         // The host advances on scaled time, so the solo pause (timeScale 0) freezes the simulation
         // while presentation keeps using unscaled time.
         AdvanceReport report = host.Advance(Time.deltaTime);
-        if (report.Status == FrameStatus.FatalMapError)
+        if (report.Status == FrameStatus.Disposed)
         {
             return;
         }
@@ -568,7 +568,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             const int MaxDrainPerFrame = 64;
             HostAcceptedCommand accepted = default;
             // With 64 per frame, a backlog of 200 acks plays out over four frames.
-            while (drained < MaxDrainPerFrame && host.TryPollAcceptedCommand(ref accepted))
+            while (drained < MaxDrainPerFrame && host.TryPollAcceptedCommand(out accepted))
             {
                 audioFeedback.PlayAccepted(accepted, currentView, host.HumanOwner);
                 drained++;
@@ -747,7 +747,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
         {
             return;
         }
-        var view = host.CreateView(initial: true);
+        var view = host.CreateView(includeCombatReadouts: true);
         lastFeed = feed;
         if (view == null)
         {
@@ -806,7 +806,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
         double salvageReward = 0d;
         for (int i = 0; i < 4; i++)
         {
-            if (ctx.Host == null || !ctx.Host.TryPollSalvage(ref salvageReward))
+            if (ctx.Host == null || !ctx.Host.TryPollSalvage(out salvageReward))
             {
                 break;
             }

@@ -452,7 +452,7 @@ namespace QuariRen.Bootstrap
                         }
                     }
                 }
-                hud.SetAbility(hasAbility, hasAbility && possessedUnit.Ability.Name == UnitAbilityKind.Dash
+                hud.SetAbility(hasAbility, hasAbility && possessedUnit.Ability.Name == UnitAbilityKind.TurboEscape
                     ? "Turbo" : "Sprint", active, ready);
             }
             // Shot, hit and damage feedback is built from per-revision readouts, so it runs only
@@ -503,7 +503,7 @@ namespace QuariRen.Bootstrap
                 // 1.44, inside 1.6 squared (2.56).
                 float miss = (ray.origin + ray.direction * along - centre).sqrMagnitude;
                 // Aircraft get a wider hit radius than ground units.
-                float radius = entity.Kind == EntityKind.Aircraft ? 3.5f : 1.6f;
+                float radius = UnitDefinitions.TryGet(entity.DefinitionId, out UnitDefinition entityUnit) && entityUnit.IsAir == true ? 3.5f : 1.6f;
                 // Among candidates inside the radius, the nearest along the ray wins, so a closer
                 // unit occludes one behind it.
                 if (miss > radius * radius || along >= best)
@@ -604,7 +604,7 @@ namespace QuariRen.Bootstrap
             for (int index = 0; index < view.Readouts.Count; index++)
             {
                 ProjectedReadoutDto readout = view.Readouts[index];
-                if (readout == null || readout.Kind != CombatReadoutKind.DamageReceived
+                if (readout == null || readout.Kind != CombatReadoutKind.Hit
                     || !readout.Target.HasValue || !readout.Target.Value.Equals(possessed)
                     || readout.Damage <= 0d || !TryDamageSource(view, readout, out Vector3 source))
                 {
@@ -806,7 +806,7 @@ namespace QuariRen.Bootstrap
                     out double active, out double ready);
                 // With no ability the kind still picks a label, but the HUD is told the ability is
                 // absent.
-                hud.SetAbility(hasAbility, unitAbility == UnitAbilityKind.Dash ? "Turbo" : "Sprint", active, ready);
+                hud.SetAbility(hasAbility, unitAbility == UnitAbilityKind.TurboEscape ? "Turbo" : "Sprint", active, ready);
             }
         }
     }

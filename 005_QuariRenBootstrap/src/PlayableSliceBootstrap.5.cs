@@ -49,7 +49,7 @@ namespace QuariRen.Bootstrap
             }
 
             online.Session.Submit(
-                CommandKind.UnitsAbility,
+                CommandKind.UseUnitAbility,
                 CommandPayload.UnitsAbility(new long[] { key.Id }, def.Ability.Name.ToString()));
         }
 
@@ -182,7 +182,7 @@ namespace QuariRen.Bootstrap
                         touch.ReverseArmed = false;
                     }
                     TouchIntent("touch:scatter", "act_scatter", "scatter", DesktopIntentKind.Scatter);
-                    TouchIntent("touch:stance", "act_stance", "stance", DesktopIntentKind.CycleStance);
+                    TouchIntent("touch:stance", "act_stance", "stance", DesktopIntentKind.SetStance);
                 }
 
                 bool box = touch.BoxMode;
@@ -205,8 +205,8 @@ namespace QuariRen.Bootstrap
                     LocaleAdapter.Get("act_rotRight"),
                     HudIconSprites.Get("rotr"), M3ActionBar.AvailableColor, true,
                     () => rtsCamera.ApplyRotation(45f));
-                CameraIntent("touch:home", "act_home", "home", DesktopIntentKind.JumpHome);
-                CameraIntent("touch:alert", "act_alert", "alert", DesktopIntentKind.JumpAlert);
+                CameraIntent("touch:home", "act_home", "home", DesktopIntentKind.FocusHome);
+                CameraIntent("touch:alert", "act_alert", "alert", DesktopIntentKind.FocusLastAlert);
             }
 
             actionBar.SetSelectionShown(selectionPanel != null && selectionPanel.IsPanelShown);
@@ -317,7 +317,7 @@ namespace QuariRen.Bootstrap
                 }
 
                 return ids.Count > 0 && online.Session.Submit(
-                    CommandKind.UnitsMove,
+                    CommandKind.Move,
                     CommandPayload.UnitsAt(ids.ToArray(), position));
             }
             // The local path refuses orders outside the InMatch phase and for non-finite targets,
@@ -358,7 +358,7 @@ namespace QuariRen.Bootstrap
             // The height is flattened to 0, so only the X and Z of the picked point decide the
             // move target.
             CommandResult result = c.Actions.Submit(
-                CommandKind.UnitsMove,
+                CommandKind.Move,
                 CommandPayload.UnitsAt(
                     idScratch.ToArray(),
                     new WorldPosition(position.X, 0d, position.Z)));
@@ -699,8 +699,8 @@ namespace QuariRen.Bootstrap
                 bool joining = OnlineJoining;
                 bool show = InLobby || joining;
                 lobbyDiorama.SetShot((joining || (partyPanel != null && partyPanel.IsOpen))
-                    ? LobbyShot.GoldenSkirmish
-                    : ((signInPanel != null && signInPanel.IsOpen) ? LobbyShot.Onboarding : LobbyShot.BaseWork));
+                    ? LobbyShot.Wide
+                    : ((signInPanel != null && signInPanel.IsOpen) ? LobbyShot.Close : LobbyShot.Orbit));
                 // Biome and lobby hold change only when visibility actually flips, not on every
                 // frame.
                 if (show != lobbyDiorama.IsActive)
@@ -843,7 +843,7 @@ namespace QuariRen.Bootstrap
             if (material.HasProperty("_Color")) { material.SetColor("_Color", color); }
             // A known material profile replaces the fallback smoothness. Water gets 0.85 and other
             // roles get 0.2 only when no profile applies.
-            if (MaterialProfiles.TryRoleForMapStyle(role, ref profileRole))
+            if (MaterialProfiles.TryRoleForMapStyle(role, out profileRole))
             {
                 MaterialProfiles.Apply(material, profileRole);
             }

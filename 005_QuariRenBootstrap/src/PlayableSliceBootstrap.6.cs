@@ -491,14 +491,14 @@ namespace QuariRen.Bootstrap
                         HudIconSprites.Get("attackmove"), touch.AttackMoveArmed ? M3ActionBar.ArmedColor : M3ActionBar.AvailableColor,
                         c.Session.InputReady, () => touch.AttackMoveArmed = !touch.AttackMoveArmed);
                     TouchIntent("online:scatter", "act_scatter", "scatter", DesktopIntentKind.Scatter);
-                    TouchIntent("online:stance", "act_stance", "stance", DesktopIntentKind.Stance);
+                    TouchIntent("online:stance", "act_stance", "stance", DesktopIntentKind.SetStance);
                 }
                 else touch.AttackMoveArmed = false;
                 actionBar.Use(M3ActionBar.Row.Camera, "online:box", LocaleAdapter.Get(touch.BoxMode ? "act_box" : "act_pan"),
                     HudIconSprites.Get(touch.BoxMode ? "box" : "pan"),
                     touch.BoxMode ? M3ActionBar.ArmedColor : M3ActionBar.AvailableColor, true, () => touch.SetBoxMode(!touch.BoxMode));
-                CameraIntent("online:home", "act_home", "home", DesktopIntentKind.CameraHome);
-                CameraIntent("online:alert", "act_alert", "alert", DesktopIntentKind.CameraAlert);
+                CameraIntent("online:home", "act_home", "home", DesktopIntentKind.FocusHome);
+                CameraIntent("online:alert", "act_alert", "alert", DesktopIntentKind.FocusLastAlert);
             }
             actionBar.SetSelectionShown(selectionPanel != null && selectionPanel.IsPanelShown);
             actionBar.EndFrame();

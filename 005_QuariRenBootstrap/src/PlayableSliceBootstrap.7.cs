@@ -489,12 +489,12 @@ namespace QuariRen.Bootstrap
 
         private void SandboxSpawnFriendly()
         {
-            SandboxSpawnSelected(SandboxSpawnSide.Friendly);
+            SandboxSpawnSelected(SandboxSpawnSide.Own);
         }
 
         private void SandboxSpawnEnemy()
         {
-            SandboxSpawnSelected(SandboxSpawnSide.Enemy);
+            SandboxSpawnSelected(SandboxSpawnSide.Target);
         }
 
         private double BlitzRemainingSeconds()
@@ -589,7 +589,7 @@ namespace QuariRen.Bootstrap
                     for (int i = 0; i < view.OwnAbilities.Count; i++)
                     {
                         var ability = view.OwnAbilities[i];
-                        if (ability != null && ability.Available && ability.Kind == CommandKind.Superweapon)
+                        if (ability != null && ability.Available && ability.Kind == CommandKind.IonStrike)
                         {
                             // An ability with no name is reported as "ion".
                             weaponKind = ability.Ability ?? "ion";

@@ -152,7 +152,7 @@ namespace QuariRen.Bootstrap
                 controller = gameObject.AddComponent<ControllerActions>();
                 controller.Configure(desktop, rtsCamera, uiCapture, controllerFocus);
                 controller.ConfirmWorld = HandleControllerConfirm;
-                controller.PreviewWorld = UpdateTargetPreview;
+                controller.PreviewWorld = PreviewPlacementAt;
 
                 SetHudVisible();
                 lobby.ShowLobby();

@@ -13,4 +13,8 @@ public enum LocalAwardStatus
     Clock = 5,
     Overflow = 6,
     Invalid = 7,
+    /// <summary>No local store to post to.</summary>
+    Unavailable = 8,
+    /// <summary>A training run marks completion and grants no XP.</summary>
+    TrainingCompleted = 9,
 }
