@@ -113,8 +113,8 @@ namespace QuariRen.Player
                 case "touch": Touch(a); break;
                 case "pad": Pad(a); break;
                 case "button": output.WriteLine(PressButton(line.Substring(line.IndexOf("button", StringComparison.Ordinal) + 6).Trim()) ? "pressed" : "no such button"); Frames(1); break;
-                case "screen": Screen(output); break;
-                case "world": World(output); break;
+                case "screen": PrintScreen(output); break;
+                case "world": PrintWorld(output); break;
                 case "quit": Quit = true; EngineLoop.SendApplicationQuit(); break;
                 default: output.WriteLine("unknown command: " + a[0]); break;
             }
@@ -226,12 +226,12 @@ namespace QuariRen.Player
         }
 
         /// <summary>Every active text (button labels in brackets) in hierarchy order, then the IMGUI labels.</summary>
-        public void Screen(TextWriter output)
+        public void PrintScreen(TextWriter output)
         {
             foreach (Text text in Live<Text>().Cast<Text>())
             {
                 if (!text.isActiveAndEnabled || string.IsNullOrWhiteSpace(text.text)) continue;
-                bool label = text.GetComponentInParent<Button>() != null;
+                bool label = text.GetComponent<Button>() != null || (text.transform.parent != null && text.transform.parent.GetComponent<Button>() != null);
                 output.WriteLine(label ? "[" + text.text + "]" : text.text);
             }
             foreach (GuiRecord record in EngineLoop.GuiRecords)
@@ -240,7 +240,7 @@ namespace QuariRen.Player
         }
 
         /// <summary>Each entity the entity view shows, with its screen position.</summary>
-        public void World(TextWriter output)
+        public void PrintWorld(TextWriter output)
         {
             foreach (IVisibleEntityView e in EntityView.GetVisibleEntities())
             {

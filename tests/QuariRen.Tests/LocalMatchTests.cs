@@ -22,7 +22,7 @@ namespace QuariRen.Tests
             public Match(MatchKind kind = MatchKind.Normal)
             {
                 var roster = new[] { new RosterEntry(Human, 1, ActorNamespace.Human, true, Faction.Vanguard), new RosterEntry(Ai, 2, ActorNamespace.Ai, true, Faction.Vanguard) };
-                var options = new LocalMatchOptions(0.2, 8192, null, kind == MatchKind.Training ? "easy" : "normal", 1234, null, HostAiDrivers.BasicCommander, true, true, null);
+                var options = new LocalMatchOptions(0.2, 8192, null, kind == MatchKind.Training ? "easy" : "normal", 1234, null, QuariRen.Bootstrap.BasicCommanderDriver.Create, true, true, null);
                 Host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 1234u), roster, kind, options);
                 Assert.True(Host.Start());
             }
