@@ -154,8 +154,8 @@ namespace QuariRen.Bootstrap
                     for (int i = 0; i < descriptor.Roster.Count; i++)
                         if (descriptor.Roster[i].Owner == c.Session.OwnOwner) return descriptor.Roster[i].Faction;
                 // If the viewer is absent from the roster, or the descriptor has not arrived yet,
-                // the allied faction is used.
-                return Faction.NetworkAllied;
+                // Vanguard is used.
+                return Faction.Vanguard;
             };
             c.Alerts = new M3AlertMonitor(party.OwnOwner);
             c.Hud.BindActions((kind, payload) => c.Session.Submit(kind, payload), id =>
@@ -491,14 +491,14 @@ namespace QuariRen.Bootstrap
                         HudIconSprites.Get("attackmove"), touch.AttackMoveArmed ? M3ActionBar.ArmedColor : M3ActionBar.AvailableColor,
                         c.Session.InputReady, () => touch.AttackMoveArmed = !touch.AttackMoveArmed);
                     TouchIntent("online:scatter", "act_scatter", "scatter", DesktopIntentKind.Scatter);
-                    TouchIntent("online:stance", "act_stance", "stance", DesktopIntentKind.Stance);
+                    TouchIntent("online:stance", "act_stance", "stance", DesktopIntentKind.SetStance);
                 }
                 else touch.AttackMoveArmed = false;
                 actionBar.Use(M3ActionBar.Row.Camera, "online:box", LocaleAdapter.Get(touch.BoxMode ? "act_box" : "act_pan"),
                     HudIconSprites.Get(touch.BoxMode ? "box" : "pan"),
                     touch.BoxMode ? M3ActionBar.ArmedColor : M3ActionBar.AvailableColor, true, () => touch.SetBoxMode(!touch.BoxMode));
-                CameraIntent("online:home", "act_home", "home", DesktopIntentKind.CameraHome);
-                CameraIntent("online:alert", "act_alert", "alert", DesktopIntentKind.CameraAlert);
+                CameraIntent("online:home", "act_home", "home", DesktopIntentKind.FocusHome);
+                CameraIntent("online:alert", "act_alert", "alert", DesktopIntentKind.FocusLastAlert);
             }
             actionBar.SetSelectionShown(selectionPanel != null && selectionPanel.IsPanelShown);
             actionBar.EndFrame();
@@ -510,7 +510,7 @@ namespace QuariRen.Bootstrap
             // team.
             MatchOutcome outcome = snapshot.WinnerTeam == 0 ? MatchOutcome.Draw
                 : snapshot.WinnerTeam == snapshot.Binding.ViewerTeam ? MatchOutcome.Victory : MatchOutcome.Defeat;
-            var result = new HudLobbyResult(snapshot.Binding.Stamp.MatchUid, MatchKind.QuickPlay, outcome, "online",
+            var result = new HudLobbyResult(snapshot.Binding.Stamp.MatchUid, MatchKind.Normal, outcome, "online",
                 null, 0L, 0, 0, false, true);
             onlineEndResult = outcome == MatchOutcome.Victory ? "win" : outcome == MatchOutcome.Defeat ? "loss" : "draw";
             onlineResultShown = true;
