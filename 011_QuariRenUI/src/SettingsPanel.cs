@@ -53,7 +53,7 @@ namespace QuariRen.UI
             {
                 AudioGroup group = Groups[i];
                 volumeTexts[i] = window.Text(0f, w * 0.4f, h, 15, TextAnchor.MiddleLeft);
-                window.Button(w * 0.4f, w * 0.18f, h, group + " −", () => StepVolume(group, -1));
+                window.Button(w * 0.4f, w * 0.18f, h, group + " -", () => StepVolume(group, -1));
                 window.Button(w * 0.6f, w * 0.18f, h, group + " +", () => StepVolume(group, +1));
                 muteButtons[i] = window.Button(w * 0.8f, w * 0.2f, h, string.Empty, () => setMuted?.Invoke(group, !(isMuted?.Invoke(group) ?? false)));
                 window.Next(h);

@@ -79,7 +79,7 @@ namespace QuariRen.Tests
 
             Click(settings, "Master +");
             Click(settings, "Master +");
-            Click(settings, "Music −");
+            Click(settings, "Music -");
             Click(settings, "Voice +");
 
             Assert.Equal(1f, volumes[AudioGroup.Master]);
