@@ -21,7 +21,7 @@ namespace QuariRen.Tests
 
             public Match(MatchKind kind = MatchKind.Normal)
             {
-                var roster = new[] { new RosterEntry(Human, 1, ActorNamespace.Human, true, Faction.Vanguard), new RosterEntry(Ai, 2, ActorNamespace.Ai, true, Faction.Vanguard) };
+                var roster = QuariRen.Bootstrap.M3MatchFactory.Roster();
                 var options = new LocalMatchOptions(0.2, 8192, null, kind == MatchKind.Training ? "easy" : "normal", 1234, null, QuariRen.Bootstrap.BasicCommanderDriver.Create, true, true, null);
                 Host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 1234u), roster, kind, options);
                 Assert.True(Host.Start());
@@ -155,10 +155,13 @@ namespace QuariRen.Tests
             Assert.Equal("bases", match.Host.ResultReason);
             Assert.Equal(LocalMatchOutcome.Victory, match.Host.Outcome);
 
-            Assert.True(match.Host.TryCreateAwardResult(20000L, out var result));
-            Assert.Equal(LocalAwardOutcome.Win, result.Outcome);
-            Assert.Equal(LocalAwardStatus.Awarded, LocalProgress.TryApplyMatchResult(LocalProgress.NewRecord(), result, out _, out long xp));
-            Assert.Equal(LocalProgress.WinXp * 2, xp);
+            // The award as the Bootstrap grants it when the match ends: through its flow into the local store.
+            var store = new QuariRen.Platform.LocalStore(new QuariRen.Platform.FileSystemLocalStorage(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "quariren-award-" + System.Guid.NewGuid().ToString("N"))), null);
+            store.Load();
+            var award = QuariRen.Bootstrap.M3AwardFlow.Apply(match.Host, store, 20000L, canReplay: true);
+            Assert.Equal(LocalAwardStatus.Awarded, award.AwardStatus);
+            Assert.Equal(LocalProgress.WinXp * 2, award.XpGained);
+            Assert.Equal(LocalProgress.WinXp * 2, store.Record.TotalXp);
         }
 
         [Fact]
