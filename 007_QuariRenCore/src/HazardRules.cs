@@ -134,7 +134,7 @@ namespace QuariRen.Core
 
         public bool IsValid { get { return !invalidated && authority.State.Stamp.Equals(stamp); } }
         public bool StormActive { get { return IsValid && active; } }
-        public WorldPosition StormCenter { get; private set; }
+        private WorldPosition StormCenter { get; set; }
 
         private bool Running()
         {

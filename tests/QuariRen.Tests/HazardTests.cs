@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using QuariRen.Core;
 using QuariRen.Hosting;
 using Xunit;
@@ -59,8 +60,6 @@ namespace QuariRen.Tests
             public double Hp(EntityKey key) => Authority.State.TryGetEntity(key, out var e) ? e.HitPoints : 0;
         }
 
-        static double Flat(WorldPosition a, WorldPosition b) => System.Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
-
         [Fact]
         public void IonStormSwitchedOnInTheLobbyComesAndGoesInThePlayersView()
         {
@@ -91,25 +90,40 @@ namespace QuariRen.Tests
         public void StormStrikesWhatStandsUnderItSendsIdleAiUnitsOutDriftsAndEnds()
         {
             var match = new Match(true);
+            // An AI tank with a human one beside it at the middle of every 128-unit square of the
+            // map: no point is more than 91 from a pair, so wherever the storm starts some stand under it.
+            var pairs = new List<(EntityKey Ai, EntityKey Human)>();
+            for (int x = 64; x < 768; x += 128)
+                for (int z = 64; z < 768; z += 128)
+                    pairs.Add((match.Add("MediumTank", 2, x, z), match.Add("MediumTank", 1, x + 1, z)));
             double now = 0;
             bool edge = false;
             while (!edge && now < 3600) edge = match.Hazards.StormTick(now += 1);
             Assert.True(match.Hazards.StormActive);
-            WorldPosition center = match.Hazards.StormCenter;
-            var under = match.Add("MediumTank", 2, center.X, center.Z);
-            var mine = match.Add("MediumTank", 1, center.X < 384 ? center.X + 200 : center.X - 200, center.Z);
 
-            Assert.False(match.Hazards.StormTick(now += 2));
-            Assert.True(match.Hazards.StormActive);
-            Assert.True(match.Hp(under) < 450);
-            Assert.Equal(450, match.Hp(mine));
-            Assert.Contains(match.Moves, m => m.Key.Equals(under) && Flat(m.To, match.Hazards.StormCenter) > HazardConfig.StormRadius);
-            Assert.DoesNotContain(match.Moves, m => m.Key.Equals(mine));
-            Assert.NotEqual(center, match.Hazards.StormCenter);
+            // One tank under the storm is struck; the AI tanks under it are sent out, no human one.
+            var struck = pairs.Where(p => match.Hp(p.Ai) < 450 || match.Hp(p.Human) < 450).ToList();
+            var sent = new HashSet<EntityKey>(match.Moves.Select(m => m.Key));
+            Assert.Single(struck);
+            Assert.Contains(struck[0].Ai, sent);
+            Assert.All(sent, key => Assert.Contains(pairs, p => p.Ai.Equals(key)));
 
+            // Where they are sent lies past the storm's edge: the next tick sends none of them again.
+            var drifted = new HashSet<EntityKey>();
+            double next = now + 1;
             var snapshot = match.Hazards.SnapshotStorm();
             Assert.True(snapshot.Active);
-            while (!match.Hazards.StormTick(now += 1)) Assert.True(now < snapshot.EndsAt);
+            do
+            {
+                Assert.True(now < snapshot.EndsAt);
+                foreach (var move in match.Moves) match.MoveTo(move.Key, move.To.X, move.To.Z);
+                match.Moves.Clear();
+                edge = match.Hazards.StormTick(now += 1);
+                if (now == next) Assert.DoesNotContain(match.Moves, m => sent.Contains(m.Key));
+                drifted.UnionWith(match.Moves.Select(m => m.Key));
+            } while (!edge);
+            // The storm drifts onto tanks it first missed, then ends.
+            Assert.Contains(drifted, key => !sent.Contains(key));
             Assert.False(match.Hazards.StormActive);
             Assert.False(match.Hazards.SnapshotStorm().Active);
         }
