@@ -106,20 +106,16 @@ public sealed class AiBlackboard
         var entities = WorldView.SnapshotEntities();
         var ownBuildings = new List<WorldPosition>();
         EntityState yard = null;
-        OwnedHarvesterCount = 0;
         for (int i = 0; i < entities.Count; i++)
         {
             EntityState e = entities[i];
-            if (e.Owner != OwnerId || e.HitPoints <= 0) continue;
-            if (e.Key.Kind == EntityKind.Building)
-            {
-                ownBuildings.Add(e.Position);
-                if (e.DefinitionId == McvConfig.YardId && (yard == null || e.Key.Id < yard.Key.Id)) yard = e;
-            }
-            else if (e.Key.Kind == EntityKind.Unit && UnitDefinitions.TryGet(e.DefinitionId, out UnitDefinition def) && def.IsHarvester)
-                OwnedHarvesterCount++;
+            if (e.Owner != OwnerId || e.HitPoints <= 0 || e.Key.Kind != EntityKind.Building) continue;
+            ownBuildings.Add(e.Position);
+            if (e.DefinitionId == McvConfig.YardId && (yard == null || e.Key.Id < yard.Key.Id)) yard = e;
         }
         basePosition = yard?.Position;
+        OwnedHarvesterCount = 0;
+        foreach (HarvesterSnapshot h in WorldView.SnapshotHarvesters()) if (h.Owner == OwnerId) OwnedHarvesterCount++;
         ArmySize = AttackNode.GetMilitaryUnitIds(this).Count;
 
         // Enemy mix and attack detection count only visible, armed hostile units.
