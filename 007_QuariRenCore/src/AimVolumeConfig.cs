@@ -21,7 +21,7 @@ public static class AimVolumeConfig { public const double AimAssistDegrees=1.5,A
   // Vehicle height is footprint*0.45*bias clamped to 1.2..6; footprint 4 with bias 1 gives radius
   // 2.2 and height 1.8.
   if(def!=null&&def.Category==UnitCategory.Vehicle){ double bias=ScaleBias(def);radius=Math.Max(MinRadius,fp*VehicleRadiusPerFootprint*bias);baseY=position.Y;topY=position.Y+Math.Max(1.2,Math.Min(6,fp*0.45*bias));return;}
-  // Snipe-armed infantry always get a height of 1; other infantry use footprint*1.1 clamped to
+  // Sniper-armed infantry always get a height of 1; other infantry use footprint*1.1 clamped to
   // 1.6..5.
   bool snap=def!=null&&def.WeaponType==WeaponType.Sniper;radius=Math.Max(MinRadius,fp*InfantryRadiusPerFootprint);baseY=position.Y;topY=position.Y+(snap?1:Math.Max(1.6,Math.Min(5,fp*1.1)));
  }

@@ -76,7 +76,7 @@ public readonly struct EntityKey(string matchUid, EntityKind kind, long id) : IE
       public EntityKind Kind { get; } = kind;
       public long Id { get; } = id;
       /// <summary>
-      /// Relies on Actor and Shot being the first and last EntityKind values; adding a kind outside
+      /// Relies on Unit and Resource being the first and last EntityKind values; adding a kind outside
       /// that range makes its keys invalid.
       /// </summary>
       public bool IsValid => CoreLimits.MatchUid(MatchUid) && Kind >= EntityKind.Unit && Kind <= EntityKind.Resource &&

@@ -450,7 +450,7 @@ namespace QuariRen.Core
                 }
 
                 // A valid preferred target replaces the computed best one. It must pass the same
-                // checks as any candidate: a living, damaged, allied ground unit, not air, and in
+                // checks as any candidate: a living, damaged, allied infantry unit, not air, and in
                 // range.
                 if (PreferredHealTarget != null)
                 {

@@ -539,7 +539,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
     public bool Start()
     {
         if (Retired || Authority.State.Phase != MatchPhase.Lobby) return false;
-        // Blitz takes its deadline from its own rules; Skirmish adds the configured span to the
+        // Blitz takes its deadline from its own rules; Normal adds the configured span to the
         // current clock; other modes run without a deadline.
         double? gameplayDeadline = kind switch
         {
@@ -570,9 +570,9 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
             // Wall-clock input must be finite and nonnegative, dt may not exceed it, and a positive
             // interval must strictly advance the clock.
             double candidate = Clock.NowSeconds + requested;
-            // Any non-finite, negative or non-advancing value retires the frame without moving the
-            // clock. dt > requested is rejected so the simulation never runs ahead of the wall
-            // clock.
+            // Any non-finite, negative or non-advancing value is refused as an invalid elapsed time
+            // without moving the clock. dt > requested is rejected so the simulation never runs
+            // ahead of the wall clock.
             if (!CoreLimits.Finite(requested) || requested < 0 || !CoreLimits.Finite(dt) || dt < 0 || dt > requested ||
                 !CoreLimits.Finite(Clock.NowSeconds) || Clock.NowSeconds < 0 || !CoreLimits.Finite(candidate) ||
                 candidate < Clock.NowSeconds || (requested > 0 && candidate <= Clock.NowSeconds))
