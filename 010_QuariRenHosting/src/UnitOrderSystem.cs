@@ -2514,7 +2514,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
         }
         else if (result.Status == NavigationStatus.NoPath || result.Status == NavigationStatus.PathLimit)
         {
-            // Not-found and invalid answers back off for 1 s. The fourth consecutive failure
+            // No-path and path-limit answers back off for 1 s. The fourth consecutive failure
             // (count above MaxNoPath = 3) gives up the order's destination.
             rec.NoPathCount++;
             rec.NextRetry = t + 1.0;
