@@ -39,7 +39,7 @@ public static class PossessionVehicleConfig
 
     public static bool IsBomber(UnitDefinition? def)
     {
-        // Bomber is decided by weapon type rather than id, so an unguided helicopter counts both
+        // Bomber is decided by weapon type rather than id, so a bomb-armed helicopter counts both
         // as a bomber and as a helicopter.
         return IsAir(def) && def!.WeaponType == WeaponType.Bomb;
     }

@@ -634,7 +634,7 @@ public sealed class WreckRules
             : 3.0;
     }
 
-    /// <summary>Wreck cover: a non-air victim of normal armor hit by a cover weapon takes half damage when a
+    /// <summary>Wreck cover: a non-air victim of infantry armor hit by a cover weapon takes half damage when a
     /// wreck stands within 6 of it, no farther than the shooter and within 60 degrees of the line toward the
     /// shooter, or right on the victim.</summary>
     public double CoverMultiplier(EntityState attacker, EntityState victim, string weapon)
