@@ -49,9 +49,7 @@ namespace QuariRen.UI
             labelFont = label;
             bodyFont = body;
             EnsureBuilt();
-            foreach (Text text in Root.GetComponentsInChildren<Text>(true)) text.font = BodyFont;
-            foreach (Button button in Root.GetComponentsInChildren<Button>(true))
-                foreach (Text caption in button.GetComponentsInChildren<Text>(true)) caption.font = LabelFont;
+            MenuKit.ApplyFonts(Root, labelFont, bodyFont);
         }
 
         public void SetVisible(bool value)

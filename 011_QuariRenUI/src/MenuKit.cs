@@ -161,6 +161,13 @@ namespace QuariRen.UI
             if (component != null && component.gameObject.activeSelf != active) component.gameObject.SetActive(active);
         }
 
+        /// <summary>Button captions take the label font, every other text the body font (null keeps the kit's font).</summary>
+        public static void ApplyFonts(Transform root, Font label, Font body)
+        {
+            foreach (Text text in root.GetComponentsInChildren<Text>(true))
+                text.font = text.transform.parent.GetComponent<Button>() != null ? Or(label, LabelFont) : Or(body, BodyFont);
+        }
+
         /// <summary>Sets a button's caption, fill and interactable state in one step.</summary>
         public static void Style(Button button, string caption, Color color, bool interactable)
         {

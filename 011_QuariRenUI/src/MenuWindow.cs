@@ -87,13 +87,7 @@ namespace QuariRen.UI
 
         public void Show(bool visible) { MenuKit.SetActive(Window, visible); }
 
-        /// <summary>Button captions take the label font, every other text the body font.</summary>
-        public void SetFonts(Font label, Font body)
-        {
-            foreach (Text text in Root.GetComponentsInChildren<Text>(true))
-                text.font = text.transform.parent.GetComponent<Button>() != null
-                    ? MenuKit.Or(label, MenuKit.LabelFont) : MenuKit.Or(body, MenuKit.BodyFont);
-        }
+        public void SetFonts(Font label, Font body) { MenuKit.ApplyFonts(Root, label, body); }
 
         /// <summary>Touch layouts enlarge the window, so every hit target grows with it.</summary>
         public void SetTouchLayout(bool touch)
