@@ -111,10 +111,7 @@ namespace QuariRen.UI
 
         private void PlaceRow(Row row, int index)
         {
-            float width = HudSidebarLayout.SidebarWidth(TouchLayout);
-            float cellWidth = (width - 4f) * 0.5f, cellHeight = TouchLayout ? 64f : 52f;
-            MenuKit.Place((RectTransform)row.Button.transform, new Vector2(0f, 1f),
-                new Vector2((index % 2) * (cellWidth + 4f), -(index / 2) * (cellHeight + 4f)), new Vector2(cellWidth, cellHeight));
+            PlaceCell((RectTransform)row.Button.transform, index, 0f);
             HitAreaUtil.ApplyMinimum((RectTransform)row.Button.transform, 44f);
         }
 

@@ -82,5 +82,16 @@ namespace QuariRen.UI
 
         /// <summary>The height of a button row in the current layout (48 on touch, 36 otherwise).</summary>
         protected float RowHeight { get { return TouchLayout ? 48f : 36f; } }
+
+        /// <summary>The height of a cell in the sidebar's build and train grids (64 on touch, 52 otherwise).</summary>
+        protected float CellHeight { get { return TouchLayout ? 64f : 52f; } }
+
+        /// <summary>Places cell index of the sidebar's two-column grid, its rows going down from top.</summary>
+        protected void PlaceCell(RectTransform cell, int index, float top)
+        {
+            float cellWidth = (HudSidebarLayout.SidebarWidth(TouchLayout) - 4f) * 0.5f;
+            MenuKit.Place(cell, new Vector2(0f, 1f),
+                new Vector2((index % 2) * (cellWidth + 4f), -top - (index / 2) * (CellHeight + 4f)), new Vector2(cellWidth, CellHeight));
+        }
     }
 }

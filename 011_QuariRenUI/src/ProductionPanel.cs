@@ -154,12 +154,7 @@ namespace QuariRen.UI
 
         private float UnitContentTop { get { return ContentTopInset - 8f; } }
 
-        private void PlaceTrain(Button button, int index)
-        {
-            float width = HudSidebarLayout.SidebarWidth(TouchLayout), cellWidth = (width - 4f) * 0.5f, cellHeight = TouchLayout ? 64f : 52f;
-            MenuKit.Place((RectTransform)button.transform, new Vector2(0f, 1f),
-                new Vector2((index % 2) * (cellWidth + 4f), -UnitContentTop - (index / 2) * (cellHeight + 4f)), new Vector2(cellWidth, cellHeight));
-        }
+        private void PlaceTrain(Button button, int index) { PlaceCell((RectTransform)button.transform, index, UnitContentTop); }
 
         protected override void Refresh()
         {
@@ -234,8 +229,7 @@ namespace QuariRen.UI
             catch { items = null; }
             queueShown.Clear();
             int count = items == null ? 0 : items.Count;
-            float cellHeight = TouchLayout ? 64f : 52f;
-            float top = UnitContentTop + ((trained + 1) / 2) * (cellHeight + 4f);
+            float top = UnitContentTop + ((trained + 1) / 2) * (CellHeight + 4f);
             float width = HudSidebarLayout.SidebarWidth(TouchLayout);
             MenuKit.SetText(queueTitle, LocaleAdapter.Get("queue"));
             MenuKit.Place(queueTitle.rectTransform, new Vector2(0f, 1f), new Vector2(2f, -top), new Vector2(width, 18f));
