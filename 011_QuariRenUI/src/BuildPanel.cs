@@ -151,14 +151,19 @@ namespace QuariRen.UI
             return row;
         }
 
-        /// <summary>The state is read again at click time, so a click on an entry that just locked does nothing.</summary>
         private void Click(Row row)
         {
             if (onPlace == null || menu == null || row.DefinitionId == null) return;
-            foreach (IHudBuildEntry entry in menu.Entries)
-                if (string.Equals(entry.DefinitionId, row.DefinitionId, StringComparison.Ordinal))
+            ClickEntry(menu.Entries, menu.IsAvailable, economy, row.DefinitionId, onPlace);
+        }
+
+        /// <summary>The state is read again at click time, so a click on an entry that just locked does nothing.</summary>
+        internal static void ClickEntry(IReadOnlyList<IHudBuildEntry> entries, bool menuAvailable, IHudEconomyView economy, string definitionId, Action<string> act)
+        {
+            foreach (IHudBuildEntry entry in entries)
+                if (string.Equals(entry.DefinitionId, definitionId, StringComparison.Ordinal))
                 {
-                    if (ShownState(entry, menu.IsAvailable, economy) == BuildAvailabilityState.Available) onPlace(entry.DefinitionId);
+                    if (ShownState(entry, menuAvailable, economy) == BuildAvailabilityState.Available) act(entry.DefinitionId);
                     return;
                 }
         }

@@ -275,12 +275,7 @@ namespace QuariRen.UI
         private void Train(int index)
         {
             if (produceUnit == null || train == null || index >= trainIds.Count) return;
-            foreach (IHudBuildEntry entry in train.TrainEntries)
-                if (string.Equals(entry.DefinitionId, trainIds[index], StringComparison.Ordinal))
-                {
-                    if (BuildPanel.ShownState(entry, train.IsAvailable, economy) == BuildAvailabilityState.Available) produceUnit(entry.DefinitionId);
-                    return;
-                }
+            BuildPanel.ClickEntry(train.TrainEntries, train.IsAvailable, economy, trainIds[index], produceUnit);
         }
 
         private void Cancel(int index)
