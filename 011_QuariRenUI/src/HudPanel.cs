@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -72,6 +73,13 @@ namespace QuariRen.UI
             if (Root == null) return;
             MenuKit.SyncScale(scaler);
             if (visible) Refresh();
+        }
+
+        /// <summary>What a bound source gives now; a missing or throwing source reads as null.</summary>
+        protected static T Read<T>(Func<T> source) where T : class
+        {
+            try { return source != null ? source() : null; }
+            catch { return null; }
         }
 
         /// <summary>A canvas-unit position for a screen pixel position, relative to the safe area.</summary>

@@ -190,8 +190,7 @@ namespace QuariRen.UI
 
         private int DrawBlips()
         {
-            ViewProjection current = null;
-            try { current = view != null ? view() : null; } catch { current = null; }
+            ViewProjection current = Read(view);
             long owner = 0L;
             bool knowOwner = host != null && host.TryGetLocalOwner(out owner);
             int used = 0;

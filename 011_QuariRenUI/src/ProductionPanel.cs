@@ -172,7 +172,7 @@ namespace QuariRen.UI
 
         private void RefreshCard()
         {
-            HudSelectedBuildingView view = ReadSelected();
+            HudSelectedBuildingView view = Read(selectedBuilding);
             bool show = view != null;
             bool wasShown = card.gameObject.activeSelf;
             MenuKit.SetActive(card, show);
@@ -257,16 +257,10 @@ namespace QuariRen.UI
             return item.QueueIndex + ". " + item.DisplayName + "  " + state + "  ✖";
         }
 
-        private HudSelectedBuildingView ReadSelected()
-        {
-            try { return selectedBuilding != null ? selectedBuilding() : null; }
-            catch { return null; }
-        }
-
         /// <summary>The building is read again at click time, so the action goes to what is selected now.</summary>
         private void Act(bool sell)
         {
-            HudSelectedBuildingView view = ReadSelected();
+            HudSelectedBuildingView view = Read(selectedBuilding);
             Action<EntityKey> action = sell ? onSell : onRepair;
             if (view == null || action == null) return;
             if (sell ? view.CanSell : CanRepair(view, economy)) action(view.Key);

@@ -73,14 +73,12 @@ namespace QuariRen.UI
         protected override void Refresh()
         {
             if (!open) return;
-            ViewProjection current = null;
-            try { current = view != null ? view() : null; } catch { current = null; }
+            ViewProjection current = Read(view);
             string clock = current != null && current.ServerTime >= 0d
                 ? "   " + TimeSpan.FromSeconds(Math.Floor(current.ServerTime)).ToString(@"mm\:ss") : string.Empty;
             MenuKit.SetText(title, LocaleAdapter.Get("scoreTitle") + clock);
             MenuKit.SetText(header, LocaleAdapter.Get("scoreHeader"));
-            IReadOnlyList<HudScoreRow> list = null;
-            try { list = source != null ? source() : null; } catch { list = null; }
+            IReadOnlyList<HudScoreRow> list = Read(source);
             int count = list == null ? 0 : list.Count;
             window.rectTransform.sizeDelta = new Vector2(520f, 72f + count * 20f);
             for (int i = 0; i < count; i++)

@@ -118,7 +118,7 @@ namespace QuariRen.UI
         private List<ViewEntityDto> OwnSelected()
         {
             List<ViewEntityDto> own = new List<ViewEntityDto>();
-            ViewProjection current = CurrentView();
+            ViewProjection current = Read(view);
             long owner;
             if (current == null || selection == null || host == null || !host.TryGetLocalOwner(out owner)) return own;
             foreach (EntityKey key in selection.SelectedUnits)
@@ -127,12 +127,6 @@ namespace QuariRen.UI
                 if (entity != null && entity.IsAlive && entity.Owner == owner) own.Add(entity);
             }
             return own;
-        }
-
-        private ViewProjection CurrentView()
-        {
-            try { return view != null ? view() : null; }
-            catch { return null; }
         }
 
         private static ViewEntityDto Find(ViewProjection current, EntityKey key)
@@ -178,7 +172,7 @@ namespace QuariRen.UI
         protected override void Refresh()
         {
             List<ViewEntityDto> own = OwnSelected();
-            ViewProjection current = CurrentView();
+            ViewProjection current = Read(view);
             EntityKey? building = selection != null ? selection.SelectedBuilding : null;
             ViewEntityDto buildingEntity = building.HasValue && current != null ? Find(current, building.Value) : null;
             bool show = !buildMode && (own.Count > 0 || buildingEntity != null);
