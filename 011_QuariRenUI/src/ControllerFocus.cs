@@ -84,7 +84,7 @@ namespace QuariRen.UI
                 cursor.pivot = new Vector2(0.5f, 0.5f);
             }
             if (cursor.gameObject.activeSelf != visible) cursor.gameObject.SetActive(visible);
-            if (visible) cursor.anchoredPosition = (position - Screen.safeArea.min) / HudResponsiveLayout.CanvasScale;
+            if (visible) cursor.anchoredPosition = MenuKit.ToCanvas(position);
         }
 
         private void Select(Selectable target)

@@ -50,7 +50,7 @@ namespace QuariRen.UI
                 bool overUi;
                 try { overUi = capture != null && capture.IsPointerOverUi(pointer); } catch { overUi = true; }
                 if (!overUi) hovered = Pick(pointer);
-                if (hovered != null) MenuKit.Place(tip.rectTransform, Vector2.zero, ToCanvas(pointer) + new Vector2(16f, 12f), new Vector2(260f, 60f));
+                if (hovered != null) MenuKit.Place(tip.rectTransform, Vector2.zero, MenuKit.ToCanvas(pointer) + new Vector2(16f, 12f), new Vector2(260f, 60f));
             }
             HoveredKey = hovered != null ? hovered.Key : (EntityKey?)null;
             MenuKit.SetActive(tip, hovered != null);

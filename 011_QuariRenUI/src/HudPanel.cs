@@ -82,12 +82,6 @@ namespace QuariRen.UI
             catch { return null; }
         }
 
-        /// <summary>A canvas-unit position for a screen pixel position, relative to the safe area.</summary>
-        protected static Vector2 ToCanvas(Vector2 screen)
-        {
-            return (screen - Screen.safeArea.min) / HudResponsiveLayout.CanvasScale;
-        }
-
         /// <summary>The height of a button row in the current layout (48 on touch, 36 otherwise).</summary>
         protected float RowHeight { get { return TouchLayout ? 48f : 36f; } }
 

@@ -77,6 +77,12 @@ namespace QuariRen.UI
             if (!Mathf.Approximately(scaler.scaleFactor, factor)) scaler.scaleFactor = factor;
         }
 
+        /// <summary>A canvas-unit position for a screen pixel position, relative to the safe area.</summary>
+        public static Vector2 ToCanvas(Vector2 screen)
+        {
+            return (screen - Screen.safeArea.min) / HudResponsiveLayout.CanvasScale;
+        }
+
         public static RectTransform Rect(string name, Transform parent)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));

@@ -36,7 +36,7 @@ namespace QuariRen.UI
             MenuKit.SetActive(box, active);
             if (!active) return;
             Rect screen = desktop.DragBox.ScreenRect;
-            Vector2 min = ToCanvas(screen.min), max = ToCanvas(new Vector2(screen.xMax, screen.yMax));
+            Vector2 min = MenuKit.ToCanvas(screen.min), max = MenuKit.ToCanvas(new Vector2(screen.xMax, screen.yMax));
             Vector2 size = max - min;
             MenuKit.Place(box.rectTransform, Vector2.zero, min, size);
             MenuKit.Place(edges[0].rectTransform, Vector2.zero, Vector2.zero, new Vector2(size.x, 1f));
