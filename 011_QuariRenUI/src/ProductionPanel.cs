@@ -179,7 +179,7 @@ namespace QuariRen.UI
             // The train grid follows the card's height, so it moves when the card appears or goes.
             if (wasShown != show) for (int i = 0; i < trainButtons.Count; i++) PlaceTrain(trainButtons[i], i);
             if (!show) return;
-            MenuKit.SetText(cardText, view.DisplayName + "  " + Mathf.RoundToInt((float)view.HealthFraction * 100f) + "%"
+            MenuKit.SetText(cardText, view.DisplayName + "  " + SelectionPanel.Percent(view.HealthFraction)
                 + (view.IsRepairing ? "  · " + LocaleAdapter.Get("repair") : string.Empty));
             MenuKit.Style(sellButton, LocaleAdapter.Get("sell"), view.CanSell ? MenuKit.ButtonColor : MenuKit.DisabledColor, view.CanSell);
             bool canRepair = CanRepair(view, economy);
