@@ -18,7 +18,8 @@ namespace QuariRen.UI
         private static readonly string[] ModeKeys = { "hub_ai", "hub_blitz", "hub_training", "hub_sandbox" };
         private static readonly string[] StartKeys = { "hub_start_ai", "hub_start_blitz", "hub_start_training", "hub_start_sandbox" };
         private static readonly string[] Difficulties = { "easy", "normal", "hard" };
-        private static readonly Faction[] Factions = { Faction.Vanguard, Faction.Syndicate };
+        /// <summary>The factions a player picks from, here and in the party room.</summary>
+        internal static readonly Faction[] Factions = { Faction.Vanguard, Faction.Syndicate };
 
         private readonly System.Random seeds = new System.Random();
         private Action<MatchKind, string, int, string> onStart;

@@ -15,8 +15,6 @@ namespace QuariRen.UI
     /// </summary>
     public sealed class PartyPanel : MonoBehaviour
     {
-        private static readonly Faction[] Factions = { Faction.Vanguard, Faction.Syndicate };
-
         private PartyCoordinator party;
         private int faction;
         private MenuWindow window;
@@ -47,7 +45,7 @@ namespace QuariRen.UI
             window.Button(window.Width * 0.72f, window.Width * 0.28f, MenuWindow.RowHeight, MenuWindow.T("Join", "Intră"),
                 () => Run(() => party.JoinAsync(inviteCode.text.Trim())));
             window.Next(MenuWindow.RowHeight);
-            Button[] row = window.Buttons((string.Empty, () => faction = (faction + 1) % Factions.Length),
+            Button[] row = window.Buttons((string.Empty, () => faction = (faction + 1) % LobbyPanel.Factions.Length),
                 (string.Empty, Ready), (LocaleAdapter.Get("hub_start_pvp_global"), StartMatch));
             factionButton = row[0];
             readyButton = row[1];
@@ -80,7 +78,7 @@ namespace QuariRen.UI
         {
             PartyPlayer self = Self();
             bool ready = self == null || !self.Ready;
-            Run(() => party.SetReadyAsync(ready, Factions[faction]));
+            Run(() => party.SetReadyAsync(ready, LobbyPanel.Factions[faction]));
         }
 
         private async void StartMatch()
@@ -129,7 +127,7 @@ namespace QuariRen.UI
                         .Append(current.FactionsSupported ? " · " + FactionCatalog.FactionName(player.Faction) : string.Empty).Append('\n');
             MenuKit.SetText(players, list.ToString());
             PartyPlayer self = Self();
-            MenuKit.SetText(MenuKit.Caption(factionButton), FactionCatalog.FactionName(Factions[faction], LocaleAdapter.CurrentLocale == UiLocale.Ro));
+            MenuKit.SetText(MenuKit.Caption(factionButton), FactionCatalog.FactionName(LobbyPanel.Factions[faction], LocaleAdapter.CurrentLocale == UiLocale.Ro));
             MenuKit.SetText(MenuKit.Caption(readyButton), LocaleAdapter.Get(self != null && self.Ready ? "hub_not_ready" : "hub_ready"));
             startButton.interactable = current != null && current.HostOwner == party.OwnOwner;
         }
