@@ -83,7 +83,7 @@ namespace QuariRen.UI
                 MenuKit.Place(cursor, Vector2.zero, Vector2.zero, new Vector2(14f, 14f));
                 cursor.pivot = new Vector2(0.5f, 0.5f);
             }
-            if (cursor.gameObject.activeSelf != visible) cursor.gameObject.SetActive(visible);
+            MenuKit.SetActive(cursor, visible);
             if (visible) cursor.anchoredPosition = MenuKit.ToCanvas(position);
         }
 

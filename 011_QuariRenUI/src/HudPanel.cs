@@ -56,7 +56,7 @@ namespace QuariRen.UI
         public void SetVisible(bool value)
         {
             visible = value;
-            if (Root != null && Root.gameObject.activeSelf != value) Root.gameObject.SetActive(value);
+            MenuKit.SetActive(Root, value);
         }
 
         /// <summary>Touch layouts get larger hit targets; the panel relayouts only on a change.</summary>
