@@ -4,14 +4,15 @@ namespace QuariRen.UI
 {
     /// <summary>
     /// The result screen's model: outcome and reason, the local award (null online, where the
-    /// online progress panel shows the reward) and whether the match can be replayed. The match
-    /// key, kind and online flag its callers give are not shown, so they are not kept.
+    /// online progress panel shows the reward) and whether the match can be replayed.
     /// </summary>
     public sealed class HudLobbyResult
     {
         public HudLobbyResult(string matchKey, MatchKind kind, MatchOutcome outcome, string reasonKey,
             LocalAwardStatus? awardStatus, long xpGained, int levelBefore, int levelAfter, bool canReplay, bool isOnline)
         {
+            MatchKey = matchKey;
+            Kind = kind;
             Outcome = outcome;
             ReasonKey = reasonKey ?? string.Empty;
             AwardStatus = awardStatus;
@@ -19,8 +20,11 @@ namespace QuariRen.UI
             LevelBefore = levelBefore;
             LevelAfter = levelAfter;
             CanReplay = canReplay;
+            IsOnline = isOnline;
         }
 
+        public string MatchKey { get; }
+        public MatchKind Kind { get; }
         public MatchOutcome Outcome { get; }
         /// <summary>A locale key for the reason line, or "".</summary>
         public string ReasonKey { get; }
@@ -29,5 +33,6 @@ namespace QuariRen.UI
         public int LevelBefore { get; }
         public int LevelAfter { get; }
         public bool CanReplay { get; }
+        public bool IsOnline { get; }
     }
 }

@@ -58,10 +58,7 @@ namespace QuariRen.UI
         }
     }
 
-    /// <summary>
-    /// The selected own building as the sidebar's building card shows it; the sell refund is taken
-    /// but not kept, as the sell caption names the share ("SELL (50%)").
-    /// </summary>
+    /// <summary>The selected own building as the sidebar's building card shows it.</summary>
     public sealed class HudSelectedBuildingView
     {
         public HudSelectedBuildingView(EntityKey key, string definitionId, string displayName, bool isBuilt, bool repairing,
@@ -73,6 +70,7 @@ namespace QuariRen.UI
             IsBuilt = isBuilt;
             IsRepairing = repairing;
             HealthFraction = healthFraction;
+            SellRefund = sellRefund;
             RepairCost = repairCost;
             CanRepair = canRepair;
         }
@@ -83,6 +81,7 @@ namespace QuariRen.UI
         public bool IsBuilt { get; }
         public bool IsRepairing { get; }
         public double HealthFraction { get; }
+        public double SellRefund { get; }
         public double RepairCost { get; }
         public bool CanRepair { get; }
         /// <summary>Only a finished building can be sold.</summary>

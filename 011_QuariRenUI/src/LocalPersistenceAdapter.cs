@@ -3,7 +3,7 @@ using QuariRen.Platform;
 
 namespace QuariRen.UI
 {
-    /// <summary>Maps the local store's state and record to the profile display model; pure. The shown keys are read in the current locale, so the given locale is not kept.</summary>
+    /// <summary>Maps the local store's state and record to the profile display model; pure.</summary>
     public static class LocalPersistenceAdapter
     {
         public static ProfileDisplaySnapshot ToProfileSnapshot(LocalStoreStatus status, LocalProgressRecord record, UiLocale locale)
@@ -12,7 +12,7 @@ namespace QuariRen.UI
             string availability = record == null && state != LocalStoreState.Restoring ? "profileAvailability_unavailable" : AvailabilityKey(state);
             if (record == null)
                 return new ProfileDisplaySnapshot(availability, PersistenceKey(state), ReasonKey(status), 1, false, 0L, 0L,
-                    LocalProgress.XpForLevel(2), 0L, 0L, 0L, false);
+                    LocalProgress.XpForLevel(2), 0L, 0L, 0L, false, locale);
 
             int level = record.Level;
             bool max = level >= LocalProgress.MaxLevel;
@@ -20,7 +20,7 @@ namespace QuariRen.UI
             long span = max ? 0L : LocalProgress.XpForLevel(level + 1) - floor;
             LocalModeStats ai = record.Ai ?? LocalModeStats.Empty;
             return new ProfileDisplaySnapshot(availability, PersistenceKey(state), ReasonKey(status), level, max, record.TotalXp,
-                record.TotalXp - floor, span, ai.Matches, ai.Wins, ai.Losses, record.TrainingCompleted);
+                record.TotalXp - floor, span, ai.Matches, ai.Wins, ai.Losses, record.TrainingCompleted, locale);
         }
 
         /// <summary>A failing save still leaves the profile ready; only its persistence line differs.</summary>

@@ -5,7 +5,7 @@ namespace QuariRen.UI
     {
         public ProfileDisplaySnapshot(string availabilityKey, string persistenceKey, string reasonKey, int level, bool isMaxLevel,
             long totalXp, long levelXp, long nextLevelXp, long matches, long wins, long losses,
-            bool trainingCompleted)
+            bool trainingCompleted, UiLocale locale)
         {
             AvailabilityKey = availabilityKey;
             PersistenceKey = persistenceKey;
@@ -19,6 +19,7 @@ namespace QuariRen.UI
             Wins = wins;
             Losses = losses;
             TrainingCompleted = trainingCompleted;
+            Locale = locale;
         }
 
         /// <summary>profileAvailability_loading | _ready | _temporary | _unavailable.</summary>
@@ -38,5 +39,6 @@ namespace QuariRen.UI
         public long Wins { get; }
         public long Losses { get; }
         public bool TrainingCompleted { get; }
+        public UiLocale Locale { get; }
     }
 }
