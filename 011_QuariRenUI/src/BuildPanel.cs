@@ -111,10 +111,7 @@ namespace QuariRen.UI
 
         private void PlaceRow(Row row, int index)
         {
-            float width = HudSidebarLayout.SidebarWidth(TouchLayout);
-            float cellWidth = (width - 4f) * 0.5f, cellHeight = TouchLayout ? 64f : 52f;
-            MenuKit.Place((RectTransform)row.Button.transform, new Vector2(0f, 1f),
-                new Vector2((index % 2) * (cellWidth + 4f), -(index / 2) * (cellHeight + 4f)), new Vector2(cellWidth, cellHeight));
+            PlaceCell((RectTransform)row.Button.transform, index, 0f);
             HitAreaUtil.ApplyMinimum((RectTransform)row.Button.transform, 44f);
         }
 
@@ -154,14 +151,19 @@ namespace QuariRen.UI
             return row;
         }
 
-        /// <summary>The state is read again at click time, so a click on an entry that just locked does nothing.</summary>
         private void Click(Row row)
         {
             if (onPlace == null || menu == null || row.DefinitionId == null) return;
-            foreach (IHudBuildEntry entry in menu.Entries)
-                if (string.Equals(entry.DefinitionId, row.DefinitionId, StringComparison.Ordinal))
+            ClickEntry(menu.Entries, menu.IsAvailable, economy, row.DefinitionId, onPlace);
+        }
+
+        /// <summary>The state is read again at click time, so a click on an entry that just locked does nothing.</summary>
+        internal static void ClickEntry(IReadOnlyList<IHudBuildEntry> entries, bool menuAvailable, IHudEconomyView economy, string definitionId, Action<string> act)
+        {
+            foreach (IHudBuildEntry entry in entries)
+                if (string.Equals(entry.DefinitionId, definitionId, StringComparison.Ordinal))
                 {
-                    if (ShownState(entry, menu.IsAvailable, economy) == BuildAvailabilityState.Available) onPlace(entry.DefinitionId);
+                    if (ShownState(entry, menuAvailable, economy) == BuildAvailabilityState.Available) act(entry.DefinitionId);
                     return;
                 }
         }

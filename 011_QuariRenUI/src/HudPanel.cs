@@ -1,3 +1,4 @@
+using System;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -49,15 +50,13 @@ namespace QuariRen.UI
             labelFont = label;
             bodyFont = body;
             EnsureBuilt();
-            foreach (Text text in Root.GetComponentsInChildren<Text>(true)) text.font = BodyFont;
-            foreach (Button button in Root.GetComponentsInChildren<Button>(true))
-                foreach (Text caption in button.GetComponentsInChildren<Text>(true)) caption.font = LabelFont;
+            MenuKit.ApplyFonts(Root, labelFont, bodyFont);
         }
 
         public void SetVisible(bool value)
         {
             visible = value;
-            if (Root != null && Root.gameObject.activeSelf != value) Root.gameObject.SetActive(value);
+            MenuKit.SetActive(Root, value);
         }
 
         /// <summary>Touch layouts get larger hit targets; the panel relayouts only on a change.</summary>
@@ -76,13 +75,25 @@ namespace QuariRen.UI
             if (visible) Refresh();
         }
 
-        /// <summary>A canvas-unit position for a screen pixel position, relative to the safe area.</summary>
-        protected static Vector2 ToCanvas(Vector2 screen)
+        /// <summary>What a bound source gives now; a missing or throwing source reads as null.</summary>
+        protected static T Read<T>(Func<T> source) where T : class
         {
-            return (screen - Screen.safeArea.min) / HudResponsiveLayout.CanvasScale;
+            try { return source != null ? source() : null; }
+            catch { return null; }
         }
 
         /// <summary>The height of a button row in the current layout (48 on touch, 36 otherwise).</summary>
         protected float RowHeight { get { return TouchLayout ? 48f : 36f; } }
+
+        /// <summary>The height of a cell in the sidebar's build and train grids (64 on touch, 52 otherwise).</summary>
+        protected float CellHeight { get { return TouchLayout ? 64f : 52f; } }
+
+        /// <summary>Places cell index of the sidebar's two-column grid, its rows going down from top.</summary>
+        protected void PlaceCell(RectTransform cell, int index, float top)
+        {
+            float cellWidth = (HudSidebarLayout.SidebarWidth(TouchLayout) - 4f) * 0.5f;
+            MenuKit.Place(cell, new Vector2(0f, 1f),
+                new Vector2((index % 2) * (cellWidth + 4f), -top - (index / 2) * (CellHeight + 4f)), new Vector2(cellWidth, CellHeight));
+        }
     }
 }

@@ -77,6 +77,12 @@ namespace QuariRen.UI
             if (!Mathf.Approximately(scaler.scaleFactor, factor)) scaler.scaleFactor = factor;
         }
 
+        /// <summary>A canvas-unit position for a screen pixel position, relative to the safe area.</summary>
+        public static Vector2 ToCanvas(Vector2 screen)
+        {
+            return (screen - Screen.safeArea.min) / HudResponsiveLayout.CanvasScale;
+        }
+
         public static RectTransform Rect(string name, Transform parent)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));
@@ -159,6 +165,13 @@ namespace QuariRen.UI
         public static void SetActive(Component component, bool active)
         {
             if (component != null && component.gameObject.activeSelf != active) component.gameObject.SetActive(active);
+        }
+
+        /// <summary>Button captions take the label font, every other text the body font (null keeps the kit's font).</summary>
+        public static void ApplyFonts(Transform root, Font label, Font body)
+        {
+            foreach (Text text in root.GetComponentsInChildren<Text>(true))
+                text.font = text.transform.parent.GetComponent<Button>() != null ? Or(label, LabelFont) : Or(body, BodyFont);
         }
 
         /// <summary>Sets a button's caption, fill and interactable state in one step.</summary>

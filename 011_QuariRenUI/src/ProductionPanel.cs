@@ -154,12 +154,7 @@ namespace QuariRen.UI
 
         private float UnitContentTop { get { return ContentTopInset - 8f; } }
 
-        private void PlaceTrain(Button button, int index)
-        {
-            float width = HudSidebarLayout.SidebarWidth(TouchLayout), cellWidth = (width - 4f) * 0.5f, cellHeight = TouchLayout ? 64f : 52f;
-            MenuKit.Place((RectTransform)button.transform, new Vector2(0f, 1f),
-                new Vector2((index % 2) * (cellWidth + 4f), -UnitContentTop - (index / 2) * (cellHeight + 4f)), new Vector2(cellWidth, cellHeight));
-        }
+        private void PlaceTrain(Button button, int index) { PlaceCell((RectTransform)button.transform, index, UnitContentTop); }
 
         protected override void Refresh()
         {
@@ -177,14 +172,14 @@ namespace QuariRen.UI
 
         private void RefreshCard()
         {
-            HudSelectedBuildingView view = ReadSelected();
+            HudSelectedBuildingView view = Read(selectedBuilding);
             bool show = view != null;
             bool wasShown = card.gameObject.activeSelf;
             MenuKit.SetActive(card, show);
             // The train grid follows the card's height, so it moves when the card appears or goes.
             if (wasShown != show) for (int i = 0; i < trainButtons.Count; i++) PlaceTrain(trainButtons[i], i);
             if (!show) return;
-            MenuKit.SetText(cardText, view.DisplayName + "  " + Mathf.RoundToInt((float)view.HealthFraction * 100f) + "%"
+            MenuKit.SetText(cardText, view.DisplayName + "  " + SelectionPanel.Percent(view.HealthFraction)
                 + (view.IsRepairing ? "  · " + LocaleAdapter.Get("repair") : string.Empty));
             MenuKit.Style(sellButton, LocaleAdapter.Get("sell"), view.CanSell ? MenuKit.ButtonColor : MenuKit.DisabledColor, view.CanSell);
             bool canRepair = CanRepair(view, economy);
@@ -234,8 +229,7 @@ namespace QuariRen.UI
             catch { items = null; }
             queueShown.Clear();
             int count = items == null ? 0 : items.Count;
-            float cellHeight = TouchLayout ? 64f : 52f;
-            float top = UnitContentTop + ((trained + 1) / 2) * (cellHeight + 4f);
+            float top = UnitContentTop + ((trained + 1) / 2) * (CellHeight + 4f);
             float width = HudSidebarLayout.SidebarWidth(TouchLayout);
             MenuKit.SetText(queueTitle, LocaleAdapter.Get("queue"));
             MenuKit.Place(queueTitle.rectTransform, new Vector2(0f, 1f), new Vector2(2f, -top), new Vector2(width, 18f));
@@ -263,16 +257,10 @@ namespace QuariRen.UI
             return item.QueueIndex + ". " + item.DisplayName + "  " + state + "  ✖";
         }
 
-        private HudSelectedBuildingView ReadSelected()
-        {
-            try { return selectedBuilding != null ? selectedBuilding() : null; }
-            catch { return null; }
-        }
-
         /// <summary>The building is read again at click time, so the action goes to what is selected now.</summary>
         private void Act(bool sell)
         {
-            HudSelectedBuildingView view = ReadSelected();
+            HudSelectedBuildingView view = Read(selectedBuilding);
             Action<EntityKey> action = sell ? onSell : onRepair;
             if (view == null || action == null) return;
             if (sell ? view.CanSell : CanRepair(view, economy)) action(view.Key);
@@ -281,12 +269,7 @@ namespace QuariRen.UI
         private void Train(int index)
         {
             if (produceUnit == null || train == null || index >= trainIds.Count) return;
-            foreach (IHudBuildEntry entry in train.TrainEntries)
-                if (string.Equals(entry.DefinitionId, trainIds[index], StringComparison.Ordinal))
-                {
-                    if (BuildPanel.ShownState(entry, train.IsAvailable, economy) == BuildAvailabilityState.Available) produceUnit(entry.DefinitionId);
-                    return;
-                }
+            BuildPanel.ClickEntry(train.TrainEntries, train.IsAvailable, economy, trainIds[index], produceUnit);
         }
 
         private void Cancel(int index)
