@@ -10,7 +10,6 @@ namespace UnityEngine.InputSystem
     {
         public static Keyboard current { get; private set; }
         internal override void MakeCurrent() => current = this;
-        internal override void ClearCurrent() { if (current == this) current = null; }
 
         public AnyKeyControl anyKey { get; } = new AnyKeyControl();
         public KeyControl aKey { get; } = new KeyControl();
@@ -82,7 +81,6 @@ namespace UnityEngine.InputSystem
         public Vector2Control delta { get; } = new Vector2Control { resetsEachFrame = true };
 
         internal override void MakeCurrent() { }
-        internal override void ClearCurrent() { }
 
         /// <summary>Moves the pointer to a screen position, adding the move to this frame's delta.</summary>
         public void MoveTo(Vector2 screenPosition)
@@ -96,7 +94,6 @@ namespace UnityEngine.InputSystem
     {
         public static Mouse current { get; private set; }
         internal override void MakeCurrent() => current = this;
-        internal override void ClearCurrent() { if (current == this) current = null; }
 
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
@@ -114,7 +111,6 @@ namespace UnityEngine.InputSystem
 
         public static Touchscreen current { get; private set; }
         internal override void MakeCurrent() => current = this;
-        internal override void ClearCurrent() { if (current == this) current = null; }
 
         /// <summary>The touch in slot 0: the Player puts the first finger there.</summary>
         public TouchControl primaryTouch { get; } = new TouchControl();
@@ -133,7 +129,6 @@ namespace UnityEngine.InputSystem
     {
         public static Gamepad current { get; private set; }
         internal override void MakeCurrent() => current = this;
-        internal override void ClearCurrent() { if (current == this) current = null; }
 
         public StickControl leftStick { get; } = new StickControl();
         public StickControl rightStick { get; } = new StickControl();

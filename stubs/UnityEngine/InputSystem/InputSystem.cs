@@ -18,13 +18,6 @@ namespace UnityEngine.InputSystem
             return device;
         }
 
-        /// <summary>Removes a device; its kind's .current becomes null.</summary>
-        public static void RemoveDevice(InputDevice device)
-        {
-            devices.Remove(device);
-            device.ClearCurrent();
-        }
-
         /// <summary>Starts an input frame: the states set since the last call become this frame's
         /// values, and pressed/released edges are taken against the previous frame.</summary>
         public static void Update()
@@ -72,7 +65,6 @@ namespace UnityEngine.InputSystem
         }
 
         internal abstract void MakeCurrent();
-        internal abstract void ClearCurrent();
 
         internal virtual void Latch()
         {
