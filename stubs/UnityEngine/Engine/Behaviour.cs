@@ -26,7 +26,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, onEnabled, started;
-        internal int order, sequence;
+        internal int order;
 
         internal override void Activate()
         {

@@ -15,7 +15,6 @@ namespace UnityEngine
         private static readonly List<(Object obj, float due)> s_destroys = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
         private static FrameContext s_context;
-        private static int s_sequence;
 
         /// <summary>Makes the calling thread the frame thread: installs the single-threaded synchronization context there.
         /// The Player calls it before it builds the scene, so that `async void Awake` continues in the frame thread.</summary>
@@ -87,7 +86,6 @@ namespace UnityEngine
         {
             var attr = (DefaultExecutionOrder)Attribute.GetCustomAttribute(b.GetType(), typeof(DefaultExecutionOrder));
             b.order = attr?.order ?? 0;
-            b.sequence = ++s_sequence;
             int i = s_behaviours.FindLastIndex(x => x.order <= b.order);
             s_behaviours.Insert(i + 1, b);
         }
