@@ -19,7 +19,6 @@ namespace UnityEngine
         public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().Name + ")";
         public override int GetHashCode() => _id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;

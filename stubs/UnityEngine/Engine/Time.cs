@@ -17,7 +17,6 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_unscaledTime;
         public static double unscaledTimeAsDouble => s_unscaledTime;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
 
         internal static void Reset()

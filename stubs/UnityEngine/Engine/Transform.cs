@@ -81,7 +81,6 @@ namespace UnityEngine
             else rotation = q * rotation;
         }
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (ReferenceEquals(parent, parentTransform)) return;

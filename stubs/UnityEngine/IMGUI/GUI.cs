@@ -9,8 +9,7 @@ namespace UnityEngine
     {
         public string Kind { get; }
         public string Text { get; }
-        public Rect Rect { get; }
-        public GuiRecord(string kind, string text, Rect rect) { Kind = kind; Text = text; Rect = rect; }
+        public GuiRecord(string kind, string text) { Kind = kind; Text = text; }
     }
 
     public enum EventType { MouseDown = 0, MouseUp = 1, Repaint = 7, Layout = 8 }
@@ -36,19 +35,19 @@ namespace UnityEngine
         /// <summary>True in the frame after the Player clicked the button with this label.</summary>
         public static bool Button(Rect position, string text, GUIStyle style)
         {
-            Record("button", text, position);
+            Record("button", text);
             if (s_click == null || s_click != text) return false;
             s_click = null;
             return true;
         }
         public static void DrawTexture(Rect position, Texture image) { }
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("box", content?.text, position);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("label", content?.text, position);
-        public static void Label(Rect position, string text, GUIStyle style) => Record("label", text, position);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record("box", content?.text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record("label", content?.text);
+        public static void Label(Rect position, string text, GUIStyle style) => Record("label", text);
 
-        internal static void Record(string kind, string text, Rect rect)
+        internal static void Record(string kind, string text)
         {
-            if (!string.IsNullOrEmpty(text)) s_frame.Add(new GuiRecord(kind, text, rect));
+            if (!string.IsNullOrEmpty(text)) s_frame.Add(new GuiRecord(kind, text));
         }
 
         internal static void BeginFrame()
@@ -152,7 +151,7 @@ namespace UnityEngine
             float w = options != null && options.Length > 0 ? options[0].width : s_area.width;
             lastRect = new Rect(0f, s_cursor, w, LineHeight);
             s_cursor += LineHeight;
-            GUI.Record("label", text, new Rect(s_area.x, s_area.y + lastRect.y, w, LineHeight));
+            GUI.Record("label", text);
         }
 
         public static void Space(float pixels) => s_cursor += pixels;

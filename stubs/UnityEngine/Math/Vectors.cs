@@ -1,5 +1,5 @@
 // Part of the plain Unity stand-in (stubs/UnityEngine), written from the game's calls: not Unity's source.
-// Vector value types; == and != are approximate (within 1e-5), as the game expects of Unity.
+// Vector value types; Vector2's == and != are approximate (within 1e-5), as the game expects of Unity.
 using System;
 
 namespace UnityEngine
@@ -112,8 +112,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-        public static bool operator ==(Vector3 lhs, Vector3 rhs) => (lhs - rhs).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector3 lhs, Vector3 rhs) => !(lhs == rhs);
 
         public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
         public override bool Equals(object other) => other is Vector3 v && Equals(v);

@@ -2,8 +2,6 @@
 // upload and download handlers of a web request. A download handler is given the body in chunks, on
 // the frame thread, as it streams in.
 using System;
-using System.IO;
-using System.Text;
 
 namespace UnityEngine.Networking
 {
@@ -47,19 +45,8 @@ namespace UnityEngine.Networking
         internal override int ChunkSize => chunkSize;
     }
 
-    public sealed class DownloadHandlerBuffer : DownloadHandler
-    {
-        private readonly MemoryStream body = new MemoryStream();
-
-        public byte[] data => body.ToArray();
-        public string text => Encoding.UTF8.GetString(body.GetBuffer(), 0, (int)body.Length);
-
-        protected override bool ReceiveData(byte[] data, int dataLength)
-        {
-            body.Write(data, 0, dataLength);
-            return true;
-        }
-    }
+    /// <summary>The game never reads the body back, so it is taken and dropped.</summary>
+    public sealed class DownloadHandlerBuffer : DownloadHandler { }
 
     /// <summary>No audio is decoded: the body is dropped and the clip is blank.</summary>
     public sealed class DownloadHandlerAudioClip : DownloadHandler

@@ -117,8 +117,5 @@ namespace UnityEngine
 
     public enum KeyCode { None = 0 }
 
-    public struct LayerMask
-    {
-        public int value { get; set; }
-    }
+    public struct LayerMask { }
 }
