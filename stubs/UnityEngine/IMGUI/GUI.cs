@@ -12,7 +12,7 @@ namespace UnityEngine
         public GuiRecord(string kind, string text) { Kind = kind; Text = text; }
     }
 
-    public enum EventType { MouseDown = 0, MouseUp = 1, Repaint = 7, Layout = 8 }
+    public enum EventType { Repaint = 7 }
 
     /// <summary>OnGUI runs once a frame, as a Repaint event.</summary>
     public sealed class Event

@@ -8,7 +8,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     public static class Cursor
     {
@@ -115,7 +115,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None = 0 }
+    public enum KeyCode { }
 
     public struct LayerMask { }
 }

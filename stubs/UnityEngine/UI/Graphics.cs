@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0 }
     public enum HorizontalWrapMode { Wrap = 0 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
+    public enum VerticalWrapMode { Truncate = 0 }
 
     public sealed class Canvas : Behaviour
     {
