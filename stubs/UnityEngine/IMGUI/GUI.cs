@@ -30,7 +30,7 @@ namespace UnityEngine
 
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        public static GUISkin skin { get; set; } = new GUISkin();
+        public static GUISkin skin { get; } = new GUISkin();
 
         /// <summary>True in the frame after the Player clicked the button with this label.</summary>
         public static bool Button(Rect position, string text, GUIStyle style)
@@ -105,9 +105,9 @@ namespace UnityEngine
 
     public sealed class GUISkin : ScriptableObject
     {
-        public GUIStyle box { get; set; } = new GUIStyle();
-        public GUIStyle button { get; set; } = new GUIStyle();
-        public GUIStyle label { get; set; } = new GUIStyle();
+        public GUIStyle box { get; } = new GUIStyle();
+        public GUIStyle button { get; } = new GUIStyle();
+        public GUIStyle label { get; } = new GUIStyle();
     }
 
     public static class GUIUtility

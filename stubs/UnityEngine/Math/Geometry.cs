@@ -9,11 +9,11 @@ namespace UnityEngine
 
         public Bounds(Vector3 center, Vector3 size) { _center = center; _extents = size * 0.5f; }
 
-        public Vector3 center { readonly get => _center; set => _center = value; }
-        public Vector3 extents { readonly get => _extents; set => _extents = value; }
-        public Vector3 size { readonly get => _extents * 2f; set => _extents = value * 0.5f; }
-        public Vector3 min { readonly get => _center - _extents; set => SetMinMax(value, max); }
-        public Vector3 max { readonly get => _center + _extents; set => SetMinMax(min, value); }
+        public readonly Vector3 center => _center;
+        public readonly Vector3 extents => _extents;
+        public readonly Vector3 size => _extents * 2f;
+        public readonly Vector3 min => _center - _extents;
+        public readonly Vector3 max => _center + _extents;
 
         private void SetMinMax(Vector3 min, Vector3 max)
         {
@@ -41,8 +41,8 @@ namespace UnityEngine
 
         public Ray(Vector3 origin, Vector3 direction) { _origin = origin; _direction = direction.normalized; }
 
-        public Vector3 origin { readonly get => _origin; set => _origin = value; }
-        public Vector3 direction { readonly get => _direction; set => _direction = value.normalized; }
+        public readonly Vector3 origin => _origin;
+        public readonly Vector3 direction => _direction;
         public Vector3 GetPoint(float distance) => _origin + _direction * distance;
     }
 

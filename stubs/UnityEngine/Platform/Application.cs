@@ -21,11 +21,11 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isFocused { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static string version { get; set; } = "1.0";
-        public static string absoluteURL { get; set; } = "";
+        public static string version { get; } = "1.0";
+        public static string absoluteURL { get; } = "";
         public static string persistentDataPath { get; set; }
             = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuariRen");
-        public static string streamingAssetsPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+        public static string streamingAssetsPath { get; } = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
             => logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
@@ -33,15 +33,13 @@ namespace UnityEngine
 
     public static class Screen
     {
-        private static Rect? s_safeArea;
-
         public static int width { get; set; } = 1280;
         public static int height { get; set; } = 720;
         /// <summary>0 means unknown, as on platforms that cannot tell.</summary>
         public static float dpi { get; set; }
         public static bool fullScreen { get; set; }
-        /// <summary>The whole screen unless the Player sets a smaller area.</summary>
-        public static Rect safeArea { get => s_safeArea ?? new Rect(0f, 0f, width, height); set => s_safeArea = value; }
+        /// <summary>The whole screen.</summary>
+        public static Rect safeArea => new Rect(0f, 0f, width, height);
     }
 
     /// <summary>Writes to standard error (standard output belongs to the Player) and raises the log event.</summary>

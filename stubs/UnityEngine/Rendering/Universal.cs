@@ -6,7 +6,7 @@ namespace UnityEngine.Rendering.Universal
 
     public sealed class UniversalRenderPipelineAsset : RenderPipelineAsset
     {
-        public float renderScale { get; set; } = 1f;
+        public float renderScale { get; } = 1f;
         public float shadowDistance { get; set; } = 50f;
     }
 

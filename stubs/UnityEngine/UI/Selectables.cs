@@ -15,7 +15,7 @@ namespace UnityEngine.UI
     {
         public class ButtonClickedEvent : UnityEvent { }
 
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
     }
 
     public class Toggle : Selectable
@@ -24,7 +24,7 @@ namespace UnityEngine.UI
 
         private bool on;
 
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+        public ToggleEvent onValueChanged { get; } = new ToggleEvent();
 
         public bool isOn
         {
@@ -63,7 +63,7 @@ namespace UnityEngine.UI
 
         private string current = "";
 
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
 
         public string text
         {

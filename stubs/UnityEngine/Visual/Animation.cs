@@ -51,8 +51,8 @@ namespace UnityEngine
 
     public sealed class AnimatorControllerParameter
     {
-        public AnimatorControllerParameterType type { get; set; }
-        public int nameHash { get; internal set; }
+        public AnimatorControllerParameterType type { get; }
+        public int nameHash { get; }
     }
 
     public sealed class Animator : Behaviour
@@ -60,7 +60,7 @@ namespace UnityEngine
         private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
 
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+        public RuntimeAnimatorController runtimeAnimatorController { get; }
         public bool applyRootMotion { get; set; }
         public bool keepAnimatorStateOnDisable { get; set; }
 

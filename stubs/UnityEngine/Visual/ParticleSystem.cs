@@ -81,7 +81,7 @@ namespace UnityEngine
             private readonly ParticleSystem s;
             internal MainModule(ParticleSystem s) { this.s = s; }
 
-            public float duration { readonly get => s._duration; set => s._duration = value; }
+            public readonly float duration => s._duration;
             public bool loop { readonly get => s._loop; set => s._loop = value; }
             public bool playOnAwake { readonly get => s._playOnAwake; set => s._playOnAwake = value; }
             public int maxParticles { readonly get => s._maxParticles; set => s._maxParticles = value; }

@@ -9,7 +9,7 @@ namespace UnityEngine
 
     public sealed class BoxCollider : Collider
     {
-        public Vector3 size { get; set; } = Vector3.one;
+        public Vector3 size { get; } = Vector3.one;
     }
 
     // The colliders GameObject.CreatePrimitive adds to spheres, capsules and cylinders, planes and quads.

@@ -9,7 +9,7 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        public Material material { get; set; }
+        public Material material { get; }
     }
 
     [RequireComponent(typeof(MeshRenderer))]
