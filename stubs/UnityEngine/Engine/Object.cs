@@ -95,8 +95,8 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null)
             {
-                var copy = (Object)original.MemberwiseClone();
-                copy.Renew(original.name + "(Clone)");
+                var copy = original.CloneShallow();
+                copy.name += "(Clone)";
                 return copy;
             }
             var map = new Dictionary<Object, Object>();
@@ -122,17 +122,11 @@ namespace UnityEngine
             return original is GameObject ? root : map[original];
         }
 
-        private void Renew(string newName)
-        {
-            destroyed = false;
-            _id = ++s_nextId;
-            name = newName;
-        }
-
         internal Object CloneShallow()
         {
             var copy = (Object)MemberwiseClone();
-            copy.Renew(name);
+            copy.destroyed = false;
+            copy._id = ++s_nextId;
             return copy;
         }
 

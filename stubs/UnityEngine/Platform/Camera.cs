@@ -30,7 +30,7 @@ namespace UnityEngine
         public bool allowMSAA { get; set; } = true;
 
         internal float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
-        private float TanHalf => Mathf.Sin(fieldOfView * 0.5f * Mathf.Deg2Rad) / Mathf.Cos(fieldOfView * 0.5f * Mathf.Deg2Rad);
+        internal float TanHalf => Mathf.Sin(fieldOfView * 0.5f * Mathf.Deg2Rad) / Mathf.Cos(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
         /// <summary>x, y in 0..1 across the screen; z is the distance in front of the camera.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)

@@ -31,7 +31,7 @@ namespace UnityEngine
         {
             Transform t = camera.transform;
             Vector3 pos = t.position, fwd = t.forward, right = t.right, up = t.up;
-            float tanV = System.MathF.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad), tanH = tanV * camera.aspect;
+            float tanV = camera.TanHalf, tanH = tanV * camera.aspect;
             planes[0] = new Plane((fwd * tanH + right).normalized, pos);
             planes[1] = new Plane((fwd * tanH - right).normalized, pos);
             planes[2] = new Plane((fwd * tanV + up).normalized, pos);

@@ -84,8 +84,7 @@ namespace UnityEngine
                 for (int i = 0; i + 2 < tris.Length; i += 3)
                 {
                     Vector3 a = _vertices[tris[i]], b = _vertices[tris[i + 1]], c = _vertices[tris[i + 2]];
-                    Vector3 u = b - a, w = c - a;
-                    var face = new Vector3(u.y * w.z - u.z * w.y, u.z * w.x - u.x * w.z, u.x * w.y - u.y * w.x);
+                    Vector3 face = Vector3.Cross(b - a, c - a);
                     n[tris[i]] += face; n[tris[i + 1]] += face; n[tris[i + 2]] += face;
                 }
             }
