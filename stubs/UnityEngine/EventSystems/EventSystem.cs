@@ -31,23 +31,14 @@ namespace UnityEngine.EventSystems
         protected override void OnDisable() => systems.Remove(this);
     }
 
-    public abstract class AbstractEventData { }
-
-    public class BaseEventData : AbstractEventData
+    public class PointerEventData
     {
-        public BaseEventData(EventSystem eventSystem) { }
-    }
-
-    public class PointerEventData : BaseEventData
-    {
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public PointerEventData(EventSystem eventSystem) { }
 
         public Vector2 position { get; set; }
     }
 
     public struct RaycastResult { }
 
-    public abstract class BaseInputModule : UIBehaviour { }
-
-    public class StandaloneInputModule : BaseInputModule { }
+    public class StandaloneInputModule : UIBehaviour { }
 }

@@ -5,9 +5,7 @@ using UnityEngine.InputSystem.LowLevel;
 
 namespace UnityEngine.InputSystem.Controls
 {
-    public class AxisControl : InputControl<float> { }
-
-    public class ButtonControl : AxisControl
+    public class ButtonControl : InputControl<float>
     {
         internal const float PressPoint = 0.5f;
         private bool pressedLastFrame;
@@ -90,5 +88,5 @@ namespace UnityEngine.InputSystem.Utilities
 namespace UnityEngine.InputSystem.UI
 {
     /// <summary>The Input System's UI input module; the game only adds it to its EventSystem.</summary>
-    public class InputSystemUIInputModule : UnityEngine.EventSystems.BaseInputModule { }
+    public class InputSystemUIInputModule : UnityEngine.EventSystems.UIBehaviour { }
 }

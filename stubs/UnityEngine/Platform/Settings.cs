@@ -90,9 +90,7 @@ namespace UnityEngine
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_rng.NextDouble() * (maxInclusive - minInclusive);
     }
 
-    public class YieldInstruction { }
-
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
         private Action<AsyncOperation> _completed;
 

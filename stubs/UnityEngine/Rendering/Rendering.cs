@@ -35,17 +35,12 @@ namespace UnityEngine.Rendering
         public void Override(T x) { overrideState = true; value = x; }
     }
 
-    public class FloatParameter : VolumeParameter<float>
-    {
-        public FloatParameter(float value) : base(value) { }
-    }
-
-    public sealed class MinFloatParameter : FloatParameter
+    public sealed class MinFloatParameter : VolumeParameter<float>
     {
         public MinFloatParameter(float value) : base(value) { }
     }
 
-    public sealed class ClampedFloatParameter : FloatParameter
+    public sealed class ClampedFloatParameter : VolumeParameter<float>
     {
         public ClampedFloatParameter(float value) : base(value) { }
     }

@@ -24,15 +24,13 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public abstract class MaskableGraphic : Graphic { }
-
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
         public Sprite sprite { get; set; }
         public bool preserveAspect { get; set; }
     }
 
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         public string text { get; set; } = "";
         public Font font { get; set; }
@@ -67,7 +65,7 @@ namespace UnityEngine.UI
         public TextAnchor childAlignment { get; set; }
     }
 
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    public class HorizontalLayoutGroup : LayoutGroup
     {
         public float spacing { get; set; }
         public bool childControlWidth { get; set; }
@@ -75,8 +73,6 @@ namespace UnityEngine.UI
         public bool childForceExpandWidth { get; set; } = true;
         public bool childForceExpandHeight { get; set; } = true;
     }
-
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public class GridLayoutGroup : LayoutGroup
     {
