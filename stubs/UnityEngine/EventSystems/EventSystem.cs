@@ -5,11 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
 {
-    public abstract class UIBehaviour : MonoBehaviour
-    {
-        protected virtual void OnEnable() { }
-        protected virtual void OnDisable() { }
-    }
+    public abstract class UIBehaviour : MonoBehaviour { }
 
     public class EventSystem : UIBehaviour
     {
@@ -27,8 +23,8 @@ namespace UnityEngine.EventSystems
             raycastResults.Clear();
         }
 
-        protected override void OnEnable() => systems.Add(this);
-        protected override void OnDisable() => systems.Remove(this);
+        private void OnEnable() => systems.Add(this);
+        private void OnDisable() => systems.Remove(this);
     }
 
     public class PointerEventData

@@ -1,6 +1,5 @@
 // Part of the plain Unity stand-in, written from the game's calls: rendering settings and volumes
 // hold their values; nothing is rendered.
-using System.Collections.Generic;
 using UnityEngine.Rendering.Universal;
 
 namespace UnityEngine.Rendering
@@ -49,14 +48,7 @@ namespace UnityEngine.Rendering
 
     public sealed class VolumeProfile : ScriptableObject
     {
-        private readonly List<VolumeComponent> components = new List<VolumeComponent>();
-
-        public T Add<T>(bool overrides = false) where T : VolumeComponent
-        {
-            var component = CreateInstance<T>();
-            components.Add(component);
-            return component;
-        }
+        public T Add<T>(bool overrides = false) where T : VolumeComponent => CreateInstance<T>();
     }
 
     public sealed class Volume : MonoBehaviour

@@ -1,48 +1,32 @@
 // Part of the plain Unity stand-in, written from the game's calls: no animation is played; an
-// animator holds its parameters, gradients and curves hold their keys.
+// animator holds the bools and triggers the game reads back; curves and gradients keep nothing.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     public struct Keyframe
     {
-        private readonly float time, value;
-
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+        public Keyframe(float time, float value) { }
     }
 
     public sealed class AnimationCurve
     {
-        private readonly Keyframe[] keys;
-
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public AnimationCurve(params Keyframe[] keys) { }
     }
 
     public struct GradientColorKey
     {
-        private readonly Color color;
-        private readonly float time;
-
-        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+        public GradientColorKey(Color col, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        private readonly float alpha, time;
-
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public sealed class Gradient
     {
-        private GradientColorKey[] colorKeys = new GradientColorKey[0];
-        private GradientAlphaKey[] alphaKeys = new GradientAlphaKey[0];
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
-        }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 
     public class RuntimeAnimatorController : Object { }
@@ -57,7 +41,6 @@ namespace UnityEngine
 
     public sealed class Animator : Behaviour
     {
-        private readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         private readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
 
         public RuntimeAnimatorController runtimeAnimatorController { get; }
@@ -69,8 +52,8 @@ namespace UnityEngine
 
         public static int StringToHash(string name) => Shader.PropertyToID(name);
 
-        public void SetFloat(int id, float value) => floats[id] = value;
-        public void SetFloat(int id, float value, float dampTime, float deltaTime) => floats[id] = value;
+        public void SetFloat(int id, float value) { }
+        public void SetFloat(int id, float value, float dampTime, float deltaTime) { }
         public void SetBool(int id, bool value) => bools[id] = value;
         public bool GetBool(int id) => bools.TryGetValue(id, out bool b) && b;
         public void SetTrigger(int id) => bools[id] = true;

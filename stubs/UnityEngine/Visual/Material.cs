@@ -34,7 +34,6 @@ namespace UnityEngine
         private readonly Dictionary<int, object> values = new Dictionary<int, object>();
         private readonly Dictionary<int, Vector2> offsets = new Dictionary<int, Vector2>();
         private readonly Dictionary<int, Vector2> scales = new Dictionary<int, Vector2>();
-        private readonly Dictionary<string, string> tags = new Dictionary<string, string>();
         private readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader) { this.shader = shader; }
@@ -49,7 +48,6 @@ namespace UnityEngine
             values = new Dictionary<int, object>(source.values);
             offsets = new Dictionary<int, Vector2>(source.offsets);
             scales = new Dictionary<int, Vector2>(source.scales);
-            tags = new Dictionary<string, string>(source.tags);
             keywords = new HashSet<string>(source.keywords);
         }
 
@@ -86,7 +84,7 @@ namespace UnityEngine
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void SetOverrideTag(string tag, string val) => tags[tag] = val;
+        public void SetOverrideTag(string tag, string val) { }
     }
 
     public sealed class MaterialPropertyBlock
