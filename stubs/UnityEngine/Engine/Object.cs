@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { DontSave = 52, HideAndDontSave = 61 }
 
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
 
@@ -19,7 +19,6 @@ namespace UnityEngine
         public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().Name + ")";
         public override int GetHashCode() => _id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
@@ -96,8 +95,8 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             if (source == null)
             {
-                var copy = (Object)original.MemberwiseClone();
-                copy.Renew(original.name + "(Clone)");
+                var copy = original.CloneShallow();
+                copy.name += "(Clone)";
                 return copy;
             }
             var map = new Dictionary<Object, Object>();
@@ -123,17 +122,11 @@ namespace UnityEngine
             return original is GameObject ? root : map[original];
         }
 
-        private void Renew(string newName)
-        {
-            destroyed = false;
-            _id = ++s_nextId;
-            name = newName;
-        }
-
         internal Object CloneShallow()
         {
             var copy = (Object)MemberwiseClone();
-            copy.Renew(name);
+            copy.destroyed = false;
+            copy._id = ++s_nextId;
             return copy;
         }
 

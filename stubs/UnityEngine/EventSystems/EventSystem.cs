@@ -5,11 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.EventSystems
 {
-    public abstract class UIBehaviour : MonoBehaviour
-    {
-        protected virtual void OnEnable() { }
-        protected virtual void OnDisable() { }
-    }
+    public abstract class UIBehaviour : MonoBehaviour { }
 
     public class EventSystem : UIBehaviour
     {
@@ -27,27 +23,18 @@ namespace UnityEngine.EventSystems
             raycastResults.Clear();
         }
 
-        protected override void OnEnable() => systems.Add(this);
-        protected override void OnDisable() => systems.Remove(this);
+        private void OnEnable() => systems.Add(this);
+        private void OnDisable() => systems.Remove(this);
     }
 
-    public abstract class AbstractEventData { }
-
-    public class BaseEventData : AbstractEventData
+    public class PointerEventData
     {
-        public BaseEventData(EventSystem eventSystem) { }
-    }
-
-    public class PointerEventData : BaseEventData
-    {
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public PointerEventData(EventSystem eventSystem) { }
 
         public Vector2 position { get; set; }
     }
 
     public struct RaycastResult { }
 
-    public abstract class BaseInputModule : UIBehaviour { }
-
-    public class StandaloneInputModule : BaseInputModule { }
+    public class StandaloneInputModule : UIBehaviour { }
 }

@@ -8,7 +8,7 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }
+    public enum CursorLockMode { None = 0, Locked = 1 }
 
     public static class Cursor
     {
@@ -90,9 +90,7 @@ namespace UnityEngine
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_rng.NextDouble() * (maxInclusive - minInclusive);
     }
 
-    public class YieldInstruction { }
-
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
         private Action<AsyncOperation> _completed;
 
@@ -115,10 +113,7 @@ namespace UnityEngine
         }
     }
 
-    public enum KeyCode { None = 0 }
+    public enum KeyCode { }
 
-    public struct LayerMask
-    {
-        public int value { get; set; }
-    }
+    public struct LayerMask { }
 }

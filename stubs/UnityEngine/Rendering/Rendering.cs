@@ -1,6 +1,5 @@
 // Part of the plain Unity stand-in, written from the game's calls: rendering settings and volumes
 // hold their values; nothing is rendered.
-using System.Collections.Generic;
 using UnityEngine.Rendering.Universal;
 
 namespace UnityEngine.Rendering
@@ -35,17 +34,12 @@ namespace UnityEngine.Rendering
         public void Override(T x) { overrideState = true; value = x; }
     }
 
-    public class FloatParameter : VolumeParameter<float>
-    {
-        public FloatParameter(float value) : base(value) { }
-    }
-
-    public sealed class MinFloatParameter : FloatParameter
+    public sealed class MinFloatParameter : VolumeParameter<float>
     {
         public MinFloatParameter(float value) : base(value) { }
     }
 
-    public sealed class ClampedFloatParameter : FloatParameter
+    public sealed class ClampedFloatParameter : VolumeParameter<float>
     {
         public ClampedFloatParameter(float value) : base(value) { }
     }
@@ -54,14 +48,7 @@ namespace UnityEngine.Rendering
 
     public sealed class VolumeProfile : ScriptableObject
     {
-        private readonly List<VolumeComponent> components = new List<VolumeComponent>();
-
-        public T Add<T>(bool overrides = false) where T : VolumeComponent
-        {
-            var component = CreateInstance<T>();
-            components.Add(component);
-            return component;
-        }
+        public T Add<T>(bool overrides = false) where T : VolumeComponent => CreateInstance<T>();
     }
 
     public sealed class Volume : MonoBehaviour
