@@ -20,7 +20,7 @@ namespace QuariRen.Presentation
         public float VolumeJitter { get; }
         public bool Heavy { get; }
 
-        public AudioCueDefinition(string id, AudioCueSection section, AudioGroup group, float volume, float pitch, float range, float cooldown, AudioPriority priority, int sourceVariants, string title = null, string style = null, float? pitchJitter = null, float? volumeJitter = null, bool heavy = false)
+        public AudioCueDefinition(string id, AudioCueSection section, AudioGroup group, float volume, float pitch, float range, float cooldown, AudioPriority priority = AudioPriority.Normal, int sourceVariants = 1, string title = null, string style = null, float? pitchJitter = null, float? volumeJitter = null, bool heavy = false)
         {
             Id = id;
             Section = section;
