@@ -16,8 +16,6 @@ namespace QuariRen.Tests
     {
         const long Human = 1001, Ai = 2001;
 
-        sealed class Clock : IMonotonicClock { public double NowSeconds { get; set; } }
-
         // The session's own glue and policy, as MatchSession builds them (Hosting).
         sealed class Budget : IBuildingBudget
         {

@@ -67,8 +67,6 @@ namespace QuariRen.Tests
 
     public class ImpactClockTests
     {
-        sealed class Clock : IMonotonicClock { public double NowSeconds { get; set; } }
-
         [Fact]
         public void ImpactLandsAtItsDeadlineNotBefore()
         {

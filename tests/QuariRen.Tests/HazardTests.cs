@@ -7,8 +7,6 @@ namespace QuariRen.Tests
 {
     public class HazardTests
     {
-        sealed class Clock : IMonotonicClock { public double NowSeconds { get; set; } }
-
         sealed class Policy : ICombatPolicy
         {
             public bool IsVisible(int team, EntityState target) => true;

@@ -13,7 +13,6 @@ namespace QuariRen.Tests
 {
     public class NetworkingTests
     {
-        sealed class Clock : IMonotonicClock { public double NowSeconds => 0; }
         sealed class Policy : ICommandPolicy
         {
             public bool HasDefinition(EntityKind kind, string definitionId) => true;
@@ -26,9 +25,9 @@ namespace QuariRen.Tests
             public void Commit(CommandExecution execution) => Committed.Add(execution.Request);
         }
 
-        static MatchAuthority Match(Clock clock)
+        static MatchAuthority Match()
         {
-            var authority = new MatchAuthority(clock, new[] { new RosterEntry(1, 1, ActorNamespace.Human), new RosterEntry(2, 2, ActorNamespace.Human) },
+            var authority = new MatchAuthority(new Clock(), new[] { new RosterEntry(1, 1, ActorNamespace.Human), new RosterEntry(2, 2, ActorNamespace.Human) },
                 MatchKind.Normal, "3", "1.1.0");
             Assert.True(authority.Start());
             return authority;
@@ -45,8 +44,7 @@ namespace QuariRen.Tests
         [Fact]
         public void CommandTheClientEncodesIsAdmittedWithTheSameMeaning()
         {
-            var clock = new Clock();
-            MatchAuthority authority = Match(clock);
+            MatchAuthority authority = Match();
             ActorContext actor = authority.IssueActor(1, ActorNamespace.Human);
             Assert.True(authority.TryAddEntity(EntityKind.Unit, "Rifleman", 1, new WorldPosition(10, 0, 10), 100, 100, 0, out EntityKey unit));
             Assert.True(authority.TryAddEntity(EntityKind.Unit, "Apc", 1, new WorldPosition(12, 0, 10), 100, 100, 0, out EntityKey apc));
@@ -114,8 +112,7 @@ namespace QuariRen.Tests
         [Fact]
         public void ViewTheSenderSendsIsRebuiltByTheReceiver()
         {
-            var clock = new Clock();
-            MatchAuthority authority = Match(clock);
+            MatchAuthority authority = Match();
             var units = new List<EntityKey>();
             for (int i = 0; i < 300; i++)
             {

@@ -78,9 +78,8 @@ namespace QuariRen.Tests
         public void EntityViewShowsTheViewsUnitsAndBuildingsAndDropsThoseThatLeaveIt()
         {
             EngineLoop.Reset();
-            var clock = new FixedClock();
             var roster = new[] { new RosterEntry(Human, 1, ActorNamespace.Human), new RosterEntry(Enemy, 2, ActorNamespace.Ai) };
-            var authority = new MatchAuthority(clock, roster, MatchKind.Normal, "content", "rules", 400, 400, 4);
+            var authority = new MatchAuthority(new Clock { NowSeconds = 1.0 }, roster, MatchKind.Normal, "content", "rules", 400, 400, 4);
             Assert.True(authority.Start());
             Assert.True(authority.TryAddEntity(EntityKind.Unit, "Minigunner", Human, new WorldPosition(100, 0, 100), 50, 50, 0, out EntityKey soldier));
             Assert.True(authority.TryAddEntity(EntityKind.Unit, "MediumTank", Human, new WorldPosition(110, 0, 100), 400, 400, 0, out EntityKey tank));
@@ -109,7 +108,5 @@ namespace QuariRen.Tests
             Assert.True(tankRoot == null);
             Assert.True(view.TryGetVisualRoot(soldier, out _) && view.TryGetVisualRoot(plant, out _));
         }
-
-        sealed class FixedClock : IMonotonicClock { public double NowSeconds => 1.0; }
     }
 }
