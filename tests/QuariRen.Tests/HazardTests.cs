@@ -57,8 +57,6 @@ namespace QuariRen.Tests
             public double Hp(EntityKey key) => Authority.State.TryGetEntity(key, out var e) ? e.HitPoints : 0;
         }
 
-        static double Flat(WorldPosition a, WorldPosition b) => System.Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
-
         [Fact]
         public void IonStormSwitchedOnInTheLobbyComesAndGoesInThePlayersView()
         {
@@ -101,7 +99,7 @@ namespace QuariRen.Tests
             Assert.True(match.Hazards.StormActive);
             Assert.True(match.Hp(under) < 450);
             Assert.Equal(450, match.Hp(mine));
-            Assert.Contains(match.Moves, m => m.Key.Equals(under) && Flat(m.To, match.Hazards.StormCenter) > HazardConfig.StormRadius);
+            Assert.Contains(match.Moves, m => m.Key.Equals(under) && HarvesterRules.FlatDistance(m.To, match.Hazards.StormCenter) > HazardConfig.StormRadius);
             Assert.DoesNotContain(match.Moves, m => m.Key.Equals(mine));
             Assert.NotEqual(center, match.Hazards.StormCenter);
 

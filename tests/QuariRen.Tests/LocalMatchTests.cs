@@ -75,8 +75,6 @@ namespace QuariRen.Tests
             }
         }
 
-        static double Distance(WorldPosition a, WorldPosition b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Z - b.Z) * (a.Z - b.Z));
-
         [Fact]
         public void PlacedBuildingIsBuiltOverTime()
         {
@@ -94,7 +92,7 @@ namespace QuariRen.Tests
             var match = new Match();
             var barracks = match.Build("Barracks");
             var unit = match.Entity(new EntityKey(match.Host.Stamp.MatchUid, EntityKind.Unit, match.Produce(barracks, "Minigunner", 1)[0]));
-            Assert.True(Distance(unit.Position, match.Entity(barracks.Key).Position) < 40);
+            Assert.True(HarvesterRules.FlatDistance(unit.Position, match.Entity(barracks.Key).Position) < 40);
         }
 
         [Fact]
@@ -105,7 +103,7 @@ namespace QuariRen.Tests
             var yard = match.Own("ConstructionYard");
             var goal = new WorldPosition(yard.GridX * 8 - 60, 0, yard.GridZ * 8 - 60);
             match.Submit(CommandKind.Move, CommandPayload.UnitsAt(squad, goal));
-            Assert.True(match.RunUntil(() => match.Units(Human, "Minigunner").All(u => Distance(u.Position, goal) < 8), 30));
+            Assert.True(match.RunUntil(() => match.Units(Human, "Minigunner").All(u => HarvesterRules.FlatDistance(u.Position, goal) < 8), 30));
         }
 
         [Fact]
