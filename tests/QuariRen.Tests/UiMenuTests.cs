@@ -12,6 +12,7 @@ using QuariRen.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static QuariRen.Tests.UiTests;
 
 namespace QuariRen.Tests
 {
@@ -22,19 +23,6 @@ namespace QuariRen.Tests
     [Collection("UnityEngine scene")]
     public class UiMenuTests
     {
-        static T Panel<T>() where T : Component
-        {
-            EngineLoop.Reset();
-            return new GameObject(typeof(T).Name).AddComponent<T>();
-        }
-
-        static void Click(Component panel, string caption)
-        {
-            Button button = panel.GetComponentsInChildren<Button>(false)
-                .First(b => b.GetComponentInChildren<Text>(true).text.Contains(caption));
-            button.onClick.Invoke();
-        }
-
         static bool Shows(Component panel, string text)
         {
             return panel.GetComponentsInChildren<Text>(false).Any(t => t.text.Contains(text));

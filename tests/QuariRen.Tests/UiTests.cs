@@ -41,13 +41,18 @@ namespace QuariRen.Tests
             public int QueueIndex { get; set; }
         }
 
-        static T Panel<T>() where T : HudPanel => new GameObject(typeof(T).Name).AddComponent<T>();
+        // A panel alone in a fresh scene.
+        internal static T Panel<T>() where T : Component
+        {
+            EngineLoop.Reset();
+            return new GameObject(typeof(T).Name).AddComponent<T>();
+        }
 
         // One frame of the panel's own refresh, without running every behaviour in the process.
         static void Frame(HudPanel panel) =>
             typeof(HudPanel).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(panel, null);
 
-        static Button Click(Component panel, string caption)
+        internal static Button Click(Component panel, string caption)
         {
             Button button = panel.GetComponentsInChildren<Button>(false).First(b => MenuKit.Caption(b).text.Contains(caption));
             button.onClick.Invoke();
