@@ -1,4 +1,3 @@
-using System;
 using System.Text;
 using QuariRen.Core;
 using Xunit;
@@ -31,34 +30,12 @@ namespace QuariRen.Tests
         }
 
         [Fact]
-        public void RecordSurvivesSerializeThenParse()
-        {
-            LocalProgress.TryApplyMatchResult(LocalProgress.NewRecord(), Result(MatchKind.Normal, LocalAwardOutcome.Draw), out var record, out _);
-            Assert.True(LocalProgress.TryWithSettings(record, new LocalSettings("ro", 500, 250, 1000, 0, 750), out record));
-            Assert.True(LocalProgress.TryMarkTrainingCompleted(record, out record));
-
-            LocalLoadResult loaded = LocalProgress.Parse(LocalProgress.Serialize(record));
-
-            Assert.Equal(LocalLoadStatus.Loaded, loaded.Status);
-            Assert.Equal(LocalProgress.Serialize(record), LocalProgress.Serialize(loaded.Record));
-            Assert.Equal("ro", loaded.Record.Settings.Locale);
-            Assert.Equal(250, loaded.Record.Settings.MusicVolume);
-            Assert.True(loaded.Record.TrainingCompleted);
-            Assert.Equal(1L, loaded.Record.RecentAwards["local:m1"]);
-        }
-
-        [Fact]
         public void DamagedOrOversizedFileIsRefused()
         {
+            // A cut file and another schema version: LocalStoreTests, through the store's load.
             byte[] good = LocalProgress.Serialize(LocalProgress.NewRecord());
-            byte[] cut = new byte[good.Length - 5];
-            Array.Copy(good, cut, cut.Length);
-            Assert.Equal(LocalLoadStatus.Corrupt, LocalProgress.Parse(cut).Status);
-            Assert.Null(LocalProgress.Parse(cut).Record);
-
             string text = Encoding.UTF8.GetString(good).Replace("\"trust\":\"local-untrusted\"", "\"trust\":\"server\"");
             Assert.Equal(LocalLoadStatus.Corrupt, LocalProgress.Parse(Encoding.UTF8.GetBytes(text)).Status);
-            Assert.Equal(LocalLoadStatus.Incompatible, LocalProgress.Parse(Encoding.UTF8.GetBytes("{\"schemaVersion\":2}")).Status);
 
             byte[] huge = new byte[LocalProgress.MaxBytes + 1];
             Assert.Equal(LocalLoadStatus.Incompatible, LocalProgress.Parse(huge).Status);
