@@ -25,7 +25,6 @@ namespace QuariRen.Player
         Touchscreen touchscreen;
         Gamepad gamepad;
 
-        public PlayableSliceBootstrap Bootstrap { get; }
         public RtsCamera RtsCamera { get; }
         public SliceEntityView EntityView { get; }
         public bool Quit { get; private set; }
@@ -57,14 +56,14 @@ namespace QuariRen.Player
             DesktopActions desktop = inputObject.AddComponent<DesktopActions>();
             TouchActions touch = inputObject.AddComponent<TouchActions>();
             GameObject bootstrapObject = Inactive("Bootstrap");
-            Bootstrap = bootstrapObject.AddComponent<PlayableSliceBootstrap>();
+            PlayableSliceBootstrap bootstrap = bootstrapObject.AddComponent<PlayableSliceBootstrap>();
             AudioManager audio = bootstrapObject.AddComponent<AudioManager>();
-            Set(Bootstrap, "mapView", mapView);
-            Set(Bootstrap, "entityView", EntityView);
-            Set(Bootstrap, "rtsCamera", RtsCamera);
-            Set(Bootstrap, "desktop", desktop);
-            Set(Bootstrap, "touch", touch);
-            Set(Bootstrap, "audioManager", audio);
+            Set(bootstrap, "mapView", mapView);
+            Set(bootstrap, "entityView", EntityView);
+            Set(bootstrap, "rtsCamera", RtsCamera);
+            Set(bootstrap, "desktop", desktop);
+            Set(bootstrap, "touch", touch);
+            Set(bootstrap, "audioManager", audio);
 
             // Awake in script execution order: the bootstrap (-100) first, then the rest.
             foreach (GameObject o in new[] { bootstrapObject, cameraObject, mapObject, entitiesObject, inputObject })
