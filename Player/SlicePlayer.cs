@@ -101,7 +101,7 @@ namespace QuariRen.Player
             switch (a[0])
             {
                 case "frames": Frames(Int(a, 1)); break;
-                case "key": Key(a[1]).SetPressed(true); Frames(1); Key(a[1]).SetPressed(false); Frames(1); break;
+                case "key": Tap(Key(a[1])); break;
                 case "down": Key(a[1]).SetPressed(true); Frames(1); break;
                 case "up": Key(a[1]).SetPressed(false); Frames(1); break;
                 case "mouse": mouse.MoveTo(Point(a, 1)); Frames(1); break;
@@ -131,14 +131,20 @@ namespace QuariRen.Player
             return (KeyControl)info.GetValue(keyboard);
         }
 
-        void Click(ButtonControl button, Vector2 at)
+        // Pressed for one frame, released the next.
+        void Tap(ButtonControl button)
         {
-            mouse.MoveTo(at);
-            Frames(1);
             button.SetPressed(true);
             Frames(1);
             button.SetPressed(false);
             Frames(1);
+        }
+
+        void Click(ButtonControl button, Vector2 at)
+        {
+            mouse.MoveTo(at);
+            Frames(1);
+            Tap(button);
         }
 
         void Drag(Vector2 from, Vector2 to)
@@ -186,7 +192,7 @@ namespace QuariRen.Player
                 case "dpad": gamepad.dpad.SetValue(Point(a, 2)); Frames(1); break;
                 case "down": PadButton(a[2]).SetPressed(true); Frames(1); break;
                 case "up": PadButton(a[2]).SetPressed(false); Frames(1); break;
-                default: PadButton(a[1]).SetPressed(true); Frames(1); PadButton(a[1]).SetPressed(false); Frames(1); break;
+                default: Tap(PadButton(a[1])); break;
             }
         }
 
