@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using QuariRen.Bootstrap;
 using QuariRen.Input;
@@ -203,7 +202,7 @@ namespace QuariRen.Player
             return (ButtonControl)info.GetValue(gamepad);
         }
 
-        static IEnumerable<Component> Live<T>() where T : Component
+        static IEnumerable<T> Live<T>() where T : Component
         {
             foreach (GameObject root in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.InstanceID))
                 if (root.transform.parent == null)
@@ -220,7 +219,7 @@ namespace QuariRen.Player
         /// <summary>Clicks the active uGUI button (else the IMGUI button) whose label contains text.</summary>
         public bool PressButton(string text)
         {
-            foreach (Button button in Live<Button>().Cast<Button>())
+            foreach (Button button in Live<Button>())
             {
                 if (!button.isActiveAndEnabled || !button.interactable) continue;
                 if (Label(button).IndexOf(text, StringComparison.OrdinalIgnoreCase) < 0) continue;
@@ -233,7 +232,7 @@ namespace QuariRen.Player
         /// <summary>Every active text (button labels in brackets) in hierarchy order, then the IMGUI labels.</summary>
         public void PrintScreen(TextWriter output)
         {
-            foreach (Text text in Live<Text>().Cast<Text>())
+            foreach (Text text in Live<Text>())
             {
                 if (!text.isActiveAndEnabled || string.IsNullOrWhiteSpace(text.text)) continue;
                 bool label = text.GetComponent<Button>() != null || (text.transform.parent != null && text.transform.parent.GetComponent<Button>() != null);
