@@ -7,7 +7,7 @@ namespace QuariRen.Presentation
     /// <summary>Converts repository BIRP FX/UI materials to URP at play/runtime without mutating asset files.</summary>
     public static class UrpFxMaterialLibrary
     {
-        private enum FxBlend
+        internal enum FxBlend
         {
             Alpha,
             Premultiply,
@@ -440,7 +440,7 @@ namespace QuariRen.Presentation
             return FxBlend.Alpha;
         }
 
-        private static void ConfigureBlend(Material material, FxBlend blend)
+        internal static void ConfigureBlend(Material material, FxBlend blend)
         {
             bool transparent = blend != FxBlend.Opaque;
             float src;
