@@ -30,12 +30,6 @@ namespace QuariRen.Tests
                 kind == EntityKind.Unit ? UnitDefinitions.TryGet(id, out _) : kind == EntityKind.Building && BuildingDefinitions.TryGet(id, out _);
             public bool IsTargetVisible(ActorContext actor, EntityState target) => Visibility.IsVisible(actor.Team, target);
         }
-        // Unit orders belong to Hosting's order system; here they are only accepted.
-        sealed class Orders : ICommandHandler
-        {
-            public SafeRefusal Validate(CommandExecution execution) => SafeRefusal.None;
-            public void Commit(CommandExecution execution) { }
-        }
         // Keeps what the commander submits on its way to the router.
         sealed class Recorder : ICommandIngress
         {
@@ -66,7 +60,8 @@ namespace QuariRen.Tests
                 Router = new CommandRouter(Authority, new Policy { Visibility = Visibility });
                 Router.RegisterHandler(CommandKind.PlaceBuilding, Buildings);
                 Router.RegisterHandler(CommandKind.ProduceUnit, Production);
-                Router.RegisterHandler(CommandKind.AttackMove, new Orders());
+                // Unit orders belong to Hosting's order system; here they are only accepted.
+                Router.RegisterHandler(CommandKind.AttackMove, new Accepting());
                 foreach (string type in new[] { "ConstructionYard", "PowerPlant", "Refinery", "Barracks" })
                 {
                     Build(Human, type, Site(1));

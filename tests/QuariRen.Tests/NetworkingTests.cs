@@ -18,12 +18,6 @@ namespace QuariRen.Tests
             public bool HasDefinition(EntityKind kind, string definitionId) => true;
             public bool IsTargetVisible(ActorContext actor, EntityState target) => true;
         }
-        sealed class Recorder : ICommandHandler
-        {
-            public readonly List<CommandRequest> Committed = new List<CommandRequest>();
-            public SafeRefusal Validate(CommandExecution execution) => SafeRefusal.None;
-            public void Commit(CommandExecution execution) => Committed.Add(execution.Request);
-        }
 
         static MatchAuthority Match()
         {
@@ -50,7 +44,7 @@ namespace QuariRen.Tests
             Assert.True(authority.TryAddEntity(EntityKind.Unit, "Apc", 1, new WorldPosition(12, 0, 10), 100, 100, 0, out EntityKey apc));
             Assert.True(authority.TryAddEntity(EntityKind.Building, "Barracks", 1, new WorldPosition(40, 0, 40), 500, 500, 0, out EntityKey barracks));
             var router = new CommandRouter(authority, new Policy());
-            var recorder = new Recorder();
+            var recorder = new Accepting();
             foreach (CommandKind kind in new[] { CommandKind.Scatter, CommandKind.LoadTransport, CommandKind.SellBuilding, CommandKind.SetRallyPoint, CommandKind.Airdrop, CommandKind.RequestFullSnapshot })
                 router.RegisterHandler(kind, recorder);
             var binding = new RecipientBinding(authority.State.Stamp, "3", "1.1.0", 1, actor.SessionId, 1);
