@@ -62,8 +62,7 @@ namespace QuariRen.Tests
         {
             double StormStart(bool? ionStorms, double until, out LocalMatchHost host)
             {
-                var roster = new[] { new RosterEntry(1001, 1, ActorNamespace.Human), new RosterEntry(2001, 2, ActorNamespace.Ai) };
-                host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 7u), roster, MatchKind.Normal, new LocalMatchOptions(seed: 7, ionStorms: ionStorms));
+                host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 7u), QuariRen.Bootstrap.M3MatchFactory.Roster(), MatchKind.Normal, new LocalMatchOptions(seed: 7, ionStorms: ionStorms));
                 Assert.True(host.Start());
                 while (host.ServerTime < until)
                 {

@@ -131,8 +131,7 @@ namespace QuariRen.Tests
 
             public World()
             {
-                var roster = new[] { new RosterEntry(1001, 1, ActorNamespace.Human), new RosterEntry(2001, 2, ActorNamespace.Ai) };
-                Host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 7u), roster, MatchKind.Normal, new LocalMatchOptions(seed: 7));
+                Host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 7u), QuariRen.Bootstrap.M3MatchFactory.Roster(), MatchKind.Normal, new LocalMatchOptions(seed: 7));
                 Assert.True(Host.Start());
                 var go = new GameObject("Input");
                 Desktop = go.AddComponent<DesktopActions>();
