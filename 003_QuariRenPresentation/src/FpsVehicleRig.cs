@@ -27,7 +27,7 @@ namespace QuariRen.Presentation
         public bool HasTurret { get; private set; }
         public bool IsBallistic { get; private set; }
         public bool IsBomber { get; private set; }
-        /// <summary>True while aim is held (right mouse, left trigger, touch zoom) in a ground vehicle.</summary>
+        /// <summary>True while aim is held (right mouse, left trigger, touch zoom); a ground vehicle's camera then takes the gunner's seat.</summary>
         public bool IsGunnerView { get; private set; }
         /// <summary>True while an aircraft's reticle has found a ground or target point.</summary>
         public bool HasGroundAim { get; private set; }
