@@ -320,7 +320,7 @@ namespace QuariRen.Bootstrap
                     CommandKind.Move,
                     CommandPayload.UnitsAt(ids.ToArray(), position));
             }
-            // The local path refuses orders outside the InMatch phase and for non-finite targets,
+            // The local path refuses orders outside the Running phase and for non-finite targets,
             // so a NaN position never reaches the command pipeline.
             if (c == null || currentView == null || !position.IsFinite || c.Host.Phase != MatchPhase.Running)
             {
