@@ -1351,7 +1351,7 @@ public sealed class AudioManager : MonoBehaviour
             {
                 ScheduleImpact("Bullets", pos, serverNow);
             }
-            // A SupplyBlast readout that is not Damage falls through to the shot path. DecoyPop is
+            // A SupplyBlast readout that is not Hit falls through to the shot path. DecoyPop is
             // always consumed here.
             return !isSupplyBlast || r.Kind == CombatReadoutKind.Hit;
         }

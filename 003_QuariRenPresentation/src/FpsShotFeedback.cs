@@ -16,7 +16,7 @@ namespace QuariRen.Presentation
         /// <summary>Shots that landed damage this tick.</summary>
         public int Hits;
         /// <summary>
-        /// Counted once per Kill readout from this attacker; no damage check is applied here,
+        /// Counted once per Destroyed readout from this attacker; no damage check is applied here,
         /// unlike Hits.
         /// </summary>
         public int Kills;

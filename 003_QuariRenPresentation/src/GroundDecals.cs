@@ -321,7 +321,7 @@ namespace QuariRen.Presentation
                 }
 
                 // The blue-blast check must run before the crater branch, because both match
-                // GroundFire with a position.
+                // Hit with a position.
                 if (r.Kind == CombatReadoutKind.Hit && r.Damage <= 0.0 && r.HasPosition &&
                     r.Position.Value.IsFinite && string.Equals(r.Weapon, cWeaponBlueBlast, StringComparison.Ordinal))
                 {

@@ -369,11 +369,11 @@ namespace QuariRen.Presentation
                 return;
             }
 
-            // Readout kinds other than Attack and Destroyed (for example Damage) produce no
+            // Readout kinds other than Shot and Destroyed (for example Hit) produce no
             // visuals unless a hazard claimed them above.
             if (readout.Kind != CombatReadoutKind.Shot) return;
 
-            // Attacker shot: reported for attacker-anchored Attack readouts.
+            // Attacker shot: reported for attacker-anchored Shot readouts.
             if (hasOrigin && readout.HasAttacker && readout.Attacker.HasValue && ShotObserver != null)
             {
                 try { ShotObserver(readout.Attacker.Value); }
@@ -647,11 +647,11 @@ namespace QuariRen.Presentation
                             new Vector3(0.3f, 0.3f, 0.3f), new Vector3(0.9f, 0.9f, 0.9f),
                             ColorToxin, new Color(ColorToxin.r, ColorToxin.g, ColorToxin.b, 0f));
                     }
-                    // Toxin claims only Damage readouts. Its other kinds fall through to the
+                    // Toxin claims only Hit readouts. Its other kinds fall through to the
                     // normal path.
                     return readout.Kind == CombatReadoutKind.Hit;
                 case "BlueBlast":
-                    // Only zero-damage Damage readouts draw the blast, but every Damage readout is
+                    // Only zero-damage Hit readouts draw the blast, but every Hit readout is
                     // claimed, so damaging ones stay silent.
                     if (readout.Kind == CombatReadoutKind.Hit && readout.Damage <= 0 && hasP2)
                     {
@@ -666,7 +666,7 @@ namespace QuariRen.Presentation
                     return readout.Kind == CombatReadoutKind.Hit;
                 case "SupplyBlast":
                     // Unlike BlueBlast, a SupplyBlast that deals damage is not claimed and falls
-                    // through to the normal Damage handling.
+                    // through to the normal Hit handling.
                     if (readout.Kind == CombatReadoutKind.Hit && readout.Damage <= 0 && hasP2)
                     {
                         var c = new Vector3(p2.x, Mathf.Max(0f, p2.y - 1.6f) + 0.5f, p2.z);
