@@ -20,7 +20,6 @@ namespace QuariRen.Tests
     /// The UI part's menus as a player drives them: buttons pressed by their captions, frames run
     /// by the Unity stand-in's EngineLoop.
     /// </summary>
-    [Collection("UnityEngine scene")]
     public class UiMenuTests
     {
         static bool Shows(Component panel, string text)
