@@ -32,7 +32,7 @@ namespace QuariRen.Presentation
             overlay = GameObject.CreatePrimitive(PrimitiveType.Quad);
             overlay.name = "IonStormOverlay";
             // The quad's collider would catch clicks meant for the map.
-            Destroy(overlay.GetComponent<Collider>());
+            RockBounds.StripColliders(overlay);
             overlay.transform.SetParent(camera.transform, false);
             overlayMaterial = MarkerMaterials.Create("IonStormOverlay (owned)", Color.clear, 50);
             overlayMaterial.mainTexture = vignette = CreateVignette();
