@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using QuariRen.Bootstrap;
 using QuariRen.Input;
@@ -25,7 +24,6 @@ namespace QuariRen.Player
         Touchscreen touchscreen;
         Gamepad gamepad;
 
-        public PlayableSliceBootstrap Bootstrap { get; }
         public RtsCamera RtsCamera { get; }
         public SliceEntityView EntityView { get; }
         public bool Quit { get; private set; }
@@ -57,14 +55,14 @@ namespace QuariRen.Player
             DesktopActions desktop = inputObject.AddComponent<DesktopActions>();
             TouchActions touch = inputObject.AddComponent<TouchActions>();
             GameObject bootstrapObject = Inactive("Bootstrap");
-            Bootstrap = bootstrapObject.AddComponent<PlayableSliceBootstrap>();
+            PlayableSliceBootstrap bootstrap = bootstrapObject.AddComponent<PlayableSliceBootstrap>();
             AudioManager audio = bootstrapObject.AddComponent<AudioManager>();
-            Set(Bootstrap, "mapView", mapView);
-            Set(Bootstrap, "entityView", EntityView);
-            Set(Bootstrap, "rtsCamera", RtsCamera);
-            Set(Bootstrap, "desktop", desktop);
-            Set(Bootstrap, "touch", touch);
-            Set(Bootstrap, "audioManager", audio);
+            Set(bootstrap, "mapView", mapView);
+            Set(bootstrap, "entityView", EntityView);
+            Set(bootstrap, "rtsCamera", RtsCamera);
+            Set(bootstrap, "desktop", desktop);
+            Set(bootstrap, "touch", touch);
+            Set(bootstrap, "audioManager", audio);
 
             // Awake in script execution order: the bootstrap (-100) first, then the rest.
             foreach (GameObject o in new[] { bootstrapObject, cameraObject, mapObject, entitiesObject, inputObject })
@@ -102,7 +100,7 @@ namespace QuariRen.Player
             switch (a[0])
             {
                 case "frames": Frames(Int(a, 1)); break;
-                case "key": Key(a[1]).SetPressed(true); Frames(1); Key(a[1]).SetPressed(false); Frames(1); break;
+                case "key": Tap(Key(a[1])); break;
                 case "down": Key(a[1]).SetPressed(true); Frames(1); break;
                 case "up": Key(a[1]).SetPressed(false); Frames(1); break;
                 case "mouse": mouse.MoveTo(Point(a, 1)); Frames(1); break;
@@ -132,14 +130,20 @@ namespace QuariRen.Player
             return (KeyControl)info.GetValue(keyboard);
         }
 
-        void Click(ButtonControl button, Vector2 at)
+        // Pressed for one frame, released the next.
+        void Tap(ButtonControl button)
         {
-            mouse.MoveTo(at);
-            Frames(1);
             button.SetPressed(true);
             Frames(1);
             button.SetPressed(false);
             Frames(1);
+        }
+
+        void Click(ButtonControl button, Vector2 at)
+        {
+            mouse.MoveTo(at);
+            Frames(1);
+            Tap(button);
         }
 
         void Drag(Vector2 from, Vector2 to)
@@ -187,7 +191,7 @@ namespace QuariRen.Player
                 case "dpad": gamepad.dpad.SetValue(Point(a, 2)); Frames(1); break;
                 case "down": PadButton(a[2]).SetPressed(true); Frames(1); break;
                 case "up": PadButton(a[2]).SetPressed(false); Frames(1); break;
-                default: PadButton(a[1]).SetPressed(true); Frames(1); PadButton(a[1]).SetPressed(false); Frames(1); break;
+                default: Tap(PadButton(a[1])); break;
             }
         }
 
@@ -198,7 +202,7 @@ namespace QuariRen.Player
             return (ButtonControl)info.GetValue(gamepad);
         }
 
-        static IEnumerable<Component> Live<T>() where T : Component
+        static IEnumerable<T> Live<T>() where T : Component
         {
             foreach (GameObject root in UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.InstanceID))
                 if (root.transform.parent == null)
@@ -215,7 +219,7 @@ namespace QuariRen.Player
         /// <summary>Clicks the active uGUI button (else the IMGUI button) whose label contains text.</summary>
         public bool PressButton(string text)
         {
-            foreach (Button button in Live<Button>().Cast<Button>())
+            foreach (Button button in Live<Button>())
             {
                 if (!button.isActiveAndEnabled || !button.interactable) continue;
                 if (Label(button).IndexOf(text, StringComparison.OrdinalIgnoreCase) < 0) continue;
@@ -228,7 +232,7 @@ namespace QuariRen.Player
         /// <summary>Every active text (button labels in brackets) in hierarchy order, then the IMGUI labels.</summary>
         public void PrintScreen(TextWriter output)
         {
-            foreach (Text text in Live<Text>().Cast<Text>())
+            foreach (Text text in Live<Text>())
             {
                 if (!text.isActiveAndEnabled || string.IsNullOrWhiteSpace(text.text)) continue;
                 bool label = text.GetComponent<Button>() != null || (text.transform.parent != null && text.transform.parent.GetComponent<Button>() != null);

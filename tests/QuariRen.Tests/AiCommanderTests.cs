@@ -16,8 +16,6 @@ namespace QuariRen.Tests
     {
         const long Human = 1001, Ai = 2001;
 
-        sealed class Clock : IMonotonicClock { public double NowSeconds { get; set; } }
-
         // The session's own glue and policy, as MatchSession builds them (Hosting).
         sealed class Budget : IBuildingBudget
         {
@@ -31,12 +29,6 @@ namespace QuariRen.Tests
             public bool HasDefinition(EntityKind kind, string id) =>
                 kind == EntityKind.Unit ? UnitDefinitions.TryGet(id, out _) : kind == EntityKind.Building && BuildingDefinitions.TryGet(id, out _);
             public bool IsTargetVisible(ActorContext actor, EntityState target) => Visibility.IsVisible(actor.Team, target);
-        }
-        // Unit orders belong to Hosting's order system; here they are only accepted.
-        sealed class Orders : ICommandHandler
-        {
-            public SafeRefusal Validate(CommandExecution execution) => SafeRefusal.None;
-            public void Commit(CommandExecution execution) { }
         }
         // Keeps what the commander submits on its way to the router.
         sealed class Recorder : ICommandIngress
@@ -68,7 +60,8 @@ namespace QuariRen.Tests
                 Router = new CommandRouter(Authority, new Policy { Visibility = Visibility });
                 Router.RegisterHandler(CommandKind.PlaceBuilding, Buildings);
                 Router.RegisterHandler(CommandKind.ProduceUnit, Production);
-                Router.RegisterHandler(CommandKind.AttackMove, new Orders());
+                // Unit orders belong to Hosting's order system; here they are only accepted.
+                Router.RegisterHandler(CommandKind.AttackMove, new Accepting());
                 foreach (string type in new[] { "ConstructionYard", "PowerPlant", "Refinery", "Barracks" })
                 {
                     Build(Human, type, Site(1));

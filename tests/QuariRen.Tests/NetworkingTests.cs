@@ -13,22 +13,15 @@ namespace QuariRen.Tests
 {
     public class NetworkingTests
     {
-        sealed class Clock : IMonotonicClock { public double NowSeconds => 0; }
         sealed class Policy : ICommandPolicy
         {
             public bool HasDefinition(EntityKind kind, string definitionId) => true;
             public bool IsTargetVisible(ActorContext actor, EntityState target) => true;
         }
-        sealed class Recorder : ICommandHandler
-        {
-            public readonly List<CommandRequest> Committed = new List<CommandRequest>();
-            public SafeRefusal Validate(CommandExecution execution) => SafeRefusal.None;
-            public void Commit(CommandExecution execution) => Committed.Add(execution.Request);
-        }
 
-        static MatchAuthority Match(Clock clock)
+        static MatchAuthority Match()
         {
-            var authority = new MatchAuthority(clock, new[] { new RosterEntry(1, 1, ActorNamespace.Human), new RosterEntry(2, 2, ActorNamespace.Human) },
+            var authority = new MatchAuthority(new Clock(), new[] { new RosterEntry(1, 1, ActorNamespace.Human), new RosterEntry(2, 2, ActorNamespace.Human) },
                 MatchKind.Normal, "3", "1.1.0");
             Assert.True(authority.Start());
             return authority;
@@ -45,14 +38,13 @@ namespace QuariRen.Tests
         [Fact]
         public void CommandTheClientEncodesIsAdmittedWithTheSameMeaning()
         {
-            var clock = new Clock();
-            MatchAuthority authority = Match(clock);
+            MatchAuthority authority = Match();
             ActorContext actor = authority.IssueActor(1, ActorNamespace.Human);
             Assert.True(authority.TryAddEntity(EntityKind.Unit, "Rifleman", 1, new WorldPosition(10, 0, 10), 100, 100, 0, out EntityKey unit));
             Assert.True(authority.TryAddEntity(EntityKind.Unit, "Apc", 1, new WorldPosition(12, 0, 10), 100, 100, 0, out EntityKey apc));
             Assert.True(authority.TryAddEntity(EntityKind.Building, "Barracks", 1, new WorldPosition(40, 0, 40), 500, 500, 0, out EntityKey barracks));
             var router = new CommandRouter(authority, new Policy());
-            var recorder = new Recorder();
+            var recorder = new Accepting();
             foreach (CommandKind kind in new[] { CommandKind.Scatter, CommandKind.LoadTransport, CommandKind.SellBuilding, CommandKind.SetRallyPoint, CommandKind.Airdrop, CommandKind.RequestFullSnapshot })
                 router.RegisterHandler(kind, recorder);
             var binding = new RecipientBinding(authority.State.Stamp, "3", "1.1.0", 1, actor.SessionId, 1);
@@ -114,8 +106,7 @@ namespace QuariRen.Tests
         [Fact]
         public void ViewTheSenderSendsIsRebuiltByTheReceiver()
         {
-            var clock = new Clock();
-            MatchAuthority authority = Match(clock);
+            MatchAuthority authority = Match();
             var units = new List<EntityKey>();
             for (int i = 0; i < 300; i++)
             {

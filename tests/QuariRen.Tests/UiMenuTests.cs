@@ -12,6 +12,7 @@ using QuariRen.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static QuariRen.Tests.UiTests;
 
 namespace QuariRen.Tests
 {
@@ -19,22 +20,8 @@ namespace QuariRen.Tests
     /// The UI part's menus as a player drives them: buttons pressed by their captions, frames run
     /// by the Unity stand-in's EngineLoop.
     /// </summary>
-    [Collection("UnityEngine scene")]
     public class UiMenuTests
     {
-        static T Panel<T>() where T : Component
-        {
-            EngineLoop.Reset();
-            return new GameObject(typeof(T).Name).AddComponent<T>();
-        }
-
-        static void Click(Component panel, string caption)
-        {
-            Button button = panel.GetComponentsInChildren<Button>(false)
-                .First(b => b.GetComponentInChildren<Text>(true).text.Contains(caption));
-            button.onClick.Invoke();
-        }
-
         static bool Shows(Component panel, string text)
         {
             return panel.GetComponentsInChildren<Text>(false).Any(t => t.text.Contains(text));
