@@ -37,11 +37,21 @@ namespace QuariRen.Tests
             public CommandResult Submit(ActorContext actor, CommandRequest request) { Sent.Add(request); return Router.Submit(actor, request); }
         }
 
+        // Harvesters that stay where they stand.
+        sealed class Parked : IHarvesterMotion
+        {
+            public bool HasMoveTarget(EntityKey unit) => false;
+            public void RequestMove(EntityKey unit, WorldPosition target) { }
+            public void Stop(EntityKey unit) { }
+            public double StuckSeconds(EntityKey unit) => 0;
+            public bool? IsReachable(WorldPosition from, WorldPosition to) => true;
+        }
+
         sealed class Match
         {
             public readonly Clock Clock = new() { NowSeconds = 1 };
             public MapBlueprint Blueprint; public MatchAuthority Authority; public BuildingRules Buildings; public EconomyRules Economy;
-            public ProductionRules Production; public TeamVisibility Visibility; public CommandRouter Router; public Recorder Ingress;
+            public ProductionRules Production; public HarvesterRules Harvesters; public TeamVisibility Visibility; public CommandRouter Router; public Recorder Ingress;
             public BasicCommander Commander; public EntityKey Barracks;
 
             public Match(AiPersonality personality = AiPersonality.Balanced)
@@ -56,6 +66,7 @@ namespace QuariRen.Tests
                 Economy = new EconomyRules(Authority, grid, Buildings, EconomyRulesOptions.FromMode(MatchKind.Normal));
                 budget.Target = Economy;
                 Production = new ProductionRules(Authority, grid, Buildings, Economy);
+                Harvesters = new HarvesterRules(Authority, grid, Buildings, Economy, new Parked());
                 Visibility = new TeamVisibility(Blueprint.MapWidth, Blueprint.MapHeight, Blueprint.GridSize);
                 Router = new CommandRouter(Authority, new Policy { Visibility = Visibility });
                 Router.RegisterHandler(CommandKind.PlaceBuilding, Buildings);
@@ -69,7 +80,7 @@ namespace QuariRen.Tests
                     if (type == "Barracks") Barracks = key;
                 }
                 Ingress = new Recorder { Router = Router };
-                var view = new AiWorldView(Authority.State, new RulesAiReader(Buildings, Economy, Production, null, Visibility), Blueprint);
+                var view = new AiWorldView(Authority.State, new RulesAiReader(Buildings, Economy, Production, Harvesters, Visibility), Blueprint);
                 Commander = new BasicCommander(Authority.IssueActor(Ai, ActorNamespace.Ai), Ingress, view, "normal", GameDefinition.Default.AITickRate, personality);
             }
 
@@ -120,6 +131,26 @@ namespace QuariRen.Tests
             Assert.True(match.Production.TryGetSnapshot(match.Barracks, out var queue));
             Assert.Equal("Minigunner", Assert.Single(queue.Items).UnitType);
             Assert.True(sent.Select(r => r.Sequence).SequenceEqual(sent.Select(r => r.Sequence).OrderBy(s => s).Distinct()));
+        }
+
+        [Fact]
+        public void CommanderWithItsEconomyInPlacePlacesBarracksThenTrainsThere()
+        {
+            var match = new Match();
+            Assert.True(match.Buildings.DestroyBuilding(match.Barracks));
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.True(match.Authority.TryAddEntity(EntityKind.Unit, "Harvester", Ai, match.Site(2), 600, 600, 0, out EntityKey harvester));
+                Assert.True(match.Harvesters.TryRegisterHarvester(harvester));
+            }
+            // Short of the second refinery's 2500 credits, so the economy asks for nothing more.
+            Assert.True(match.Economy.RemoveCredits(Ai, match.Economy.GetCredits(Ai) - 1000));
+
+            Assert.Single(match.Step(), r => r.Kind == CommandKind.PlaceBuilding && r.Payload.Definition == "Barracks");
+            BuildingSnapshot barracks = match.Buildings.SnapshotBuildings().Single(b => b.Owner == Ai && b.DefinitionId == "Barracks");
+            for (int i = 0; i < 20; i++) match.Buildings.ConstructionTick(1.0);
+
+            Assert.Single(match.Step(), r => r.Kind == CommandKind.ProduceUnit && r.Payload.Target.Equals(barracks.Key));
         }
 
         [Fact]

@@ -36,6 +36,27 @@ public sealed class BasicCommander
         personality == AiPersonality.Rush ? 4 : personality == AiPersonality.Turtle ? 10 : 6;
 
     /// <summary>
+    /// The buildings ProduceNode trains from or reads, in the order of its checks; each comes after
+    /// its prerequisite.
+    /// </summary>
+    private static readonly string[] ArmyBuildings = { "Barracks", "WarFactory", "CommunicationsCenter", "ServiceDepot", "Airfield" };
+
+    /// <summary>
+    /// Once EconomyNode's order is met (plant, refinery, harvesters, power), places the first
+    /// missing army building, one a step; a turtle raises its two guard towers after the barracks.
+    /// </summary>
+    private static void PlaceArmyBuilding(AiBlackboard bb)
+    {
+        if (bb.IsUnderAttack || bb.EnergyDeficit || !bb.HasBuildingType("PowerPlant") || !bb.HasBuildingType("Refinery")
+            || bb.OwnedHarvesterCount < Math.Max(bb.Personality == AiPersonality.Economy ? 3 : 2, bb.RefineryCount * 2)) return;
+        foreach (string type in ArmyBuildings)
+        {
+            if (!bb.HasBuildingType(type)) { bb.TryBuild(type); return; }
+            if (type == "Barracks" && bb.Personality == AiPersonality.Turtle && bb.GuardTowerCount < 2) { bb.TryBuild("GuardTower"); return; }
+        }
+    }
+
+    /// <summary>
     /// Runs at most one AI step per call, once a full period has built up; time that cannot
     /// advance the step clock is ignored.
     /// </summary>
@@ -51,7 +72,7 @@ public sealed class BasicCommander
         // Defense comes first; no wave leaves while the base is under attack.
         bool attackWave = false;
         if (bb.IsUnderAttack) DefendNode.Tick(bb);
-        EconomyNode.Tick(bb);
+        if (EconomyNode.Tick(bb) != BTStatus.Success) PlaceArmyBuilding(bb);
         ProduceNode.Tick(bb);
         CaptureNode.Tick(bb, now);
         McvNode.Tick(bb, now);
