@@ -1,4 +1,4 @@
-// The start: `dotnet run --project Player [--data DIR] [COMMAND-FILE] [-- other arguments]`.
+// The start: `dotnet run --project Player [--data DIR] [--scene pilot] [COMMAND-FILE] [-- other arguments]`.
 // Commands come one a line from standard input, or from the file named as the argument.
 using System;
 using System.IO;
@@ -10,15 +10,16 @@ namespace QuariRen.Player
         public static int Main(string[] args)
         {
             string dataPath = Path.Combine(Path.GetTempPath(), "quariren-player");
-            string commandFile = null;
+            string commandFile = null, scene = "slice";
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--data" && i + 1 < args.Length) dataPath = args[++i];
+                else if (args[i] == "--scene" && i + 1 < args.Length) scene = args[++i];
                 else if (args[i].StartsWith("-", StringComparison.Ordinal)) i++;
                 else if (commandFile == null) commandFile = args[i];
             }
 
-            var player = new SlicePlayer(dataPath);
+            var player = new SlicePlayer(dataPath, scene);
             player.Frames(1);
             TextReader input = commandFile != null ? new StreamReader(commandFile) : Console.In;
             string line;

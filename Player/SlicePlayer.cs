@@ -3,10 +3,13 @@
 // fixed 1/30 s on the engine stand-in, and turns text commands into device input.
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using QuariRen.Bootstrap;
+using QuariRen.Core;
 using QuariRen.Input;
 using QuariRen.Presentation;
 using UnityEngine;
@@ -24,11 +27,14 @@ namespace QuariRen.Player
         Touchscreen touchscreen;
         Gamepad gamepad;
 
-        public RtsCamera RtsCamera { get; }
-        public SliceEntityView EntityView { get; }
+        PlayableSliceBootstrap bootstrap;
+
+        public RtsCamera RtsCamera { get; private set; }
+        public SliceEntityView EntityView { get; private set; }
         public bool Quit { get; private set; }
 
-        public SlicePlayer(string dataPath)
+        /// <summary>Builds the slice scene, or with scene "pilot" the pilot demo scene.</summary>
+        public SlicePlayer(string dataPath, string scene = "slice")
         {
             EngineLoop.Install();
             Directory.CreateDirectory(dataPath);
@@ -41,7 +47,12 @@ namespace QuariRen.Player
             Screen.dpi = 96f;
             keyboard = InputSystem.AddDevice<Keyboard>();
             mouse = InputSystem.AddDevice<Mouse>();
+            if (scene == "pilot") BuildPilotScene();
+            else BuildSliceScene();
+        }
 
+        void BuildSliceScene()
+        {
             // The scene's objects, inactive until their references are set.
             GameObject cameraObject = Inactive("Main Camera");
             Camera camera = cameraObject.AddComponent<Camera>();
@@ -55,7 +66,7 @@ namespace QuariRen.Player
             DesktopActions desktop = inputObject.AddComponent<DesktopActions>();
             TouchActions touch = inputObject.AddComponent<TouchActions>();
             GameObject bootstrapObject = Inactive("Bootstrap");
-            PlayableSliceBootstrap bootstrap = bootstrapObject.AddComponent<PlayableSliceBootstrap>();
+            bootstrap = bootstrapObject.AddComponent<PlayableSliceBootstrap>();
             AudioManager audio = bootstrapObject.AddComponent<AudioManager>();
             Set(bootstrap, "mapView", mapView);
             Set(bootstrap, "entityView", EntityView);
@@ -64,8 +75,34 @@ namespace QuariRen.Player
             Set(bootstrap, "touch", touch);
             Set(bootstrap, "audioManager", audio);
 
-            // Awake in script execution order: the bootstrap (-100) first, then the rest.
-            foreach (GameObject o in new[] { bootstrapObject, cameraObject, mapObject, entitiesObject, inputObject })
+            // In a scene every object is active when scripts wake, so Camera.main answers any Awake:
+            // the camera first, then the bootstrap (-100), then the rest.
+            foreach (GameObject o in new[] { cameraObject, bootstrapObject, mapObject, entitiesObject, inputObject })
+                o.SetActive(true);
+        }
+
+        /// <summary>
+        /// The pilot demo scene: a camera over the probe's ground, the tank, minigunner and barracks
+        /// instances its fields name (no art: empty objects), and the probe object.
+        /// </summary>
+        void BuildPilotScene()
+        {
+            GameObject cameraObject = Inactive("Main Camera");
+            cameraObject.AddComponent<Camera>();
+            cameraObject.transform.position = new Vector3(195f, 80f, 120f);
+            cameraObject.transform.LookAt(new Vector3(195f, 0f, 190f));
+            GameObject tank = Inactive("MediumTank");
+            GameObject soldier = Inactive("Minigunner");
+            soldier.transform.position = new Vector3(172f, 0f, 176f);
+            GameObject barracks = Inactive("Barracks");
+            barracks.transform.position = new Vector3(210f, 0f, 195f);
+            GameObject probeObject = Inactive("PilotProbe");
+            PilotProbe probe = probeObject.AddComponent<PilotProbe>();
+            Set(probe, "mediumTankInstance", tank);
+            Set(probe, "minigunnerInstance", soldier);
+            Set(probe, "barracksInstance", barracks);
+            Set(probe, "targetCamera", cameraObject.GetComponent<Camera>());
+            foreach (GameObject o in new[] { cameraObject, tank, soldier, barracks, probeObject })
                 o.SetActive(true);
         }
 
@@ -110,7 +147,9 @@ namespace QuariRen.Player
                 case "scroll": mouse.scroll.SetValue(new Vector2(0f, Float(a, 1))); Frames(1); break;
                 case "touch": Touch(a); break;
                 case "pad": Pad(a); break;
-                case "button": output.WriteLine(PressButton(line.Substring(line.IndexOf("button", StringComparison.Ordinal) + 6).Trim()) ? "pressed" : "no such button"); Frames(1); break;
+                case "button": output.WriteLine(PressButton(Rest(line, "button")) ? "pressed" : "no such button"); Frames(1); break;
+                case "field": output.WriteLine(Type(Int(a, 1), Rest(line, a[1])) ? "typed" : "no such field"); break;
+                case "sleep": Sleep(Int(a, 1)); break;
                 case "screen": PrintScreen(output); break;
                 case "world": PrintWorld(output); break;
                 case "quit": Quit = true; EngineLoop.SendApplicationQuit(); break;
@@ -118,6 +157,8 @@ namespace QuariRen.Player
             }
         }
 
+        // The line after its first occurrence of word.
+        static string Rest(string line, string word) => line.Substring(line.IndexOf(word, StringComparison.Ordinal) + word.Length).Trim();
         static int Int(string[] a, int i) => int.Parse(a[i], CultureInfo.InvariantCulture);
         static float Float(string[] a, int i) => float.Parse(a[i], CultureInfo.InvariantCulture);
         static Vector2 Point(string[] a, int i) => new Vector2(Float(a, i), Float(a, i + 1));
@@ -162,6 +203,32 @@ namespace QuariRen.Player
         }
 
         // touch down|move|up ID X Y: one finger; the first touch command adds the touchscreen.
+        // Frames at the Player's 1/30 s, paced on the wall clock, for ms milliseconds of it.
+        void Sleep(int ms)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            for (int n = 1; clock.ElapsedMilliseconds < ms; n++)
+            {
+                Frames(1);
+                double wait = Math.Min(n * FrameSeconds * 1000.0, ms) - clock.Elapsed.TotalMilliseconds;
+                if (wait > 0) Thread.Sleep(TimeSpan.FromMilliseconds(wait));
+            }
+        }
+
+        /// <summary>Types text into the n-th active InputField (hierarchy order, from 1), a key at a time.</summary>
+        public bool Type(int n, string text)
+        {
+            foreach (InputField field in Live<InputField>())
+            {
+                if (!field.isActiveAndEnabled || !field.interactable || --n > 0) continue;
+                field.text = "";
+                foreach (char c in text) field.text += c;
+                Frames(1);
+                return true;
+            }
+            return false;
+        }
+
         void Touch(string[] a)
         {
             touchscreen ??= InputSystem.AddDevice<Touchscreen>();
@@ -216,17 +283,32 @@ namespace QuariRen.Player
             return text != null ? text.text : button.gameObject.name;
         }
 
-        /// <summary>Clicks the active uGUI button (else the IMGUI button) whose label contains text.</summary>
+        static int SortingOrder(Component c)
+        {
+            for (Transform t = c.transform; t != null; t = t.parent)
+                if (t.GetComponent<Canvas>() is Canvas canvas) return canvas.sortingOrder;
+            return 0;
+        }
+
+        /// <summary>
+        /// Clicks the active uGUI button (else the IMGUI button) whose label contains text: an exact
+        /// label before a partial one, then the button of the window on top.
+        /// </summary>
         public bool PressButton(string text)
         {
+            Button best = null;
+            int bestRank = int.MinValue;
             foreach (Button button in Live<Button>())
             {
                 if (!button.isActiveAndEnabled || !button.interactable) continue;
-                if (Label(button).IndexOf(text, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                button.onClick.Invoke();
-                return true;
+                string label = Label(button);
+                if (label.IndexOf(text, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                int rank = (string.Equals(label.Trim(), text, StringComparison.OrdinalIgnoreCase) ? 1 << 20 : 0) + SortingOrder(button);
+                if (rank > bestRank) { best = button; bestRank = rank; }
             }
-            return EngineLoop.ClickGuiButton(text);
+            if (best == null) return EngineLoop.ClickGuiButton(text);
+            best.onClick.Invoke();
+            return true;
         }
 
         /// <summary>Every active text (button labels in brackets) in hierarchy order, then the IMGUI labels.</summary>
@@ -243,17 +325,36 @@ namespace QuariRen.Player
                     output.WriteLine(record.Kind == "button" ? "(" + record.Text + ")" : record.Text);
         }
 
-        /// <summary>Each entity the entity view shows, with its screen position.</summary>
+        string At(WorldPosition position) => RtsCamera.TryWorldToScreen(position, out Vector2 screen)
+            ? ((int)screen.x).ToString(CultureInfo.InvariantCulture) + " " + ((int)screen.y).ToString(CultureInfo.InvariantCulture)
+            : "off-screen";
+
+        static string Percent(double fraction) => ((int)Math.Round(fraction * 100.0)).ToString(CultureInfo.InvariantCulture) + "%";
+
+        /// <summary>
+        /// Each entity the entity view shows, with its screen position; then the map features of the
+        /// current view: garrison structures, bridges, control points and crates.
+        /// </summary>
         public void PrintWorld(TextWriter output)
         {
+            if (EntityView == null) return;
             foreach (IVisibleEntityView e in EntityView.GetVisibleEntities())
-            {
-                string at = RtsCamera.TryWorldToScreen(e.Position, out Vector2 screen)
-                    ? ((int)screen.x).ToString(CultureInfo.InvariantCulture) + " " + ((int)screen.y).ToString(CultureInfo.InvariantCulture)
-                    : "off-screen";
                 output.WriteLine(e.Kind + " " + e.DefinitionId + " owner " + e.Owner.ToString(CultureInfo.InvariantCulture)
-                    + " team " + e.Team.ToString(CultureInfo.InvariantCulture) + " at " + at);
-            }
+                    + " team " + e.Team.ToString(CultureInfo.InvariantCulture) + " at " + At(e.Position));
+            // The view the scene's map features are drawn from (the bootstrap's CurrentView).
+            var view = (ViewProjection)typeof(PlayableSliceBootstrap).GetMethod("CurrentView", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(bootstrap, null);
+            if (view == null) return;
+            foreach (GarrisonStructureSnapshot g in view.Garrisons)
+                output.WriteLine("Garrison " + g.Index.ToString(CultureInfo.InvariantCulture) + " " + g.Role + " " + g.State + " hp " + ((int)g.HitPoints).ToString(CultureInfo.InvariantCulture)
+                    + " occupants " + g.Occupants.Count.ToString(CultureInfo.InvariantCulture) + "/" + g.Slots.ToString(CultureInfo.InvariantCulture)
+                    + " team " + g.OccupantTeam.ToString(CultureInfo.InvariantCulture) + " at " + At(g.Center));
+            foreach (BridgeSnapshot b in view.Bridges ?? Array.Empty<BridgeSnapshot>())
+                output.WriteLine("Bridge " + b.Index.ToString(CultureInfo.InvariantCulture) + (b.Destroyed ? " destroyed" : " health " + Percent(b.HealthFraction)) + " at " + At(b.Center));
+            foreach (ControlPointSnapshot c in view.ControlPoints ?? Array.Empty<ControlPointSnapshot>())
+                output.WriteLine("ControlPoint " + c.Index.ToString(CultureInfo.InvariantCulture) + " " + c.Kind + " team " + c.OwnerTeam.ToString(CultureInfo.InvariantCulture)
+                    + " progress " + Percent(c.Progress) + (c.Contested ? " contested" : "") + " at " + At(c.Center));
+            foreach (ViewCrateDto crate in view.Crates)
+                output.WriteLine("Crate " + crate.Kind + " at " + At(crate.Position));
         }
     }
 }

@@ -37,7 +37,13 @@ namespace UnityEngine
         public static int height { get; set; } = 720;
         /// <summary>0 means unknown, as on platforms that cannot tell.</summary>
         public static float dpi { get; set; }
-        public static bool fullScreen { get; set; }
+        private const string FullScreenKey = "Screen.fullScreen";
+        /// <summary>Kept in the player prefs between runs, as the desktop player keeps its screen mode.</summary>
+        public static bool fullScreen
+        {
+            get => PlayerPrefs.GetInt(FullScreenKey, 0) != 0;
+            set { PlayerPrefs.SetInt(FullScreenKey, value ? 1 : 0); PlayerPrefs.Save(); }
+        }
         /// <summary>The whole screen.</summary>
         public static Rect safeArea => new Rect(0f, 0f, width, height);
     }

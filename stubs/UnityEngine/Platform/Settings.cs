@@ -39,13 +39,16 @@ namespace UnityEngine
     public static class PlayerPrefs
     {
         private static Dictionary<string, int> s_ints;
+        private static string s_path;
         private static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.txt");
 
+        /// <summary>The prefs of the current persistentDataPath, read once.</summary>
         private static Dictionary<string, int> Ints
         {
             get
             {
-                if (s_ints != null) return s_ints;
+                if (s_ints != null && s_path == FilePath) return s_ints;
+                s_path = FilePath;
                 s_ints = new Dictionary<string, int>();
                 if (File.Exists(FilePath))
                     foreach (string line in File.ReadAllLines(FilePath))
