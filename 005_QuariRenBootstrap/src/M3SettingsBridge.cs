@@ -6,8 +6,8 @@ using QuariRen.UI;
 
 namespace QuariRen.Bootstrap
 {
-    // Routes the HUD settings surface through the profile-owned store and a runtime
-    // volume sink; locale remains English-only.
+    // Routes the HUD settings surface (language and volumes) through the profile-owned store
+    // and a runtime volume sink.
     //
     // Slider drags apply through the runtime sink live, write into LocalStore at once,
     // and reach disk only after ≥0.75 s of idle: rapid drags cost one flush.
@@ -26,9 +26,6 @@ namespace QuariRen.Bootstrap
             // The sink may be null. Volume changes are then stored without any live audio update.
             this.sink = sink;
         }
-
-        // A stored locale is ignored by the English-only UI; it is never repaired.
-        public const bool EnglishOnly = true;
 
         public bool HasUnflushedChanges { get { return dirty; } }
 
@@ -79,8 +76,8 @@ namespace QuariRen.Bootstrap
 
         public static UiLocale ToUiLocale(string locale)
         {
-            // A stored/foreign locale is never interpreted: only English can display.
-            return UiLocale.En;
+            // Anything but a stored "ro" displays in English.
+            return string.Equals(locale, "ro", StringComparison.Ordinal) ? UiLocale.Ro : UiLocale.En;
         }
 
         // Applies the persisted settings to the live adapter + audio sink (boot).
@@ -107,24 +104,20 @@ namespace QuariRen.Bootstrap
 
         public string GetLocale()
         {
-            // CurrentLocale is only ever set to En in this class, so this returns "ro" only if
-            // other code sets Ro.
             return LocaleAdapter.CurrentLocale == UiLocale.Ro ? "ro" : "en";
         }
 
         public void SetLocale(string locale, double now)
         {
-            // Any locale other than "en" or "ro" is ignored. An accepted "ro" is still stored and
-            // displayed as "en".
+            // Any locale other than "en" or "ro" is ignored.
             if (!string.Equals(locale, "en", StringComparison.Ordinal)
                 && !string.Equals(locale, "ro", StringComparison.Ordinal))
             {
                 return;
             }
-            locale = "en";
             LocaleAdapter.CurrentLocale = ToUiLocale(locale);
             LocalSettings current = Current;
-            // A store that already holds "en" is not rewritten, so no flush is scheduled.
+            // A store that already holds the locale is not rewritten, so no flush is scheduled.
             if (string.Equals(current.Locale, locale, StringComparison.Ordinal))
             {
                 return;

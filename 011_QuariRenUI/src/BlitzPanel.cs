@@ -23,8 +23,8 @@ namespace QuariRen.UI
             window.Window.anchoredPosition = new Vector2(0f, -56f);
             timer = window.Line(22f, 15);
             result = window.Line(40f, 15);
-            buttons = window.Buttons((LocaleAdapter.Get("blitz_replay"), () => replay?.Invoke()),
-                (LocaleAdapter.Get("blitz_lobby"), () => leave?.Invoke()));
+            buttons = window.Buttons((() => LocaleAdapter.Get("blitz_replay"), () => replay?.Invoke()),
+                (() => LocaleAdapter.Get("blitz_lobby"), () => leave?.Invoke()));
             window.Show(false);
         }
 

@@ -53,7 +53,7 @@ namespace QuariRen.UI
             title.alignment = TextAnchor.MiddleCenter;
             title.text = "QUARIREN";
             badge = menu.Line(22f, 14);
-            menu.Line(20f, 13).text = LocaleAdapter.Get("modeLabel");
+            MenuKit.Localize(menu.Line(20f, 13), () => LocaleAdapter.Get("modeLabel"));
             modeButtons = menu.Buttons(ModeTile(0), ModeTile(1), ModeTile(2), ModeTile(3));
             detail = menu.Line(22f, 13);
             Button[] row = menu.Buttons((string.Empty, () => { map = map + 1 < BiomeDefinitions.List.Count ? map + 1 : -1; Refresh(); }),
@@ -67,9 +67,9 @@ namespace QuariRen.UI
             startButton = menu.Buttons((string.Empty, StartMatch))[0];
             message = menu.Line(22f, 14);
             message.color = MenuKit.WarningColor;
-            row = menu.Buttons((LocaleAdapter.Get("findMatch"), () => openOnline?.Invoke()),
-                (LocaleAdapter.Get("hub_settings"), () => openSettings?.Invoke()),
-                (string.Empty, () => openProfile?.Invoke()));
+            row = menu.Buttons((() => LocaleAdapter.Get("findMatch"), () => openOnline?.Invoke()),
+                (() => LocaleAdapter.Get("hub_settings"), () => openSettings?.Invoke()),
+                (() => string.Empty, () => openProfile?.Invoke()));
             onlineButton = row[0];
             profileButtons[0] = row[2];
 
@@ -78,9 +78,9 @@ namespace QuariRen.UI
             resultTitle.alignment = TextAnchor.MiddleCenter;
             resultReason = result.Line(22f, 14);
             resultXp = result.Line(22f, 14);
-            row = result.Buttons((LocaleAdapter.Get("playAgain"), () => onReplay?.Invoke()),
-                (LocaleAdapter.Get("blitz_lobby"), () => onReturn?.Invoke()),
-                (string.Empty, () => openProfile?.Invoke()));
+            row = result.Buttons((() => LocaleAdapter.Get("playAgain"), () => onReplay?.Invoke()),
+                (() => LocaleAdapter.Get("blitz_lobby"), () => onReturn?.Invoke()),
+                (() => string.Empty, () => openProfile?.Invoke()));
             replayButton = row[0];
             profileButtons[1] = row[2];
             result.Show(false);
@@ -120,6 +120,7 @@ namespace QuariRen.UI
         private void Update()
         {
             menu.Tick();
+            Refresh();
             ProfileDisplaySnapshot snapshot = profileView?.Invoke();
             MenuKit.SetText(badge, snapshot != null ? LocaleAdapter.Format("profileLevel", snapshot.Level) : string.Empty);
             onlineButton.interactable = onlineSupported && openOnline != null;

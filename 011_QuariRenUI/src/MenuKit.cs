@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -21,6 +22,7 @@ namespace QuariRen.UI
 
         private static Font builtin;
         private static Font title, label, body;
+        private static readonly List<KeyValuePair<Text, Func<string>>> localized = new List<KeyValuePair<Text, Func<string>>>();
 
         public static Font TitleFont { get { return title != null ? title : Builtin; } }
         public static Font LabelFont { get { return label != null ? label : Builtin; } }
@@ -153,6 +155,21 @@ namespace QuariRen.UI
 
         /// <summary>The label child of a button made by <see cref="Button"/>.</summary>
         public static Text Caption(Button button) { return button.GetComponentInChildren<Text>(true); }
+
+        /// <summary>A text that follows the display language: set now, and again by <see cref="Relocalize"/>.</summary>
+        public static Text Localize(Text text, Func<string> caption)
+        {
+            localized.Add(new KeyValuePair<Text, Func<string>>(text, caption));
+            text.text = caption();
+            return text;
+        }
+
+        /// <summary>Sets every live text made with <see cref="Localize"/> again, once the display language changed.</summary>
+        public static void Relocalize()
+        {
+            localized.RemoveAll(pair => pair.Key == null);
+            foreach (KeyValuePair<Text, Func<string>> pair in localized) pair.Key.text = pair.Value();
+        }
 
         /// <summary>Writes only on change, so a panel can refresh every frame without churn.</summary>
         public static void SetText(Text text, string value)

@@ -85,6 +85,14 @@ namespace QuariRen.UI
             return buttons;
         }
 
+        /// <summary>A row of equal-width buttons whose captions follow the display language.</summary>
+        public Button[] Buttons(params (Func<string> caption, Action onClick)[] items)
+        {
+            Button[] buttons = Buttons(Array.ConvertAll(items, item => (item.caption(), item.onClick)));
+            for (int i = 0; i < items.Length; i++) MenuKit.Localize(MenuKit.Caption(buttons[i]), items[i].caption);
+            return buttons;
+        }
+
         public void Show(bool visible) { MenuKit.SetActive(Window, visible); }
 
         public void SetFonts(Font label, Font body) { MenuKit.ApplyFonts(Root, label, body); }

@@ -31,10 +31,10 @@ namespace QuariRen.UI
             state.color = MenuKit.AccentColor;
             body = window.Line(400f, 14);
             body.alignment = TextAnchor.UpperLeft;
-            pages = window.Buttons((LocaleAdapter.Get("topPrev"), () => Page(1)), (LocaleAdapter.Get("topNext"), () => Page(2)));
-            window.Buttons((LocaleAdapter.Get("topRefresh"), Refresh),
-                (LocaleAdapter.Get("hub_profile"), ShowProfile), (LocaleAdapter.Get("hub_top"), ShowLeaderboard),
-                (LocaleAdapter.Get("profileClose"), Hide));
+            pages = window.Buttons((() => LocaleAdapter.Get("topPrev"), () => Page(1)), (() => LocaleAdapter.Get("topNext"), () => Page(2)));
+            window.Buttons((() => LocaleAdapter.Get("topRefresh"), Refresh),
+                (() => LocaleAdapter.Get("hub_profile"), ShowProfile), (() => LocaleAdapter.Get("hub_top"), ShowLeaderboard),
+                (() => LocaleAdapter.Get("profileClose"), Hide));
             window.Show(false);
         }
 

@@ -33,28 +33,28 @@ namespace QuariRen.UI
         private void Awake()
         {
             window = new MenuWindow(gameObject, 30, new Vector2(0.5f, 0.5f), 520f);
-            window.Line(32f, 22).text = MenuWindow.T("ONLINE PARTY", "GRUP ONLINE");
+            MenuKit.Localize(window.Line(32f, 22), () => MenuWindow.T("ONLINE PARTY", "GRUP ONLINE"));
             status = window.Line(20f, 14);
             status.color = MenuKit.AccentColor;
             room = window.Line(20f, 14);
             invite = window.Line(36f, 12);
             players = window.Line(84f, 14);
-            window.Buttons((LocaleAdapter.Get("hub_pvp_global"), () => Run(() => party.CreateAsync("pvp"))),
-                (LocaleAdapter.Get("hub_coop"), () => Run(() => party.CreateAsync("coop"))));
+            window.Buttons((() => LocaleAdapter.Get("hub_pvp_global"), () => Run(() => party.CreateAsync("pvp"))),
+                (() => LocaleAdapter.Get("hub_coop"), () => Run(() => party.CreateAsync("coop"))));
             inviteCode = window.Field(0f, window.Width * 0.7f, MenuWindow.RowHeight, false);
-            window.Button(window.Width * 0.72f, window.Width * 0.28f, MenuWindow.RowHeight, MenuWindow.T("Join", "Intră"),
-                () => Run(() => party.JoinAsync(inviteCode.text.Trim())));
+            MenuKit.Localize(MenuKit.Caption(window.Button(window.Width * 0.72f, window.Width * 0.28f, MenuWindow.RowHeight, string.Empty,
+                () => Run(() => party.JoinAsync(inviteCode.text.Trim())))), () => MenuWindow.T("Join", "Intră"));
             window.Next(MenuWindow.RowHeight);
-            Button[] row = window.Buttons((string.Empty, () => faction = (faction + 1) % LobbyPanel.Factions.Length),
-                (string.Empty, Ready), (LocaleAdapter.Get("hub_start_pvp_global"), StartMatch));
+            Button[] row = window.Buttons((() => string.Empty, () => faction = (faction + 1) % LobbyPanel.Factions.Length),
+                (() => string.Empty, Ready), (() => LocaleAdapter.Get("hub_start_pvp_global"), StartMatch));
             factionButton = row[0];
             readyButton = row[1];
             startButton = row[2];
-            window.Buttons((LocaleAdapter.Get("hub_leave_party"), () => Run(() => party.LeaveAsync())));
-            window.Buttons((MenuWindow.T("Account", "Cont"), () => OnAccountRequested?.Invoke()),
-                (LocaleAdapter.Get("hub_profile"), () => OnProfileRequested?.Invoke()),
-                (LocaleAdapter.Get("hub_top"), () => OnLeaderboardRequested?.Invoke()),
-                (LocaleAdapter.Get("hub_close"), Hide));
+            window.Buttons((() => LocaleAdapter.Get("hub_leave_party"), () => Run(() => party.LeaveAsync())));
+            window.Buttons((() => MenuWindow.T("Account", "Cont"), () => OnAccountRequested?.Invoke()),
+                (() => LocaleAdapter.Get("hub_profile"), () => OnProfileRequested?.Invoke()),
+                (() => LocaleAdapter.Get("hub_top"), () => OnLeaderboardRequested?.Invoke()),
+                (() => LocaleAdapter.Get("hub_close"), Hide));
             window.Show(false);
         }
 

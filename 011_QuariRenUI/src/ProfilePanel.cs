@@ -14,7 +14,7 @@ namespace QuariRen.UI
         private void Awake()
         {
             window = new MenuWindow(gameObject, 30, new Vector2(0.5f, 0.5f), 440f);
-            window.Line(32f, 22).text = LocaleAdapter.Get("profileTitle");
+            MenuKit.Localize(window.Line(32f, 22), () => LocaleAdapter.Get("profileTitle"));
             availability = window.Line(20f, 13);
             level = window.Line(26f, 18);
             progress = window.Line(20f, 14);
@@ -22,7 +22,7 @@ namespace QuariRen.UI
             stats = window.Line(20f, 14);
             training = window.Line(20f, 14);
             persistence = window.Line(20f, 13);
-            window.Buttons((LocaleAdapter.Get("profileClose"), () => window.Show(false)));
+            window.Buttons((() => LocaleAdapter.Get("profileClose"), () => window.Show(false)));
             window.Show(false);
         }
 

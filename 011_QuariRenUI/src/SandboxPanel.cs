@@ -29,7 +29,7 @@ namespace QuariRen.UI
         {
             window = new MenuWindow(gameObject, 15, new Vector2(0f, 1f), 420f);
             window.Window.anchoredPosition = new Vector2(8f, -56f);
-            window.Line(24f, 16).text = LocaleAdapter.Get("sandbox_tools");
+            MenuKit.Localize(window.Line(24f, 16), () => LocaleAdapter.Get("sandbox_tools"));
             counts = window.Line(20f, 13);
             Button[] row = window.Buttons((string.Empty, () => Flip(0)), (string.Empty, () => Flip(1)));
             options[0] = row[0]; options[1] = row[1];
@@ -39,13 +39,13 @@ namespace QuariRen.UI
             row = window.Buttons((string.Empty, () => nextUnit?.Invoke()), (string.Empty, () => toggleCount?.Invoke()));
             unitButton = row[0];
             countButton = row[1];
-            window.Buttons((LocaleAdapter.Get("sandbox_own"), () => spawnOwn?.Invoke()),
-                (LocaleAdapter.Get("sandbox_target"), () => spawnEnemy?.Invoke()));
-            menu = window.Buttons((LocaleAdapter.Get("sandbox_reset"), () => Ask("sandbox_reset", reset)),
-                (LocaleAdapter.Get("sandbox_exit"), () => Ask("sandbox_exit", leave)));
+            window.Buttons((() => LocaleAdapter.Get("sandbox_own"), () => spawnOwn?.Invoke()),
+                (() => LocaleAdapter.Get("sandbox_target"), () => spawnEnemy?.Invoke()));
+            menu = window.Buttons((() => LocaleAdapter.Get("sandbox_reset"), () => Ask("sandbox_reset", reset)),
+                (() => LocaleAdapter.Get("sandbox_exit"), () => Ask("sandbox_exit", leave)));
             confirm = window.Line(20f, 14);
-            answers = window.Buttons((LocaleAdapter.Get("sandbox_yes"), () => { Action a = pending; Ask(null, null); a?.Invoke(); }),
-                (LocaleAdapter.Get("sandbox_no"), () => Ask(null, null)));
+            answers = window.Buttons((() => LocaleAdapter.Get("sandbox_yes"), () => { Action a = pending; Ask(null, null); a?.Invoke(); }),
+                (() => LocaleAdapter.Get("sandbox_no"), () => Ask(null, null)));
             Ask(null, null);
             window.Show(false);
         }

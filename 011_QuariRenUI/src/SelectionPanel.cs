@@ -141,13 +141,17 @@ namespace QuariRen.UI
         {
             card = MenuKit.Box("Card", Root, MenuKit.WindowColor);
             summary = MenuKit.Label("Summary", card.transform, BodyFont, 12, MenuKit.TextColor, TextAnchor.UpperLeft);
-            stop = MenuKit.Button("Stop", card.transform, LocaleAdapter.Get("act_stop"), LabelFont, 11, () => RequestStop());
-            scatter = MenuKit.Button("Scatter", card.transform, LocaleAdapter.Get("act_scatter"), LabelFont, 11, () => RequestScatter());
+            stop = MenuKit.Button("Stop", card.transform, string.Empty, LabelFont, 11, () => RequestStop());
+            MenuKit.Localize(MenuKit.Caption(stop), () => LocaleAdapter.Get("act_stop"));
+            scatter = MenuKit.Button("Scatter", card.transform, string.Empty, LabelFont, 11, () => RequestScatter());
+            MenuKit.Localize(MenuKit.Caption(scatter), () => LocaleAdapter.Get("act_scatter"));
             stance = MenuKit.Button("Stance", card.transform, LocaleAdapter.Get("act_stance"), LabelFont, 11,
                 () => RequestStance(StanceCycle[(stanceIndex + 1) % StanceCycle.Length]));
-            unload = MenuKit.Button("Unload", card.transform, LocaleAdapter.Get("unloadBtn"), LabelFont, 11, () => RequestUnload());
+            unload = MenuKit.Button("Unload", card.transform, string.Empty, LabelFont, 11, () => RequestUnload());
+            MenuKit.Localize(MenuKit.Caption(unload), () => LocaleAdapter.Get("unloadBtn"));
             ability = MenuKit.Button("Ability", card.transform, LocaleAdapter.Get("sprintBtn"), LabelFont, 11, () => RequestAbility());
-            possess = MenuKit.Button("Possess", card.transform, LocaleAdapter.Get("act_possess"), LabelFont, 11, Possess);
+            possess = MenuKit.Button("Possess", card.transform, string.Empty, LabelFont, 11, Possess);
+            MenuKit.Localize(MenuKit.Caption(possess), () => LocaleAdapter.Get("act_possess"));
             card.gameObject.SetActive(false);
         }
 

@@ -33,6 +33,7 @@ namespace QuariRen.UI
 
         private MenuWindow window;
         private Text paused, track;
+        private bool isPaused;
         private Text[] volumeTexts = new Text[Groups.Length];
         private Button[] muteButtons = new Button[Groups.Length];
         private Button languageButton, playStopButton, qualityButton, fullscreenButton, leaveButton, launcher;
@@ -42,12 +43,14 @@ namespace QuariRen.UI
         private void Awake()
         {
             window = new MenuWindow(gameObject, 40, new Vector2(0.5f, 0.5f), 520f);
-            Text title = window.Line(32f, 22);
-            title.text = LocaleAdapter.Get("hub_settings");
+            MenuKit.Localize(window.Line(32f, 22), () => LocaleAdapter.Get("hub_settings"));
             paused = window.Line(20f, 14);
             paused.color = MenuKit.AccentColor;
             languageButton = window.Buttons((string.Empty, () =>
-                setLocale?.Invoke(getLocale != null && getLocale() == "ro" ? "en" : "ro")))[0];
+            {
+                setLocale?.Invoke(getLocale != null && getLocale() == "ro" ? "en" : "ro");
+                MenuKit.Relocalize();
+            }))[0];
             float w = window.Width, h = MenuWindow.RowHeight;
             for (int i = 0; i < Groups.Length; i++)
             {
@@ -59,17 +62,18 @@ namespace QuariRen.UI
                 window.Next(h);
             }
             track = window.Line(22f, 14);
-            playStopButton = window.Buttons((MenuWindow.T("◀ Previous", "◀ Anterior"), () => previous?.Invoke()),
-                (string.Empty, () => playStop?.Invoke()),
-                (MenuWindow.T("Next ▶", "Următor ▶"), () => next?.Invoke()))[1];
+            playStopButton = window.Buttons((() => MenuWindow.T("◀ Previous", "◀ Anterior"), () => previous?.Invoke()),
+                (() => string.Empty, () => playStop?.Invoke()),
+                (() => MenuWindow.T("Next ▶", "Următor ▶"), () => next?.Invoke()))[1];
             Button[] row = window.Buttons((string.Empty, CycleQuality), (string.Empty, () => toggleFullscreen?.Invoke()));
             qualityButton = row[0];
             fullscreenButton = row[1];
-            row = window.Buttons((LocaleAdapter.Get("hub_leave_match"), Leave), (LocaleAdapter.Get("hub_close"), () => SetOpen(false)));
+            row = window.Buttons((() => LocaleAdapter.Get("hub_leave_match"), Leave), (() => LocaleAdapter.Get("hub_close"), () => SetOpen(false)));
             leaveButton = row[0];
             window.Show(false);
 
-            launcher = MenuKit.Button("Launcher", window.Root, "⚙ " + LocaleAdapter.Get("hub_settings"), MenuKit.LabelFont, 14, Toggle);
+            launcher = MenuKit.Button("Launcher", window.Root, string.Empty, MenuKit.LabelFont, 14, Toggle);
+            MenuKit.Localize(MenuKit.Caption(launcher), () => "⚙ " + LocaleAdapter.Get("hub_settings"));
             MenuKit.Place((RectTransform)launcher.transform, new Vector2(1f, 1f), new Vector2(-8f, -8f), new Vector2(120f, 36f));
             MenuKit.SetActive(launcher, false);
         }
@@ -99,6 +103,7 @@ namespace QuariRen.UI
         {
             window.Tick();
             if (!IsOpen) return;
+            MenuKit.SetText(paused, isPaused ? MenuWindow.T("PAUSED", "PAUZĂ") : string.Empty);
             MenuKit.SetText(MenuKit.Caption(languageButton), MenuWindow.T("Language: ", "Limba: ")
                 + (getLocale != null && getLocale() == "ro" ? "Română" : "English"));
             for (int i = 0; i < Groups.Length; i++)
@@ -168,7 +173,7 @@ namespace QuariRen.UI
 
         public void Toggle() { SetOpen(!IsOpen); }
 
-        public void SetPaused(bool paused) { MenuKit.SetText(this.paused, paused ? MenuWindow.T("PAUSED", "PAUZĂ") : string.Empty); }
+        public void SetPaused(bool paused) { isPaused = paused; }
 
         public void SetFonts(Font label, Font body) { window.SetFonts(label, body); }
 

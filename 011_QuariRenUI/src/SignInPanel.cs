@@ -24,26 +24,26 @@ namespace QuariRen.UI
         private void Awake()
         {
             window = new MenuWindow(gameObject, 32, new Vector2(0.5f, 0.5f), 460f);
-            window.Line(32f, 22).text = MenuWindow.T("ACCOUNT", "CONT");
+            MenuKit.Localize(window.Line(32f, 22), () => MenuWindow.T("ACCOUNT", "CONT"));
             status = window.Line(20f, 14);
             error = window.Line(36f, 14);
             error.color = MenuKit.WarningColor;
-            username = LabelledField(MenuWindow.T("Username", "Utilizator"), false);
-            password = LabelledField(MenuWindow.T("Password", "Parolă"), true);
-            recoveryCode = LabelledField(MenuWindow.T("Recovery code", "Cod de recuperare"), false);
-            actions = window.Buttons((MenuWindow.T("Log in", "Autentificare"), () => Run(() => identity.LoginAsync(username.text, password.text), true)),
-                (MenuWindow.T("Register", "Înregistrare"), () => Run(() => identity.RegisterAsync(username.text, password.text), false)),
-                (MenuWindow.T("Recover", "Recuperare"), () => Run(() => identity.RecoverAsync(username.text, recoveryCode.text, password.text), false)));
-            accountActions = window.Buttons((MenuWindow.T("Log out", "Deconectare"), () => Run(() => identity.LogoutAsync(), false)),
-                (MenuWindow.T("Delete account", "Șterge contul"), () => Run(() => identity.DeleteAsync(password.text), false)));
+            username = LabelledField(() => MenuWindow.T("Username", "Utilizator"), false);
+            password = LabelledField(() => MenuWindow.T("Password", "Parolă"), true);
+            recoveryCode = LabelledField(() => MenuWindow.T("Recovery code", "Cod de recuperare"), false);
+            actions = window.Buttons((() => MenuWindow.T("Log in", "Autentificare"), () => Run(() => identity.LoginAsync(username.text, password.text), true)),
+                (() => MenuWindow.T("Register", "Înregistrare"), () => Run(() => identity.RegisterAsync(username.text, password.text), false)),
+                (() => MenuWindow.T("Recover", "Recuperare"), () => Run(() => identity.RecoverAsync(username.text, recoveryCode.text, password.text), false)));
+            accountActions = window.Buttons((() => MenuWindow.T("Log out", "Deconectare"), () => Run(() => identity.LogoutAsync(), false)),
+                (() => MenuWindow.T("Delete account", "Șterge contul"), () => Run(() => identity.DeleteAsync(password.text), false)));
             codes = window.Line(96f, 13);
-            window.Buttons((LocaleAdapter.Get("hub_close"), Hide));
+            window.Buttons((() => LocaleAdapter.Get("hub_close"), Hide));
             window.Show(false);
         }
 
-        private InputField LabelledField(string label, bool secret)
+        private InputField LabelledField(Func<string> label, bool secret)
         {
-            window.Text(0f, window.Width * 0.35f, MenuWindow.RowHeight, 14, TextAnchor.MiddleLeft).text = label;
+            MenuKit.Localize(window.Text(0f, window.Width * 0.35f, MenuWindow.RowHeight, 14, TextAnchor.MiddleLeft), label);
             InputField field = window.Field(window.Width * 0.35f, window.Width * 0.65f, MenuWindow.RowHeight, secret);
             window.Next(MenuWindow.RowHeight);
             return field;

@@ -27,12 +27,12 @@ namespace QuariRen.UI
             body = window.Line(40f, 14);
             note = window.Line(20f, 13);
             note.color = MenuKit.WarningColor;
-            menu = window.Buttons((LocaleAdapter.Get("training_menu_restart"), () => Ask("training_confirm_restart", restart)),
-                (LocaleAdapter.Get("training_menu_retry"), () => retry?.Invoke()),
-                (LocaleAdapter.Get("training_menu_exit"), () => Ask("training_confirm_exit", leave)));
+            menu = window.Buttons((() => LocaleAdapter.Get("training_menu_restart"), () => Ask("training_confirm_restart", restart)),
+                (() => LocaleAdapter.Get("training_menu_retry"), () => retry?.Invoke()),
+                (() => LocaleAdapter.Get("training_menu_exit"), () => Ask("training_confirm_exit", leave)));
             confirm = window.Line(20f, 14);
-            answers = window.Buttons((LocaleAdapter.Get("training_confirm_yes"), () => { Action a = pending; Ask(null, null); a?.Invoke(); }),
-                (LocaleAdapter.Get("training_confirm_no"), () => Ask(null, null)));
+            answers = window.Buttons((() => LocaleAdapter.Get("training_confirm_yes"), () => { Action a = pending; Ask(null, null); a?.Invoke(); }),
+                (() => LocaleAdapter.Get("training_confirm_no"), () => Ask(null, null)));
             Ask(null, null);
             window.Show(false);
         }

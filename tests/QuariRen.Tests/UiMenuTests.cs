@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -72,6 +73,24 @@ namespace QuariRen.Tests
             Assert.Equal(1f, volumes[AudioGroup.Master]);
             Assert.Equal(0f, volumes[AudioGroup.Music]);
             Assert.Equal(0.6f, volumes[AudioGroup.Voice], 3);
+        }
+
+        [Fact]
+        public void TheStoredLocaleOpensTheUiInItAndAChosenLocaleIsStored()
+        {
+            var store = new LocalStore(new FileSystemLocalStorage(Directory.CreateTempSubdirectory("quariren-locale-").FullName), null);
+            store.Load();
+            var settings = new QuariRen.Bootstrap.M3SettingsBridge(store, null);
+            try
+            {
+                settings.SetLocale("ro", 0);
+                Assert.Equal("ro", store.Record.Settings.Locale);
+                LocaleAdapter.CurrentLocale = UiLocale.En;
+                settings.ApplyStoredToRuntime();
+                Assert.Equal(UiLocale.Ro, LocaleAdapter.CurrentLocale);
+                Assert.Equal("ro", settings.GetLocale());
+            }
+            finally { LocaleAdapter.CurrentLocale = UiLocale.En; }
         }
 
         [Fact]
