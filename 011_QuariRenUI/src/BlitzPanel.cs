@@ -35,16 +35,18 @@ namespace QuariRen.UI
             double seconds = Math.Max(0d, remaining != null ? remaining() : 0d);
             string clock = ((int)seconds / 60) + ":" + ((int)seconds % 60).ToString("00");
             MenuKit.SetText(timer, seconds <= 60d ? LocaleAdapter.Format("blitz_warning", clock) : LocaleAdapter.Format("blitz_timer", clock));
+            // The host's result code is empty until the match has an outcome.
             string code = resultCode?.Invoke();
+            bool ended = !string.IsNullOrEmpty(code);
             string text = string.Empty;
-            if (code != null)
+            if (ended)
             {
                 int colon = code.IndexOf(':');
                 text = colon < 0 ? LocaleAdapter.Get(code)
                     : LocaleAdapter.Get(code.Substring(0, colon)) + "\n" + LocaleAdapter.Get("blitz_reason_" + code.Substring(colon + 1));
             }
             MenuKit.SetText(result, text);
-            foreach (Button b in buttons) MenuKit.SetActive(b, code != null);
+            foreach (Button b in buttons) MenuKit.SetActive(b, ended);
         }
 
         public void Bind(Func<double> remainingSeconds, Func<string> resultCode, Action replay, Action leave)

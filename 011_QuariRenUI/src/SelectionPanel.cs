@@ -80,19 +80,27 @@ namespace QuariRen.UI
             return SubmitUnits(CommandKind.UseUnitAbility, ids => CommandPayload.UnitsAbility(ids, null), d => d.Ability != null);
         }
 
-        /// <summary>One unload per selected own transport; true when any was sent.</summary>
+        /// <summary>
+        /// One unload per selected own transport, and one exit for the selected units that stand
+        /// garrisoned in a structure; true when any was sent.
+        /// </summary>
         public bool RequestUnload()
         {
             if (submit == null) return false;
             bool any = false;
+            List<long> garrisoned = new List<long>();
             foreach (ViewEntityDto entity in OwnSelected())
             {
+                // A payload carries at most 30 units.
+                if (entity.IsGarrisoned) { if (garrisoned.Count < 30) garrisoned.Add(entity.Key.Id); continue; }
                 UnitDefinition definition;
                 if (!UnitDefinitions.TryGet(entity.DefinitionId, out definition) || definition == null || !(definition.IsTransport ?? false)) continue;
                 submit(CommandKind.UnloadTransport, CommandPayload.Entity(entity.Key));
                 any = true;
             }
-            return any;
+            if (garrisoned.Count == 0) return any;
+            submit(CommandKind.ExitStructure, CommandPayload.Units(garrisoned.ToArray()));
+            return true;
         }
 
         private bool SubmitUnits(CommandKind kind, Func<long[], CommandPayload> payload, Func<UnitDefinition, bool> filter)
