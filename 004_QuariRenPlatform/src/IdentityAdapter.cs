@@ -408,9 +408,9 @@ namespace QuariRen.Platform
 
         static bool ValidUsername(string value)
         {
-            // Usernames are 3–24 characters of ASCII letters, digits, '_' or '-'.
+            // Usernames are 3–24 characters of ASCII letters, digits or '_', the names a room reply admits.
             if (value == null || value.Length < 3 || value.Length > 24) return false;
-            foreach (char c in value) if (!Ascii(c) && c != '_' && c != '-') return false;
+            foreach (char c in value) if (!Ascii(c) && c != '_') return false;
             return true;
         }
 

@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using QuariRen.Core;
 using QuariRen.Hosting;
 using QuariRen.Input;
@@ -80,6 +82,21 @@ namespace QuariRen.Tests
             Assert.Equal(LocalStoreState.Temporary, store.Status.State);
             Assert.False(store.Flush());
             Assert.Empty(Directory.GetFiles(browser));
+        }
+    }
+
+    /// <summary>The identity client's own checks, made before anything is sent.</summary>
+    public class IdentityTests
+    {
+        [Fact]
+        public void ANameTheRoomRepliesRefuseIsRefusedAtSignIn()
+        {
+            // PartyCoordinator refuses a room whose player names hold more than letters, digits and '_'.
+            using var identity = new IdentityAdapter(new Uri("http://127.0.0.1:9/"), allowDevelopmentLoopback: true);
+            Task<bool> register = identity.RegisterAsync("a-b", "secret1");
+            Assert.True(register.IsCompleted);
+            Assert.False(register.Result);
+            Assert.Equal("Username must be between 3 and 24 characters.", identity.SafeError);
         }
     }
 
