@@ -50,9 +50,9 @@ namespace QuariRen.UI
         }
 
         /// <summary>
-        /// Runs one identity request. On success the secrets are cleared from the form and a
-        /// registration's recovery codes are shown; a login closes the window. On refusal the
-        /// form stays as typed.
+        /// Runs one identity request. On success the secrets and any codes shown before are
+        /// cleared from the form and a registration's recovery codes are shown; a login closes the
+        /// window. On refusal the form stays as typed.
         /// </summary>
         private async void Run(Func<Task<bool>> request, bool closeOnSuccess)
         {
@@ -64,6 +64,7 @@ namespace QuariRen.UI
             password.text = string.Empty;
             recoveryCode.text = string.Empty;
             string[] taken = identity.TakeRecoveryCodes();
+            MenuKit.SetText(codes, string.Empty);
             if (taken.Length > 0)
                 MenuKit.SetText(codes, MenuWindow.T("Keep these recovery codes; they are shown once:\n", "Păstrează aceste coduri de recuperare; apar o singură dată:\n")
                     + string.Join("\n", taken));
