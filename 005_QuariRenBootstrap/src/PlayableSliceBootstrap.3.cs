@@ -381,6 +381,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             onlineResultStamp = online.Session.Descriptor?.Stamp ?? party.Room?.Descriptor?.Stamp;
             onlineResultShown = onlineResultStamp.HasValue;
             onlineProgress.SetMatchContext(onlineResultStamp);
+            lobby.SetOnlineProfileContext(onlineResultShown);
             EndOnline(leaveRoom: true);
             lobby.ShowOnlineLeft();
             return;

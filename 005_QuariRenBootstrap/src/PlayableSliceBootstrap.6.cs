@@ -518,6 +518,7 @@ namespace QuariRen.Bootstrap
             // after the context is gone.
             onlineResultStamp = snapshot.Binding.Stamp;
             onlineProgress.SetMatchContext(onlineResultStamp);
+            lobby.SetOnlineProfileContext(true);
             EndOnline(true);
             lobby.ShowResult(result);
         }

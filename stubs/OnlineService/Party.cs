@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Http;
-using QuariRen.Bootstrap;
 using QuariRen.Core;
 using QuariRen.Hosting;
 using QuariRen.Networking;
@@ -41,6 +40,9 @@ namespace QuariRen.OnlineService
         public MultiplayerMatchHost Match;
         public object Descriptor;
         public readonly Dictionary<string, Ticket> Tickets = new Dictionary<string, Ticket>(StringComparer.Ordinal);
+        /// <summary>Each player's accepted commands that count as actions, for the award; set once the ended match is settled.</summary>
+        public readonly Dictionary<long, long> Actions = new Dictionary<long, long>();
+        public bool Settled;
     }
 
     public sealed record ModeBody(string Mode);
@@ -125,7 +127,7 @@ namespace QuariRen.OnlineService
                 {
                     room.Match = MultiplayerMatchHost.Create(MapGenerator.Generate(Biome, (uint)seed), roster,
                         new LocalMatchOptions(deadlineSeconds: PartyCoordinator.PilotDeadlineSeconds, seed: seed,
-                            aiFactory: coop ? BasicCommanderDriver.Create : null));
+                            aiFactory: coop ? HostAiDrivers.BasicCommander : null));
                 }
                 catch (ArgumentException) { }
                 catch (InvalidOperationException) { }

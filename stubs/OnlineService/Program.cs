@@ -24,7 +24,9 @@ namespace QuariRen.OnlineService
             var gate = new object();
             var identity = new Identity();
             var party = new Party();
-            identity.Deleted = account => party.Leave(account.Owner);
+            var progress = new Progress();
+            var play = new Play(gate, party, progress);
+            identity.Deleted = account => { party.Leave(account.Owner); progress.Forget(account.Owner); };
 
             app.MapPost("/v1/accounts", (Credentials body) => { lock (gate) return identity.Register(body); });
             app.MapPost("/v1/sessions", (Credentials body) => { lock (gate) return identity.Login(body); });
@@ -42,6 +44,10 @@ namespace QuariRen.OnlineService
             matches.MapPost("/room/start", (HttpRequest request) => Signed(request, party.Start));
             matches.MapPost("/room/leave", (HttpRequest request) => Signed(request, party.Leave));
             matches.MapPost("/room/ticket", (HttpRequest request) => Signed(request, party.Ticket));
+            app.MapGet("/v1/profile", (HttpRequest request) => Signed(request, progress.Profile));
+            app.MapGet("/v1/leaderboard", (HttpRequest request) => Signed(request, a => progress.Leaderboard(request)));
+            app.UseWebSockets();
+            app.Map("/v1/play", play.Accept);
 
             IResult Signed(HttpRequest request, Func<Account, IResult> call)
             {
