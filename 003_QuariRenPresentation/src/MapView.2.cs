@@ -321,16 +321,7 @@ namespace QuariRen.Presentation
 
             GameObject holder = new GameObject($"{obs.Kind}_{obs.Name}");
             holder.transform.SetParent(_viewRoot.transform, false);
-            GameObject model;
-            if (pick != null)
-                model = UnityEngine.Object.Instantiate(pick, holder.transform);
-            else
-            {
-                model = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                model.transform.SetParent(holder.transform, false);
-                var r = model.GetComponent<Renderer>();
-                if (r != null) r.sharedMaterial = fallbackMat;
-            }
+            GameObject model = InstanceOrCube(pick, holder.transform, fallbackMat);
             model.transform.localPosition = Vector3.zero;
             model.transform.localRotation = Quaternion.Euler(0f, -90f * rotStep, 0f);
             RockBounds.StripColliders(model);

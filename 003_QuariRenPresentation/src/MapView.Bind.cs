@@ -299,18 +299,7 @@ namespace QuariRen.Presentation
         {
             GameObject prefab = style.RockPrefab != null ? style.RockPrefab
                 : style.EnvironmentPalette != null ? style.EnvironmentPalette.GetRock(blueprint.Biome, StableHash(obs.Name)) : null;
-            GameObject rock;
-            if (prefab != null)
-            {
-                rock = UnityEngine.Object.Instantiate(prefab, _viewRoot.transform);
-            }
-            else
-            {
-                rock = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                rock.transform.SetParent(_viewRoot.transform, false);
-                Renderer r = rock.GetComponent<Renderer>();
-                if (r != null) r.sharedMaterial = fallbackMat;
-            }
+            GameObject rock = InstanceOrCube(prefab, _viewRoot.transform, fallbackMat);
             rock.name = $"{obs.Kind}_{obs.Name}";
             try
             {
@@ -325,6 +314,17 @@ namespace QuariRen.Presentation
             }
             PaintRockFoot(obs.CenterX, obs.CenterZ, obs.SizeX, obs.SizeZ);
             return obs.Height;
+        }
+
+        /// <summary>An instance of the prefab under the parent or, with no prefab, a cube there in the fallback material.</summary>
+        private static GameObject InstanceOrCube(GameObject prefab, Transform parent, Material fallbackMat)
+        {
+            if (prefab != null) return UnityEngine.Object.Instantiate(prefab, parent);
+            GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            cube.transform.SetParent(parent, false);
+            Renderer r = cube.GetComponent<Renderer>();
+            if (r != null) r.sharedMaterial = fallbackMat;
+            return cube;
         }
 
         /// <summary>A plain concrete deck over the bridge footprint when the bridge prefabs are missing.</summary>
