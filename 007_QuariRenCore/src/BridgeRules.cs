@@ -64,13 +64,14 @@ namespace QuariRen.Core
                     Hp = BridgeHp,
                     OccupantId = 9007199254740479L + bridges.Count
                 };
-                // Cells whose centres fall inside the deck rectangle. Cell centre c sits at (c +
-                // 0.5) * cellSize, so with cellSize 2 and a deck spanning 3..9 on X, x0 = ceil(1.5
-                // - 0.5) = 1 and x1 = floor(4.5 - 0.5) = 4, covering cells 1 through 4.
-                int x0 = (int)Math.Ceiling((o.CenterX - o.SizeX * 0.5) / cellSize - 0.5);
-                int x1 = (int)Math.Floor((o.CenterX + o.SizeX * 0.5) / cellSize - 0.5);
-                int z0 = (int)Math.Ceiling((o.CenterZ - o.SizeZ * 0.5) / cellSize - 0.5);
-                int z1 = (int)Math.Floor((o.CenterZ + o.SizeZ * 0.5) / cellSize - 0.5);
+                // Every cell the deck rectangle touches, the same cells OccupancyGrid opened over
+                // the water. With cellSize 2 and a deck spanning 3.5..8.5 on X, x0 = floor(1.75) =
+                // 1 and x1 = ceil(4.25) - 1 = 4, covering cells 1 through 4, though only the
+                // centres of cells 2 and 3 lie on the deck.
+                int x0 = (int)Math.Floor((o.CenterX - o.SizeX * 0.5) / cellSize);
+                int x1 = (int)Math.Ceiling((o.CenterX + o.SizeX * 0.5) / cellSize) - 1;
+                int z0 = (int)Math.Floor((o.CenterZ - o.SizeZ * 0.5) / cellSize);
+                int z1 = (int)Math.Ceiling((o.CenterZ + o.SizeZ * 0.5) / cellSize) - 1;
                 // Clamp to the grid. A deck wholly off-grid ends with x1 < x0, which gives CellsX
                 // 0, and TryBlock then skips the bridge.
                 x0 = Math.Max(0, x0); z0 = Math.Max(0, z0);

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Text;
 using QuariRen.Core;
 using Xunit;
@@ -82,6 +83,32 @@ namespace QuariRen.Tests
 
             authority.End();
             Assert.False(impacts.TrySchedule(authority.State.Stamp, 4.0, () => landed++, out _));
+        }
+    }
+    public class BridgeTests
+    {
+        [Fact]
+        public void CutBridgeLeavesNoWalkableCellAcrossTheRiverUntilAnEngineerRepairsIt()
+        {
+            MapBlueprint map = MapGenerator.Generate("river", 7u);
+            var authority = new MatchAuthority(new Clock { NowSeconds = 1.0 }, new[] { new RosterEntry(1, 1, ActorNamespace.Human) }, MatchKind.Normal,
+                map.ContentRevision, map.RulesRevision, map.MapWidth, map.MapHeight, map.GridSize);
+            Assert.True(authority.Start());
+            var grid = new OccupancyGrid(authority.State.Stamp, map);
+            var bridges = new BridgeRules(authority, map, grid);
+            // Every path across the river passes through the row along its centre line.
+            int row = (int)(map.Obstacles.First(o => o.Kind == ObstacleKind.River).CenterZ / map.GridSize);
+            bool Crossable() => Enumerable.Range(0, map.GridWidth).Any(x => grid.IsWalkable(x, row));
+            Assert.True(Crossable());
+
+            foreach (BridgeSnapshot b in bridges.Snapshot()) bridges.ApplyHit(b.Index, 1e6);
+            bridges.Tick();
+            Assert.False(Crossable());
+
+            BridgeSnapshot first = bridges.Snapshot()[0];
+            Assert.True(authority.TryAddEntity(EntityKind.Unit, "Engineer", 1, first.Anchors[0], 25, 25, 0, out EntityKey engineer));
+            Assert.Equal(BridgeResult.Repaired, bridges.TryRepair(engineer, first.Index));
+            Assert.True(Crossable());
         }
     }
 }
