@@ -19,6 +19,8 @@ namespace QuariRen.OnlineService
         public long Owner;
         public string Name;
         public bool Ready, Left;
+        /// <summary>The match time at which the player left a running match.</summary>
+        public double LeftAt;
         public Faction Faction = Faction.Vanguard;
     }
 
@@ -60,6 +62,9 @@ namespace QuariRen.OnlineService
         public readonly Dictionary<string, Room> Rooms = new Dictionary<string, Room>(StringComparer.Ordinal);
         readonly Dictionary<string, Room> invites = new Dictionary<string, Room>(StringComparer.Ordinal);
         readonly Dictionary<long, Room> member = new Dictionary<long, Room>();
+        readonly Progress progress;
+
+        public Party(Progress progress) { this.progress = progress; }
 
         public IResult Create(Account account, ModeBody body)
         {
@@ -164,7 +169,7 @@ namespace QuariRen.OnlineService
         /// <summary>
         /// Takes an owner out of its room. A lobby forgets the player (the host passes to the next one,
         /// an empty room goes); a running room keeps its roster, the player forfeits, and the room and
-        /// its match go with the last player.
+        /// its match go, settled, with the last player.
         /// </summary>
         public void Leave(long owner)
         {
@@ -178,10 +183,14 @@ namespace QuariRen.OnlineService
             }
             else
             {
-                room.Players.Find(p => p.Owner == owner).Left = true;
+                RoomPlayer player = room.Players.Find(p => p.Owner == owner);
+                player.Left = true;
+                player.LeftAt = room.Match.ServerTime;
                 room.Match.ForfeitOwner(owner);
                 foreach (string token in room.Tickets.Where(t => t.Value.Owner == owner).Select(t => t.Key).ToList()) room.Tickets.Remove(token);
                 if (room.Players.Any(p => !p.Left)) return;
+                // The last forfeit ends the match: it is settled before the room goes.
+                progress.Settle(room);
                 room.Match.Retire();
             }
             Rooms.Remove(room.Id);

@@ -206,7 +206,7 @@ namespace QuariRen.OnlineService
                 MultiplayerMatchHost match = room.Match;
                 if (match == null || match.Retired) continue;
                 if (match.Phase == MatchPhase.Running) match.Advance(elapsed);
-                if (match.Phase == MatchPhase.Ended && !room.Settled) { room.Settled = true; progress.Settle(room); }
+                progress.Settle(room);
             }
             foreach (Link link in links) Feed(link, now);
         }

@@ -23,8 +23,8 @@ namespace QuariRen.OnlineService
             WebApplication app = WebApplication.CreateSlimBuilder().Build();
             var gate = new object();
             var identity = new Identity();
-            var party = new Party();
             var progress = new Progress();
+            var party = new Party(progress);
             var play = new Play(gate, party, progress);
             identity.Deleted = account => { party.Leave(account.Owner); progress.Forget(account.Owner); };
 

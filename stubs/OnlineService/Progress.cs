@@ -27,10 +27,15 @@ namespace QuariRen.OnlineService
 
         readonly Dictionary<long, Record> records = new Dictionary<long, Record>();
 
-        /// <summary>Each human's award for the ended match, from the host's outcome, time and accepted actions.</summary>
+        /// <summary>
+        /// Once, when the match has ended: each human's award from the host's outcome, the match time
+        /// (for a player who forfeited, the time that player left) and accepted actions.
+        /// </summary>
         public void Settle(Room room)
         {
             MultiplayerMatchHost match = room.Match;
+            if (room.Settled || match.Phase != MatchPhase.Ended) return;
+            room.Settled = true;
             bool coop = room.Mode == "coop";
             long day = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 86400;
             foreach (RoomPlayer player in room.Players)
@@ -40,7 +45,7 @@ namespace QuariRen.OnlineService
                 OnlineRewardOutcome reward = match.HasForfeited(player.Owner) ? OnlineRewardOutcome.Forfeit
                     : outcome == LocalMatchOutcome.Victory ? OnlineRewardOutcome.Win : outcome == LocalMatchOutcome.Defeat ? OnlineRewardOutcome.Loss : OnlineRewardOutcome.Draw;
                 OnlineRewardDecision decision = OnlineRewardRules.Evaluate(true, MatchKind.Normal, coop ? OnlineRewardMode.CoopAi : OnlineRewardMode.Pvp, reward,
-                    match.ServerTime, room.Actions.GetValueOrDefault(player.Owner), day, record.AiDay, (int)Math.Min(record.AiCount, OnlineRewardRules.AiDailyLimit));
+                    match.HasForfeited(player.Owner) ? player.LeftAt : match.ServerTime, room.Actions.GetValueOrDefault(player.Owner), day, record.AiDay, (int)Math.Min(record.AiCount, OnlineRewardRules.AiDailyLimit));
                 Stats stats = coop ? record.Coop : record.Pvp;
                 stats.Matches++;
                 stats.Wins += decision.Wins;
