@@ -42,8 +42,12 @@ namespace QuariRen.UI
             if (ended)
             {
                 int colon = code.IndexOf(':');
+                string reason = colon < 0 ? string.Empty : code.Substring(colon + 1);
+                // As M3AwardFlow.ReasonKey: the bases reason goes only with a victory; a timeout or
+                // abandon shows with any result.
+                bool shown = reason != "bases" || code.StartsWith("victory:", StringComparison.Ordinal);
                 text = colon < 0 ? LocaleAdapter.Get(code)
-                    : LocaleAdapter.Get(code.Substring(0, colon)) + "\n" + LocaleAdapter.Get("blitz_reason_" + code.Substring(colon + 1));
+                    : LocaleAdapter.Get(code.Substring(0, colon)) + (shown ? "\n" + LocaleAdapter.Get("blitz_reason_" + reason) : string.Empty);
             }
             MenuKit.SetText(result, text);
             foreach (Button b in buttons) MenuKit.SetActive(b, ended);

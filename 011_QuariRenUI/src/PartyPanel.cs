@@ -46,7 +46,7 @@ namespace QuariRen.UI
                 () => Run(() => party.JoinAsync(inviteCode.text.Trim())))), () => MenuWindow.T("Join", "Intră"));
             window.Next(MenuWindow.RowHeight);
             Button[] row = window.Buttons((() => string.Empty, () => faction = (faction + 1) % LobbyPanel.Factions.Length),
-                (() => string.Empty, Ready), (() => LocaleAdapter.Get("hub_start_pvp_global"), StartMatch));
+                (() => string.Empty, Ready), (() => string.Empty, StartMatch));
             factionButton = row[0];
             readyButton = row[1];
             startButton = row[2];
@@ -129,6 +129,7 @@ namespace QuariRen.UI
             PartyPlayer self = Self();
             MenuKit.SetText(MenuKit.Caption(factionButton), FactionCatalog.FactionName(LobbyPanel.Factions[faction], LocaleAdapter.CurrentLocale == UiLocale.Ro));
             MenuKit.SetText(MenuKit.Caption(readyButton), LocaleAdapter.Get(self != null && self.Ready ? "hub_not_ready" : "hub_ready"));
+            MenuKit.SetText(MenuKit.Caption(startButton), LocaleAdapter.Get(current != null && current.Mode == "coop" ? "hub_start_coop" : "hub_start_pvp_global"));
             startButton.interactable = current != null && current.HostOwner == party.OwnOwner;
         }
 

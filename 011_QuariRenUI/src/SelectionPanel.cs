@@ -196,6 +196,8 @@ namespace QuariRen.UI
             UnitAbilityKind kind = UnitAbilityKind.Sprint;
             foreach (ViewEntityDto entity in own)
             {
+                // A unit garrisoned in a structure is unloaded too: RequestUnload sends its exit.
+                transport |= entity.IsGarrisoned;
                 UnitDefinition definition;
                 if (!UnitDefinitions.TryGet(entity.DefinitionId, out definition) || definition == null) continue;
                 transport |= definition.IsTransport ?? false;
