@@ -180,6 +180,7 @@ namespace QuariRen.Networking
             // Events count as fresh only when this private update's delivery id is above the last
             // one applied. A repeat of the same delivery still swaps in the new view, but its
             // receipts and events are not queued again.
+            if(next.DeliveryId>deliveryId&&receipts.Count+next.Receipts.Count>1024){DeliveryOverflow=true;return false;}
             acknowledged=revision;published=next.Prepared;matchedPrivate=next.Json;running=next.Running;ended=next.Ended;privateEventsFresh=next.DeliveryId>deliveryId;
             if(privateEventsFresh){
                 foreach(var item in next.Receipts) Enqueue(item);
