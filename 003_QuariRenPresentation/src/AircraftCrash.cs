@@ -159,7 +159,7 @@ namespace QuariRen.Presentation
             ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             var main = ps.main;
             main.loop = true;
-            main.playOnAwake = false;
+            main.playOnAwake = true;
             // World simulation space lets particles stay behind as the clone moves, forming a
             // trail.
             main.simulationSpace = ParticleSystemSimulationSpace.World;
@@ -234,7 +234,7 @@ namespace QuariRen.Presentation
             // The spin turns about world up before the start rotation, while pitch and roll apply
             // in the aircraft's own frame.
             Quaternion rot = Quaternion.Euler(0f, angleDeg, 0f) * _startRot
-                             * Quaternion.Euler(-PitchDeg * p01, 0f, _spin * RollDeg * p01);
+                             * Quaternion.Euler(PitchDeg * p01, 0f, _spin * RollDeg * p01);
             transform.SetPositionAndRotation(pos, rot);
         }
 
