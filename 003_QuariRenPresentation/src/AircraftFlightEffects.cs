@@ -519,12 +519,19 @@ namespace QuariRen.Presentation
             if (rightExhaust != null) UnityEngine.Object.Destroy(rightExhaust.gameObject);
             if (rotorWash != null) UnityEngine.Object.Destroy(rotorWash.gameObject);
             if (damageSmoke != null) UnityEngine.Object.Destroy(damageSmoke.gameObject);
-            if (portNavLight != null) UnityEngine.Object.Destroy(portNavLight);
-            if (starboardNavLight != null) UnityEngine.Object.Destroy(starboardNavLight);
-            if (tailStrobeLight != null) UnityEngine.Object.Destroy(tailStrobeLight);
+            if (portNavLight != null) DestroyBulb(portNavLight);
+            if (starboardNavLight != null) DestroyBulb(starboardNavLight);
+            if (tailStrobeLight != null) DestroyBulb(tailStrobeLight);
             if (rotorBlur != null) UnityEngine.Object.Destroy(rotorBlur);
             if (leftContrail != null) UnityEngine.Object.Destroy(leftContrail.gameObject);
             if (rightContrail != null) UnityEngine.Object.Destroy(rightContrail.gameObject);
+        }
+
+        private static void DestroyBulb(GameObject bulb)
+        {
+            MeshRenderer mr = bulb.GetComponent<MeshRenderer>();
+            if (mr != null && mr.sharedMaterial != null) UnityEngine.Object.Destroy(mr.sharedMaterial);
+            UnityEngine.Object.Destroy(bulb);
         }
     }
 }
