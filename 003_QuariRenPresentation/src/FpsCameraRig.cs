@@ -342,8 +342,8 @@ namespace QuariRen.Presentation
             isVehicle = false;
             isAir = false;
             isDog = false;
-            // FOV is reset only if it was scoped; otherwise the camera already sits at base FOV.
-            if (isScopedView && targetCamera != null) { targetCamera.fieldOfView = baseFov; }
+            // FOV is always reset, since an unfinished ease back from scope can leave it between zoom and base.
+            if (targetCamera != null) { targetCamera.fieldOfView = baseFov; }
             isScopedView = false;
             vehicleRig.Unbind();
             if (touchControls != null) { touchControls.Unbind(); }
