@@ -99,6 +99,7 @@ namespace QuariRen.Presentation
 
         public void Begin(Vector2 minXZ, Vector2 maxXZ, Matrix4x4 mapToWorld, Func<Material, Material> resolveMaterial)
         {
+            _kinds.Clear(); _byPrefab.Clear();
             _origin = minXZ;
             // At least one column even for an empty or inverted range, so chunk indexing in Add
             // never sees a zero-sized grid.
@@ -220,7 +221,9 @@ namespace QuariRen.Presentation
             }
             Kind kind = null;
             // A prefab with no drawable part maps to null, so Add returns false for it every time.
-            if (parts.Count > 0) _kinds.Add(kind = new Kind { Parts = parts.ToArray(), Shadows = shadows, LocalBounds = local });
+            if (parts.Count > 0) kind = new Kind { Parts = parts.ToArray(), Shadows = shadows, LocalBounds = local };
+            // A kind first seen after Seal only answers size queries and is never drawn.
+            if (kind != null && !_sealed) _kinds.Add(kind);
             _byPrefab[prefab] = kind; // negative results cached too
             return kind;
         }
