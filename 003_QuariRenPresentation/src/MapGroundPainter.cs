@@ -241,8 +241,8 @@ namespace QuariRen.Presentation
                     var ex = Mathf.Max(Mathf.Max(new[] { minX - wx, wx - maxX, 0f }), ez);
                     var noise = (EdgeNoise(x, z) - 0.5f) * feather * 0.6f;
                     // Weight is full inside and fades to 0 at feather metres outside, with jitter
-                    // of ±0.3 feather.
-                    var w = Smooth(feather, 0f, ex + noise) * strength;
+                    // that grows from none at the edge to ±0.3 feather at feather metres out.
+                    var w = Smooth(feather, 0f, ex + noise * Mathf.Clamp01(ex / feather)) * strength;
                     var i = z * Width + x;
                     if (w > layerWeights[i]) layerWeights[i] = w;
                 }
