@@ -532,7 +532,10 @@ namespace QuariRen.Presentation
                 float sX = L / mb.size.x, sZ = W / mb.size.z;
                 // Height is scaled by the smaller horizontal scale, capped at 1, so a runway never
                 // thickens.
-                model.transform.localScale = new Vector3(sX, Mathf.Min(1f, Mathf.Min(sX, sZ)), sZ);
+                // A quarter-turned mesh takes the world-axis scales on its swapped local axes.
+                model.transform.localScale = meshAlongX != horiz
+                    ? new Vector3(sZ, Mathf.Min(1f, Mathf.Min(sX, sZ)), sX)
+                    : new Vector3(sX, Mathf.Min(1f, Mathf.Min(sX, sZ)), sZ);
                 mb = RockBounds.GetCombinedRendererBounds(model);
                 Vector3 o = transform.position;
                 // The strip sits 0.03 units above the view surface so it shows over the ground.
