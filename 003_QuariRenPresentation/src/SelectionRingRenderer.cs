@@ -186,11 +186,11 @@ namespace QuariRen.Presentation
                 int next = (i + 1) % segments;
                 int tri = i * 6;
                 triangles[tri] = i * 2;
-                triangles[tri + 1] = next * 2;
-                triangles[tri + 2] = i * 2 + 1;
+                triangles[tri + 1] = i * 2 + 1;
+                triangles[tri + 2] = next * 2;
                 triangles[tri + 3] = next * 2;
-                triangles[tri + 4] = next * 2 + 1;
-                triangles[tri + 5] = i * 2 + 1;
+                triangles[tri + 4] = i * 2 + 1;
+                triangles[tri + 5] = next * 2 + 1;
             }
 
             mesh.vertices = vertices;
