@@ -226,6 +226,7 @@ namespace QuariRen.Input
             // With no contacts, a touch frame is still run when fingers were tracked or a drain is
             // pending, so the empty list ends the gesture or clears the drain.
             if (trackedFingerIds.Count > 0 || stickyDraining) ProcessTouchFrame(contacts, hasFocus: true, deltaTime);
+            else monotonicClock += deltaTime;
             if (mouseDraining) {
                 desktopActions.ProcessKeyboardFrame(frame, deltaTime);
                 bool releasedMouse = !frame.LeftDown && !frame.LeftHeld && !frame.LeftUp && !frame.RightDown && !frame.RightHeld && !frame.RightUp;

@@ -181,6 +181,14 @@ namespace QuariRen.Tests
         public void TouchTellsATapADragAndAPinchApart()
         {
             var w = new World();
+            // Two taps on the ground a second apart, with no finger down between them, are no
+            // double tap: nothing is selected.
+            void Tap(Vector2 at) { foreach (TouchPhase phase in new[] { TouchPhase.Began, TouchPhase.Ended }) w.Touch.ProcessHybridFrame(new InputFrame(), new[] { C(9, at, phase) }, true, 0.02f); }
+            Tap(w.Ground);
+            for (int i = 0; i < 50; i++) w.Touch.ProcessHybridFrame(new InputFrame(), Array.Empty<TouchContact>(), true, 0.02f);
+            Tap(w.Ground);
+            Assert.Empty(w.Desktop.Selection.SelectedUnits);
+
             // A tap on an own unit selects it and moves no camera.
             w.Fingers(C(1, w.Harvester, TouchPhase.Began));
             w.Fingers(C(1, w.Harvester + new Vector2(2, 0), TouchPhase.Ended));
