@@ -13,7 +13,7 @@ namespace QuariRen.Core
         /// Square of BridgeRepairRadius, compared against squared anchor distances. Keep the two
         /// values in step.
         /// </summary>
-        private const double BridgeRepairRadius2 = 100;
+        private const double BridgeRepairRadius2 = 25;
         private const double BridgeRepairRadius = 5;
         private const double BridgeDamageMultiplier = 0.5;
         private const int MaxPendingBridgeHits = 256;
@@ -332,7 +332,7 @@ namespace QuariRen.Core
                 if (grid.TryReleaseFootprint(stamp, cell % w, cell / w, 1, 1, b.OccupantId)) b.Reserved.RemoveAt(i);
                 else all = false;
             }
-            if (all) b.Blocked = false;
+            b.Blocked = false;
             return all;
         }
 
@@ -365,7 +365,7 @@ namespace QuariRen.Core
             // The deck must be fully unblocked before the engineer is spent. If the engineer
             // cannot be removed, the footprint is reserved again so the collapsed deck stays
             // impassable.
-            if (!Unblock(b)) return BridgeResult.Blocked;
+            if (!Unblock(b)) { TryBlock(b); return BridgeResult.Blocked; }
             if (!authority.RemoveEntity(engineerKey))
             {
                 TryBlock(b);

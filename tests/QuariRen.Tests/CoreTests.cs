@@ -106,7 +106,12 @@ namespace QuariRen.Tests
             Assert.False(Crossable());
 
             BridgeSnapshot first = bridges.Snapshot()[0];
-            Assert.True(authority.TryAddEntity(EntityKind.Unit, "Engineer", 1, first.Anchors[0], 25, 25, 0, out EntityKey engineer));
+            // An Engineer 8 units beyond an anchor, away from the deck, is out of the 5-unit reach.
+            WorldPosition anchor = first.Anchors[0];
+            double ax = anchor.X - first.Center.X, az = anchor.Z - first.Center.Z, along = System.Math.Sqrt(ax * ax + az * az);
+            Assert.True(authority.TryAddEntity(EntityKind.Unit, "Engineer", 1, new WorldPosition(anchor.X + ax / along * 8, 0, anchor.Z + az / along * 8), 25, 25, 0, out EntityKey far));
+            Assert.Equal(BridgeResult.OutOfReach, bridges.TryRepair(far, first.Index));
+            Assert.True(authority.TryAddEntity(EntityKind.Unit, "Engineer", 1, anchor, 25, 25, 0, out EntityKey engineer));
             Assert.Equal(BridgeResult.Repaired, bridges.TryRepair(engineer, first.Index));
             Assert.True(Crossable());
         }
