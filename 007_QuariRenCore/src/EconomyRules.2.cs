@@ -798,9 +798,10 @@ namespace QuariRen.Core
                 // Owner 0 buildings are skipped; income goes only to owned buildings.
                 if (b.Owner == 0)
                     continue;
+                if (!b.IsBuilt)
+                    continue;
 
-                // Unlike the energy and storage lookups, this ignores faction and build state, so
-                // unfinished buildings also earn.
+                // Unlike the energy and storage lookups, this ignores faction.
                 if (!BuildingDefinitions.TryGet(b.DefinitionId, out var def))
                     continue;
 
