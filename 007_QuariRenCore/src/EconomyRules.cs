@@ -37,8 +37,7 @@ namespace QuariRen.Core
 
         public bool Equals(ResourceCellSnapshot other)
         {
-            // Amounts compare within 1e-6, yet the hash uses exact doubles, so values equal within
-            // tolerance may hash differently.
+            // Amounts compare within 1e-6, so the hash uses only the cell coordinates.
             return CellX == other.CellX && CellZ == other.CellZ &&
                 Math.Abs(Amount - other.Amount) < 1e-6 && Math.Abs(MaxAmount - other.MaxAmount) < 1e-6;
         }
@@ -47,7 +46,7 @@ namespace QuariRen.Core
 
         public override int GetHashCode()
         {
-            return CellX ^ (CellZ << 16) ^ Amount.GetHashCode() ^ MaxAmount.GetHashCode();
+            return CellX ^ (CellZ << 16);
         }
     }
 
