@@ -437,11 +437,9 @@ namespace QuariRen.Core
 
         /// <summary>Normalized HP for the outline's tint.</summary>
         public double HealthFraction
-            => State == StructureState.Intact
-                ? 0.35
-                : MaxHitPoints > 0.0
-                    ? Math.Max(0.0, Math.Min(1.0, HitPoints / MaxHitPoints))
-                    : 0.0;
+            => MaxHitPoints > 0.0
+                ? Math.Max(0.0, Math.Min(1.0, HitPoints / MaxHitPoints))
+                : 0.0;
 
         /// <summary>
         /// The occupants list is copied before it is wrapped, so later changes to the caller's list
