@@ -643,7 +643,7 @@ namespace QuariRen.Bootstrap
             return false;
         }
 
-        private (bool Valid, float AimYawDegrees, float PitchDegrees) ResolvePossessedTurret()
+        private (bool Valid, float AimYawRadians, float PitchRadians) ResolvePossessedTurret()
         {
             LocalMatchHost host = ctx != null ? ctx.Host : null;
             if (host == null)

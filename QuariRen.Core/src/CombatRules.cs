@@ -457,11 +457,11 @@ namespace QuariRen.Core
                         if (!BuildingDefinitions.TryGet(target.DefinitionId,
                             out definition)) continue;
                         AimVolumeConfig.BuildingVolume(definition, target.Position,
-                            gridSize, out double bx, out double by, out double bz,
-                            out double bw, out double bh, out double bd);
+                            gridSize, out double minX, out double maxX, out double minY,
+                            out double maxY, out double minZ, out double maxZ);
                         // The box is inflated by the aim-assist tangent times the planar distance
                         // from the aim origin, so far buildings get a larger margin.
-                        double pitch = Math.Sqrt(
+                        double margin = Math.Sqrt(
                             (target.Position.X - aimOrigin.X)
                             * (target.Position.X - aimOrigin.X)
                             + (target.Position.Z - aimOrigin.Z)
@@ -470,8 +470,8 @@ namespace QuariRen.Core
                         // The ties are broken by the lower key, so equal ray distances always pick
                         // the same target.
                         if (!AimVolumeConfig.RayBox(aimOrigin, dx, dy, dz,
-                            bx - pitch, by + pitch, bz - pitch, bw + pitch,
-                            bh - pitch, bd + pitch, out double bt))
+                            minX - margin, maxX + margin, minY - margin, maxY + margin,
+                            minZ - margin, maxZ + margin, out double bt))
                             continue;
                         if (searched == null || bt < searchedT
                             || (bt == searchedT && SpatialIndex.CompareKeys(

@@ -652,13 +652,13 @@ namespace QuariRen.Core
 
             int currentStep = CurrentStep;
             TrainingResetReason reason = pendingReset;
-            bool respawnMarkedUnit = true;
-            bool respawnTarget = false;
+            bool ensureBase = true;
+            bool removeCombatUnits = false;
             int spawnSquad = 0;
-            bool targetLost = false;
-            bool snapTarget = false;
+            bool respawnTarget = false;
+            bool restoreTargetHp = false;
             bool recreateOutpost = false;
-            bool snapOutposts = false;
+            bool restoreOutpostHp = false;
             int resumeStep = currentStep;
 
             if (reason == TrainingResetReason.Prerequisite)
@@ -667,26 +667,26 @@ namespace QuariRen.Core
             }
             else if (reason == TrainingResetReason.TargetLost)
             {
-                targetLost = true;
+                respawnTarget = true;
                 resumeStep = currentStep;
             }
             else if (reason == TrainingResetReason.Manual || reason == TrainingResetReason.Auto)
             {
-                // For steps 1 and 2 the target is respawned with a squad of 3; a live original
-                // target is snapped back, otherwise it is reported lost.
+                // For steps 1 and 2 the combat units give way to a new squad of 3; a live original
+                // target is restored to full health, otherwise it is respawned.
                 if (currentStep <= 2)
                 {
-                    respawnTarget = true;
+                    removeCombatUnits = true;
                     spawnSquad = 3;
                     if (authority.State.TryGetEntity(scenario.Target, out EntityState targetState)
                         && targetState.HitPoints > 0.0
                         && targetState.Owner == scenarioTargetOwner)
                     {
-                        snapTarget = true;
+                        restoreTargetHp = true;
                     }
                     else
                     {
-                        targetLost = true;
+                        respawnTarget = true;
                     }
                     resumeStep = currentStep;
                 }
@@ -704,7 +704,7 @@ namespace QuariRen.Core
                         && outpostState.HitPoints > 0.0
                         && outpostState.Owner == outpostOwner)
                     {
-                        snapOutposts = true;
+                        restoreOutpostHp = true;
                     }
                     else
                     {
@@ -724,13 +724,13 @@ namespace QuariRen.Core
                 this.attempt,
                 currentStep,
                 resumeStep,
-                respawnMarkedUnit,
-                respawnTarget,
+                ensureBase,
+                removeCombatUnits,
                 spawnSquad,
-                targetLost,
-                snapTarget,
+                respawnTarget,
+                restoreTargetHp,
                 recreateOutpost,
-                snapOutposts);
+                restoreOutpostHp);
             return true;
         }
 

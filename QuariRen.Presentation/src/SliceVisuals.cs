@@ -214,7 +214,7 @@ namespace QuariRen.Presentation
     /// </summary>
     public static class SliceMath
     {
-        /// <summary>World yaw (degrees) that turns local +z toward heading (dx, dz).</summary>
+        /// <summary>World yaw (degrees) that turns local -z toward heading (dx, dz).</summary>
         public static float YawDegreesFacing(float dx, float dz)
         {
             // Negated arguments point local +z away from the heading; for example (0, -1) gives a
