@@ -292,7 +292,7 @@ namespace QuariRen.Bootstrap
             BuildingSnapshot fallback = null;
             foreach (BuildingSnapshot candidate in snapshot.Buildings)
             {
-                if (!OwnBuilding(candidate) || !candidate.IsBuilt || !M3ProducerResolver.CanProduce(candidate.DefinitionId) || !Alive(candidate.Key)) continue;
+                if (!OwnBuilding(candidate) || !candidate.IsBuilt || !ProducerResolver.CanProduce(candidate.DefinitionId) || !Alive(candidate.Key)) continue;
                 bool matches = filter == null || string.Equals(filter, candidate.DefinitionId, StringComparison.Ordinal);
                 if (matches && preferred.HasValue && preferred.Value.Equals(candidate.Key)) return candidate.Key;
                 if (filter != null && matches && (fallback == null || candidate.Key.Id < fallback.Key.Id)) fallback = candidate;
@@ -331,10 +331,10 @@ namespace QuariRen.Bootstrap
             // Non-finite health is treated as full, which turns off repair. For example, health
             // NaN becomes 1.0, so CanRepair is false.
             double health = CoreLimits.Finite(entity.HealthFraction) ? Math.Max(0d, Math.Min(1d, entity.HealthFraction)) : 1d;
-            double repairCost = M3SelectedBuildingView.RepairCost(definition.Cost, health);
+            double repairCost = SelectedBuildingView.RepairCost(definition.Cost, health);
             return new HudSelectedBuildingView(
                 key.Value, definition.Id, definition.DisplayName, building.IsBuilt, repairing,
-                health, M3SelectedBuildingView.SellRefund(definition.Cost), repairCost,
+                health, SelectedBuildingView.SellRefund(definition.Cost), repairCost,
                 building.IsBuilt && health < 1d && !repairing && repairCost > 0d);
         }
         public void RequestPlaceBuilding(string definitionId)

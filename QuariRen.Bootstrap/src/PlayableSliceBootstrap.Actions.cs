@@ -15,7 +15,7 @@ using UnityEngine.InputSystem;
 
 namespace QuariRen.Bootstrap
 {
-    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSink
+    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IVolumeSink
     {
         private void UsePossessedAbility()
         {
@@ -69,18 +69,18 @@ namespace QuariRen.Bootstrap
                 actionBar.SetStatus((ro ? "Plasează " : "Place ") + arm.DisplayName + (touchLayout
                     ? ": " + LocaleAdapter.Get("placeTouchHint")
                     : (ro ? ": click pe teren · Esc anulează" : ": click the ground · Esc cancels")));
-                actionBar.Use(M3ActionBar.Row.Abilities, "cancel:placement",
+                actionBar.Use(ActionBar.Row.Abilities, "cancel:placement",
                     LocaleAdapter.Get("act_cancel"),
                     context ? HudIconSprites.Get("cancel") : null,
-                    M3ActionBar.CancelColor, true, () => ctx?.Placement.Cancel());
+                    ActionBar.CancelColor, true, () => ctx?.Placement.Cancel());
             }
             else if (c.Target.IsArmed)
             {
                 actionBar.SetStatus(ro ? "Alege ținta pe hartă" : "Choose a target on the map");
-                actionBar.Use(M3ActionBar.Row.Abilities, "cancel:target",
+                actionBar.Use(ActionBar.Row.Abilities, "cancel:target",
                     LocaleAdapter.Get("act_cancel"),
                     context ? HudIconSprites.Get("cancel") : null,
-                    M3ActionBar.CancelColor, true, () => ctx?.Target.Cancel());
+                    ActionBar.CancelColor, true, () => ctx?.Target.Cancel());
             }
             else
             {
@@ -109,10 +109,10 @@ namespace QuariRen.Bootstrap
                     bool armed = c.Target.IsArmed
                         && string.Equals(c.Target.Ability, ability, StringComparison.Ordinal);
 
-                    actionBar.Use(M3ActionBar.Row.Abilities, "ability:" + ability, label,
+                    actionBar.Use(ActionBar.Row.Abilities, "ability:" + ability, label,
                         ResolveIcon("ability", ability) ?? (context ? HudIconSprites.Get("ability") : null),
-                        armed ? M3ActionBar.ArmedColor
-                            : (s.Available ? M3ActionBar.AvailableColor : M3ActionBar.DisabledColor),
+                        armed ? ActionBar.ArmedColor
+                            : (s.Available ? ActionBar.AvailableColor : ActionBar.DisabledColor),
                         s.Available,
                         () =>
                         {
@@ -145,10 +145,10 @@ namespace QuariRen.Bootstrap
                 {
                     TouchIntent("touch:stop", "act_stop", "stop", DesktopIntentKind.Stop);
                     bool amArmed = touch.AttackMoveArmed;
-                    actionBar.Use(M3ActionBar.Row.Touch, "touch:atkmove",
+                    actionBar.Use(ActionBar.Row.Touch, "touch:atkmove",
                         LocaleAdapter.Get("act_attackMove"),
                         HudIconSprites.Get("attackmove"),
-                        amArmed ? M3ActionBar.ArmedColor : M3ActionBar.AvailableColor, true,
+                        amArmed ? ActionBar.ArmedColor : ActionBar.AvailableColor, true,
                         () =>
                         {
                             // Attack-move and reverse are exclusive. Arming one always disarms the
@@ -162,10 +162,10 @@ namespace QuariRen.Bootstrap
                     if (tac.HasGroundVehicle)
                     {
                         bool revArmed = touch.ReverseArmed;
-                        actionBar.Use(M3ActionBar.Row.Touch, "touch:reverse",
+                        actionBar.Use(ActionBar.Row.Touch, "touch:reverse",
                             LocaleAdapter.Get("act_reverse"),
                             HudIconSprites.Get("reverse"),
-                            revArmed ? M3ActionBar.ArmedColor : M3ActionBar.AvailableColor, true,
+                            revArmed ? ActionBar.ArmedColor : ActionBar.AvailableColor, true,
                             () =>
                             {
                                 touch.ReverseArmed = !touch.ReverseArmed;
@@ -186,10 +186,10 @@ namespace QuariRen.Bootstrap
                 }
 
                 bool box = touch.BoxMode;
-                actionBar.Use(M3ActionBar.Row.Camera, "touch:mode",
+                actionBar.Use(ActionBar.Row.Camera, "touch:mode",
                     LocaleAdapter.Get(box ? "act_box" : "act_pan"),
                     HudIconSprites.Get(box ? "box" : "pan"),
-                    box ? M3ActionBar.ArmedColor : M3ActionBar.AvailableColor, true,
+                    box ? ActionBar.ArmedColor : ActionBar.AvailableColor, true,
                     () =>
                     {
                         if (touch.IsBound)
@@ -197,13 +197,13 @@ namespace QuariRen.Bootstrap
                             touch.SetBoxMode(!touch.BoxMode);
                         }
                     });
-                actionBar.Use(M3ActionBar.Row.Camera, "touch:rotl",
+                actionBar.Use(ActionBar.Row.Camera, "touch:rotl",
                     LocaleAdapter.Get("act_rotLeft"),
-                    HudIconSprites.Get("rotl"), M3ActionBar.AvailableColor, true,
+                    HudIconSprites.Get("rotl"), ActionBar.AvailableColor, true,
                     () => rtsCamera.ApplyRotation(-45f));
-                actionBar.Use(M3ActionBar.Row.Camera, "touch:rotr",
+                actionBar.Use(ActionBar.Row.Camera, "touch:rotr",
                     LocaleAdapter.Get("act_rotRight"),
-                    HudIconSprites.Get("rotr"), M3ActionBar.AvailableColor, true,
+                    HudIconSprites.Get("rotr"), ActionBar.AvailableColor, true,
                     () => rtsCamera.ApplyRotation(45f));
                 CameraIntent("touch:home", "act_home", "home", DesktopIntentKind.FocusHome);
                 CameraIntent("touch:alert", "act_alert", "alert", DesktopIntentKind.FocusLastAlert);
@@ -215,14 +215,14 @@ namespace QuariRen.Bootstrap
 
         private void TouchIntent(string key, string labelKey, string icon, DesktopIntentKind kind)
         {
-            actionBar.Use(M3ActionBar.Row.Touch, key, LocaleAdapter.Get(labelKey),
-                HudIconSprites.Get(icon), M3ActionBar.AvailableColor, true, () => desktop.Execute(kind));
+            actionBar.Use(ActionBar.Row.Touch, key, LocaleAdapter.Get(labelKey),
+                HudIconSprites.Get(icon), ActionBar.AvailableColor, true, () => desktop.Execute(kind));
         }
 
         private void CameraIntent(string key, string labelKey, string icon, DesktopIntentKind kind)
         {
-            actionBar.Use(M3ActionBar.Row.Camera, key, LocaleAdapter.Get(labelKey),
-                HudIconSprites.Get(icon), M3ActionBar.AvailableColor, true, () => desktop.Execute(kind));
+            actionBar.Use(ActionBar.Row.Camera, key, LocaleAdapter.Get(labelKey),
+                HudIconSprites.Get(icon), ActionBar.AvailableColor, true, () => desktop.Execute(kind));
         }
 
         private string SandboxUnitName()
@@ -861,7 +861,7 @@ namespace QuariRen.Bootstrap
             return material;
         }
 
-        bool IM3VolumeSink.SetGroupVolumePerMille(AudioGroup group, int perMille)
+        bool IVolumeSink.SetGroupVolumePerMille(AudioGroup group, int perMille)
         {
             return audioManager != null && audioManager.SetGroupVolumePerMille(group, perMille);
         }

@@ -12,7 +12,7 @@ using UnityEngine.UI;
 
 namespace QuariRen.Bootstrap
 {
-    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSink
+    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IVolumeSink
     {
         [Serializable]
         public struct SpriteEntry
@@ -106,7 +106,7 @@ namespace QuariRen.Bootstrap
                 SetUpLobbyDiorama();
                 // Settings are applied after audio, render quality and the lobby diorama exist, so
                 // the stored values have runtime targets.
-                settings = new M3SettingsBridge(store, this);
+                settings = new SettingsBridge(store, this);
                 settings.ApplyStoredToRuntime();
 
                 var effectRoot = new GameObject("[Effects]");

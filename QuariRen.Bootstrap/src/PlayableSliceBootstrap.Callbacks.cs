@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace QuariRen.Bootstrap
 {
-    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSink
+    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IVolumeSink
     {
         [SerializeField]
         private SpriteEntry[] sprites = Array.Empty<SpriteEntry>();
@@ -411,7 +411,7 @@ namespace QuariRen.Bootstrap
             {
                 // Offline score rows come from the local host. ctx may be null here, and both
                 // values are passed through as null in that case.
-                return M3ScoreRows.Build(ctx?.Host, ctx?.Request.Difficulty);
+                return ScoreRows.Build(ctx?.Host, ctx?.Request.Difficulty);
             }
 
             return online.Hud.BuildScoreRows(online.Session.Descriptor);
@@ -511,7 +511,7 @@ namespace QuariRen.Bootstrap
         {
             public LocalMatchHost Host = null!;
             public MapBlueprint Blueprint = null!;
-            public M3MatchRequest Request = null!;
+            public MatchRequest Request = null!;
             public HostEconomyView Economy = null!;
             public HostBuildMenuView BuildMenu = null!;
             public HostProductionView Production = null!;
@@ -519,11 +519,11 @@ namespace QuariRen.Bootstrap
             public HostRefusalFeed Refusals = null!;
             public HostActionIngress Actions = null!;
             public PlacementMode Placement = null!;
-            public M3TargetMode Target = null!;
-            public M3ProducerResolver Producer = null!;
-            public M3SelectedBuildingView SelectedBuilding = null!;
-            public M3SelectionHostView SelectionHost = null!;
-            public M3AlertMonitor Alerts = null!;
+            public TargetMode Target = null!;
+            public ProducerResolver Producer = null!;
+            public SelectedBuildingView SelectedBuilding = null!;
+            public SelectionHostView SelectionHost = null!;
+            public AlertMonitor Alerts = null!;
             public long BoundGeneration;
 
             /// <summary>
@@ -607,9 +607,9 @@ namespace QuariRen.Bootstrap
             public OnlinePlayableSession Session = null!;
             public OnlineHudAdapters Hud = null!;
             public PlacementMode Placement = null!;
-            public M3TargetMode Target = null!;
+            public TargetMode Target = null!;
             public Networking.RecipientBinding Binding;
-            public M3AlertMonitor Alerts = null!;
+            public AlertMonitor Alerts = null!;
             public bool MusicStarted;
 
             public bool Presented;

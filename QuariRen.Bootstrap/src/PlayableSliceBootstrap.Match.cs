@@ -11,14 +11,14 @@ using QuariRen.UI;
 
 namespace QuariRen.Bootstrap;
 
-public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSink
+public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IVolumeSink
 {
     /// <summary>
     /// Starts a local match from the request; returns false and leaves no match bound when the
     /// factory refuses. Any earlier local match is ended and any online session left before the
     /// host is created, so two hosts never run at once.
     /// </summary>
-    private bool BeginMatch(M3MatchRequest request)
+    private bool BeginMatch(MatchRequest request)
     {
         // Online and local matches are mutually exclusive sessions on this
         // shell: leave any online session before a local match starts.
@@ -31,7 +31,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
         EndMatch();
         // On refusal the factory hands back a reason string, which is only logged; the caller
         // decides what the player sees.
-        var host = M3MatchFactory.TryCreateHost(request, BasicCommanderDriver.Create, out var blueprint, out var reason);
+        var host = MatchFactory.TryCreateHost(request, BasicCommanderDriver.Create, out var blueprint, out var reason);
         if (host == null)
         {
             Debug.LogWarning($"[CC M3] Match start refused ({request.Kind}, {request.Biome}): {reason}");
@@ -42,12 +42,12 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             Host = host,
             Blueprint = blueprint,
             Request = request,
-            Alerts = new M3AlertMonitor(host.HumanOwner),
+            Alerts = new AlertMonitor(host.HumanOwner),
         };
         // The producer resolver reads the production panel's active tab lazily on each resolve,
         // falling back to Construction while the panel is absent, so the tab chosen later still
         // steers which building produces.
-        context.Producer = new M3ProducerResolver(host, SelectedOwnBuilding, () => productionPanel != null ? productionPanel.ActiveTab : HudSidebarTab.Construction);
+        context.Producer = new ProducerResolver(host, SelectedOwnBuilding, () => productionPanel != null ? productionPanel.ActiveTab : HudSidebarTab.Construction);
         context.Economy = new HostEconomyView(host);
         context.BuildMenu = new HostBuildMenuView(host);
         context.Production = new HostProductionView(host, context.Producer.Resolve);
@@ -56,11 +56,11 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
         context.Placement = new PlacementMode(host);
         context.Placement.Configure(rtsCamera, uiCapture, litTemplate);
         ConfigurePlacementTouch(context.Placement);
-        context.Target = new M3TargetMode(host);
+        context.Target = new TargetMode(host);
         context.Target.Configure(rtsCamera, uiCapture);
         context.Actions = new HostActionIngress(host, context.Placement);
-        context.SelectedBuilding = new M3SelectedBuildingView(host, SelectedOwnBuilding, CurrentView);
-        context.SelectionHost = new M3SelectionHostView(host.HumanOwner, CurrentView);
+        context.SelectedBuilding = new SelectedBuildingView(host, SelectedOwnBuilding, CurrentView);
+        context.SelectionHost = new SelectionHostView(host.HumanOwner, CurrentView);
 
         // ctx is published only after every adapter is built, so per-frame code never sees a
         // half-built context.
@@ -436,7 +436,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             return;
         }
         // Awards are written to persistence using the current UTC day as the day key.
-        lastResult = M3AwardFlow.Apply(host, store, M3AwardFlow.UtcDay(DateTime.UtcNow), canReplay: true);
+        lastResult = AwardFlow.Apply(host, store, AwardFlow.UtcDay(DateTime.UtcNow), canReplay: true);
         bool won = host.Outcome == LocalMatchOutcome.Victory;
         audioManager.PlayCue(won ? "YouWin" : "GameOver");
         evaAnnouncer?.NotifyMatchOutcome(won);
@@ -760,8 +760,8 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
         // Human-relevant possession state from committed feed truth.
         PresentPossessionFeedback(view);
         PresentPossessionAwareness(view);
-        var abilities = M3FeedFanout.Abilities(view, host.HumanOwner);
-        impacts.Present(view, abilities, M3FeedFanout.Support(view));
+        var abilities = FeedFanout.Abilities(view, host.HumanOwner);
+        impacts.Present(view, abilities, FeedFanout.Support(view));
         mapView.PresentDecals(view);
         audioManager.Present(view, abilities);
         // Match music, ambience and start cue fire on the first presented frame, not on bind;
@@ -779,7 +779,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
         bool powerShort = match.Economy.IsAvailable &&
             match.Economy.EnergyConsumed > match.Economy.EnergyProduced &&
             match.Economy.EnergyConsumed > 0d;
-        IReadOnlyList<M3Alert> alerts = match.Alerts.Process(view, powerShort);
+        IReadOnlyList<Alert> alerts = match.Alerts.Process(view, powerShort);
         for (int i = 0; i < alerts.Count; i++)
         {
             var alert = alerts[i];
@@ -787,7 +787,7 @@ public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSin
             audioManager.PlayCue(alert.CueId, alert.Position != null
                 ? new Vector3((float)alert.Position.Value.X, 0f, (float)alert.Position.Value.Z) : null);
             string text = alert.CueId == "LowPower" ? LocaleAdapter.Get("lowPower") : LocaleBindings.CueAlertText(alert.CueId);
-            if (!string.IsNullOrEmpty(text) && M3AlertMonitor.IsBaseAlert(alert.CueId) && fpsCameraRig != null && fpsCameraRig.IsPossessed && fpsCameraRig.TryGetComponent<FpsHud>(out var fpsHud))
+            if (!string.IsNullOrEmpty(text) && AlertMonitor.IsBaseAlert(alert.CueId) && fpsCameraRig != null && fpsCameraRig.IsPossessed && fpsCameraRig.TryGetComponent<FpsHud>(out var fpsHud))
             {
                 fpsHud.ShowAlert(text);
             }

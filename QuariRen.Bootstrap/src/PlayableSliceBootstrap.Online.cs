@@ -19,7 +19,7 @@ namespace QuariRen.Bootstrap
     /// Bounded M3 bootstrap: the single online-backed match, alerts, audio,
     /// fog and shell.
     /// </summary>
-    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSink
+    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IVolumeSink
     {
 
         private void OnApplicationPause(bool paused)
@@ -157,7 +157,7 @@ namespace QuariRen.Bootstrap
                 // Vanguard is used.
                 return Faction.Vanguard;
             };
-            c.Alerts = new M3AlertMonitor(party.OwnOwner);
+            c.Alerts = new AlertMonitor(party.OwnOwner);
             c.Hud.BindActions((kind, payload) => c.Session.Submit(kind, payload), id =>
             {
                 c.Target?.Cancel();
@@ -245,7 +245,7 @@ namespace QuariRen.Bootstrap
                 (kind, payload) => c.Session.Submit(kind, payload));
             c.Placement.Configure(rtsCamera, uiCapture, litTemplate);
             ConfigurePlacementTouch(c.Placement);
-            c.Target = new M3TargetMode(() => ReferenceEquals(online, c) && c.Session.InputReady,
+            c.Target = new TargetMode(() => ReferenceEquals(online, c) && c.Session.InputReady,
                 (kind, payload) => c.Session.Submit(kind, payload));
             c.Target.Configure(rtsCamera, uiCapture);
             mapView.Bind(snapshot.Binding.Stamp, map, CreateMapStyle(map.Biome));
@@ -380,8 +380,8 @@ namespace QuariRen.Bootstrap
                 UpdateOnlinePossession(snapshot, feedChanged);
                 if (c.Session.PresentationChanged)
                 {
-                    List<AbilityReadout> abilities = M3FeedFanout.Abilities(currentView, c.Session.OwnOwner);
-                    impacts.Present(currentView, abilities, M3FeedFanout.Support(currentView));
+                    List<AbilityReadout> abilities = FeedFanout.Abilities(currentView, c.Session.OwnOwner);
+                    impacts.Present(currentView, abilities, FeedFanout.Support(currentView));
                     mapView.PresentDecals(currentView);
                     audioManager.Present(currentView, abilities);
                     markers.SyncCrates(currentView);
@@ -394,7 +394,7 @@ namespace QuariRen.Bootstrap
                         audioManager.SetAmbience(c.Session.Blueprint.Biome == "arctic" ? "Snow" : "Wind", 1f);
                         audioManager.PlayCue("GameStart");
                     }
-                    foreach (M3Alert alert in c.Alerts.Process(currentView,
+                    foreach (Alert alert in c.Alerts.Process(currentView,
                         snapshot.Economy.EnergyConsumed > snapshot.Economy.EnergyProduced))
                     {
                         PresentBaseAlert(alert);
@@ -444,13 +444,13 @@ namespace QuariRen.Bootstrap
             bool touch_command_surface = touchLayout && touch?.IsBound == true;
             if (touch_command_surface)
             {
-                actionBar.Use(M3ActionBar.Row.Camera, "online:leave", LocaleAdapter.Get("act_leave"),
-                    HudIconSprites.Get("leave"), M3ActionBar.CancelColor, true, LeaveMatch);
+                actionBar.Use(ActionBar.Row.Camera, "online:leave", LocaleAdapter.Get("act_leave"),
+                    HudIconSprites.Get("leave"), ActionBar.CancelColor, true, LeaveMatch);
             }
             else
             {
-                actionBar.Use(M3ActionBar.Row.Abilities, "online:leave", "LEAVE MATCH", null,
-                    M3ActionBar.CancelColor, true, LeaveMatch);
+                actionBar.Use(ActionBar.Row.Abilities, "online:leave", "LEAVE MATCH", null,
+                    ActionBar.CancelColor, true, LeaveMatch);
             }
             actionBar.SetStatus(!c.Session.InputReady
                 ? c.Session.Status == OnlinePlayStatus.Failed ? "Connection unavailable. Leave and rejoin the game." : "Recovering online state — orders paused"
@@ -459,9 +459,9 @@ namespace QuariRen.Bootstrap
             // An armed placement or target keeps a cancel button.
             if (c.Placement?.IsArmed == true || c.Target?.IsArmed == true)
             {
-                actionBar.Use(M3ActionBar.Row.Abilities, "online:cancel", LocaleAdapter.Get("act_cancel"),
+                actionBar.Use(ActionBar.Row.Abilities, "online:cancel", LocaleAdapter.Get("act_cancel"),
                     actionBar.IsContextMode ? HudIconSprites.Get("cancel") : null,
-                    M3ActionBar.CancelColor, true, () => { c.Placement?.Cancel(); c.Target?.Cancel(); });
+                    ActionBar.CancelColor, true, () => { c.Placement?.Cancel(); c.Target?.Cancel(); });
             }
             // The bounded ability row, driven by the session's own view.
             if (currentView != null)
@@ -474,9 +474,9 @@ namespace QuariRen.Bootstrap
                     // minus ServerTime 10.0 shows "2.2" rounded up to "3s".
                     if (!ability.Available && ability.ReadyAt > currentView.ServerTime)
                         label += " " + Math.Ceiling(ability.ReadyAt - currentView.ServerTime).ToString() + "s";
-                    actionBar.Use(M3ActionBar.Row.Abilities, "online:" + token, label,
+                    actionBar.Use(ActionBar.Row.Abilities, "online:" + token, label,
                         ResolveIcon("ability", token) ?? (actionBar.IsContextMode ? HudIconSprites.Get("ability") : null),
-                        ability.Available ? M3ActionBar.AvailableColor : M3ActionBar.DisabledColor,
+                        ability.Available ? ActionBar.AvailableColor : ActionBar.DisabledColor,
                         c.Session.InputReady && ability.Available,
                         () => { c.Placement?.Cancel(); c.Target?.Arm(token); });
                 }
@@ -487,16 +487,16 @@ namespace QuariRen.Bootstrap
                 {
                     TouchIntent("online:stop", "act_stop", "stop", DesktopIntentKind.Stop);
                     // Armed attack-move is surfaced by its armed tint.
-                    actionBar.Use(M3ActionBar.Row.Touch, "online:attack", LocaleAdapter.Get("act_attackMove"),
-                        HudIconSprites.Get("attackmove"), touch.AttackMoveArmed ? M3ActionBar.ArmedColor : M3ActionBar.AvailableColor,
+                    actionBar.Use(ActionBar.Row.Touch, "online:attack", LocaleAdapter.Get("act_attackMove"),
+                        HudIconSprites.Get("attackmove"), touch.AttackMoveArmed ? ActionBar.ArmedColor : ActionBar.AvailableColor,
                         c.Session.InputReady, () => touch.AttackMoveArmed = !touch.AttackMoveArmed);
                     TouchIntent("online:scatter", "act_scatter", "scatter", DesktopIntentKind.Scatter);
                     TouchIntent("online:stance", "act_stance", "stance", DesktopIntentKind.SetStance);
                 }
                 else touch.AttackMoveArmed = false;
-                actionBar.Use(M3ActionBar.Row.Camera, "online:box", LocaleAdapter.Get(touch.BoxMode ? "act_box" : "act_pan"),
+                actionBar.Use(ActionBar.Row.Camera, "online:box", LocaleAdapter.Get(touch.BoxMode ? "act_box" : "act_pan"),
                     HudIconSprites.Get(touch.BoxMode ? "box" : "pan"),
-                    touch.BoxMode ? M3ActionBar.ArmedColor : M3ActionBar.AvailableColor, true, () => touch.SetBoxMode(!touch.BoxMode));
+                    touch.BoxMode ? ActionBar.ArmedColor : ActionBar.AvailableColor, true, () => touch.SetBoxMode(!touch.BoxMode));
                 CameraIntent("online:home", "act_home", "home", DesktopIntentKind.FocusHome);
                 CameraIntent("online:alert", "act_alert", "alert", DesktopIntentKind.FocusLastAlert);
             }

@@ -18,7 +18,7 @@ using UnityEngine.UI;
 
 namespace QuariRen.Bootstrap
 {
-    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSink
+    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IVolumeSink
     {
         private void UpdateModes()
         {
@@ -68,14 +68,14 @@ namespace QuariRen.Bootstrap
                 if (!c.TrainingCompletionTaken && training.TryTakeCompletion())
                 {
                     c.TrainingCompletionTaken = true;
-                    c.TrainingResult = M3AwardFlow.TrainingCompleted(c.Host, store, true);
+                    c.TrainingResult = AwardFlow.TrainingCompleted(c.Host, store, true);
                     audioManager.PlayCue("YouWin");
                 }
                 if (training.IsRetireDue)
                 {
                     // Retiring without a taken completion records a result with the completion
                     // flag false.
-                    lastResult = c.TrainingResult ?? M3AwardFlow.TrainingCompleted(c.Host, store, false);
+                    lastResult = c.TrainingResult ?? AwardFlow.TrainingCompleted(c.Host, store, false);
                     ShowResultAndEnd();
                 }
                 return;

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace QuariRen.Bootstrap
 {
-    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSink
+    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IVolumeSink
     {
         private void CreateUi()
         {
@@ -138,7 +138,7 @@ namespace QuariRen.Bootstrap
             partyPanel = Panel<PartyPanel>("PartyPanel");
             onlineProgress = Panel<OnlineProgressPanel>("OnlineProgressPanel");
             persistenceView = Panel<LocalPersistenceView>("LocalPersistenceView");
-            actionBar = Panel<M3ActionBar>("M3ActionBar");
+            actionBar = Panel<ActionBar>("ActionBar");
             placementBar = Panel<PlacementConfirmBar>("PlacementConfirmBar");
             placementBar.SetFont(labelFont);
             placementBar.Bind(() => { CurrentPlacement?.ConfirmAnchor(); },
@@ -149,7 +149,7 @@ namespace QuariRen.Bootstrap
             // World markers for crates and beacons (owned lit assets).
             GameObject markersGo = new GameObject("[Markers]");
             markersGo.transform.SetParent(transform, false);
-            markers = markersGo.AddComponent<M3WorldMarkers>();
+            markers = markersGo.AddComponent<WorldMarkers>();
             markers.Configure(crateCreditsPrefab, crateRepairPrefab, beaconPrefab, litTemplate);
             economyHud.SetFonts(labelFont, bodyFont);
             productionPanel.SetFonts(labelFont, bodyFont);
@@ -230,7 +230,7 @@ namespace QuariRen.Bootstrap
             scorePanel.Bind(() => CurrentView());
             scorePanel.SetScoreSource(() => online != null
                 ? online.Hud.BuildScoreRows(online.Session.Descriptor)
-                : M3ScoreRows.Build(ctx?.Host, ctx?.Request.Difficulty));
+                : ScoreRows.Build(ctx?.Host, ctx?.Request.Difficulty));
             minimap.Bind(() => CurrentView());
             minimap.SetFogView(fogView);
             minimap.SetCameraView(rtsCamera);
@@ -384,11 +384,11 @@ namespace QuariRen.Bootstrap
         }
 
         /// <summary>BPV1001 feedback: localized title + map focus and warning cue.</summary>
-        private void PresentBaseAlert(M3Alert alert)
+        private void PresentBaseAlert(Alert alert)
         {
             // Only base alerts that carry a position are presented. Any other cue, or one without
             // a position, leaves the recorded last alert time and position unchanged.
-            if (!M3AlertMonitor.IsBaseAlert(alert.CueId) || alert.Position == null) return;
+            if (!AlertMonitor.IsBaseAlert(alert.CueId) || alert.Position == null) return;
             WorldPosition p = alert.Position.Value;
             // Unscaled time is used so the alert timestamp still advances while the game is paused
             // or time-scaled.
@@ -409,7 +409,7 @@ namespace QuariRen.Bootstrap
         {
             // The faction and storm settings are applied only when normalization succeeds. On
             // failure, request stays null and the start is refused below.
-            if (M3MatchFactory.TryNormalize(kind, biome, seed, difficulty, out var request))
+            if (MatchFactory.TryNormalize(kind, biome, seed, difficulty, out var request))
             {
                 request.IonStorms = lobby.IonStormsEnabled;
                 // Training always pins both sides to Vanguard and ignore the lobby's faction
@@ -432,7 +432,7 @@ namespace QuariRen.Bootstrap
         private void OnLobbyReplay()
         {
             // Keep the selected map when the host can still name it.
-            M3MatchRequest request = lastRequest;
+            MatchRequest request = lastRequest;
             // With nothing to replay, this returns to the lobby instead of starting a match.
             if (request == null)
             {
@@ -444,7 +444,7 @@ namespace QuariRen.Bootstrap
             if (ctx != null && ctx.Host.Kind == MatchKind.Blitz)
             {
                 var metadata = ctx.Host.CaptureBlitzReplay();
-                if (metadata != null && M3MatchFactory.TryNormalize(
+                if (metadata != null && MatchFactory.TryNormalize(
                     MatchKind.Blitz, metadata.Biome, NewSeed(), metadata.Difficulty, out var blitzRequest))
                     request = blitzRequest;
             }

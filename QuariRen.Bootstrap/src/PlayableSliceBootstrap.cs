@@ -20,7 +20,7 @@ namespace QuariRen.Bootstrap
     /// complete playable slice.
     /// </summary>
     [DefaultExecutionOrder(-100)]
-    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IM3VolumeSink
+    public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IVolumeSink
     {
         public const long HumanOwner = 1001L;
 
@@ -111,11 +111,11 @@ namespace QuariRen.Bootstrap
 
         private LocalStore store;
 
-        private M3SettingsBridge settings;
+        private SettingsBridge settings;
 
         private IUiCapture uiCapture;
 
-        private M3IntentSink intentSink;
+        private IntentSink intentSink;
 
         private bool touchLayout;
 
@@ -190,11 +190,11 @@ namespace QuariRen.Bootstrap
 
         private FogView fogView;
 
-        private M3ActionBar actionBar;
+        private ActionBar actionBar;
 
         private PlacementConfirmBar placementBar;
 
-        private M3WorldMarkers markers;
+        private WorldMarkers markers;
 
         private EffectPool effectPool;
 
@@ -258,7 +258,7 @@ namespace QuariRen.Bootstrap
 
         private HudLobbyResult lastResult;
 
-        private M3MatchRequest lastRequest;
+        private MatchRequest lastRequest;
 
         private string lastPlacementShown;
 
@@ -389,7 +389,7 @@ namespace QuariRen.Bootstrap
 
         private void ConfigureInput()
         {
-            intentSink = new M3IntentSink()
+            intentSink = new IntentSink()
             {
                 Stop = () => selectionPanel != null && selectionPanel.RequestStop(),
                 Scatter = () => selectionPanel != null && selectionPanel.RequestScatter(),
@@ -411,7 +411,7 @@ namespace QuariRen.Bootstrap
             };
             // ConfigureInput requires the desktop actions to be set. Touch actions are optional.
             desktop.IntentSink = intentSink;
-            desktop.UnitTraits = M3UnitTraits.Instance;
+            desktop.UnitTraits = UnitTraits.Instance;
             // Build mode reads the local match first. The online context's placement and target
             // can be null, and null counts as not armed.
             desktop.BuildModeActive = () => ctx != null ? (ctx.Placement.IsArmed || ctx.Target.IsArmed) : (online != null && ((online.Placement?.IsArmed ?? false) || (online.Target?.IsArmed ?? false)));

@@ -257,7 +257,7 @@ namespace QuariRen.Core
             {
                 if (payload.Ability == "") payload = CommandPayload.UnitsAbility(payload.Ids);
                 else if (payload.Ability != null && payload.Ability != "Sprint" && payload.Ability != "TurboEscape"
-                    && payload.Ability != "SupplyDeploy" && payload.Ability != "LoadDecoy" && !V8Config.IsTacticalAbility(payload.Ability)) return false;
+                    && payload.Ability != "SupplyDeploy" && payload.Ability != "LoadDecoy" && !GameplayConfig.IsTacticalAbility(payload.Ability)) return false;
             }
             // This runs after IonStrike and UseUnitAbility have been rewritten, so an empty string
             // can only reach here from a kind that allows no ability, and it is rejected.

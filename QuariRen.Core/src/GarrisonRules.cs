@@ -101,7 +101,7 @@ namespace QuariRen.Core
                 if (o.Kind != ObstacleKind.Custom) continue;
                 LandmarkRole role; int n; LandmarkArchetype a; int cx, cz;
                 if (!MapFeatureLayout.TryParseLandmark(o.Name, out n, out a, out role, out cx, out cz)) continue;
-                if (!V8Config.IsGarrisonRole(role)) continue;
+                if (!GameplayConfig.IsGarrisonRole(role)) continue;
                 // Non-finite centres or empty footprints are skipped so that the distance and slot
                 // maths below never see NaN or zero sizes.
                 if (!CoreLimits.Finite(o.CenterX) || !CoreLimits.Finite(o.CenterZ)) continue;
@@ -110,9 +110,9 @@ namespace QuariRen.Core
                 {
                     Index = i, Role = role,
                     X = o.CenterX, Z = o.CenterZ, SizeX = o.SizeX, SizeZ = o.SizeZ, Height = o.Height,
-                    MaxHp = V8Config.HpFor(o.SizeX, o.SizeZ), Hp = 0,
+                    MaxHp = GameplayConfig.HpFor(o.SizeX, o.SizeZ), Hp = 0,
                     State = StructureState.Ruin, OccupantOwner = 0,
-                    Slots = V8Config.SlotsFor(o.SizeX, o.SizeZ)
+                    Slots = GameplayConfig.SlotsFor(o.SizeX, o.SizeZ)
                 });
             }
         }
@@ -223,7 +223,7 @@ namespace QuariRen.Core
             // never garrison.
             if (unit.DefinitionId == "Engineer")
                 return s.State == StructureState.Ruin ? GarrisonResult.Repaired : GarrisonResult.AlreadyIntact;
-            if (!V8Config.CanGarrison(unit.DefinitionId) || occupantOf.ContainsKey(unit.Key))
+            if (!GameplayConfig.CanGarrison(unit.DefinitionId) || occupantOf.ContainsKey(unit.Key))
                 return GarrisonResult.NotEligible;
             if (s.State == StructureState.Ruin) return GarrisonResult.Ruined;
             // The holder is compared by team rather than by player, so allies can share a
@@ -431,7 +431,7 @@ namespace QuariRen.Core
                 return;
             }
             // Only structure-damage weapons damage the structure, at the Building armour factor.
-            if (!V8Config.IsStructureDamageWeapon(weapon)) return;
+            if (!GameplayConfig.IsStructureDamageWeapon(weapon)) return;
             if (!CoreLimits.Finite(rawDamage) || rawDamage <= 0) return;
             double splashR = Math.Max(2, CoreLimits.Finite(splash) ? splash : 0);
             double dmg = DamageDefinitions.CalculateDamage(

@@ -50,7 +50,7 @@ namespace QuariRen.Core
         /// <summary>Explosive weapons detonate blue crystals; bullets, claws and flame do not.</summary>
         public static bool DetonatesCrystal(string weapon)
         {
-            return V8Config.IsStructureDamageWeapon(weapon) || weapon == "IonStrike" || weapon == "Nuke";
+            return GameplayConfig.IsStructureDamageWeapon(weapon) || weapon == "IonStrike" || weapon == "Nuke";
         }
     }
 

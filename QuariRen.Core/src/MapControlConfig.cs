@@ -69,10 +69,10 @@ namespace QuariRen.Core
         public const int MaxPendingBridgeHits = 256;
 
         /// <summary>Whether a weapon counts as bridge damage; shares the
-        /// structure-damage rule in V8Config.</summary>
+        /// structure-damage rule in GameplayConfig.</summary>
         public static bool IsBridgeDamageWeapon(string weapon)
         {
-            return V8Config.IsStructureDamageWeapon(weapon);
+            return GameplayConfig.IsStructureDamageWeapon(weapon);
         }
 
         public const string CollapseWeapon = "BridgeCollapse";

@@ -228,7 +228,7 @@ public sealed class WreckRules
         {
             return false;
         }
-        if (!V8Config.LeavesWreck(def))
+        if (!GameplayConfig.LeavesWreck(def))
         {
             return false;
         }
@@ -482,7 +482,7 @@ public sealed class WreckRules
             }
             if (brawnyHarvester == null) { continue; }
             QuariRen.Definitions.UnitDefinitions.TryGet(w.DefinitionId, out QuariRen.Definitions.UnitDefinition? def);
-            double credits = V8Config.SalvageReward(def);
+            double credits = GameplayConfig.SalvageReward(def);
             // Syndicate recyclers other than engineers earn a third more salvage.
             if (brawnyHarvester.DefinitionId != "Engineer"
                 && FactionCatalog.FactionOf(authority.State, brawnyHarvester.Owner) is Faction.Syndicate)
@@ -533,7 +533,7 @@ public sealed class WreckRules
             double best = double.MaxValue;
             foreach (Wreck w in wrecks)
             {
-                if (w.ReclaimEngineer != 0 || !V8Config.IsReclaimable(w.DefinitionId) || !InReach(engineer, w)) { continue; }
+                if (w.ReclaimEngineer != 0 || !GameplayConfig.IsReclaimable(w.DefinitionId) || !InReach(engineer, w)) { continue; }
                 double d = Flat2(engineer.Position, w.Position);
                 // The nearest reclaimable wreck in reach wins. Because of the 1e-9 margin a tie
                 // keeps the earlier wreck in the list.
@@ -570,7 +570,7 @@ public sealed class WreckRules
     {
         long owner = eng.Owner;
         QuariRen.Definitions.UnitDefinitions.TryGet(w.DefinitionId, out QuariRen.Definitions.UnitDefinition? type);
-        double cost = V8Config.ReclaimCost(type);
+        double cost = GameplayConfig.ReclaimCost(type);
         if (seams.TrySpawn == null || type == null)
         {
             Disarm(eng.Key.Id);
@@ -639,7 +639,7 @@ public sealed class WreckRules
     /// shooter, or right on the victim.</summary>
     public double CoverMultiplier(EntityState attacker, EntityState victim, string weapon)
     {
-        if (wrecks.Count == 0 || attacker == null || victim == null || !V8Config.IsCoverWeapon(weapon)) { return 1.0; }
+        if (wrecks.Count == 0 || attacker == null || victim == null || !GameplayConfig.IsCoverWeapon(weapon)) { return 1.0; }
         if (victim.Key.Kind != EntityKind.Unit
             || !QuariRen.Definitions.UnitDefinitions.TryGet(victim.DefinitionId, out QuariRen.Definitions.UnitDefinition? vt)
             || vt.ArmorType != QuariRen.Definitions.ArmorType.Infantry || vt.IsAir == true) { return 1.0; }

@@ -356,7 +356,7 @@ namespace QuariRen.Core {
             var wrecks = new List<WreckSnapshot>();
             var garrisons = new List<GarrisonStructureSnapshot>();
             if (feeds != null && viewerTeam > 0) {
-                ProjectV8Feeds(state, visibility, viewerTeam, feeds, wrecks, garrisons,
+                ProjectWrecksAndGarrisons(state, visibility, viewerTeam, feeds, wrecks, garrisons,
                     link ? previous : null);
             }
             // The third argument, the picture's Revision, is the fog revision, not a state
@@ -446,7 +446,7 @@ namespace QuariRen.Core {
         /// Adds wrecks and garrison structures. Garrisons whose occupants the viewer may not see
         /// are rebuilt without occupant data.
         /// </summary>
-        static void ProjectV8Feeds(
+        static void ProjectWrecksAndGarrisons(
             MatchState state, TeamVisibility visibility, int viewerTeam, ViewFeedSources feeds,
             List<WreckSnapshot> wrecks, List<GarrisonStructureSnapshot> garrisons,
             ViewProjection previous) {

@@ -80,7 +80,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
     private long lastCombatFaults, lastHostFaults;
     private bool inDestroyed, decided;
     private ViewProjection? lastView;
-    private bool m3Invalidated;
+    private bool rulesInvalidated;
     private Func<EntityKey, EntityKey?>? targetResolver;
     private Func<EntityKey, BuildingSnapshot>? buildingResolver;
     private Func<EntityKey, int>? rankResolver;
@@ -216,7 +216,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
             bridges.OnImpact(center, weapon, splash, raw);
         };
         var abilities = UnitAbilities; var clock = Clock; var stampAtCreate = Authority.State.Stamp;
-        Orders.BindM3(Neutral, Transport, key => abilities.GetSpeedMultiplier(stampAtCreate, key, clock.NowSeconds));
+        Orders.BindRules(Neutral, Transport, key => abilities.GetSpeedMultiplier(stampAtCreate, key, clock.NowSeconds));
         Router = new CommandRouter(Authority, this);
         Router.RegisterHandler(CommandKind.PlaceBuilding, new PlacementHandler(Buildings, Economy));
         Router.RegisterHandler(CommandKind.ProduceUnit, Production); Router.RegisterHandler(CommandKind.CancelProduction, Production); Router.RegisterHandler(CommandKind.SetRallyPoint, Production);
@@ -643,7 +643,7 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
         // afterwards.
         try { Authority.RevokeActor(humanActor); } catch { HostFaults++; }
         foreach (var actor in aiActors) { try { Authority.RevokeActor(actor); } catch { HostFaults++; } }
-        aiActors.Clear(); InvalidateM3();
+        aiActors.Clear(); InvalidateRules();
         try { Authority.RestartToLobby(); } catch { HostFaults++; }
         try { Combat.Dispose(); } catch { HostFaults++; }
         try { Orders.Clear(); } catch { HostFaults++; }
@@ -651,11 +651,11 @@ internal sealed class MatchSession : ISimulationJobs, ICombatPolicy, IProduction
         try { Grid.Invalidate(); } catch { HostFaults++; }
     }
 
-    private void InvalidateM3()
+    private void InvalidateRules()
     {
         // Runs at most once per session; a repeated Retire does not invalidate twice.
-        if (m3Invalidated) return;
-        m3Invalidated = true;
+        if (rulesInvalidated) return;
+        rulesInvalidated = true;
         // Each invalidation is isolated so that one throwing subsystem does not stop the others.
         void Safe(Action action) { try { action.Invoke(); } catch { HostFaults++; } }
         Safe(Neutral.Invalidate); Safe(Crates.Invalidate); Safe(Transport.Invalidate); Safe(Support.Invalidate);

@@ -72,7 +72,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
         harvesters = harvesterRules ?? throw new ArgumentNullException(nameof(harvesterRules));
     }
 
-    public void BindM3(NeutralRules neutralRules, TransportRules transportRules, Func<EntityKey, double> speed)
+    public void BindRules(NeutralRules neutralRules, TransportRules transportRules, Func<EntityKey, double> speed)
     {
         neutral = neutralRules ?? throw new ArgumentNullException(nameof(neutralRules));
         transport = transportRules ?? throw new ArgumentNullException(nameof(transportRules));
@@ -1116,7 +1116,7 @@ internal sealed class UnitOrderSystem : ICommandHandler, IHarvesterMotion
             // plain moves reverse only when ShouldAutoReverse agrees.
             bool rear = (forceReverse || autoReverse) &&
                         UnitDefinitions.TryGet(entity.DefinitionId, out UnitDefinition? reverseCapable) &&
-                        V8Config.CanReverse(reverseCapable) &&
+                        GameplayConfig.CanReverse(reverseCapable) &&
                         (forceReverse || ShouldAutoReverse(entity, goal));
             if (rear)
             {

@@ -152,7 +152,7 @@ namespace QuariRen.Networking {
         if ((request.Kind == CommandKind.LoadTransport || request.Kind == CommandKind.UnloadTransport) && p.Target.Kind != EntityKind.Unit) return false;
       }
       if (shape == 4 && ((int)p.Stance < 0 || (int)p.Stance > 2)) return false;
-      if (shape == 5 && p.Ability != null && p.Ability != "" && p.Ability != "Sprint" && p.Ability != "TurboEscape" && p.Ability != "SupplyDeploy" && p.Ability != "LoadDecoy" && !V8Config.IsTacticalAbility(p.Ability)) return false;
+      if (shape == 5 && p.Ability != null && p.Ability != "" && p.Ability != "Sprint" && p.Ability != "TurboEscape" && p.Ability != "SupplyDeploy" && p.Ability != "LoadDecoy" && !GameplayConfig.IsTacticalAbility(p.Ability)) return false;
       if (request.Kind == CommandKind.IonStrike && p.Ability != null && p.Ability != "ion" && p.Ability != "nuke") return false;
       if (request.Kind == CommandKind.Airdrop && p.Ability != null) return false;
       if (shape == 8 || shape == 10) { if (!CoreLimits.DefinitionId(p.Definition)) return false; }

@@ -43,7 +43,7 @@ namespace QuariRen.UI
             {
                 int colon = code.IndexOf(':');
                 string reason = colon < 0 ? string.Empty : code.Substring(colon + 1);
-                // As M3AwardFlow.ReasonKey: the bases reason goes only with a victory; a timeout or
+                // As AwardFlow.ReasonKey: the bases reason goes only with a victory; a timeout or
                 // abandon shows with any result.
                 bool shown = reason != "bases" || code.StartsWith("victory:", StringComparison.Ordinal);
                 text = colon < 0 ? LocaleAdapter.Get(code)

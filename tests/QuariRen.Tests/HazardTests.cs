@@ -63,7 +63,7 @@ namespace QuariRen.Tests
         {
             double StormStart(bool? ionStorms, double until, out LocalMatchHost host)
             {
-                host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 7u), QuariRen.Bootstrap.M3MatchFactory.Roster(), MatchKind.Normal, new LocalMatchOptions(seed: 7, ionStorms: ionStorms));
+                host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 7u), QuariRen.Bootstrap.MatchFactory.Roster(), MatchKind.Normal, new LocalMatchOptions(seed: 7, ionStorms: ionStorms));
                 Assert.True(host.Start());
                 while (host.ServerTime < until)
                 {

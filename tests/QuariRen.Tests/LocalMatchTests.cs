@@ -7,7 +7,7 @@ using Xunit;
 namespace QuariRen.Tests
 {
     /// <summary>
-    /// A local match through LocalMatchHost as the Bootstrap's M3MatchFactory joins it: a generated
+    /// A local match through LocalMatchHost as the Bootstrap's MatchFactory joins it: a generated
     /// blueprint, the human 1001 (team 1) against the AI 2001 (team 2), Hosting's stock commander
     /// as the AI factory, advanced frame by frame.
     /// </summary>
@@ -21,7 +21,7 @@ namespace QuariRen.Tests
 
             public Match(MatchKind kind = MatchKind.Normal)
             {
-                var roster = QuariRen.Bootstrap.M3MatchFactory.Roster();
+                var roster = QuariRen.Bootstrap.MatchFactory.Roster();
                 var options = new LocalMatchOptions(0.2, 8192, null, kind == MatchKind.Training ? "easy" : "normal", 1234, null, QuariRen.Bootstrap.BasicCommanderDriver.Create, true, true, null);
                 Host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 1234u), roster, kind, options);
                 Assert.True(Host.Start());
@@ -156,7 +156,7 @@ namespace QuariRen.Tests
             // The award as the Bootstrap grants it when the match ends: through its flow into the local store.
             var store = new QuariRen.Platform.LocalStore(new QuariRen.Platform.FileSystemLocalStorage(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "quariren-award-" + System.Guid.NewGuid().ToString("N"))), null);
             store.Load();
-            var award = QuariRen.Bootstrap.M3AwardFlow.Apply(match.Host, store, 20000L, canReplay: true);
+            var award = QuariRen.Bootstrap.AwardFlow.Apply(match.Host, store, 20000L, canReplay: true);
             Assert.Equal(LocalAwardStatus.Awarded, award.AwardStatus);
             Assert.Equal(LocalProgress.WinXp * 2, award.XpGained);
             Assert.Equal(LocalProgress.WinXp * 2, store.Record.TotalXp);

@@ -148,7 +148,7 @@ namespace QuariRen.Tests
 
             public World()
             {
-                Host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 7u), QuariRen.Bootstrap.M3MatchFactory.Roster(), MatchKind.Normal, new LocalMatchOptions(seed: 7));
+                Host = LocalMatchHost.Create(MapGenerator.Generate("temperate", 7u), QuariRen.Bootstrap.MatchFactory.Roster(), MatchKind.Normal, new LocalMatchOptions(seed: 7));
                 Assert.True(Host.Start());
                 var go = new GameObject("Input");
                 Desktop = go.AddComponent<DesktopActions>();

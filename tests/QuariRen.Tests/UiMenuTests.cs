@@ -80,7 +80,7 @@ namespace QuariRen.Tests
         {
             var store = new LocalStore(new FileSystemLocalStorage(Directory.CreateTempSubdirectory("quariren-locale-").FullName), null);
             store.Load();
-            var settings = new QuariRen.Bootstrap.M3SettingsBridge(store, null);
+            var settings = new QuariRen.Bootstrap.SettingsBridge(store, null);
             try
             {
                 settings.SetLocale("ro", 0);

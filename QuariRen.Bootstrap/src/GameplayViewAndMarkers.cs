@@ -12,12 +12,12 @@ using UnityEngine.InputSystem.Controls;
 namespace QuariRen.Bootstrap
 {
     /// <summary>Pure live-state bridge for the existing owned-building panel. It grants no actions.</summary>
-    public sealed class M3SelectedBuildingView
+    public sealed class SelectedBuildingView
     {
         private readonly LocalMatchHost host;
         private readonly Func<EntityKey?> selected;
         private readonly Func<ViewProjection> view;
-        public M3SelectedBuildingView(LocalMatchHost host, Func<EntityKey?> selectedOwnBuilding, Func<ViewProjection> currentView)
+        public SelectedBuildingView(LocalMatchHost host, Func<EntityKey?> selectedOwnBuilding, Func<ViewProjection> currentView)
         {
             this.host = host ?? throw new ArgumentNullException("host");
             selected = selectedOwnBuilding;
@@ -86,11 +86,11 @@ namespace QuariRen.Bootstrap
     /// Read-only lookups against the latest projection. The owner is fixed at construction and
     /// always reported as available.
     /// </summary>
-    public sealed class M3SelectionHostView : IHudSelectionHostView
+    public sealed class SelectionHostView : IHudSelectionHostView
     {
         private readonly long owner;
         private readonly Func<ViewProjection> view;
-        public M3SelectionHostView(long owner, Func<ViewProjection> currentView) { this.owner = owner; view = currentView; }
+        public SelectionHostView(long owner, Func<ViewProjection> currentView) { this.owner = owner; view = currentView; }
         public bool TryGetLocalOwner(out long localOwner) { localOwner = owner; return true; }
         /// <summary>
         /// Only the first matching ability entry is used; the result carries the projection stamp
@@ -121,7 +121,7 @@ namespace QuariRen.Bootstrap
         private ViewProjection SafeView() { try { return view == null ? null : view(); } catch { return null; } }
     }
 
-    public static class M3ScoreRows
+    public static class ScoreRows
     {
         /// <summary>
         /// Builds at most two rows: the human commander, plus one AI row outside online matches.
@@ -143,7 +143,7 @@ namespace QuariRen.Bootstrap
         }
     }
 
-    public sealed class M3IntentSink : IDesktopIntentSink
+    public sealed class IntentSink : IDesktopIntentSink
     {
         public Func<bool> Stop { get; set; }
         public Func<bool> Scatter { get; set; }
@@ -185,7 +185,7 @@ namespace QuariRen.Bootstrap
     }
 
     /// <summary>Two-step local M3 target mode with bounded tap/drag policy and fail-closed coordinator.</summary>
-    public sealed class M3TargetMode
+    public sealed class TargetMode
     {
         /// <summary>
         /// Press and release further apart than this many pixels count as a drag and do not fire.
@@ -207,8 +207,8 @@ namespace QuariRen.Bootstrap
         /// leaves host null and always takes the other branch.
         /// </summary>
         private bool Available { get { return available == null ? host.Phase == MatchPhase.Running : available(); } }
-        public M3TargetMode(LocalMatchHost host) { this.host = host ?? throw new ArgumentNullException("host"); }
-        public M3TargetMode(Func<bool> available, Func<CommandKind, CommandPayload, bool> submit)
+        public TargetMode(LocalMatchHost host) { this.host = host ?? throw new ArgumentNullException("host"); }
+        public TargetMode(Func<bool> available, Func<CommandKind, CommandPayload, bool> submit)
         {
             this.available = available ?? throw new ArgumentNullException("available"); this.submit = submit ?? throw new ArgumentNullException("submit");
         }
@@ -299,7 +299,7 @@ namespace QuariRen.Bootstrap
     }
 
     /// <summary>Server-authored world markers. Prefabs are optional; deterministic primitive stand-ins are labelled.</summary>
-    public sealed class M3WorldMarkers : MonoBehaviour
+    public sealed class WorldMarkers : MonoBehaviour
     {
         /// <summary>
         /// Crates past this count in one snapshot are not shown and are removed if already shown.

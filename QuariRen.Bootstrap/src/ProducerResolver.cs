@@ -10,13 +10,13 @@ namespace QuariRen.Bootstrap
     /// bootstrap resolves one producer from the host's own buildings per request: a
     /// selected own built producer of the tab's type, else the lowest-id own built
     /// producer of the tab's type. A selection of another type never produces.</summary>
-    public sealed class M3ProducerResolver
+    public sealed class ProducerResolver
     {
         private readonly LocalMatchHost host;
         private readonly Func<EntityKey?> selected;
         private readonly Func<HudSidebarTab> tab;
 
-        public M3ProducerResolver(LocalMatchHost host, Func<EntityKey?> selectedOwnBuilding, Func<HudSidebarTab> activeTab)
+        public ProducerResolver(LocalMatchHost host, Func<EntityKey?> selectedOwnBuilding, Func<HudSidebarTab> activeTab)
         {
             this.host = host ?? throw new ArgumentNullException(nameof(host));
             selected = selectedOwnBuilding;

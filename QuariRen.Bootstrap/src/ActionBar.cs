@@ -9,7 +9,7 @@ namespace QuariRen.Bootstrap
     // Left-side command sections plus the context-aware bottom strip. Unused slots are hidden
     // but keep their GameObjects and listeners. Hit areas keep a 44 px minimum; the
     // smaller icons are only visual.
-    public sealed class M3ActionBar : MonoBehaviour
+    public sealed class ActionBar : MonoBehaviour
     {
         public enum Row { Abilities, Touch, Camera }
 

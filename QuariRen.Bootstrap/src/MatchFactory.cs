@@ -12,13 +12,13 @@ namespace QuariRen.Bootstrap
     // Map generation is deterministic and layout-sensitive, so a blueprint that fails
     // is not "repaired": the same normalized request retries a bounded number of
     // explicit seed offsets instead.
-    public sealed class M3MatchRequest
+    public sealed class MatchRequest
     {
         /// <summary>
         /// Internal so that a request is only built by TryNormalize or WithSeed, which both keep
         /// the seed non-negative and the biome known.
         /// </summary>
-        internal M3MatchRequest(MatchKind kind, string biome, int seed, string difficulty)
+        internal MatchRequest(MatchKind kind, string biome, int seed, string difficulty)
         {
             Kind = kind;
             Biome = biome;
@@ -38,11 +38,11 @@ namespace QuariRen.Bootstrap
         public Faction AiFaction { get; internal set; }
 
         // The same mode and biome with a different attempt seed (disconnect retry).
-        public M3MatchRequest WithSeed(int seed)
+        public MatchRequest WithSeed(int seed)
         {
             // A negative seed is clamped to 0, so the retry request can still pass the same
             // non-negative seed rule that TryNormalize applies.
-            return new M3MatchRequest(Kind, Biome, seed < 0 ? 0 : seed, Difficulty)
+            return new MatchRequest(Kind, Biome, seed < 0 ? 0 : seed, Difficulty)
             {
                 IonStorms = IonStorms,
                 HumanFaction = HumanFaction,
@@ -52,7 +52,7 @@ namespace QuariRen.Bootstrap
     }
 
     /// <summary>Creates the owned host for private local/training/self-play matches.</summary>
-    public static class M3MatchFactory
+    public static class MatchFactory
     {
         // Deterministic per-side PvE owners.
         public const long HumanOwner = 1001;
@@ -84,7 +84,7 @@ namespace QuariRen.Bootstrap
         // Normalizes a request against accepted content before anything is generated.
         // Returns false for an unknown or non-local mode, a negative seed, an unknown
         // difficulty or biome, or missing biome content.
-        public static bool TryNormalize(MatchKind kind, string biomeOrRandom, int seed, string difficulty, out M3MatchRequest request)
+        public static bool TryNormalize(MatchKind kind, string biomeOrRandom, int seed, string difficulty, out MatchRequest request)
         {
             request = null;
             // Enum.IsDefined rejects an out-of-range cast value before the local-mode check reads
@@ -128,7 +128,7 @@ namespace QuariRen.Bootstrap
                 return false;
             }
 
-            request = new M3MatchRequest(kind, biome, seed, difficulty);
+            request = new MatchRequest(kind, biome, seed, difficulty);
             return true;
         }
 
@@ -147,7 +147,7 @@ namespace QuariRen.Bootstrap
         // returns the started host and the accepted blueprint; on exhaustion returns null
         // and reports the last fault in `failure`.
         public static LocalMatchHost TryCreateHost(
-            M3MatchRequest request,
+            MatchRequest request,
             Func<HostAiContext, IHostAiDriver> aiFactory,
             out MapBlueprint blueprint,
             out string failure)

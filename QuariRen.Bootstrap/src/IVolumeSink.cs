@@ -2,7 +2,7 @@ using QuariRen.Presentation;
 
 namespace QuariRen.Bootstrap
 {
-    public interface IM3VolumeSink
+    public interface IVolumeSink
     {
         bool SetGroupVolumePerMille(AudioGroup group, int perMille);
     }

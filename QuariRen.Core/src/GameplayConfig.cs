@@ -7,7 +7,7 @@ namespace QuariRen.Core
     /// <summary>
     /// V8 gameplay constants and the small rule predicates built on them.
     /// </summary>
-    public static class V8Config
+    public static class GameplayConfig
     {
         /// <summary>Speed factor applied while reversing.</summary>
         public const double ReverseSpeedMultiplier = 0.6;

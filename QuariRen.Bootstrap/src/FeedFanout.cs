@@ -6,7 +6,7 @@ namespace QuariRen.Bootstrap
     // Copies the projection's ability readouts into renderer feeds: an own readout is
     // given the viewer's owner, any other readout owner 0. Support lists only the
     // viewer's own support entries.
-    public static class M3FeedFanout
+    public static class FeedFanout
     {
         public static List<AbilityReadout> Abilities(ViewProjection view, long viewerOwner)
         {

@@ -11,16 +11,16 @@ namespace QuariRen.Bootstrap
     //
     // Slider drags apply through the runtime sink live, write into LocalStore at once,
     // and reach disk only after ≥0.75 s of idle: rapid drags cost one flush.
-    public sealed class M3SettingsBridge
+    public sealed class SettingsBridge
     {
         public const double FlushIdleSeconds = 0.75;
 
         private readonly LocalStore store;
-        private readonly IM3VolumeSink sink;
+        private readonly IVolumeSink sink;
         private bool dirty;
         private double lastChange;
 
-        public M3SettingsBridge(LocalStore store, IM3VolumeSink sink)
+        public SettingsBridge(LocalStore store, IVolumeSink sink)
         {
             this.store = store ?? throw new ArgumentNullException(nameof(store));
             // The sink may be null. Volume changes are then stored without any live audio update.

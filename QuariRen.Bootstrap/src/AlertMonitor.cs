@@ -7,12 +7,12 @@ namespace QuariRen.Bootstrap
 {
     /// <summary>One alert worth raising this frame: a cue id plus an optional spot
     /// to flash.</summary>
-    public readonly struct M3Alert
+    public readonly struct Alert
     {
         public string CueId { get; }
         public WorldPosition? Position { get; }
 
-        public M3Alert(string cueId, WorldPosition? position)
+        public Alert(string cueId, WorldPosition? position)
         {
             CueId = cueId;
             Position = position;
@@ -25,7 +25,7 @@ namespace QuariRen.Bootstrap
     ///
     /// The first projection of a match is recorded silently, so the units and buildings
     /// standing at the start do not all announce themselves at once.</summary>
-    public sealed class M3AlertMonitor
+    public sealed class AlertMonitor
     {
         /// <summary>
         /// Distinct cues per frame are capped at 8. Repeats of a cue within one frame are dropped
@@ -42,10 +42,10 @@ namespace QuariRen.Bootstrap
         private readonly Dictionary<EntityKey, ViewEntityDto> currentOwn = new Dictionary<EntityKey, ViewEntityDto>();
         private readonly Dictionary<string, bool> abilityAvailable = new Dictionary<string, bool>(StringComparer.Ordinal);
         private readonly Dictionary<string, double> lastText = new Dictionary<string, double>(StringComparer.Ordinal);
-        private readonly List<M3Alert> output = new List<M3Alert>();
+        private readonly List<Alert> output = new List<Alert>();
         private bool lowPower;
 
-        public M3AlertMonitor(long owner)
+        public AlertMonitor(long owner)
         {
             this.owner = owner;
         }
@@ -93,7 +93,7 @@ namespace QuariRen.Bootstrap
             return true;
         }
 
-        public IReadOnlyList<M3Alert> Process(ViewProjection view, bool isLowPower)
+        public IReadOnlyList<Alert> Process(ViewProjection view, bool isLowPower)
         {
             output.Clear();
             // The same instance is evaluated only once. Process returns an empty list for a repeat
@@ -285,7 +285,7 @@ namespace QuariRen.Bootstrap
                     return;
                 }
             }
-            output.Add(new M3Alert(cue, position));
+            output.Add(new Alert(cue, position));
             Raised++;
         }
 

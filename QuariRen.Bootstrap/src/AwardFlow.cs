@@ -7,7 +7,7 @@ using QuariRen.UI;
 namespace QuariRen.Bootstrap
 {
     // Translates a finished host into local profile policy and the public lobby result.
-    public static class M3AwardFlow
+    public static class AwardFlow
     {
         private static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 

@@ -6,9 +6,9 @@ namespace QuariRen.Bootstrap
     /// <summary>M3: the input reducer's only window into unit definitions. A missing id
     /// or unknown definition reads as "not special" so the default selection-size policy
     /// applies.</summary>
-    public sealed class M3UnitTraits : IUnitTraitQuery
+    public sealed class UnitTraits : IUnitTraitQuery
     {
-        public static readonly M3UnitTraits Instance = new M3UnitTraits();
+        public static readonly UnitTraits Instance = new UnitTraits();
 
         public bool IsTransport(string definitionId)
         {
