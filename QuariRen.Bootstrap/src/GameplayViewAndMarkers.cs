@@ -184,7 +184,7 @@ namespace QuariRen.Bootstrap
         private static bool Invoke(Func<bool> f) { return f != null && f(); }
     }
 
-    /// <summary>Two-step local M3 target mode with bounded tap/drag policy and fail-closed coordinator.</summary>
+    /// <summary>Two-step local target mode with bounded tap/drag policy and fail-closed coordinator.</summary>
     public sealed class TargetMode
     {
         /// <summary>

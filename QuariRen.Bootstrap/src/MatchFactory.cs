@@ -6,7 +6,7 @@ using QuariRen.Hosting;
 
 namespace QuariRen.Bootstrap
 {
-    // M3: the only place local-mode *content* authority lives. A normalized request plus
+    // The only place local-mode *content* authority lives. A normalized request plus
     // accepted content definitions produce the map, roster, host, AI and owner list.
     //
     // Map generation is deterministic and layout-sensitive, so a blueprint that fails

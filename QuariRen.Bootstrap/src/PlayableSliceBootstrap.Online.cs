@@ -16,7 +16,7 @@ using UnityEngine.UI;
 namespace QuariRen.Bootstrap
 {
     /// <summary>
-    /// Bounded M3 bootstrap: the single online-backed match, alerts, audio,
+    /// Bounded bootstrap: the single online-backed match, alerts, audio,
     /// fog and shell.
     /// </summary>
     public sealed partial class PlayableSliceBootstrap : MonoBehaviour, IVolumeSink

@@ -76,7 +76,7 @@ namespace QuariRen.Bootstrap
                 if (mapView != null) mapView.SpawnTrack(p, yaw, width);
             };
 
-            // T35.110/T35.115: Faction accents for units/buildings (multiplayer: by owner).
+            // Faction accents for units/buildings (multiplayer: by owner).
             FactionView.Resolver = dto => entityView.FactionFor(dto);
             // The owner's faction comes from the online roster. Offline play, or an owner not in
             // the roster, gets Vanguard.
@@ -104,7 +104,7 @@ namespace QuariRen.Bootstrap
             mapControlView = mapControlGo.AddComponent<MapControlView>();
             mapControlView.Bind(() => CurrentView(), index => mapView != null ? mapView.GetBridgeObject(index) : null);
 
-            // T35.142: ETS1005 destination marker.
+            // Destination marker.
             GameObject orderMarkersGo = new GameObject("[OrderMarkers]");
             orderMarkersGo.transform.SetParent(transform, false);
             orderMarkers = orderMarkersGo.AddComponent<OrderMarkersRenderer>();
@@ -112,19 +112,19 @@ namespace QuariRen.Bootstrap
             desktop.BridgePointTest = point => BridgePointState(currentView, point);
             desktop.GroundOrderIssued = (point, attack) => orderMarkers?.NotifyOrder(point, attack);
 
-            // BPV1001: the base alert banner jumps the camera to the alert position.
+            // The base alert banner jumps the camera to the alert position.
             baseAlertBanner = Panel<BaseAlertBanner>("BaseAlertBanner");
             // Alert positions are projected onto the ground plane at Y 0 before the camera is
             // retargeted.
             baseAlertBanner.SetJumpAction(p => rtsCamera.SetTarget(new Vector3((float)p.X, 0f, (float)p.Z)));
 
-            // T35.500: screen-space storm feedback.
+            // Screen-space storm feedback.
             GameObject ionFxGo = new GameObject("[IonStormFx]");
             ionFxGo.transform.SetParent(transform, false);
             ionStormEffects = ionFxGo.AddComponent<IonStormEffects>();
             ionStormEffects.Bind(rtsCamera != null ? rtsCamera.Camera : null);
 
-            // T35.65 / T35.66: scoreboard, settings, engine lobby, profile and minimap.
+            // Scoreboard, settings, engine lobby, profile and minimap.
             MenuKit.SetFonts(titleFont, labelFont, bodyFont);
             minimap = Panel<MinimapPanel>("MinimapPanel");
             scorePanel = Panel<ScorePanel>("ScorePanel");
@@ -308,7 +308,7 @@ namespace QuariRen.Bootstrap
         {
             // A null kind or id yields no sprite rather than a lookup on a partial key.
             if (kind == null || id == null) return null;
-            // T35.108: unit and building ids resolve through the faction's own icon keys.
+            // Unit and building ids resolve through the faction's own icon keys.
             if (kind == "unit" || kind == "building")
                 return UnitIconKeys.Resolve(CurrentHumanFaction(), id, key =>
                     spriteIndex.TryGetValue(kind + ":" + key, out var s) ? s : null);
@@ -344,7 +344,7 @@ namespace QuariRen.Bootstrap
         }
 
         /// <summary>
-        /// T35.456: true when any garrison-structure footprint rectangle, widened
+        /// True when any garrison-structure footprint rectangle, widened
         /// by two units, contains the world point.
         /// </summary>
         public static bool IsGarrisonPoint(ViewProjection view, WorldPosition point)
@@ -365,7 +365,7 @@ namespace QuariRen.Bootstrap
             return false;
         }
 
-        /// <summary>TBV1001: 0 outside, 1 intact deck, 2 cut water.</summary>
+        /// <summary>0 outside, 1 intact deck, 2 cut water.</summary>
         public static int BridgePointState(ViewProjection view, WorldPosition point)
         {
             // A null bridge list or a non-finite point reports 0 (outside) rather than throwing,
@@ -383,7 +383,7 @@ namespace QuariRen.Bootstrap
             return 0;
         }
 
-        /// <summary>BPV1001 feedback: localized title + map focus and warning cue.</summary>
+        /// <summary>Base alert feedback: localized title + map focus and warning cue.</summary>
         private void PresentBaseAlert(Alert alert)
         {
             // Only base alerts that carry a position are presented. Any other cue, or one without

@@ -16,7 +16,7 @@ using QuariRen.Networking;
 namespace QuariRen.Bootstrap
 {
     /// <summary>
-    /// T40 integration root: once wired by <see cref="PlayableSliceSetup"/>, assembles the
+    /// Integration root: once wired by <see cref="PlayableSliceSetup"/>, assembles the
     /// complete playable slice.
     /// </summary>
     [DefaultExecutionOrder(-100)]
@@ -62,19 +62,19 @@ namespace QuariRen.Bootstrap
         [SerializeField]
         private Material effectsMaterial;
 
-        [Tooltip("T49: URP Lit ground template with _DETAIL_MULX2 enabled (splat albedo + world detail).")]
+        [Tooltip("URP Lit ground template with _DETAIL_MULX2 enabled (splat albedo + world detail).")]
         [SerializeField]
         private Material groundMaterial;
 
-        [Tooltip("T49: CC/RiverWater template (animated normals, shore foam).")]
+        [Tooltip("CC/RiverWater template (animated normals, shore foam).")]
         [SerializeField]
         private Material riverWaterMaterial;
 
-        [Tooltip("T49: transparent URP Unlit template for crater/scorch ground decals.")]
+        [Tooltip("Transparent URP Unlit template for crater/scorch ground decals.")]
         [SerializeField]
         private Material groundDecalMaterial;
 
-        [Header("UI media (T35.49)")]
+        [Header("UI media")]
         [SerializeField]
         private Font labelFont;
 
@@ -84,7 +84,7 @@ namespace QuariRen.Bootstrap
         [SerializeField]
         private Font titleFont;
 
-        [Header("Props (T35.39)")]
+        [Header("Props")]
         [SerializeField]
         private GameObject rockPrefab;
 

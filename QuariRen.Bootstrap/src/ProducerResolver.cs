@@ -6,7 +6,7 @@ using QuariRen.UI;
 
 namespace QuariRen.Bootstrap
 {
-    /// <summary>M3.10: "a produce command always names an exact own built producer". The
+    /// <summary>"A produce command always names an exact own built producer". The
     /// bootstrap resolves one producer from the host's own buildings per request: a
     /// selected own built producer of the tab's type, else the lowest-id own built
     /// producer of the tab's type. A selection of another type never produces.</summary>

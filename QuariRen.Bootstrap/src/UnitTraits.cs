@@ -3,7 +3,7 @@ using QuariRen.Input;
 
 namespace QuariRen.Bootstrap
 {
-    /// <summary>M3: the input reducer's only window into unit definitions. A missing id
+    /// <summary>The input reducer's only window into unit definitions. A missing id
     /// or unknown definition reads as "not special" so the default selection-size policy
     /// applies.</summary>
     public sealed class UnitTraits : IUnitTraitQuery

@@ -5,7 +5,7 @@ using QuariRen.Definitions;
 namespace QuariRen.Core
 {
     /// <summary>
-    /// V8 gameplay constants and the small rule predicates built on them.
+    /// Gameplay constants and the small rule predicates built on them.
     /// </summary>
     public static class GameplayConfig
     {

@@ -8,7 +8,7 @@ using System.Text;
 namespace QuariRen.Core
 {
     /// <summary>
-    /// UI-free resource field for territorial control (V8.T6). Represents a single resource cell with initialized state and validation.
+    /// UI-free resource field for territorial control. Represents a single resource cell with initialized state and validation.
     /// </summary>
     public readonly struct ResourceFieldCell : IEquatable<ResourceFieldCell>
     {
@@ -107,7 +107,7 @@ namespace QuariRen.Core
     }
 
     /// <summary>
-    /// Provenance data stating exactly how a map blueprint was authored, including algorithm, revision, tape, and seed (V8.T6).
+    /// Provenance data stating exactly how a map blueprint was authored, including algorithm, revision, tape, and seed.
     /// Used to guarantee deterministic content lineage traceability.
     /// </summary>
     public readonly struct BlueprintProvenance : IEquatable<BlueprintProvenance>
@@ -211,7 +211,7 @@ namespace QuariRen.Core
     }
 
     /// <summary>
-    /// Core UI-free container defining a complete, valid, initialized blueprint of a map (V8.T6).
+    /// Core UI-free container defining a complete, valid, initialized blueprint of a map.
     /// All spatial components are bounded, checked, and validated to provide deterministic mission updates,
     /// with no engine side-effects. No user strings in semantic protocol decisions.
     /// </summary>

@@ -32,7 +32,7 @@ namespace QuariRen.Core {
     }
 
     /// <summary>
-    /// Pure mod-side contract for direct map features (V8.T4). The game
+    /// Pure mod-side contract for direct map features. The game
     /// mutator stays generic: it adds terrain heights and ordinary navigation
     /// holes. This layout owns the map's spatial distribution and polygon
     /// footprints. Landmark templates are author shapes; adaptation only

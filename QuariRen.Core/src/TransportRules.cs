@@ -6,7 +6,7 @@ using QuariRen.Definitions;
 namespace QuariRen.Core
 {
     /// <summary>
-    /// V8 transport rules: load/unload. Loaded passengers are remembered per
+    /// Transport rules: load/unload. Loaded passengers are remembered per
     /// transport and respawned around it on unload. Selected units outside
     /// the load radius become pending approaches that Tick resolves once they
     /// are close enough. State is bound to one match generation and is

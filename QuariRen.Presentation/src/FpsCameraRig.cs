@@ -31,7 +31,7 @@ namespace QuariRen.Presentation
         public Action<EntityKey, long, float, float, float, float, bool, bool> OnInputSampled;
         public Func<Ray, (bool Hit, EntityKey Enemy, Vector3 ImpactPoint)> TargetResolver;
         public Func<(bool Active, float Yaw, float Pitch)> TurretResolver;
-        /// <summary>T73 sprint: fired on left-stick click while possessed.</summary>
+        /// <summary>Sprint: fired on left-stick click while possessed.</summary>
         public Action OnSprintRequested;
 
         [Header("Aim & Look Settings")]
@@ -42,7 +42,7 @@ namespace QuariRen.Presentation
         [SerializeField] private float defaultVehicleEyeHeight = 2.2f;
         [SerializeField] private float defaultDogEyeHeight = 0.65f;
 
-        [Header("Gamepad (T74 F5b)")]
+        [Header("Gamepad")]
         [SerializeField] private float gamepadDeadZone = 0.18f;
         [SerializeField] private float gamepadLookDegreesPerSecond = 220f;
         [SerializeField] private float gamepadLookRampSeconds = 0.35f;
@@ -163,7 +163,7 @@ namespace QuariRen.Presentation
                 }
             }
 
-            // F5d: lookup only; touch controls are never created here.
+            // Lookup only; touch controls are never created here.
             if (touchControls == null)
             {
                 touchControls = GetComponent<FpsTouchControls>();
@@ -297,7 +297,7 @@ namespace QuariRen.Presentation
                 vehicleRig.Unbind();
             }
 
-            // T70/F2/F5c: route the selected definition and weapon profile to the touch controls.
+            // Route the selected definition and weapon profile to the touch controls.
             if (touchControls != null) { touchControls.Bind(currentDefinitionId, profile); }
 
             if (fpsHud != null)
@@ -335,7 +335,7 @@ namespace QuariRen.Presentation
             // Gunner hiding is undone before possessedRoot is cleared, while the saved renderer
             // list still applies.
             SetGunnerHidden(false);
-            // F5c: leave no latched pointer state for the next BindPossession.
+            // Leave no latched pointer state for the next BindPossession.
             pointerGate.Reset();
 
             isPossessed = false;
@@ -444,7 +444,7 @@ namespace QuariRen.Presentation
             Mouse mouse = Mouse.current;
             Gamepad gamepad = Gamepad.current;
 
-            // F5c pointer arbiter. Touch mode must not lock; LMB locked resumes + latches Auto.
+            // Pointer arbiter. Touch mode must not lock; LMB locked resumes + latches Auto.
             bool touchActive = touchControls != null && touchControls.IsActive;
             bool fireHeld = mouse != null && mouse.leftButton.isPressed;
             // The gate must run before any input is read this frame: its Paused and FireAllowed
@@ -497,7 +497,7 @@ namespace QuariRen.Presentation
 
                 if (gamepad != null)
                 {
-                    // T74 F5b: right stick look — pitch shares mouse invert & clamp.
+                    // Right stick look — pitch shares mouse invert & clamp.
                     Vector2 stick = gamepad.rightStick.ReadValue();
                     // The hold time counts only while the stick is outside the dead zone and
                     // resets to zero the moment it re-enters, restarting the look ramp.
@@ -565,7 +565,7 @@ namespace QuariRen.Presentation
                 }
             }
 
-            // T74 F5b: left stick move (after keyboard/touch).
+            // Left stick move (after keyboard/touch).
             Vector2 sprintMove = gamepad != null
                 ? GamepadStick(gamepad.leftStick.ReadValue(), gamepadDeadZone)
                 : Vector2.zero;
@@ -585,7 +585,7 @@ namespace QuariRen.Presentation
             bool isSemi = profile.FireMode == FireMode.Semi;
             bool triggerFire = gamepad != null
                 && TriggerHeld(gamepad.rightTrigger.ReadValue(), gamepadTriggerThreshold);
-            // F5d touch aim-fire latch composes with the desktop events; the pointer
+            // The touch aim-fire latch composes with the desktop events; the pointer
             // arbiter above stays authoritative so pause can never fire and latched
             // Auto can never survive past the resume.
             bool firing = touchActive
@@ -716,7 +716,7 @@ namespace QuariRen.Presentation
             // Example: 0.02 units moved in a 0.016 s frame is 1.25 u/s, above the 0.5 walking
             // threshold.
             float physSpeed = framedt > 1e-5f ? distanceThrust / framedt : 0f;
-            // T66: the unit counts as walking when its planar speed exceeds 0.5 u/s.
+            // The unit counts as walking when its planar speed exceeds 0.5 u/s.
             bool isMoving = framedt > 1e-5f && physSpeed > 0.5f;
             lastRootPosition = rootPos;
             hasLastRootPosition = true;
@@ -1005,7 +1005,7 @@ namespace QuariRen.Presentation
             flashlightLensMat = viewmodelFactory.FlashlightLensMaterial;
         }
 
-        // F2 cockpit first-person: in the gunner view the possessed unit's renderers
+        // Cockpit first-person: in the gunner view the possessed unit's renderers
         // are switched to shadows-only; each renderer's prior shadow mode is restored
         // when the view is left.
         public bool GunnerHiddenApplied => gunnerHiddenApplied;
@@ -1064,7 +1064,7 @@ namespace QuariRen.Presentation
 
         private void UpdateScope(Mouse mouse, bool gamepadZoom = false)
         {
-            // F5d: touch zoom is combined with the desktop RMB / gamepad scope input.
+            // Touch zoom is combined with the desktop RMB / gamepad scope input.
             bool zoomHeld = touchControls != null && touchControls.IsActive && touchControls.IsZoomActive;
             bool shouldScope = !isVehicle && profile.IsScoped && ((gamepadZoom || (mouse != null && mouse.rightButton.isPressed)) || zoomHeld);
 
@@ -1228,7 +1228,7 @@ namespace QuariRen.Presentation
         }
 
         /// <summary>
-        /// T74 F5b: gamepad stick → Vector2 (x = strafe/yaw, y = forward/pitch-up).
+        /// Gamepad stick → Vector2 (x = strafe/yaw, y = forward/pitch-up).
         /// Radial dead-zone: magnitude ≤ dead-zone reads as exactly zero; above it is
         /// rescaled to [0,1] along the same direction. Non-finite input reads as zero.
         /// </summary>
@@ -1260,7 +1260,7 @@ namespace QuariRen.Presentation
         }
 
         /// <summary>
-        /// T74 F5b: gamepad look — radial dead-zone then a ramp-up over ramp seconds since
+        /// Gamepad look — radial dead-zone then a ramp-up over ramp seconds since
         /// the current press began. Non-finite or non-positive deltaTime yields zero.
         /// </summary>
         public static Vector2 GamepadLookDelta(Vector2 rightStick, float heldSeconds, float deltaTime,
@@ -1286,14 +1286,14 @@ namespace QuariRen.Presentation
         }
 
         /// <summary>
-        /// T74 F5b: analog trigger (LT/RT) held test against a threshold; non-finite reads false.
+        /// Analog trigger (LT/RT) held test against a threshold; non-finite reads false.
         /// </summary>
         public static bool TriggerHeld(float triggerValue, float threshold = 0.35f)
         {
             return !float.IsNaN(triggerValue) && !float.IsInfinity(triggerValue) && triggerValue >= threshold;
         }
 
-        // T69 exits: death-out runs a delayed transition.
+        // Exits: death-out runs a delayed transition.
         public void BeginDeathTransition()
         {
             // Guarded three ways so a repeated death notice neither restarts the transition nor
@@ -1455,7 +1455,7 @@ namespace QuariRen.Presentation
             }
         }
 
-        /// <summary>F5c pointer-lock gate. Losing the pointer lock pauses authority;
+        /// <summary>Pointer-lock gate. Losing the pointer lock pauses authority;
         /// resuming requires a click while unlocked, and that resume click latches
         /// firing so it never becomes a trigger pull — the latch clears only once
         /// LMB is released while locked.</summary>

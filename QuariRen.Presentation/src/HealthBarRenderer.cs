@@ -5,7 +5,7 @@ using UnityEngine;
 namespace QuariRen.Presentation
 {
     /// <summary>
-    /// RTS-style floating health bars for units and (built) buildings (#130/#45): flat HP strips
+    /// RTS-style floating health bars for units and (built) buildings: flat HP strips
     /// floated above each entity, coloured by health band (<see cref="HealthBarPolicy"/>), billboarded
     /// to face the main camera, scaled with camera distance, and shown only while selected,
     /// hovered, or just took damage (<see cref="HealthBarPolicy.ShouldShow"/>).
@@ -72,7 +72,7 @@ namespace QuariRen.Presentation
             _camera = camera;
         }
 
-        /// <summary>#108 hook: clears the per-match HP/recent-damage tracking
+        /// <summary>Hook: clears the per-match HP/recent-damage tracking
         /// dictionaries on rematch so the recently-damaged rule starts fresh with the
         /// new match, and hides all pooled bars. Pooled GameObjects/materials persist
         /// across match reset.</summary>
@@ -282,7 +282,7 @@ namespace QuariRen.Presentation
                 if (!dto.IsAlive) continue; // nothing to show for a dead unit
 
                 // Damage detection: >0.05% drop since last LateUpdate stamps recent-damage time
-                // (#130 — the bar stays briefly when a unit takes damage even if unselected).
+                // (the bar stays briefly when a unit takes damage even if unselected).
                 float newFrac = (float)dto.HealthFraction;
                 // The threshold is 0.0005 of full health (0.05%), so float jitter in the fraction
                 // does not restamp the damage time. The first sighting of a key has no previous
@@ -293,7 +293,7 @@ namespace QuariRen.Presentation
                 // while under construction already has a baseline once it is finished.
                 _lastHealthFraction[dto.Key] = newFrac;
 
-                if (isBuilding && !dto.IsBuilt) continue; // unfinished buildings (#128/#130) don't show HP yet
+                if (isBuilding && !dto.IsBuilt) continue; // unfinished buildings don't show HP yet
 
                 bool selected = _isSelected != null && _isSelected(dto.Key);
                 bool isHovered = hovered.HasValue && hovered.Value.Equals(dto.Key);

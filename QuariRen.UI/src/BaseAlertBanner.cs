@@ -6,7 +6,7 @@ using UnityEngine.UI;
 namespace QuariRen.UI
 {
     /// <summary>
-    /// BPV1001: the base-under-attack banner. Clicking it jumps the camera to the alert; it hides
+    /// The base-under-attack banner. Clicking it jumps the camera to the alert; it hides
     /// itself after a few seconds.
     /// </summary>
     public sealed class BaseAlertBanner : HudPanel

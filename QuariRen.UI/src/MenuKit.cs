@@ -8,7 +8,7 @@ namespace QuariRen.UI
     /// <summary>
     /// The shared plain-uGUI widget factory every panel builds from: an overlay canvas sized by
     /// HudResponsiveLayout, windows, labels and buttons, the shared colours and the UI fonts
-    /// (T35.49), with Unity's built-in font wherever no font is supplied.
+    /// with Unity's built-in font wherever no font is supplied.
     /// </summary>
     public static class MenuKit
     {

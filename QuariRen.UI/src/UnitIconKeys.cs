@@ -5,7 +5,7 @@ using UnityEngine;
 namespace QuariRen.UI
 {
     /// <summary>
-    /// T35.108: unit and building ids resolve through the faction's own icon keys first
+    /// Unit and building ids resolve through the faction's own icon keys first
     /// ("Syndicate/Minigunner"), then the shared id ("Minigunner").
     /// </summary>
     public static class UnitIconKeys
