@@ -202,7 +202,6 @@ namespace QuariRen.Player
             Frames(1);
         }
 
-        // touch down|move|up ID X Y: one finger; the first touch command adds the touchscreen.
         // Frames at the Player's 1/30 s, paced on the wall clock, for ms milliseconds of it.
         void Sleep(int ms)
         {
@@ -229,6 +228,7 @@ namespace QuariRen.Player
             return false;
         }
 
+        // touch down|move|up ID X Y: one finger; the first touch command adds the touchscreen.
         void Touch(string[] a)
         {
             touchscreen ??= InputSystem.AddDevice<Touchscreen>();

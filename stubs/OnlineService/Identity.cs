@@ -1,5 +1,5 @@
 // Part of the online service stand-in (stubs/OnlineService; the game's online service is not in the
-// repository), written from the client's calls (004 IdentityAdapter): accounts with PBKDF2-hashed
+// repository), written from the client's calls (Platform's IdentityAdapter): accounts with PBKDF2-hashed
 // passwords, sessions of random access and refresh tokens with real expiries, one-use recovery codes.
 // Every call runs under the service's one lock.
 using System;

@@ -1,5 +1,5 @@
 // Part of the online service stand-in (stubs/OnlineService; the game's online service is not in the
-// repository), written from the client's calls (001 PartyCoordinator): rooms joined by invite code,
+// repository), written from the client's calls (Networking's PartyCoordinator): rooms joined by invite code,
 // ready with a faction, started by the host over the project's own MultiplayerMatchHost on a map from
 // Core's MapGenerator, and one-use tickets for the match socket. Every call runs under the service's
 // one lock, as every call on a room's host must (the match code takes no locks).
@@ -42,7 +42,7 @@ namespace QuariRen.OnlineService
         public MultiplayerMatchHost Match;
         public object Descriptor;
         public readonly Dictionary<string, Ticket> Tickets = new Dictionary<string, Ticket>(StringComparer.Ordinal);
-        /// <summary>Each player's accepted commands that count as actions, for the award; set once the ended match is settled.</summary>
+        /// <summary>Each player's accepted commands that count as actions, counted as the host accepts them; the award reads them.</summary>
         public readonly Dictionary<long, long> Actions = new Dictionary<long, long>();
         public bool Settled;
     }

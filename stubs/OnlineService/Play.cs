@@ -1,5 +1,5 @@
 // Part of the online service stand-in (stubs/OnlineService; the game's online service is not in the
-// repository), written from the client's calls (001 SnapshotChannel, RecoveryChannel, OnlineGameState):
+// repository), written from the client's calls (Networking's SnapshotChannel, RecoveryChannel, OnlineGameState):
 // the match socket /v1/play. A one-use ticket connects a player to its room's MultiplayerMatchHost; the
 // host runs on the wall clock, and each player gets its private state and snapshot frames through the
 // project's own TransportSender, its commands through CommandIngress and its possession frames through
@@ -24,7 +24,6 @@ namespace QuariRen.OnlineService
     public sealed class Play
     {
         const double TickSeconds = 0.05;
-        const int MaxReceipts = 64;
         static readonly JsonSerializerOptions Web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 
         readonly object gate;
@@ -182,8 +181,8 @@ namespace QuariRen.OnlineService
                 else match.SubmitPossessionInput(link.Recipient, message.Seq, message.MoveX, message.MoveZ, message.YawRadians, message.PitchRadians, message.Fire, message.SemiAuto);
                 return true;
             }
-            // A snapshot frame of the player: its ack (kind 2) or a recovery request (kind 3).
-            if (bytes.Length > 5 && bytes[5] == 2)
+            // A snapshot frame of the player (its kind follows the magic and the version): an ack or a recovery request.
+            if (bytes.Length > 5 && bytes[5] == (byte)TransportFrameKind.Ack)
             {
                 if (link.Sender.ReceiveAck(bytes, now, out bool accepted) && accepted)
                 {
@@ -192,7 +191,7 @@ namespace QuariRen.OnlineService
                     link.SentResults = link.SentAccepted = 0;
                 }
             }
-            else if (bytes.Length > 5 && bytes[5] == 3) link.Sender.ReceiveRecoveryRequest(bytes, now, out _);
+            else if (bytes.Length > 5 && bytes[5] == (byte)TransportFrameKind.RecoveryRequest) link.Sender.ReceiveRecoveryRequest(bytes, now, out _);
             return true;
         }
 
@@ -246,8 +245,8 @@ namespace QuariRen.OnlineService
             var visible = new HashSet<int>(view.Fog.VisibleCells);
             int width = match.Blueprint.GridWidth;
             var resources = match.GetResourceCells(recipient).Where(c => view.Fog.RevealAll || visible.Contains(c.CellZ * width + c.CellX));
-            link.SentResults = Math.Min(MaxReceipts, link.Results.Count);
-            link.SentAccepted = Math.Min(MaxReceipts, link.Accepted.Count);
+            link.SentResults = Math.Min(RecoveryChannel.MaxReceipts, link.Results.Count);
+            link.SentAccepted = Math.Min(RecoveryChannel.MaxReceipts, link.Accepted.Count);
             PossessionReadout possession = match.GetPossession(recipient);
             return new
             {

@@ -1,5 +1,5 @@
 // Part of the online service stand-in (stubs/OnlineService; the game's online service is not in the
-// repository), written from the client's calls (001 OnlineProfileCoordinator): each player's online
+// repository), written from the client's calls (Networking's OnlineProfileCoordinator): each player's online
 // progress, settled from the authoritative match when it ends with Core's OnlineRewardRules (its own
 // defaults), the profile and the leaderboard. Every call runs under the service's one lock.
 using System;
