@@ -76,12 +76,14 @@ namespace QuariRen.Tests
                 string world = Run(player, "button Sandbox\nbutton Open Sandbox\nframes 10\nbutton Own units\nframes 30\nworld");
                 var apc = At(world, "Unit APC");
 
-                string driving = Run(player, $"click {apc.x} {apc.y}\nkey I\nframes 10\ndown W\nframes 60\nworld");
+                // Once the camera has come to rest behind the unit, W drives it.
+                string still = Run(player, $"click {apc.x} {apc.y}\nkey I\nframes 40\nworld");
+                string driving = Run(player, "down W\nframes 60\nworld");
                 string driven = Run(player, "frames 60\nworld\nup W");
 
                 // The camera follows the unit: it stays where it was on screen while the base slides away.
                 Assert.True(Moved(At(driving, "Unit APC"), At(driven, "Unit APC")) < 20);
-                Assert.True(Moved(At(driving, "Building ConstructionYard"), At(driven, "Building ConstructionYard")) > 50);
+                Assert.True(Moved(At(still, "Building ConstructionYard"), At(driven, "Building ConstructionYard")) > 50);
             });
         }
     }
